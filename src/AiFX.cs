@@ -1,0 +1,6 @@
+using UnityEngine;
+
+public class AiFx : MonoBehaviour
+{
+  public GameObject particlesFx;
+}

@@ -1,0 +1,14 @@
+namespace Bellanor
+{
+    /// <summary>
+    /// Views shown together in the city scene.
+    /// </summary>
+    public class LayoutCity : ViewLayout
+    {
+        public ViewCity City;
+        public ViewCityMap CityMap;
+        public ViewTopPanel TopPanel;
+        public ViewNavigation Navigation;
+        public ViewTutorial Tutorials;
+    }
+}

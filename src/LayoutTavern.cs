@@ -1,0 +1,14 @@
+namespace Bellanor
+{
+    /// <summary>
+    /// Views shown together in the tavern scene.
+    /// </summary>
+    public class LayoutTavern : ViewLayout
+    {
+        public ViewTavern Tavern;
+        public ViewTavernHud TavernHud;
+        public ViewTopPanel Inventory;
+        public ViewNavigation Navigation;
+        public ViewTutorial Tutorials;
+    }
+}

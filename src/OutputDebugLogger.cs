@@ -1,0 +1,39 @@
+using UnityEngine;
+
+namespace Bellanor
+{
+    public class OutputDebugLogger : Logger
+    {
+        private bool _showCategory;
+        private bool _showTime;
+
+        public OutputDebugLogger() : this(LogCategory.All, true, true)
+        {
+        }
+
+        public OutputDebugLogger(LogCategory loggingType) : this(loggingType, true, true)
+        {
+        }
+
+        public OutputDebugLogger(LogCategory loggingType, bool showCategory) : this(loggingType, showCategory, true)
+        {
+        }
+
+        public OutputDebugLogger(LogCategory loggingType, bool showCategory, bool showTime) : base(loggingType)
+        {
+            _showCategory = showCategory;
+            _showTime = showTime;
+        }
+
+        protected override void DoLog(Item item)
+        {
+            // Messages are cut to 256 characters. Category is left-padded to width 6, e.g. "Net
+            // 12:01:02.35 text".
+            string logMessage = string.Format("{0}{1}{2}", 
+                _showCategory ? string.Format("{0,-6} ", item.category) : string.Empty, 
+                _showTime ? string.Format("{0} ", item.time.ToString("HH:mm:ss.ff")) : string.Empty, 
+                item.msg.Substring(0, item.msg.Length > 256 ? 256 : item.msg.Length));
+            UnityEngine.Debug.Log(logMessage);
+        }
+    }
+}

@@ -1,0 +1,27 @@
+using System.IO;
+using UnityEngine;
+
+namespace Bellanor
+{
+    public class SlotData
+    {
+        public int gold;
+		public int level;
+		public int gems;
+	
+        public SlotData()
+        {
+        }
+
+        /// <summary>
+        /// The level byte sits between two ints, so a record is 4 + 1 + 4 = 9 bytes.
+        /// </summary>
+        public void DeSerialize(BinaryReader reader)
+		{
+			this.gold = reader.ReadInt32();
+			var byte_level = reader.ReadByte();
+			this.level = (int)byte_level;
+			this.gems = reader.ReadInt32();
+		}
+    }
+}

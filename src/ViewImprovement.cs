@@ -1,0 +1,46 @@
+using System;
+using IFacebook;
+using UnityEngine;
+
+namespace Bellanor
+{
+	public class ViewImprovement : View
+	{
+    	public ImprovementControl improvementPrefab;
+
+    	private ImprovementControl improvementControl;
+
+		protected override void OnViewInit()
+		{
+			improvementControl = Control.Clone<ImprovementControl>(improvementPrefab);
+			improvementControl.onImprovementCardSelected += OnImprovementCardSelected;
+
+			WindowManager.instance.SetFullScreenWindow(improvementControl);
+		}
+
+		protected override void OnViewShutdown()
+		{
+			improvementControl.onImprovementCardSelected -= OnImprovementCardSelected;
+			WindowManager.instance.RemoveCurrentFullScreenWindow();
+		}
+
+		protected override void OnViewShow()
+		{
+		}
+
+		protected override void OnViewHide()
+		{
+		}
+
+        private void OnImprovementCardSelected(ImprovementData improvementData)
+        {
+		    // Only cards among the next available improvements close this view and forward the
+		    // click; other cards are ignored.
+		    if (Game.instance.user.City.nextImprovementsUid.Contains(improvementData.uid))
+		    {
+                ViewClose();
+                Game.instance.views.GetLayoutView<ViewCity>().OnImprovementControlClick(improvementData);
+            }
+        }
+	}
+}

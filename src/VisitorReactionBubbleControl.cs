@@ -1,0 +1,152 @@
+using UnityEngine;
+using UnityEngine.UI;
+using TMPro;
+
+namespace Bellanor
+{
+	public class VisitorReactionBubbleControl : Control 
+	{
+		public TextMeshProUGUI contextText;
+		public Image bubbleImage;
+
+		/// <summary>
+		/// _visible tracks the intended state, not the active flag. Enabling the object again shows
+		/// the bubble in its idle state without replaying the scale-in.
+		/// </summary>
+		bool _visible = false;
+		Animator _animation;
+		bool _startFadeOutCountdown = false;
+		float _fadeoutTimer = 5f;
+
+		Animator anim 
+		{
+			get
+			{
+				if(_animation == null)
+				{
+					_animation = GetComponent<Animator>();
+				}
+				return _animation;
+			}
+		}
+		
+		public string visitorUid { get; set; }
+
+		protected override void Start()
+		{
+			base.Start();
+			if(!_visible)
+			{
+				gameObject.SetActive(false);
+			}
+		}
+		
+		protected override void OnEnable()
+		{
+			base.OnEnable();
+			
+			if(_visible)
+			{
+				PopInInternal();
+			}
+		}
+		
+		protected override void OnDestroy()
+		{
+			base.OnDestroy();
+		}
+
+		public void FadeIn(bool isSellOrBuy)
+		{
+			// Nothing happens if speaking to visitors is not allowed or the bubble is already up.
+			// This avoids resetting the text and the timer.
+			if(!Game.instance.user.CanSpeakToVisitor() || _visible)
+			{
+				return;
+			}
+			if(isSellOrBuy)
+			{
+				// For a sale or buy, the sell line or the buy line is picked with even odds.
+				if(UnityEngine.Random.Range(0, 2) == 0)
+				{
+					contextText.text = Game.instance.data.GetDialog(string.Format("{0}_on_sell1", visitorUid));
+				}
+				else
+				{
+					contextText.text = Game.instance.data.GetDialog(string.Format("{0}_on_buy1", visitorUid));
+				}
+			}
+			else
+			{
+				contextText.text = Game.instance.data.GetDialog(string.Format("{0}_on_refuse1", visitorUid));
+			}
+
+			gameObject.SetActive(true);
+			_visible = true;
+			anim.SetTrigger("scaleIn");
+
+			if(Game.instance.views.IsIdle()) 
+			{
+				Game.instance.soundManager.PlaySound(eSoundId.eSFX_Bubble);
+			}
+
+			// Update hides the bubble after 5 seconds.
+			_startFadeOutCountdown = true;
+		}
+		
+		void PopInInternal()
+		{
+			gameObject.SetActive(true);
+			_visible = true;
+			anim.SetTrigger("idle");
+		}
+
+		// -------------------------------------------------------------
+		// 
+		public void PopIn()
+		{
+			if(!Game.instance.user.CanSpeakToVisitor() || _visible)
+			{
+				return;
+			}
+			PopInInternal();
+		}
+
+		// -------------------------------------------------------------
+		// 
+		public void FadeOut()
+		{
+			if(!_visible)
+			{
+				return;
+			}
+			_visible = false;
+			
+			if(anim != null)
+			{
+				anim.SetTrigger("scaleOut");
+			}
+		}
+
+		public void SetColor(Color c)
+		{
+			// The text hides once the alpha drops to 0.9 or below.
+			contextText.gameObject.SetActive(c.a > 0.9f);
+			bubbleImage.color = c;
+		}
+
+		public void Update()
+		{
+			if(_startFadeOutCountdown)
+			{
+				_fadeoutTimer -= Time.deltaTime;
+				if(_fadeoutTimer <= 0)
+				{
+					FadeOut();
+					_startFadeOutCountdown = false;
+					_fadeoutTimer = 5f;
+				}
+			}
+		}
+	}
+}
