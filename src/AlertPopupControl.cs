@@ -252,7 +252,7 @@ public class AlertPopupControl : Control
                         gemsConfirm.Init(result =>
                         {
                             // A negative answer leaves the popup open and _hasInteracted false.
-                            if (result == ConfirmGemsPurchaseControl.DialogResult.Affirmative && btn.action != null)
+                            if (result == ConfirmGemsPurchaseControl.DialogResult.Confirm && btn.action != null)
                             {
                                 _hasInteracted = true;
                                 btn.action();

@@ -380,9 +380,9 @@ public class Field<T> : Field {
 			// caught here and reach the caller.
 			if (value == null) {
 				if (typeof(T) == typeof(Int64)) {
-					value = new Int64 (0);
+					value = (Int64)0;
 				} else if (typeof(T) == typeof(double)) {
-					value = new Double (0);
+					value = (Double)0;
 				}
 			}
 

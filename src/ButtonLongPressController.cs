@@ -1,7 +1,6 @@
 using System;
 using UnityEngine;
 using UnityEngine.UI;
-using Callback = System.Action;
 
 namespace Bellanor
 {
@@ -13,7 +12,7 @@ namespace Bellanor
   [ExecuteInEditMode]
   public class ButtonLongPressController : ButtonController
   {
-    public Callback onTick;
+    public Action onTick;
 
     public float unitPerSeconds = 1f;
     private float _timer;

@@ -1,7 +1,6 @@
 using System;
 using UnityEngine;
 using UnityEngine.UI;
-using Callback = System.Action;
 
 namespace Bellanor
 {
@@ -21,12 +20,12 @@ namespace Bellanor
 
     public bool isSingleToggle;
     public Action<ButtonToggleController> onToggle;
-    public Callback onToggled;
+    public Action onToggled;
     
     private bool _isToggled;
 
     private bool _isEnabled;
-    public Callback onEnabled;
+    public Action onEnabled;
 
     public bool isToggled
     {

@@ -1,7 +1,6 @@
 using System;
 using UnityEngine;
 using UnityEngine.EventSystems;
-using Callback = System.Action;
 
 namespace Bellanor
 {
@@ -13,7 +12,7 @@ namespace Bellanor
     public ButtonToggleController[] toggles;
     public ButtonToggleController selected;
 
-    public Callback OnChange;
+    public Action OnChange;
     private bool _hasBeenInit;
 
     protected override void Start()

@@ -193,7 +193,7 @@ namespace Bellanor
 			ConfirmSmallControl confirm = Clone(confirmPrefab);
 			confirm.callback += (ConfirmSmallControl.DialogResult result) =>
 			{
-				if(result == ConfirmSmallControl.DialogResult.OK)
+				if(result == ConfirmSmallControl.DialogResult.Confirm)
 				{
 					inviteButton.interactable = false;
 					Game.instance.ServerSend("command", "InviteCityMember", "memberName", broadcast.senderName.ToLower());
@@ -213,7 +213,7 @@ namespace Bellanor
 			ConfirmSmallControl confirm = Clone(confirmPrefab);
 			confirm.callback += (ConfirmSmallControl.DialogResult result) =>
 			{
-				if(result == ConfirmSmallControl.DialogResult.OK)
+				if(result == ConfirmSmallControl.DialogResult.Confirm)
 				{
 					reportButton.interactable = false;
 					Game.instance.infoPanel.PushMessage(Game.instance.text.GetText("info_report_sent", true), InfoPanel.MessageType.Info);

@@ -371,7 +371,7 @@ public class ChestControl : Control
 					{
 						switch (result)
 						{
-							case ConfirmGemsPurchaseControl.DialogResult.Ok:
+							case ConfirmGemsPurchaseControl.DialogResult.Confirm:
 								// Post to server
 
 								OpenChestInternal();

@@ -655,8 +655,8 @@ namespace Bellanor
                             // A family that started from zero gets a new-building notice, unless
                             // its first level is free and has no parent, since such a building
                             // needs no investment.
-                            var data = Game.instance.data.ImprovementFamilies[family.Key][0];
-                            if (data.amount == 0 && string.IsNullOrEmpty(data.parent))
+                            var data2 = Game.instance.data.ImprovementFamilies[family.Key][0];
+                            if (data2.amount == 0 && string.IsNullOrEmpty(data2.parent))
                             {
                                 continue;
                             }
@@ -671,10 +671,10 @@ namespace Bellanor
                         else
                         {
                             // 如果只是level up
-                            var data = Game.instance.user.City.GetImprovementData(family.Key);
+                            var data2 = Game.instance.user.City.GetImprovementData(family.Key);
                             // Notifies a level-up only when the earlier total was below the amount
                             // of the current highest level, so it lay under that level.
-                            if (investments[family.Key].value < data.amount)
+                            if (investments[family.Key].value < data2.amount)
                             {
                                 var not = new CityNotification();
                                 not.name = Game.instance.text.GetText("city", true);

@@ -62,7 +62,7 @@ namespace Bellanor
             {
                 emptyListText.text = string.Empty;
 
-                foreach (var candidate in evt.candidates)
+                foreach (System.Collections.Generic.Dictionary<string, object> candidate in evt.candidates)
                 {
                     var city = new City();
                     city.UpdateFrom(candidate);

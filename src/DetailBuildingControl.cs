@@ -1063,7 +1063,7 @@ namespace Bellanor {
 				confirmControl.gameObject.SetActive(true);
 
                 confirmControl.Init((result) => {
-		            if (result == ConfirmGemsPurchaseControl.DialogResult.Purchase)
+		            if (result == ConfirmGemsPurchaseControl.DialogResult.Confirm)
 		            {
 		            	Analytics.LogEvent("Gems:Purchase:BuildingInvestment:" + Game.instance.data.FindImprovementName(improvementData) +
 		                    ":" + improvementData.uid + ":" + cost);

@@ -180,7 +180,7 @@ namespace Bellanor
                     // Can be null. In that case the adequacy sprites below are skipped, and the
                     // button and status keep whatever sprites they had before.
                     ItemData item = Game.instance.data.FindItem(this.equipment.uid);
-                    this.itemControl.quality = ((long)this.equipment.quality);
+                    this.itemControl.quality = ((int)(long)this.equipment.quality);
                     this.itemControl.data = Game.instance.data.FindItem(this.equipment.uid);
                     this.itemControl.fxSize = ItemControl.FxSize.Small;
 
@@ -197,8 +197,8 @@ namespace Bellanor
                         this.powerTxt.fontSharedMaterial = this.unbrokenMaterial;
                         if (item != null)
                         {
-                            float adequacyChance = Game.instance.user.currentParty.GetItemAdequacy(item.level, item.type);
-                            // An item the party can barely use is marked Bad before the break
+                            float adequacyChance = this.hero.GetItemAdequacy(item.level, item.type);
+                            // An item the hero can barely use is marked Bad before the break
                             // chance is even looked at.
                             if (adequacyChance < Game.instance.data.Constants.equipmentAdequacyThreshold)
                             {

@@ -337,7 +337,7 @@ namespace Bellanor
                         {
                             long modifiedResource = 0;
                             if (ii.ModifiedResources.value.ContainsKey(item.Key))
-                                modifiedResource += ii.ModifiedResources.value[item.Key];
+                                modifiedResource += (long)ii.ModifiedResources.value[item.Key];
                             // Server-side modifiers can cancel a resource requirement entirely;
                             // rows whose adjusted amount is zero or less are not shown.
                             if (modifiedResource + item.Value <= 0)
@@ -357,7 +357,7 @@ namespace Bellanor
                         {
                             long modifiedResource1 = 0;
                             if (ii.ModifiedResources.value.ContainsKey(ii.itemData.item1))
-                                modifiedResource1 += ii.ModifiedResources.value[ii.itemData.item1];
+                                modifiedResource1 += (long)ii.ModifiedResources.value[ii.itemData.item1];
                             if (modifiedResource1 + ii.itemData.i1c > 0)
                             {
                                 DetailItemElementControl item1 = Control.Clone(elementPrefab, false);
@@ -386,7 +386,7 @@ namespace Bellanor
                         {
                             long modifiedResource2 = 0;
                             if (ii.ModifiedResources.value.ContainsKey(ii.itemData.item2))
-                                modifiedResource2 += ii.ModifiedResources.value[ii.itemData.item2];
+                                modifiedResource2 += (long)ii.ModifiedResources.value[ii.itemData.item2];
                             if (modifiedResource2 + ii.itemData.i2c > 0)
                             {
                                 DetailItemElementControl item2 = Control.Clone(elementPrefab, false);

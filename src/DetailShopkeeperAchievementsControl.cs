@@ -18,9 +18,9 @@ namespace Bellanor
         {
             base.Start();
             tabButton.onToggled += RefreshItems;
-            // Items are built and refreshed on customization confirm only in Shop mode. Other
+            // Items are built and refreshed on customization confirm only in User mode. Other
             // modes rely on the tab toggle alone.
-            if (skControl.mode == DetailShopkeeperControl.Mode.Shop)
+            if (skControl.mode == DetailShopkeeperControl.Mode.User)
             {
                 RefreshItems();
                 skControl.skCustomizationsControl.confirmControl.confirmButton.onClick.AddListener(RefreshItems);
@@ -31,7 +31,7 @@ namespace Bellanor
         {
             base.OnDestroy();
             tabButton.onToggled -= RefreshItems;
-            if (skControl.mode == DetailShopkeeperControl.Mode.Shop)
+            if (skControl.mode == DetailShopkeeperControl.Mode.User)
             {
                 skControl.skCustomizationsControl.confirmControl.confirmButton.onClick.RemoveListener(RefreshItems);
             }

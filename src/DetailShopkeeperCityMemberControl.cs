@@ -245,7 +245,7 @@ namespace Bellanor
             ConfirmSmallControl pop = Clone(confirmPrefab, false);
             pop.callback += (ConfirmSmallControl.DialogResult result) =>
             {
-                if (result == ConfirmSmallControl.DialogResult.Ok)
+                if (result == ConfirmSmallControl.DialogResult.Confirm)
                 {
                     inviteButton.interactable = false;
                     Game.instance.ServerSend("command", "InviteCityMember", "memberName", cityMember.playername.ToLower());

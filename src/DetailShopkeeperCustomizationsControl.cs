@@ -108,8 +108,8 @@ namespace Bellanor
       }
 
       // CityMember mode relies on UpdateUI being called from outside once the member is set, since
-      // this method only builds the view in Player mode.
-      if(skControl.mode == DetailShopkeeperControl.Mode.Player)
+      // this method only builds the view in User mode.
+      if(skControl.mode == DetailShopkeeperControl.Mode.User)
       {
         UpdateUI();
       }
@@ -394,7 +394,7 @@ namespace Bellanor
           // The purchase is only sent after a Yes in the dialog; any other result does nothing.
           confirmControl.Init(result_ =>
             {
-              if (result_ == ConfirmGemsPurchaseControl.DialogResult.Yes)
+              if (result_ == ConfirmGemsPurchaseControl.DialogResult.Confirm)
               {
                 UnlockAndEquip();
               }

@@ -36,7 +36,7 @@ namespace Bellanor
     {
       base.Start();
 
-      if(skControl.mode == DetailShopkeeperControl.Mode.Player)
+      if(skControl.mode == DetailShopkeeperControl.Mode.User)
       {
         UpdateUI();
       }

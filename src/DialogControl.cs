@@ -407,7 +407,7 @@ namespace Bellanor
             {
                 suggestControl.data = null;
             }        
-            suggestControl.style = suggestButton.interactable ? ItemControl.Style.Normal : ItemControl.Style.Desaturate;
+            suggestControl.style = suggestButton.interactable ? ItemControl.Style.Regular : ItemControl.Style.Desaturate;
             suggestControl.data = _suggestItem;
         }
 

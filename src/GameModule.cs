@@ -18,7 +18,8 @@ namespace Bellanor
 		{
 			New,
 			NewLimbo,
-			Normal
+			Normal,
+			Locked
 		}
 
 		public enum SelectionMode

@@ -136,7 +136,7 @@ namespace Bellanor
                     {
                         if (quest.End.value > 0 || (string)quest.State == "done")
                         {
-                            string[] party = quest.Party;
+                            var party = quest.Party;
                             foreach (string uid in party)
                             {
                                 if (uid == (string)hero.Uid)

@@ -185,7 +185,7 @@ namespace Bellanor
 
 			foreach (string cData in Customer.PROFICIENCIES)
 			{
-				string[] itm_types = hero.GetWeaponsProficiencies(cData);
+				var itm_types = hero.GetWeaponsProficiencies(cData);
 				foreach (string itm_type in itm_types)
 				{
 					DetailHeroItemTypeControl proficiencyControl = Clone<DetailHeroItemTypeControl>(proficiencyPrefab);

@@ -24,7 +24,7 @@ namespace Bellanor {
 			energyBar.minValue = 0f;
 			energyBar.maxValue = 1f;
 			long energy = Game.instance.user.Energy;
-			long maximum = Game.instance.user.Modifier.value["energy_capacity"];
+			long maximum = (long)Game.instance.user.Modifier.value["energy_capacity"];
 			// The bar runs from 0 to 1 as a fraction. Example: 30 energy of 120 capacity gives
 			// 0.25. A capacity of zero would make the fraction undefined.
 			_energySliderTweener = new SliderTweener(energyBar, (double)energy / maximum);
@@ -47,7 +47,7 @@ namespace Bellanor {
 
 		void UpdateUI () {
 			long energy = Game.instance.user.Energy;
-			long maximum = Game.instance.user.Modifier.value["energy_capacity"];
+			long maximum = (long)Game.instance.user.Modifier.value["energy_capacity"];
 			
 			_energySliderTweener.TweenTo((float)energy / maximum, 0.5, TweenerEasing.ExpoInOut);
 			// The format is rebuilt because the capacity modifier can change the shown maximum.

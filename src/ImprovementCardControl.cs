@@ -123,7 +123,7 @@ namespace Bellanor
           if (unlocks != null && unlocks.Count > 0)
           {
             ImprovementUnlockControl unlock = Clone(improvementUnlockPrefab, true);
-            unlock.data = new ImprovementUnlockControl.UnlockInfo(unlocks[0]);
+            unlock.data = new ImprovementUnlockControl.UnlockInfo(unlocks[0], false);
             unlock.SetParent(improvementContent);
           }
 

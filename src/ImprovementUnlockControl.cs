@@ -83,7 +83,7 @@ namespace Bellanor
 					unlockDetailText.text = string.Format(Game.instance.text.GetText("improvement_unlock_max_level"), "<color=green>" + unlock.max);
 					unlockImage.LoadAsync(worker.Uid + "_head");
 				}
-				else if(unlock.type == ImprovementUnlockData.Type.Customer)
+				else if(unlock.type == ImprovementUnlockData.Type.Hero)
 				{
 					Customer customer = Game.instance.user.FindCustomerByUid(unlock.unlock);
 					unlockTitleText.text = Utils.FormatTitle(customer.data.name);

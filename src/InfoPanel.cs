@@ -13,7 +13,7 @@ namespace Bellanor
 			Error,
 		}
 
-		public void PushMessage(string message, InfoPanel.MessageType type)
+		public void PushMessage(string message, InfoPanel.MessageType type = InfoPanel.MessageType.Info)
 		{
 			// Lines are reused round robin, so the oldest line takes the new message at the bottom
 			// while all others shift up one row.

@@ -45,9 +45,9 @@ namespace Bellanor
 
 		void OnSelectedFilterChange()
 		{
-            // Only Default and Inventory modes keep a saved filter; the same key format is read
+            // Only Craft and Inventory modes keep a saved filter; the same key format is read
             // back in RefreshFilters.
-            if (mode == InventoryControl.Mode.Default || mode == InventoryControl.Mode.Inventory)
+            if (mode == InventoryControl.Mode.Craft || mode == InventoryControl.Mode.Inventory)
 			{
 				Game.instance.gameCookie.SetString(Game.instance.user.Id + ":" + "InventoryFilter:" + mode, currentFilter);
 				Game.instance.gameCookie.Flush();
@@ -58,7 +58,7 @@ namespace Bellanor
 		public void RefreshFilters()
 		{
 		    _hasBeenInit = true;
-		    if (mode == InventoryControl.Mode.Default)
+		    if (mode == InventoryControl.Mode.Craft)
 			{
 				allOrRecentBtn.GetComponent<InventoryFilterControl>().filterImage.sprite = Game.instance.assets.GetTexture("itemtype_recent");
 				favOrChestBtn.GetComponent<InventoryFilterControl>().filterImage.sprite = Game.instance.assets.GetTexture("itemtype_fav");	
@@ -105,10 +105,10 @@ namespace Bellanor
 			            restrictionTypes = restriction.Split(',');
 			        if (restrictionTypes == null)
 			        {
-			            if (mode == InventoryControl.Mode.Default)
+			            if (mode == InventoryControl.Mode.Craft)
 			            {
 			                var hide = Game.instance.settingsManager.craftVisionDisabled;
-			                // In Default mode a type is enabled only if some owned item of that
+			                // In Craft mode a type is enabled only if some owned item of that
 			                // type is craftable or has type "si"; with craft vision disabled the
 			                // item must also match the user's current disciplines.
 			                btg.isEnabled = Game.instance.user.Inventory.Count(x =>
@@ -140,13 +140,13 @@ namespace Bellanor
 
 			if (!favBtnEnabled)
 			{
-                if (mode == InventoryControl.Mode.Default || mode == InventoryControl.Mode.Fusion)
+                if (mode == InventoryControl.Mode.Craft || mode == InventoryControl.Mode.Fusion)
 				    favOrChestBtn.isEnabled = false;
 			}
 
             // This step always selects a toggle, which keeps currentFilter from pointing at a
             // filter left over from a previous mode.
-            if (mode == InventoryControl.Mode.Default || mode == InventoryControl.Mode.Inventory)
+            if (mode == InventoryControl.Mode.Craft || mode == InventoryControl.Mode.Inventory)
             {
                 var cookieFilter = Game.instance.gameCookie.GetString(Game.instance.user.Id + ":" + "InventoryFilter:" + mode, string.Empty);
                 // A saved "fav" is ignored when no favourite is available, so the view does not

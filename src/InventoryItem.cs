@@ -180,7 +180,7 @@ namespace Bellanor
 					string capKey = discUid + "_capacity";
 					// The usable amount is the lower of skill and capacity, so skill above
 					// capacity adds nothing.
-					float playerCap = Math.Min(Game.instance.user.Modifier.value[discUid], Game.instance.user.Modifier.value[capKey]);
+					float playerCap = Math.Min((long)Game.instance.user.Modifier.value[discUid], (long)Game.instance.user.Modifier.value[capKey]);
 					if (required > 0)
 					{
 						if (playerCap > 0)
@@ -759,7 +759,7 @@ namespace Bellanor
 				{
 					// A discipline counts as missing when either the skill or its capacity is
 					// zero.
-					if (Game.instance.user.Modifier.value[disc.Key] == 0 || Game.instance.user.Modifier.value[disc.Key + "_capacity"] == 0)
+					if ((long)Game.instance.user.Modifier.value[disc.Key] == 0 || (long)Game.instance.user.Modifier.value[disc.Key + "_capacity"] == 0)
 					{
 						missing.Add(disc.Key);
 					}
@@ -793,7 +793,7 @@ namespace Bellanor
 							long quantity = (int)field.GetValue(iData);
 							if (quantity != 0)
 							{
-								if (Game.instance.user.Modifier.value[discUid] == 0 || Game.instance.user.Modifier.value[discUid + "_capacity"] == 0)
+								if ((long)Game.instance.user.Modifier.value[discUid] == 0 || (long)Game.instance.user.Modifier.value[discUid + "_capacity"] == 0)
 								{
 									if (!missing.Contains(discUid))
 									{
@@ -816,7 +816,7 @@ namespace Bellanor
 							long quantity = (int)field.GetValue(iData);
 							if (quantity != 0)
 							{
-								if (Game.instance.user.Modifier.value[discUid] == 0 || Game.instance.user.Modifier.value[discUid + "_capacity"] == 0)
+								if ((long)Game.instance.user.Modifier.value[discUid] == 0 || (long)Game.instance.user.Modifier.value[discUid + "_capacity"] == 0)
 								{
 									if (!missing.Contains(discUid))
 									{
@@ -960,7 +960,7 @@ namespace Bellanor
 
 		public static long FindItemPriceByQuality(ItemData iData, long quality)
 		{
-			Constants data = Game.instance.data.constants;
+			ConstantsData data = Game.instance.data.constants;
 			switch (quality)
 			{
 				case InventoryItem.QUALITY0:
@@ -982,7 +982,7 @@ namespace Bellanor
 
 		public static double GetItemPower(ItemData iData, long quality)
 		{
-			Constants data = Game.instance.data.constants;
+			ConstantsData data = Game.instance.data.constants;
 			switch (quality)
 			{
 				case InventoryItem.QUALITY0:

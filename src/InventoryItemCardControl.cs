@@ -14,7 +14,7 @@ namespace Bellanor {
 			public bool forceAutoCraft = false;
 			public bool repair = false;
 
-			public CardInfo(InventoryControl.Mode mode, object data, Customer hero, Visitor visitor) {
+			public CardInfo(InventoryControl.Mode mode, object data, Customer hero = null, Visitor visitor = null) {
 				this.mode = mode;
 				this.data = data;
 				this.hero = hero;
@@ -441,7 +441,7 @@ namespace Bellanor {
 						// base of 3 hides it.
 						long baseCost = 0;
 						if (inventoryItem.ModifiedResources.value.ContainsKey(resource.Key)) {
-							baseCost += inventoryItem.ModifiedResources.value[resource.Key];
+							baseCost += (long)inventoryItem.ModifiedResources.value[resource.Key];
 						}
 
 						if ((resource.Value + baseCost) > 0) {
@@ -459,7 +459,7 @@ namespace Bellanor {
 					if (!string.IsNullOrEmpty(inventoryItem.itemData.item1)) {
 						long baseCost = 0;
 						if (inventoryItem.ModifiedResources.value.ContainsKey(inventoryItem.itemData.item1)) {
-							baseCost += inventoryItem.ModifiedResources.value[inventoryItem.itemData.item1];
+							baseCost += (long)inventoryItem.ModifiedResources.value[inventoryItem.itemData.item1];
 						}
 
 						if ((inventoryItem.itemData.i1c + baseCost) > 0) {
@@ -477,7 +477,7 @@ namespace Bellanor {
 					if (!string.IsNullOrEmpty(inventoryItem.itemData.item2)) {
 						long baseCost = 0;
 						if (inventoryItem.ModifiedResources.value.ContainsKey(inventoryItem.itemData.item2)) {
-							baseCost += inventoryItem.ModifiedResources.value[inventoryItem.itemData.item2];
+							baseCost += (long)inventoryItem.ModifiedResources.value[inventoryItem.itemData.item2];
 						}
 						
 						if ((inventoryItem.itemData.i2c + baseCost) > 0) {

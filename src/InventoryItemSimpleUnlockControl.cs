@@ -58,7 +58,7 @@ namespace Bellanor {
             }
 
             var unlock = inventoryItem.GetUnlock(index);
-            unlockImage.gameObject.SetActive(unlock.type == ItemUnlockData.Type.Price || unlock.type == ItemUnlockData.Type.Duration || unlock.type == ItemUnlockData.Type.Resource);
+            unlockImage.gameObject.SetActive(unlock.type == ItemUnlockData.Type.Price || unlock.type == ItemUnlockData.Type.Time || unlock.type == ItemUnlockData.Type.Resource);
             // Quality is reset before the branch so a quality glow from a previous unlock doesn't
             // carry over to this one.
             itemControl.quality = 0;
@@ -69,7 +69,7 @@ namespace Bellanor {
                 unlockImage.sprite = Game.instance.assets.GetTexture("icon_coin");
                 itemControl.data = null;
             }
-            else if (unlock.type == ItemUnlockData.Type.Duration)
+            else if (unlock.type == ItemUnlockData.Type.Time)
             {
                 unlockImage.sprite = Game.instance.assets.GetTexture("icon_time");
                 itemControl.data = null;

@@ -83,10 +83,10 @@ namespace Bellanor {
                     // Price bonus reads as a percentage gain, so a bonus of "10" shows "+10%".
                     unlockText.text = "+" + unlock.bonus + "%";
                 }
-                else if (unlock.type == ItemUnlockData.Type.Duration)
+                else if (unlock.type == ItemUnlockData.Type.Time)
                 {
                     unlockImage.sprite = Game.instance.assets.GetTexture("time");
-                    // Duration bonus reads as a percentage cut, so "15" shows "-15%".
+                    // Time bonus reads as a percentage cut, so "15" shows "-15%".
                     unlockText.text = "-" + unlock.bonus + "%";
                 }
                 else if (unlock.type == ItemUnlockData.Type.Recipe)

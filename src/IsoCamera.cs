@@ -135,9 +135,9 @@ namespace Bellanor
 
 	    void LateUpdate()
 		{
-			// Only LIVE input mode moves the camera; otherwise even the smoothing below is
+			// Only Game input mode moves the camera; otherwise even the smoothing below is
 			// skipped.
-			if (Game.instance.inputManager.mode != InputManager.Mode.LIVE)
+			if (Game.instance.inputManager.mode != InputManager.Mode.Game)
 			{
 				return;
 			}

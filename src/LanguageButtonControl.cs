@@ -42,7 +42,7 @@ namespace Bellanor
             {
                 PopupUtils.OkCancelPopupShow("Shop Heroes", Game.instance.text.GetText("game_need_restart"), delegate
                 {
-                    Game.instance.ChangeLanguage(lang);
+                    Game.instance.ChangeLanguage(lang, true, true);
                 }, delegate
                 {
                     Utils.Fire(updateLanguage);

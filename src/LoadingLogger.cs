@@ -66,8 +66,8 @@ namespace Bellanor
 				GUILayout.Label(string.Format("Editor Mode: {0}", LoadingManager.instance.editorMode));
 
 			// Server paths and load levels matter only when reading from bundles, so they are
-			// hidden in the editor's Editor mode.
-			if (!Application.isEditor || LoadingManager.instance.editorMode != LoadingManager.EditorMode.Editor)
+			// hidden in the editor's EditorModeImmediate mode.
+			if (!Application.isEditor || LoadingManager.instance.editorMode != LoadingManager.EditorMode.EditorModeImmediate)
 			{
 				GUILayout.Label(string.Format("Data Server: {0}", LoadingManager.instance.serverBundlesPath));
 				GUILayout.Label(string.Format("Data Embedded: {0}", LoadingManager.instance.embeddedBundlesPath));

@@ -415,7 +415,7 @@ public class LoadingManager : MonoBehaviour
 	{
 		foreach(LoadingFat.BundleEntry bundleEntry in fat.bundles)
 		{
-			LoadingBundle.BundleType type = bundleEntry.dynamic ? LoadingBundle.BundleType.Dynamic : LoadingBundle.BundleType.Runtime;
+			LoadingBundle.BundleType type = bundleEntry.dynamic ? LoadingBundle.BundleType.Dynamic : LoadingBundle.BundleType.Static;
 			LoadingBundle.BundleLocation location = bundleEntry.embedded ? LoadingBundle.BundleLocation.Embedded : LoadingBundle.BundleLocation.Server;
 			LoadingBundle bundle = new LoadingBundle(bundleEntry.name, (int)bundleEntry.version, (uint)bundleEntry.crc, type, location, (int)bundleEntry.level);
 			_bundles.Add(bundle);

@@ -209,7 +209,7 @@ namespace Bellanor
 					refillConfirm.gameObject.SetActive(true);
 					refillConfirm.Init(delegate(ConfirmGemsPurchaseControl.DialogResult result)
 					{
-						if (result == ConfirmGemsPurchaseControl.DialogResult.OK)
+						if (result == ConfirmGemsPurchaseControl.DialogResult.Confirm)
 						{
 							refillButton.interactable = false;
 							// The response handler removes itself in OnRefillResponse, so each

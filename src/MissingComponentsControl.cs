@@ -299,7 +299,7 @@ namespace Bellanor
                     craftConfirm.gameObject.SetActive(true);
                     craftConfirm.Init(delegate(ConfirmGemsPurchaseControl.DialogResult result)
                     {
-                        if (result == ConfirmGemsPurchaseControl.DialogResult.OK)
+                        if (result == ConfirmGemsPurchaseControl.DialogResult.Confirm)
                         {
                             StartCrafting(useGems);
                             craftConfirm.gameObject.SetActive(false);

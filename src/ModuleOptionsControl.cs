@@ -395,7 +395,7 @@ namespace Bellanor
                     var control = Clone<ConfirmGemsPurchaseControl>(confirmGemsPrefab);
                     control.Init(result =>
                     {
-                        if (result == ConfirmGemsPurchaseControl.DialogResult.Ok)
+                        if (result == ConfirmGemsPurchaseControl.DialogResult.Confirm)
                         {
                             // Hidden at once; it reappears only when a later redraw finds free
                             // storage again.

@@ -1,5 +1,4 @@
 using Bellanor;
-using Bellanor.Tutorials;
 using NetData;
 using SimpleJSON;
 using System;

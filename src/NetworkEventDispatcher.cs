@@ -156,9 +156,9 @@ namespace Bellanor
             NetworkEventListener listener = new NetworkEventListener(priority, eventHandler);
 
             // Remove the listener if the target is disposed
-            if (eventHandler.Target != null && eventHandler.Target is IDisposable)
+            if (eventHandler.Target != null && eventHandler.Target is Disposable)
             {
-                var target = eventHandler.Target as IDisposable;
+                var target = eventHandler.Target as Disposable;
 
                 target.onDispose += (object sender, System.EventArgs e) =>
                 {

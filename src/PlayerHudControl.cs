@@ -312,7 +312,7 @@ namespace Bellanor
 		{
 			// The refill is offered only below energy capacity and when no refill popup is already
 			// counted as open.
-			if(Game.instance.user.Energy < Game.instance.user.Modifier.value["energy_capacity"] &&
+			if(Game.instance.user.Energy < (long)Game.instance.user.Modifier.value["energy_capacity"] &&
 			   PopupUtils.energyRefillRef == 0)
 			{
 				

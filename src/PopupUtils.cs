@@ -433,7 +433,7 @@ namespace Bellanor
     /// Popup with a text field limited to characterLimit characters and the given validation; only
     /// a confirm button is set.
     /// </summary>
-    public static AlertPopupControl TextInputPopupShow (string title, string placeholder, string info, string confirm, int characterLimit, InputField.CharacterValidation validation, bool showExit, bool canExit, bool isFullscreen = true) {
+    public static AlertPopupControl TextInputPopupShow (string title, string placeholder, string info, string confirm, int characterLimit = 0, InputField.CharacterValidation validation = InputField.CharacterValidation.None, bool showExit = true, bool canExit = true, bool isFullscreen = true) {
 
       AlertPopupControl.Config config = new AlertPopupControl.Config ();
 

@@ -344,7 +344,7 @@ namespace Bellanor
                     // the cost at that moment.
                     long gemCost = quest.instantGemCost;
                     _command.Send("command", "FinishQuest", "quest", quest.Index, "gemsPrediction", gemCost );
-                });
+                }, null, false);
             }
             else
             {

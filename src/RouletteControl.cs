@@ -205,7 +205,7 @@ namespace Bellanor
 					confirmControl.gameObject.SetActive(true);
 					confirmControl.Init((result) =>
 					                    {
-						if (result == ConfirmGemsPurchaseControl.DialogResult.Yes)
+						if (result == ConfirmGemsPurchaseControl.DialogResult.Confirm)
 						{
 							Analytics.LogEvent(string.Format("Gems:Purchase:Roulette:{0}", roulette.LevelData.priceSpin));
 

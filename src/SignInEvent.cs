@@ -44,7 +44,7 @@ namespace Bellanor
 		public void Update()
 		{
 			// Enter login screen again while error dialog is shown.
-			if (LoadingManager.instance.state == LoadingManager.State.Login)
+			if (LoadingManager.instance.state == LoadingManager.ManagerState.UnInitialized)
 			{
 				// Once cancelled, later calls never finish sign-in, so done stays false.
 				_cancel = true;

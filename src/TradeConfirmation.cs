@@ -38,7 +38,7 @@ namespace Bellanor
         public Material redMat;
         public ConfirmGemsPurchaseControl confirmControl;
 
-        public Action<Dictionary<String, Object>> onTradeItemDataChange { get; set; }
+        public Action<Dictionary<String, object>> onTradeItemDataChange { get; set; }
         public Action<bool> onExit { get; set; }
         public Action onAction { get; set; }
         public TradeControl.Mode tradeMode { get; set; }
@@ -225,7 +225,7 @@ namespace Bellanor
                         // result does nothing.
                         confirmControl.Init(delegate(ConfirmGemsPurchaseControl.DialogResult result)
                         {
-                            if (result == ConfirmGemsPurchaseControl.DialogResult.Yes)
+                            if (result == ConfirmGemsPurchaseControl.DialogResult.Confirm)
                             {
                                 Analytics.LogEvent(string.Format("Gems:Purchase:Trade:{0}", cost));
                                 TradePurchase(true);

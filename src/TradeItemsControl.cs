@@ -22,7 +22,7 @@ namespace Bellanor {
 
 		string filterType {
 			get {
-				return tradeControl.tradeFilters.currentFilter.type;
+				return tradeControl.tradeFilters.currentFilter;
 			}
 		}
 

@@ -285,9 +285,9 @@ namespace Bellanor
 
         void IronStoredOnChange(object sender, CallbackArg e)
         {
-            var fArg =  e as FieldArg<long>;
+            var fArg =  e as FieldArg;
             // Only an increase in stored iron finishes the step.
-            if (fArg != null && fArg.valueNew > fArg.valueOld)
+            if (fArg != null && (long)fArg.valueNew > (long)fArg.valueOld)
             {
                 _iron.Stored.onChange -= IronStoredOnChange;
                 _tutorial.Finish();

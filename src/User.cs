@@ -256,7 +256,7 @@ namespace Bellanor
         }
 
         private void RegisterFail(string message){
-            Debug.Log (message);
+            UnityEngine.Debug.Log (message);
             Prime31.GoogleCloudMessagingManager.notificationReceivedEvent -= ReceivePush;
         }
         
@@ -365,7 +365,7 @@ namespace Bellanor
         /// <summary>
         /// Direct index lookup. It returns null when this uid/quality pair was never synchronized.
         /// </summary>
-        public InventoryItemProxy FindInventoryItemProxyByUid(string itemUid, long quality)
+        public InventoryItemProxy FindInventoryItemProxyByUid(string itemUid, long quality = 0)
         {
             var key = new KeyValuePair<string, long>(itemUid, quality);
             if (InventoryProxyIndex.ContainsKey(key))
@@ -381,7 +381,7 @@ namespace Bellanor
         /// minQuantity. Example: minQuality 3, minQuantity 2 checks qualities 3, 4, 5 in turn. A
         /// minQuality above 5 always gives null.
         /// </summary>
-        public InventoryItemProxy FindInventoryItemProxy(string itemUid, long minQuality, long minQuantity)
+        public InventoryItemProxy FindInventoryItemProxy(string itemUid, long minQuality, long minQuantity = 1)
         {
             for (var q = minQuality; q <= 5; q++)
             {

@@ -35,7 +35,7 @@ namespace Bellanor
 			heroControl.excludedHeroes = excludedHeroes;
 			heroControl.heroRestriction = heroRestriction;
 			// Adventure or quest context turns on selector mode; any other context just browses.
-			heroControl.mode = (contextObject is AdventureData || contextObject is QuestData) ? HeroControl.Mode.Selector : HeroControl.Mode.View;
+			heroControl.mode = (contextObject is AdventureData || contextObject is QuestData) ? HeroControl.Mode.Selector : HeroControl.Mode.Inspector;
 			heroControl.questData = contextObject is QuestData ? contextObject as QuestData : null;
 		}
 
@@ -50,7 +50,7 @@ namespace Bellanor
 	        {
                 if (data != null && !data.isLocked)
                 {
-					if (heroControl.mode == HeroControl.Mode.View)
+					if (heroControl.mode == HeroControl.Mode.Inspector)
 					{
 						ShowDetails(data);
 					}

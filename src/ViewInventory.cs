@@ -254,7 +254,7 @@ namespace Bellanor
             Game.instance.user.Resources.context.BeginUpdate();
             foreach (var req in ii.BuildRequirements(1, useAuto).Values)
             {
-                if (req.type == InventoryItem.RequirementType.Resource)
+                if (req.type == InventoryItem.Requirement.Type.Resource)
                 {
                     Resource resource = Game.instance.user.FindResourceByUid(req.uid);
                     resource.Stored.Set(resource.Stored - req.quantity);

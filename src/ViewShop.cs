@@ -92,7 +92,7 @@ namespace Bellanor
                                 break;
                             for( int j = 0; j < iend; j++ )
                             {
-                                if( gameModule.floor.ValidateModulePos(new Vector2i( i, j ), gameModule) == GameModule.ePlacementErrors.NONE )
+                                if( gameModule.floor.ValidateModulePos(new Vector2i( i, j ), gameModule) == eValidateTileId.eValid )
                                 {
                                     gameModule.IsoPosition = new Vector2i( i, j );
                                     foundPosition = true;
@@ -187,7 +187,7 @@ namespace Bellanor
             {
                 // A collider is added at runtime as a trigger when the prefab lacks one, so every
                 // module can still receive pointer hits.
-                Logger.Log(Opencoding.Console.LogCategory.Warning, "Game module {0} don't have PolygonCollider2D in it's prefabs, will have a loading perf hit", gameModule.name);
+                Logger.Log(LogCategory.Warning, "Game module {0} don't have PolygonCollider2D in it's prefabs, will have a loading perf hit", gameModule.name);
                 var c = gameModule.gameObject.AddComponent<PolygonCollider2D>();
                 c.isTrigger = true;
             }
@@ -269,7 +269,7 @@ namespace Bellanor
             if (Game.instance.user.ForceModuleFlip)
                 gameModule.Flip();
 
-            if (gameModule.floor.ValidateModulePos(gameModule.IsoPosition, gameModule) != GameModule.ePlacementErrors.NONE)
+            if (gameModule.floor.ValidateModulePos(gameModule.IsoPosition, gameModule) != eValidateTileId.eValid)
             {
                 bool foundPosition = false;
                 // Searches from the far corner down to index 1, so row and column 0 are never
@@ -281,7 +281,7 @@ namespace Bellanor
                         break;
                     for( int j = end;j > 0; j-- )
                     {
-                        if ( gameModule.floor.ValidateModulePos(new Vector2i(i, j), gameModule) == GameModule.ePlacementErrors.NONE)
+                        if ( gameModule.floor.ValidateModulePos(new Vector2i(i, j), gameModule) == eValidateTileId.eValid)
                         {
                             gameModule.IsoPosition = new Vector2i(i, j);
                             foundPosition = true;

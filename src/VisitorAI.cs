@@ -220,7 +220,7 @@ namespace Bellanor
                 _canClick = false;
                 if(_bubble == null || _bubble.gameObject == null)
                 {
-                    Debug.Log ("Invalid bubble");
+                    UnityEngine.Debug.Log ("Invalid bubble");
                 }
                 else
                 {

@@ -24,7 +24,7 @@ namespace Bellanor
             _webSocket = new WebSocketSharp.WebSocket(url);
             // Trace level sends every library message through Log into the Net category.
             _webSocket.Log.Level = WebSocketSharp.LogLevel.Trace;
-            _webSocket.Log.SetOutput(Log);                                                      // Hook up the logger to our own logger
+            _webSocket.Log.Output = Log;                                                        // Hook up the logger to our own logger
             _webSocket.OnOpen += new EventHandler(WebSocketOnOpen);          // Fires when we connect              
             _webSocket.OnClose += new EventHandler<WebSocketSharp.CloseEventArgs>(WebSocketOnClose);           // Fires if we disconnect
             _webSocket.OnMessage += new EventHandler<WebSocketSharp.MessageEventArgs>(WebSocketOnMessage);     // Fires when we receive a message

@@ -149,11 +149,11 @@ namespace Bellanor
             // only when all three stacks are empty.
             if (stacksManager.currentLayer != WindowStacksManager.UILayer.None)
             {
-                inputManager.mode = InputManager.Mode.GuiOpened;
+                inputManager.mode = InputManager.Mode.UIExclusive;
             }
             else
             {
-                inputManager.mode = InputManager.Mode.GameValid;
+                inputManager.mode = InputManager.Mode.Game;
             }
 
             UpdateAspectRatio();

@@ -194,8 +194,8 @@ namespace Bellanor
         void OnWorkerChange(object sender, CallbackArgs e)
         {
             // The level-up marker changes only while no XP animation is running. Otherwise
-            // OnXpControlStateChange rechecks it at Idle.
-            if (_workerXpControl == null || _workerXpControl.state == WorkerXpControl.ControlState.Idle)
+            // OnXpControlStateChange rechecks it at Deactivated.
+            if (_workerXpControl == null || _workerXpControl.state == WorkerXpControl.ControlState.Deactivated)
             {
                 if (_worker != null && _worker.free > 0)
                 {
@@ -222,7 +222,7 @@ namespace Bellanor
                 }
             }
 
-            if (_workerXpControl.state == WorkerXpControl.ControlState.Idle)
+            if (_workerXpControl.state == WorkerXpControl.ControlState.Deactivated)
             {
                 OnWorkerChange(null, null);
             }

@@ -277,7 +277,7 @@ namespace Bellanor
 				// Identical to the condition in UpdateInfoPanel; if one is changed, the other must
 				// match it.
 				if (worker.unlock == null || (worker.unlock.type == WorkerUnlockData.Type.Achievement && !worker.unlock.achievementData.hidden) ||
-											 (worker.unlock.type == WorkerUnlockData.Type.Improvement && !nextImprovementsUid.Contains(worker.unlock.improvementData.uid)))
+											 (worker.unlock.type == WorkerUnlockData.Type.City && !nextImprovementsUid.Contains(worker.unlock.improvementData.uid)))
 				{	
 					//no text
 					workerName.text = Game.instance.text.GetWorkerText(worker.data);
@@ -391,7 +391,7 @@ namespace Bellanor
 				disciplinesContent.gameObject.SetActive(false);
 
 				if (worker.unlock == null || (worker.unlock.type == WorkerUnlockData.Type.Achievement && !worker.unlock.achievementData.hidden) ||
-											 (worker.unlock.type == WorkerUnlockData.Type.Improvement && !nextImprovementsUid.Contains(worker.unlock.improvementData.uid)))
+											 (worker.unlock.type == WorkerUnlockData.Type.City && !nextImprovementsUid.Contains(worker.unlock.improvementData.uid)))
 				{	
 					//no text
 					unavailableContent.gameObject.SetActive(false);
@@ -400,7 +400,7 @@ namespace Bellanor
 				else
 				{
 					unavailableContent.gameObject.SetActive(true);
-					if (worker.unlock.type == WorkerUnlockData.Type.Improvement)
+					if (worker.unlock.type == WorkerUnlockData.Type.City)
 					{	
 						unavailableImage.LoadAsync("icon_building_" + worker.unlock.improvementData.family);
 						unavailableText.text = string.Format(Game.instance.text.GetText("complete_improvement"), Game.instance.data.FindImprovementName(worker.unlock.improvementData), worker.unlock.improvementData.level);

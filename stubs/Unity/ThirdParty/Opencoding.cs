@@ -32,11 +32,6 @@ namespace Opencoding.Console
 	{
 		public static bool IsVisible { get; set; }
 	}
-
-	public enum LogCategory
-	{
-		Warning,
-	}
 }
 
 namespace Opencoding.LogHistory

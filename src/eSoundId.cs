@@ -1,0 +1,56 @@
+namespace Bellanor
+{
+	/// <summary>
+	/// Sound effects; SoundManager maps each to a Master Audio sound group name.
+	/// eInvalidSoundId means none (the default of an unset field and of PlaySound's fallback).
+	/// </summary>
+	public enum eSoundId
+	{
+		eInvalidSoundId,
+		eSFX_CardListOpen,
+		eSFX_CardListClose,
+		eSFX_CraftingStart,
+		eSFX_CraftingComplete,
+		eSFX_ModuleStart,
+		eSFX_ModuleComplete,
+		eSFX_MenuOpen,
+		eSFX_MenuClose,
+		eSFX_Bubble,
+		eSFX_InvalidOperation,
+		eSFX_TavernHeroSelect,
+		eSFX_GenericItemSelect,
+		eSFX_GenericItemRelease,
+		eSFX_MissionLocations,
+		eSFX_ShopSelections,
+		eSFX_ResourceCollect,
+		eSFX_BuildingLevelup,
+		eSFX_GenericClick,
+		eSFX_CharacterLevelup,
+		eSFX_StartQuest,
+		eSFX_CompleteQuest,
+		eSFX_CollectQuestReward,
+		eSFX_FireWorker,
+		eSFX_HireWorker,
+		eSFX_HeroXpTweener,
+		eSFX_AchievementUnlock,
+		eSFX_ChatNotification,
+		eSFX_SaleNotification,
+		eSFX_CharacterEquip,
+		eSFX_CollectCoins,
+		eSFX_CollectGems,
+		eSFX_ChestOpen,
+		eSFX_Compliment,
+		eSFX_DialogTransaction,
+		eSFX_DialogDiscount,
+		eSFX_DialogSuggest,
+		eSFX_DialogSurcharge,
+		eSFX_TutorialComplete,
+		eSFX_GoCity,
+		eSFX_GoTavern,
+		eSFX_GoTrade,
+		eSFX_GoShop,
+		eSFX_RouletteTick,
+		eSFX_Celebration2,
+		eSFX_TrashItem,
+	}
+}
