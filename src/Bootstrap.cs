@@ -36,6 +36,7 @@ namespace Bellanor
 		static Dictionary<ObjectCacheType, object> _singleObjects = new Dictionary<ObjectCacheType, object>();
 
 		bool _showDebugString = false;
+		Logger _logger;
 
 		public static Bootstrap instance { get; private set; }
 
@@ -48,6 +49,11 @@ namespace Bellanor
 		void Awake()
 		{
 			instance = this;
+			// Dev builds write the game's log categories to the engine's log.
+			if (buildSettings.IsDevVersion())
+			{
+				_logger = new OutputDebugLogger();
+			}
 			RegisterCore.Initialize();
 			// StateLogin shows the login view before any bundle is loaded.
 			ViewManager.instance.preloadedViewPrefabs.Add(viewLoginPrefab);

@@ -49,8 +49,10 @@ namespace Bellanor
 
         public void Connect()
         {
-            // Connecting is asynchronous; success is reported only through onOpen.
-            _webSocket.ConnectAsync();
+            // Connecting is asynchronous; success is reported only through onOpen. The library's
+            // ConnectAsync starts its work with a delegate's BeginInvoke, which .NET doesn't support,
+            // so its blocking Connect runs on a pool thread instead.
+            System.Threading.ThreadPool.QueueUserWorkItem(_ => _webSocket.Connect());
         }
 
         public void Close()

@@ -112,6 +112,8 @@ namespace UnityEngine.Headless
 			{
 				if (depth >= MaxDepth) return null;
 				bool prefab = IsPrefabField(f);
+				// A blank prefab of the component's own kind would hold another one, without end.
+				if (prefab && ft.IsInstanceOfType(target)) return null;
 				if (!prefab && ft != typeof(GameObject) && !IsEngineType(ft))
 				{
 					// A reference to a component of this object or of an ancestor, as a scene would hold.

@@ -37,6 +37,11 @@ namespace UnityEngine
 		public void SetParent(Transform newParent, bool worldPositionStays)
 		{
 			if (newParent == _parent) return;
+			if (newParent != null && newParent.IsChildOf(this))
+			{
+				Debug.LogError("Can't parent " + name + " to itself or to one of its children");
+				return;
+			}
 			var go = _gameObject;
 			bool was = go.activeInHierarchy;
 			if (_parent != null) _parent._children.Remove(this);
