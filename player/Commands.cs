@@ -32,11 +32,11 @@ namespace Player
 		{
 			switch (c.name)
 			{
-				case "screen": Console.Write(Engine.Describe()); break;
-				case "click": Console.WriteLine(Click(c.target)); break;
-				case "type": Console.WriteLine(Type(c.target, c.text ?? string.Empty)); break;
+				case "screen": Program.Out.Write(Engine.Describe()); break;
+				case "click": Program.Out.WriteLine(Click(c.target)); break;
+				case "type": Program.Out.WriteLine(Type(c.target, c.text ?? string.Empty)); break;
 				case "": break;
-				default: Console.WriteLine("unknown command " + c.name + " (screen, click NAME, type NAME TEXT, wait SECONDS, quit)"); break;
+				default: Program.Out.WriteLine("unknown command " + c.name + " (screen, click NAME, type NAME TEXT, wait SECONDS, quit)"); break;
 			}
 		}
 

@@ -20,11 +20,15 @@ namespace Player
 	{
 		const float FrameSeconds = 1f / 30f;
 
+		/// <summary>Standard output, kept for the commands' answers; anything else printed goes to the log.</summary>
+		public static System.IO.TextWriter Out;
+
 		static int Main(string[] args)
 		{
 			CultureInfo.DefaultThreadCurrentCulture = CultureInfo.InvariantCulture;
 			CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
-			Console.Out.Flush();
+			Out = Console.Out;
+			Console.SetOut(Console.Error);
 			var options = Options.Parse(args);
 			if (options == null)
 			{
@@ -62,7 +66,7 @@ namespace Player
 					if (command.name == "quit")
 					{
 						Commands.Quit();
-						Console.WriteLine("bye");
+						Out.WriteLine("bye");
 						Done();
 						return 0;
 					}
@@ -87,8 +91,8 @@ namespace Player
 
 		static void Done()
 		{
-			Console.WriteLine("--");
-			Console.Out.Flush();
+			Out.WriteLine("--");
+			Out.Flush();
 		}
 	}
 }
