@@ -66,7 +66,8 @@ namespace UnityEngine
 		public void DetachChildren() { foreach (var c in _children.ToArray()) c.SetParent(null); }
 		public bool IsChildOf(Transform p) { for (var t = this; t != null; t = t._parent) if (t == p) return true; return false; }
 
-		// Find("a/b") looks down the path from this transform's children.
+		// Find("a/b") looks down the path from this transform's children. Below a blank placeholder, a
+		// child that isn't there is a blank one too, as the prefab would have held it.
 		public Transform Find(string name)
 		{
 			var t = this;
@@ -75,7 +76,13 @@ namespace UnityEngine
 				if (part.Length == 0) continue;
 				Transform next = null;
 				foreach (var c in t._children) if (c.name == part) { next = c; break; }
-				if (next == null) return null;
+				if (next == null)
+				{
+					var go = t._gameObject;
+					if (!go._blank || go._destroyed) return null;
+					next = new GameObject(part) { _blank = true, _depth = go._depth + 1 }.transform;
+					next.SetParent(t, false);
+				}
 				t = next;
 			}
 			return t;
