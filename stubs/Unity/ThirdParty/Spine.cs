@@ -5,6 +5,8 @@ using System.Collections.Generic;
 // No skeleton data ships with the stand-in: a skeleton has no slots and knows no animation, and an animation
 // has no length. A started animation therefore completes on the next frame: Complete fires once per start
 // (AnimationName change, Reset, SetAnimation), so callers that wait for the end of a one-shot go on.
+// The skeleton is drawn by the object's MeshRenderer with its atlas page's material (a blank one here).
+[UnityEngine.RequireComponent(typeof(UnityEngine.MeshRenderer))]
 public class SkeletonAnimation : UnityEngine.MonoBehaviour
 {
 	public float timeScale = 1f;
@@ -35,6 +37,12 @@ public class SkeletonAnimation : UnityEngine.MonoBehaviour
 			if (value == null) state.ClearTrack();
 			else state.SetAnimation(0, value, loop);
 		}
+	}
+
+	void Awake()
+	{
+		var meshRenderer = GetComponent<UnityEngine.MeshRenderer>();
+		if (meshRenderer.sharedMaterials.Length == 0) meshRenderer.sharedMaterial = new UnityEngine.Material { name = name.Replace("(Clone)", "") + "_Material" };
 	}
 
 	public void Reset()

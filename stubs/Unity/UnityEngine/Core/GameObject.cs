@@ -90,7 +90,7 @@ namespace UnityEngine
 			if (_blank && !_destroyed)
 			{
 				var concrete = Placeholders.ResolveType(name, type);
-				if (concrete != null) return AddComponent(concrete);
+				if (concrete != null && !(Placeholders.Lacks?.Invoke(this, concrete) ?? false)) return AddComponent(concrete);
 			}
 			return null;
 		}

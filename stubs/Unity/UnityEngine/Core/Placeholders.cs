@@ -14,6 +14,15 @@ namespace UnityEngine.Headless
 		/// <summary>Which serialised fields hold a prefab (an asset outside the scene) rather than a child.</summary>
 		public static Func<FieldInfo, bool> IsPrefabField = f => f.Name.IndexOf("prefab", StringComparison.OrdinalIgnoreCase) >= 0;
 
+		/// <summary>The scene's knowledge of a field: a more specific component type for its blank (null: the field's type).</summary>
+		public static Func<FieldInfo, object, Type> FieldComponent;
+
+		/// <summary>The scene's knowledge that a blank object lacks a component it is asked for.</summary>
+		public static Func<GameObject, Type, bool> Lacks;
+
+		/// <summary>The scene's knowledge of what a prefab holds beyond its fields: told of each filled component of a blank.</summary>
+		public static Action<Component> Filled;
+
 		/// <summary>How deep placeholder children nest below a blank object.</summary>
 		public static int MaxDepth = 5;
 
@@ -87,6 +96,7 @@ namespace UnityEngine.Headless
 		internal static void Fill(Component c)
 		{
 			FillFields(c, c._gameObject, c._gameObject._depth);
+			Filled?.Invoke(c);
 		}
 
 		// The engine's own components get only their structural references (a scroll view's content...).
@@ -123,7 +133,7 @@ namespace UnityEngine.Headless
 				}
 				var child = prefab ? Blank(f.Name, true) : new GameObject(f.Name) { _blank = true, _depth = depth + 1 };
 				if (!prefab) child.transform.SetParent(owner.transform, false);
-				return ft == typeof(GameObject) ? (object)child : child.GetComponent(ft);
+				return ft == typeof(GameObject) ? (object)child : child.GetComponent(FieldComponent?.Invoke(f, target) ?? ft);
 			}
 			if (typeof(Object).IsAssignableFrom(ft)) return Asset(f.Name, ft);
 			if (ft.IsClass && !ft.IsAbstract && ft.IsSerializable && depth < MaxDepth
