@@ -67,6 +67,7 @@ namespace Player
 		{
 			var go = Find(name);
 			if (go == null) return "no active object named " + name;
+			Engine.MouseClick(go.transform.position);
 			var pointer = new PointerEventData(EventSystem.current);
 			bool pressed = false;
 			foreach (var h in go.GetComponents<IPointerDownHandler>()) { h.OnPointerDown(pointer); pressed = true; }

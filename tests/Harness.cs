@@ -155,6 +155,14 @@ namespace Tests
 
 		public string Log { get { return _program.Log; } }
 
+		/// <summary>Signs in with this device's id from the dev options screen and waits for the workshop.</summary>
+		public string SignIn()
+		{
+			WaitFor("buttonDeviceId");
+			Do("click buttonDeviceId");
+			return WaitFor("ViewWorkshop(Clone)");
+		}
+
 		/// <summary>Quits through the game's own shutdown; true when the program ended by itself.</summary>
 		public bool Quit()
 		{

@@ -15,10 +15,8 @@ namespace Tests
 			using var constants = JsonDocument.Parse(File.ReadAllText(Path.Combine(Repo.Data, "src", "staticdata", "constants.json")));
 			var gold = Bellanor.Utils.FormatNumber(constants.RootElement.GetProperty("startingGold").GetInt64());
 			using var client = new Client(_server, "new-player");
-			client.WaitFor("buttonDeviceId");
-			client.Do("click buttonDeviceId");
-			var screen = client.WaitFor("textGold \"" + gold + "\"");
-			Assert.Contains("ViewWorkshop(Clone)", screen);
+			client.SignIn();
+			client.WaitFor("textGold \"" + gold + "\"");
 			Assert.DoesNotContain("[Exception]", client.Log);
 			Assert.True(client.Quit());
 		}

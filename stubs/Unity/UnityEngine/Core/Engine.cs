@@ -52,6 +52,13 @@ namespace UnityEngine.Headless
 			ProcessDestroyQueue();
 		}
 
+		/// <summary>A mouse click at a screen position: Input reports the left button down and up in the next frame.</summary>
+		public static void MouseClick(Vector3 position)
+		{
+			Input.mousePosition = position;
+			Input.clickFrame = Time.frameCount + 1;
+		}
+
 		/// <summary>Quitting: every live behaviour gets OnApplicationQuit.</summary>
 		public static void Quit()
 		{
@@ -303,7 +310,19 @@ namespace UnityEngine.Headless
 				}
 			}
 			if (type.GetInterfaces().Any(i => i.Name == "IPointerClickHandler" || i.Name == "IPointerUpHandler")) return "[clickable]";
+			if (!Placeholders.IsEngineType(type) && MouseMessages.Any(m => HasMouseHandler(c, m))) return "[clickable]";
 			return null;
+		}
+
+		static readonly string[] MouseMessages = { "OnMouseDown", "OnMouseUp", "OnMouseUpAsButton" };
+
+		// A mouse message (Unity calls it on a click on the object), or a delegate field of that name that is set.
+		internal static bool HasMouseHandler(Component c, string message)
+		{
+			const BindingFlags any = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
+			var type = c.GetType();
+			if (type.GetMethod(message, any, null, Type.EmptyTypes, null) != null) return true;
+			return type.GetField(message, any)?.GetValue(c) is Delegate;
 		}
 
 		static bool Interactable(Component c) { return !Equals(Get(c, "interactable"), false); }

@@ -43,9 +43,11 @@ namespace UnityEngine
 		public static bool anyKey { get { return false; } }
 		public static bool anyKeyDown { get { return false; } }
 		public static Touch GetTouch(int index) { throw new ArgumentOutOfRangeException(nameof(index), "no touch"); }
-		public static bool GetMouseButton(int button) { return false; }
-		public static bool GetMouseButtonDown(int button) { return false; }
-		public static bool GetMouseButtonUp(int button) { return false; }
+		// A click of the program that runs the engine: the left button goes down and up in the next frame.
+		internal static int clickFrame = -1;
+		public static bool GetMouseButton(int button) { return button == 0 && Time.frameCount == clickFrame; }
+		public static bool GetMouseButtonDown(int button) { return button == 0 && Time.frameCount == clickFrame; }
+		public static bool GetMouseButtonUp(int button) { return button == 0 && Time.frameCount == clickFrame; }
 		public static float GetAxis(string axisName) { return 0f; }
 		public static bool GetKey(KeyCode key) { return false; }
 		public static bool GetKeyDown(KeyCode key) { return false; }
