@@ -7,6 +7,7 @@ Writes, in the exact order the client's DeSerialize methods read them:
   web/high/staticdata/staticdata       StaticData.DeSerialize (src/StaticData.cs)
   web/high/staticdata/staticdata_hash  {"codeHash": StaticData.CODE_HASH}
   lang/text_<lang>                     TextData.DeSerialize (src/TextData.cs), one per src/text/<lang>.json
+                                       (a key another language lacks keeps its text in en.json)
 Files are rewritten only when their bytes change.
 
 Sources: src/staticdata/<section>.json, one file per StaticData field. Dict sections are
@@ -171,6 +172,9 @@ def static_data():
 
 def text_data(path):
     src = load(path)
+    english = os.path.join(os.path.dirname(path), "en.json")
+    if path != english:  # another language: what it doesn't translate keeps its English text
+        src = {s: dict(load(english).get(s, {}), **src.get(s, {})) for s in TEXT_SECTIONS}
     if set(src) != set(TEXT_SECTIONS):
         sys.exit("%s: sections must be exactly %s" % (path, TEXT_SECTIONS))
     out = bytearray()

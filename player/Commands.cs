@@ -30,13 +30,22 @@ namespace Player
 
 		public static void Execute(Command c)
 		{
-			switch (c.name)
+			try
 			{
-				case "screen": Program.Out.Write(Engine.Describe()); break;
-				case "click": Program.Out.WriteLine(Click(c.target)); break;
-				case "type": Program.Out.WriteLine(Type(c.target, c.text ?? string.Empty)); break;
-				case "": break;
-				default: Program.Out.WriteLine("unknown command " + c.name + " (screen, click NAME, type NAME TEXT, wait SECONDS, quit)"); break;
+				switch (c.name)
+				{
+					case "screen": Program.Out.Write(Engine.Describe()); break;
+					case "click": Program.Out.WriteLine(Click(c.target, c.text)); break;
+					case "type": Program.Out.WriteLine(Type(c.target, c.text ?? string.Empty)); break;
+					case "drag": Program.Out.WriteLine(Drag(c.target, c.text)); break;
+					case "": break;
+					default: Program.Out.WriteLine("unknown command " + c.name + " (screen, click NAME, type NAME TEXT, wait SECONDS, quit)"); break;
+				}
+			}
+			catch (Exception e) // as the event system does with a handler's exception: logged, and the game goes on
+			{
+				UnityEngine.Debug.LogException(e);
+				Program.Out.WriteLine("the game threw " + e.GetType().Name);
 			}
 		}
 
@@ -45,11 +54,12 @@ namespace Player
 			Engine.Quit();
 		}
 
-		// The topmost active object of that name: the last one drawn.
-		static GameObject Find(string name)
+		// The topmost active object of that name: the last one drawn; or the nth drawn (from 1), as in a list.
+		static GameObject Find(string name, string nth = null)
 		{
 			if (string.IsNullOrEmpty(name)) return null;
-			return Engine.ActiveObjects().LastOrDefault(g => PathEndsWith(g.transform, name));
+			var found = Engine.ActiveObjects().Where(g => PathEndsWith(g.transform, name));
+			return int.TryParse(nth, out var n) ? found.Skip(n - 1).FirstOrDefault() : found.LastOrDefault();
 		}
 
 		static bool PathEndsWith(Transform t, string path)
@@ -63,9 +73,9 @@ namespace Player
 			return true;
 		}
 
-		static string Click(string name)
+		static string Click(string name, string nth)
 		{
-			var go = Find(name);
+			var go = Find(name, nth);
 			if (go == null) return "no active object named " + name;
 			Engine.MouseClick(go.transform.position);
 			var pointer = new PointerEventData(EventSystem.current);
@@ -75,7 +85,8 @@ namespace Player
 			foreach (var h in go.GetComponents<IPointerClickHandler>()) { h.OnPointerClick(pointer); pressed = true; }
 			foreach (var b in go.GetComponents<InputBehaviour>())
 			{
-				if (b.OnMouseUp != null) { b.OnMouseUp(); pressed = true; }
+				b.OnMouseUpWithThreshold(); // InputManager's tap on a world object: its own handler, then the OnMouseUp delegate
+				pressed = true;
 			}
 			foreach (var b in go.GetComponents<MonoBehaviour>())
 			{
@@ -91,10 +102,36 @@ namespace Player
 			return pressed ? "clicked " + name : name + " takes no click";
 		}
 
+		// A drag in the shop's world, as InputManager reports it to a world object: the button pressed on NAME, the pointer
+		// moved onto TARGET (found once pressed: moving a module shows the floor's cells, "floor (X,Y)") and held there
+		// a frame, then released. The pointer goes through the world camera, a pixel above the object's pivot (a pivot
+		// sits on the corner of a floor cell).
+		static string Drag(string name, string target)
+		{
+			var from = Find(name);
+			var camera = IsoCamera.currentIsoCam != null ? IsoCamera.currentIsoCam.camera : null;
+			if (from == null || camera == null) return "no active object named " + name + " in the world";
+			Input.mousePosition = camera.WorldToScreenPoint(from.transform.position) + Vector3.up;
+			foreach (var b in from.GetComponents<InputBehaviour>()) b.OnMouseDownWithThreshold();
+			var to = Find(target);
+			if (to == null) return "no active object named " + target;
+			Input.mousePosition = camera.WorldToScreenPoint(to.transform.position) + Vector3.up;
+			Engine.Step(1f / 30f);
+			Engine.MouseClick(Input.mousePosition);
+			foreach (var b in from.GetComponents<InputBehaviour>()) b.OnMouseUpAfterDrag();
+			return "dragged " + name + " to " + target;
+		}
+
 		static string Type(string name, string text)
 		{
 			var go = Find(name);
 			var field = go == null ? null : go.GetComponents<InputField>().FirstOrDefault();
+			var slider = go == null ? null : go.GetComponents<Slider>().FirstOrDefault();
+			if (slider != null && float.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out var v))
+			{
+				slider.value = v; // dragged there
+				return "slid " + name + " to " + slider.value.ToString(CultureInfo.InvariantCulture);
+			}
 			if (field == null) return "no active input field named " + name;
 			field.ActivateInputField();
 			field.text = text;

@@ -1,9 +1,10 @@
 // The start of the game on this machine. It does the engine's part and no more: it makes the scene's root
 // objects (Bootstrap and the managers that the code finds with FindObjectOfType), runs the frame loop, and
 // reads typed commands from standard input, one per line:
-//   screen              prints the active UI: names, texts, buttons, toggles and input fields
-//   click NAME          presses the active object of that name ("a/b" narrows it by its parent)
-//   type NAME TEXT      fills the input field of that name and ends the edit
+//   screen              prints the active UI: names, texts, buttons, toggles, input fields and images
+//   click NAME [N]      presses the active object of that name ("a/b" narrows it by its parent), or the Nth of them (from 1, as drawn)
+//   type NAME TEXT      fills the input field of that name and ends the edit (a slider: drags it to the number)
+//   drag NAME TARGET    in the shop's world: presses on NAME, moves onto TARGET and releases (a module onto a floor cell)
 //   wait SECONDS        lets the game run that long
 //   quit                ends through the game's own shutdown
 // Each command's output ends with a line "--". The log goes to standard error.
@@ -77,7 +78,9 @@ namespace Player
 					}
 					else
 					{
-						Commands.Execute(command);
+						// As the engine's event system does, an error in what the click set off is logged and the game goes on.
+						try { Commands.Execute(command); }
+						catch (Exception e) { UnityEngine.Debug.LogException(e); }
 						Done();
 					}
 				}

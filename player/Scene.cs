@@ -48,6 +48,9 @@ namespace Player
 			new[] { 58, 7, 30, 7, 30, 15, 30, 7, 1, 7 }, new[] { 1, 9, 58, 9 }, new[] { 58, 11, 1, 11 },
 		};
 
+		// The names TextMeshProControl.SetMaterial is called with.
+		static readonly string[] TextMaterials = { "normal", "disabled", "red", "blue", "set", "city", "boosted", "notboosted", "setboosted", "leader", "unique" };
+
 		public static void Build(Options options)
 		{
 			PlayerPrefs.path = options.prefs;
@@ -59,11 +62,17 @@ namespace Player
 			cookie.SetString(Cookie.dataServer, options.data.TrimEnd('/'));
 			if (options.chat != null) cookie.SetString(Cookie.chatServer, options.chat);
 			cookie.Flush();
+			// The promotions' fixed address (StartUpManager) is served from the data address, like a hosts file.
+			WWW.hostMap["https://promotions-data.example/data/"] = options.data.TrimEnd('/') + "/";
 
 			Placeholders.IsPrefabField = IsPrefabField;
-			Placeholders.FieldComponent = (f, owner) => f.DeclaringType == typeof(ListView) && f.Name == "itemPrefab" ? ListItem((Component)owner) : null;
-			// A walking character is no shop module.
-			Placeholders.Lacks = (go, type) => typeof(GameModule).IsAssignableFrom(type) && go.GetComponents<BaseAI>().Length > 0;
+			// A list's item control; a sprite loader on a UI control (the detail and popup windows) loads into an Image.
+			Placeholders.FieldComponent = (f, owner) => f.DeclaringType == typeof(ListView) && f.Name == "itemPrefab" ? ListItem((Component)owner)
+				: f.FieldType == typeof(SpriteLoader) ? typeof(ImageLoader) : null;
+			// A walking character, or a sorted sprite asked after its IsoSorting (a module's GameModule comes first), is no shop
+			// module; a tutorial's highlight glow (an animator flag) is on no blank.
+			Placeholders.Lacks = (go, type) => typeof(GameModule).IsAssignableFrom(type) && go.GetComponents<BaseAI>().Length + go.GetComponents<IsoSorting>().Length > 0 || type == typeof(UIHighlight)
+				|| type == typeof(Canvas) && !HoldsCanvas(go) || type == typeof(UnityEngine.UI.Button) && go.GetComponents<InputBehaviour>().Length > 0;
 			Placeholders.Filled = Complete;
 
 			foreach (var type in Managers)
@@ -100,15 +109,184 @@ namespace Player
 		// What prefabs hold beyond what their fields say.
 		static void Complete(Component c)
 		{
+			if (c is View view && view.GetComponents<Canvas>().Length == 0) // a view is a canvas with its camera
+				view.gameObject.AddComponent<Canvas>().worldCamera = Child<Camera>(view, "viewCamera");
+			// The six quality materials (0..5) of a control's quality-indexed material arrays, and the shield glow colours by quality.
+			foreach (var f in c.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public))
+			{
+				if (f.FieldType == typeof(Material[]) && f.Name.IndexOf("qualit", StringComparison.OrdinalIgnoreCase) >= 0 && ((Material[])f.GetValue(c)).Length == 0)
+					f.SetValue(c, Enumerable.Range(0, 6).Select(q => new Material { name = "quality" + q }).ToArray());
+				else if (f.FieldType == typeof(Color[]) && f.Name == "shieldGlowColors" && ((Color[])f.GetValue(c)).Length == 0)
+					f.SetValue(c, new Color[6]);
+			}
+			if (c is ViewShop shop) // the four arrows around a selected module (the shop is a view too: see below)
+				for (int i = 0; i < 4; i++) Child<IsoSorting>(shop.moveArrowsRoot, "moveArrow");
 			switch (c)
 			{
-				case PlayerHudControl hud: // the player's level and energy, on the player and energy buttons
+				case PlayerHudControl hud: // the level and energy on their buttons, the settings button, gold and gems in their panel
 					hud.buttonPlayer.gameObject.AddComponent<FameControl>();
 					hud.buttonEnergy.gameObject.AddComponent<EnergyControl>();
+					hud.buttonSettings.onClick.AddPersistentListener(hud.OnSettings);
+					hud.exitScreenshotButton.gameObject.SetActive(false); // shown by the screenshot mode only
+					hud.textGold.transform.SetParent(hud.panelGold, false);
+					hud.textGems.transform.SetParent(hud.panelGold, false);
 					break;
-				case InventoryFiltersControl filters: // a filter button's name ends with "_" and its filter
+				case InventoryFiltersControl filters: // a filter button's name ends with "_" and its filter; the group holds the two fixed ones and one per item type
 					filters.allOrRecentBtn.name = "filter_all";
 					filters.favOrChestBtn.name = "filter_fav";
+					var filterToggles = new List<ButtonToggleController> { filters.allOrRecentBtn, filters.favOrChestBtn };
+					foreach (var type in InventoryItem.ITEM_TYPES.Values.SelectMany(x => x).Append("si"))
+					{
+						var filter = Placeholders.Blank("filter_" + type, false);
+						filter.transform.SetParent(filters.toggleGroup.transform, false);
+						filterToggles.Add(filter.GetComponent<ButtonToggleController>());
+					}
+					foreach (var toggle in filterToggles) toggle.GetComponent<InventoryFilterControl>();
+					UnityEngine.Object.DestroyImmediate(filters.toggleGroup.selected.gameObject);
+					filters.toggleGroup.toggles = filterToggles.ToArray();
+					filters.toggleGroup.selected = filters.allOrRecentBtn;
+					break;
+				case PromotionTemplateData data: // a promotion template: a title, a text and an action button
+					var template = data.gameObject.AddComponent<PromotionTemplateControl>();
+					template.texts = new[] { Child<TMPro.TextMeshProUGUI>(data, "title"), Child<TMPro.TextMeshProUGUI>(data, "body") };
+					template.actions = new[] { Child<UnityEngine.UI.Button>(data, "action") };
+					break;
+				case InfoPanel info: // the scene's info panel: its lines of text, reused in turn
+					info.lines = Enumerable.Range(0, 3).Select(i =>
+					{
+						var line = Child<TMPro.TextMeshProUGUI>(info, "infoLine" + i).gameObject;
+						line.AddComponent<Animation>();
+						return line.AddComponent<InfoLine>();
+					}).ToArray();
+					break;
+				case UnlockTreeControl tree: // the unlock tree's close button
+					Child<UnityEngine.UI.Button>(tree, "closeTree").onClick.AddPersistentListener(tree.OnClose);
+					break;
+				case ShopHudControl shopHud: // the workshop's fusion button
+					shopHud.fusionBtn.onClick.AddPersistentListener(shopHud.OnFusion);
+					break;
+				case FusionControl fusion: // the five ingredient buttons, start (or complete), clear, exit
+					fusion.ingredient1Button.onClick.AddPersistentListener(fusion.AddIngredient1);
+					fusion.ingredient2Button.onClick.AddPersistentListener(fusion.AddIngredient2);
+					fusion.ingredient3Button.onClick.AddPersistentListener(fusion.AddIngredient3);
+					fusion.ingredient4Button.onClick.AddPersistentListener(fusion.AddIngredient4);
+					fusion.ingredient5Button.onClick.AddPersistentListener(fusion.AddIngredient5);
+					fusion.startButton.onClick.AddPersistentListener(fusion.StartFusion);
+					fusion.clearButton.onClick.AddPersistentListener(fusion.ClearIngredients);
+					fusion.exitButton.onClick.AddPersistentListener(fusion.onCancelExit);
+					break;
+				case ItemControl item: // the quality effects (qualities 1 to 5) of each size
+					foreach (var effects in new[] { item.qualitiesFxTiny, item.qualitiesFxSmall, item.qualitiesFxRegular, item.qualitiesFxBig })
+						for (int i = 0; i < effects.Length; i++) effects[i] ??= Placeholders.Blank("qualityFx" + (i + 1), true);
+					break;
+				case TextMeshProControl text: // the font materials the code switches to by name
+					text.materialsInfo = TextMaterials.Select(n => new TextMeshProControl.MaterialInfo { name = n, mat = new Material { name = n } }).ToArray();
+					break;
+				case WindowManager windows: // the HUD and each window stack draw on a canvas of their own, seen by their own camera
+					windows.baseCanvas = windows.gameObject.AddComponent<Canvas>();
+					windows.baseCanvas.worldCamera = windows.baseCamera;
+					break;
+				case WindowStackManager stack:
+					stack.baseCanvas = stack.gameObject.AddComponent<Canvas>();
+					stack.baseCanvas.worldCamera = stack.baseCamera;
+					break;
+				case Tutorial tutorial: // a tutorial's dialogue, objective and goals
+					TutorialScripts.Fill(tutorial);
+					break;
+				case ViewCheats cheats: // the dev console: give buttons, a line for any cheat, crash, close
+					Child<UnityEngine.UI.Button>(cheats, "giveGold").onClick.AddPersistentListener<int>(cheats.AddGold, 10000);
+					Child<UnityEngine.UI.Button>(cheats, "giveGems").onClick.AddPersistentListener<int>(cheats.AddGems, 100);
+					Child<UnityEngine.UI.Button>(cheats, "giveGemFountain").onClick.AddPersistentListener<int>(cheats.AddGems, 3000);
+					Child<UnityEngine.UI.Button>(cheats, "giveStarterPack").onClick.AddPersistentListener<string>(cheats.AddPackage, "starter");
+					Child<UnityEngine.UI.InputField>(cheats, "cheatLine").onEndEdit.AddPersistentListener(cheats.ExecuteCheat);
+					Child<UnityEngine.UI.Button>(cheats, "testGooglePlayReceipt").onClick.AddPersistentListener(cheats.TestGooglePlayPurchaseVerification);
+					Child<UnityEngine.UI.Button>(cheats, "testITunesReceipt").onClick.AddPersistentListener(cheats.TestITunesPurchaseVerification);
+					Child<UnityEngine.UI.Button>(cheats, "crash").onClick.AddPersistentListener(cheats.Crash);
+					Child<UnityEngine.UI.Button>(cheats, "closeCheats").onClick.AddPersistentListener(cheats.CloseWindow);
+					break;
+				case SettingsControl settings: // the setup tab holds the sound, language and help rows; the tabs are one group, setup shown first
+					foreach (var row in new Component[] { settings.soundBar, settings.musicBar, settings.soundText, settings.musicText, settings.volumeText, settings.languageText,
+						settings.languagesPanel, settings.languageToggler, settings.screenshotButton, settings.faqButton, settings.contactUsButton })
+						row.transform.SetParent(settings.setupPanel, false);
+					foreach (var panel in new[] { settings.gameOptionsPanel, settings.connectionPanel, settings.notificationsPanel }) panel.gameObject.SetActive(false);
+					var tabs = Child<ButtonsToggleController>(settings, "tabs");
+					tabs.toggles = new[] { settings.setupTabButton, settings.gameOptionsTabButton, settings.connectionOptionsTabButton, settings.notificationsTabButton };
+					tabs.selected = settings.setupTabButton;
+					UnityEngine.Object.DestroyImmediate(settings.languageToggler.selected.gameObject);
+					break;
+				case SettingsGameOptionsControl options: // check boxes with their check marks; the fullscreen row in its panel
+					foreach (var box in new[] { options.craftVisionToggle, options.fullscreenToggle, options.multicraftToggle, options.cityChatNotificationToggle,
+						options.worldChatNotificationToggle, options.refillEnergyPromptToggle })
+						box.isSingleToggle = true;
+					foreach (var mark in new[] { options.craftVisionCheckmark, options.fullscreenCheckmark, options.multicraftCheckmark, options.cityChatNotificationCheckmark,
+						options.worldChatNotificationCheckmark, options.refillEnergyPromptCheckmark })
+						mark.sprite = new Sprite { name = "checkmark" };
+					foreach (var part in new Component[] { options.fullscreenToggle, options.fullscreenCheckmark, options.fullscreenText })
+						part.transform.SetParent(options.fullscreenPanel, false);
+					break;
+				case ToggleSettingControl row: // a check box with its check mark
+					row.settingToggle.isSingleToggle = true;
+					row.checkmark.sprite = new Sprite { name = "checkmark" };
+					break;
+				case SettingsControlAuth auth: // a check box: linked or not
+					auth.authToggleButton.isSingleToggle = true;
+					break;
+				case ChestControl chest: // the five chest tiers of data.Chests, wood to magic: a toggle (DropChest(tier)) with its picture and lock text
+					chest.chestsButtons = new ButtonToggleController[5];
+					chest.chestsImages = new UnityEngine.UI.Image[5];
+					chest.chestsLocked = new TMPro.TextMeshProUGUI[5];
+					for (int i = 0; i < 5; i++)
+					{
+						chest.chestsButtons[i] = BlankChild<ButtonToggleController>(chest.chestsButtonsPanel, "chestTier" + i);
+						chest.chestsButtons[i].onClick.AddPersistentListener<int>(chest.DropChest, i);
+						chest.chestsImages[i] = chest.chestsButtons[i].GetComponent<UnityEngine.UI.Image>();
+						chest.chestsLocked[i] = Child<TMPro.TextMeshProUGUI>(chest.chestsButtons[i], "locked");
+					}
+					InlineConfirm(chest.confirmControl);
+					break;
+				case RouletteControl roulette: // five steps of the streak; the skip button shows while a prize is shown
+					roulette.streakItems = Enumerable.Range(0, 5).Select(i => BlankChild<RouletteStreakItemControl>(roulette, "streak" + i)).ToArray();
+					roulette.skipButton.gameObject.SetActive(false);
+					InlineConfirm(roulette.confirmControl);
+					break;
+				case PlayerLevelUpPopupControl levelUp: // its animation plays the level-up in, then rests in AnimFinished, where the popup may close
+					levelUp.animator.runtimeAnimatorController = new RuntimeAnimatorController { name = "PlayerLevelUp", defaultState = "LevelUp", exitTransitions = { { "LevelUp", "AnimFinished" } } };
+					break;
+				case RouletteItemControl slot: // a wheel slot's animator rests in its None state (Won and Lost run from it and back)
+					slot.animator.runtimeAnimatorController = new RuntimeAnimatorController { name = "RouletteItem", defaultState = "None" };
+					break;
+				case RouletteObjControl wheel: // the wheel's twelve slots
+					wheel.itemContent = Enumerable.Range(1, 12).Select(i => (RectTransform)new GameObject("slot" + i).transform).ToArray();
+					foreach (var slot in wheel.itemContent) slot.SetParent(wheel.transform, false);
+					break;
+				case RectTransform layout when layout.parent == null && (layout.name == "Tavern1" || layout.name == "Tavern2" || layout.name == "Tavern3"):
+					// a tavern's room (heroes and patrons) with the bar along its far side (the barman), in its NavMesh (editor markers, hidden)
+					var navMesh = new GameObject("NavMesh").transform;
+					navMesh.SetParent(layout, false);
+					navMesh.gameObject.SetActive(false);
+					for (int x = 20; x < 35; x++)
+						for (int y = 20; y < 36; y++)
+						{
+							var cell = new GameObject("node");
+							cell.transform.SetParent(navMesh, false);
+							cell.AddComponent<IsoPlacement>().isoPos = new Vector2i(x, y);
+							var info = cell.AddComponent<NavMeshInfo>();
+							info.spawnable = true;
+							info.id = y == 35 ? eFloorId.eBarMan : eFloorId.eTavern;
+						}
+					break;
+				case TavernHudControl tavernHud: // the city button in a panel of its own (hidden while the city is closed)
+					Row(tavernHud, tavernHud.city);
+					break;
+				case ViewTavern tavern: // the street into the tavern's door
+					var street = new GameObject("path");
+					street.transform.SetParent(tavern.pathsRoot, false);
+					foreach (int y in new[] { 4, 19 })
+					{
+						var node = new GameObject("node");
+						node.transform.SetParent(street.transform, false);
+						node.AddComponent<IsoPlacement>().isoPos = new Vector2i(27, y);
+					}
 					break;
 				case Ground ground:
 					foreach (var cells in ShopPaths)
@@ -122,8 +300,79 @@ namespace Player
 							node.AddComponent<IsoPlacement>().isoPos = new Vector2i(cells[i], cells[i + 1]);
 						}
 					}
+					Child<Grass>(ground, "grass"); // the lawn: a tap on it ends a module's selection
+					break;
+				case ModuleFiltersControl moduleFilters: // the nine tabs in the order of their labels: a toggle named "filter_" and its key
+					var moduleTabs = new[] { ModuleFiltersControl.T_WORKSTATIONS, ModuleFiltersControl.T_RESOURCES, ModuleFiltersControl.T_STORAGE, ModuleFiltersControl.T_RACKS,
+						ModuleFiltersControl.T_FLOOR, ModuleFiltersControl.T_OBJECT, ModuleFiltersControl.T_WALL, ModuleFiltersControl.T_EXTERIOR, ModuleFiltersControl.T_LIMBO }
+						.Select(key => BlankChild<ButtonToggleController>(moduleFilters.toggleGroup, "filter_" + key)).ToArray();
+					foreach (var tab in moduleTabs) tab.GetComponent<ModuleFilterControl>();
+					UnityEngine.Object.DestroyImmediate(moduleFilters.toggleGroup.selected.gameObject);
+					moduleFilters.toggleGroup.toggles = moduleTabs;
+					moduleFilters.toggleGroup.selected = moduleTabs[0];
+					break;
+				case GameModule module: // its root prefab's parts (the animations it plays, the upgrade panel), found by GetComponentInParent
+					module.gameObject.AddComponent<Animation>();
+					module.gameObject.AddComponent<GameModuleRoot>();
+					break;
+				case IsoCamera camera when camera.transform.parent.GetComponents<ViewShop>().Length > 0: // the shop's camera: over its floor, within its 60x60 lot
+					camera.cameraRect = new Rect(-80f, 0f, 160f, 92f);
+					camera.transform.localPosition = Floor.xUnitVector * 30 + Floor.yUnitVector * 22;
+					break;
+				case ViewDialog dialog: // no dialog of its own: OnViewInit clones dialogPrefab into dialogControl
+					UnityEngine.Object.DestroyImmediate(dialog.dialogControl.gameObject);
+					break;
+				case DialogControl d: // each action in a row (the code shows or hides a button's parent) of the buyer's or the seller's buttons, in the action panel; the item in the item panel
+					Row(d.buyerButtons, d.sellButton, d.sellEnergy);
+					Row(d.buyerButtons, d.surchargeButton, d.surchargeEnergy);
+					Row(d.buyerButtons, d.discountButton, d.discountEnergy);
+					Row(d.buyerButtons, d.suggestButton, d.suggestLongPress, d.suggestContent, d.suggestEnergy, d.suggestHoldToChange);
+					Row(d.buyerButtons, d.buyerComplimentButton, d.buyerComplimentEnergyGain, d.buyerComplimentEnergySeparation, d.buyerComplimentEnergyLoss);
+					Row(d.buyerButtons, d.buyerRefuseButton, d.buyerRefuseHeartEnergy);
+					Row(d.sellerButton, d.buyButton, d.buyEnergy);
+					Row(d.sellerButton, d.bargainButton, d.bargainEnergy);
+					Row(d.sellerButton, d.sellerComplimentButton, d.sellerComplimentEnergyGain, d.sellerComplimentEnergySeparation, d.sellerComplimentEnergyLoss);
+					Row(d.sellerButton, d.sellerRefuseButton, d.sellerRefuseHeartEnergy);
+					foreach (var part in new Component[] { d.actionText, d.energyText, d.buyerButtons, d.sellerButton }) part.transform.SetParent(d.actionPanel, false);
+					foreach (var part in new Component[] { d.itemName, d.goldText, d.buyerItemContent, d.sellerItemContent, d.infoButton }) part.transform.SetParent(d.itemPanel, false);
 					break;
 			}
+		}
+
+		// A row of parts under parent, named after the first.
+		static void Row(Component parent, params Component[] parts)
+		{
+			var row = new GameObject(parts[0].name + "Row");
+			row.transform.SetParent(parent.transform, false);
+			foreach (var part in parts) part.transform.SetParent(row.transform, false);
+		}
+
+		// The canvases of the scene and prefabs: those of the canvas fields, and of the world-space bars.
+		static bool HoldsCanvas(GameObject go)
+		{
+			return go.name == "baseCanvas" || go.name == "uiCamera" || go.GetComponents<WorkerXpControl>().Length + go.GetComponents<ModuleUpgradeControl>().Length > 0;
+		}
+
+		static T Child<T>(Component parent, string name) where T : Component
+		{
+			var child = new GameObject(name);
+			child.transform.SetParent(parent.transform, false);
+			return child.AddComponent<T>();
+		}
+
+		// A gems confirmation shown in place (not as a popup): hidden until asked, with no cancel button.
+		static void InlineConfirm(ConfirmGemsPurchaseControl confirm)
+		{
+			confirm.gameObject.SetActive(false);
+			UnityEngine.Object.DestroyImmediate(confirm.cancelButton.gameObject);
+		}
+
+		// A blank child (its serialised fields filled, as a prefab's are) holding T.
+		static T BlankChild<T>(Component parent, string name) where T : Component
+		{
+			var child = Placeholders.Blank(name, false);
+			child.transform.SetParent(parent.transform, false);
+			return child.AddComponent<T>();
 		}
 
 		static bool IsPrefabField(FieldInfo f)

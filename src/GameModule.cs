@@ -1186,7 +1186,7 @@ namespace Bellanor
 		{
 			// MoveModule is only sent when position or orientation changed, so dropping a module
 			// in place costs no server call.
-			if (IsoPosition.x != module.X.value || IsoPosition.y != module.Y.value || flipped != (module.O.value == 1L))
+			if (IsoPosition.x != module.X.value || IsoPosition.y != module.Y.value || flipped != (module.O.value == 1L) || module.inLimbo)
 			{
 				Vector2i mapPos = IsoPosition;
 				Game.instance.ServerSend(new object[]{

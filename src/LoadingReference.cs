@@ -106,12 +106,9 @@ public class LoadingReference : IDisposable
 	{
 		if (_handle != null)
 		{
-			// A loaded handle has already raised its result, and HandleAsyncResult has already
-			// unsubscribed.
-			if (_handle.state != LoadingHandle.HandleState.Loaded)
-			{
-				_handle.OnHandleAsyncResult -= HandleAsyncResult;
-			}
+			// A handle loaded by another reference's immediate load may not have announced its
+			// result yet, so the subscription goes in every state.
+			_handle.OnHandleAsyncResult -= HandleAsyncResult;
 			_handle.Unload(this);
 			_handle = null;
 			_loadMode = LoadingBundle.LoadMode.Invalid;

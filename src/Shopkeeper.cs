@@ -641,11 +641,16 @@ namespace Bellanor
     {
         public void SetAllFlags()
         {
+            foreach (TutorialData tuto in Game.instance.data.tutorials.Values)
+            {
+                SetFlag(tuto.index);
+                Game.instance.ServerSend("command", "SetTutorial", "flag", tuto.index, "value", true);
+            }
         }
 
         public bool HasBeenSkipped()
         {
-            return false;
+            return Game.instance.data.tutorials.Values.All(tuto => HasFlag(tuto.index));
         }
     }
 }

@@ -28,7 +28,7 @@ namespace Bellanor
 		[Bellanor.NetworkEventAttributeAlias("secondsCompletedIn")]
 		public long secondsCompletedIn;
 
-		[Bellanor.NetworkObjectAttributeAlias("fItems")]
+		[Bellanor.NetworkEventAttributeAlias("fItems")]
 		public List<object> FusionItems;
 
 		public override NetworkEventExecuteResult Execute()

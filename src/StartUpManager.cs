@@ -29,6 +29,7 @@ namespace Bellanor
 			// The machine is only advanced from this scheduled update, so nothing runs until Init
 			// is called and the machine has started.
 			Game.instance.gameScheduler.RegisterUpdate(UpdateFsm, Scheduler.Priority.Fsm);
+			Game.instance.serverEventDispatcher.AddListener<DailyGemsEvent>(OnDailyGemsEvent);
 			_machine = new Machine("LoginManager");
 			_machine.onStop += OnMachineStop;
 		}

@@ -395,7 +395,7 @@ namespace Bellanor
             }
 
             InventoryItemCardControl.CardInfo cardInfo = iiCardData as InventoryItemCardControl.CardInfo;
-            if (inventoryControl.mode == InventoryControl.Mode.Inventory && cardInfo.data is InventoryItem)
+            if (inventoryControl.mode == InventoryControl.Mode.Craft && cardInfo.data is InventoryItem)
             {
                 InventoryItem item = cardInfo.data as InventoryItem;
                 // While a forced selection is active, every other item is ignored.

@@ -93,7 +93,7 @@ namespace Bellanor
 			list.Sort((x,y)=>
 			{
 				float rationX = x.Price / GetSuggestEnergyCost(x.ItemData);
-				return (y.Price / GetSuggestEnergyCost(y.ItemData)).CompareTo(rationX);
+				return ((float)(y.Price / GetSuggestEnergyCost(y.ItemData))).CompareTo(rationX);
 			});
 			return list;
 		}

@@ -33,6 +33,7 @@ namespace Tests
 		readonly Process _process;
 		readonly List<string> _lines = new List<string>();
 		readonly StringBuilder _log = new StringBuilder();
+		readonly StringBuilder _output = new StringBuilder();
 
 		public Program(string dll, string workingDir, params string[] args)
 		{
@@ -40,13 +41,16 @@ namespace Tests
 			info.ArgumentList.Add(Path.Combine(Repo.Bin, dll));
 			foreach (var a in args) info.ArgumentList.Add(a);
 			_process = Process.Start(info);
-			_process.OutputDataReceived += (s, e) => { if (e.Data != null) lock (_lines) { _lines.Add(e.Data); Monitor.PulseAll(_lines); } };
+			_process.OutputDataReceived += (s, e) => { if (e.Data != null) lock (_lines) { _lines.Add(e.Data); _output.AppendLine(e.Data); Monitor.PulseAll(_lines); } };
 			_process.ErrorDataReceived += (s, e) => { if (e.Data != null) lock (_log) _log.AppendLine(e.Data); };
 			_process.BeginOutputReadLine();
 			_process.BeginErrorReadLine();
 		}
 
 		public string Log { get { lock (_log) return _log.ToString(); } }
+
+		/// <summary>All its standard output so far, the lines taken by ReadUntil too.</summary>
+		public string Output { get { lock (_lines) return _output.ToString(); } }
 
 		public void Send(string line)
 		{
@@ -99,18 +103,24 @@ namespace Tests
 		public readonly int Port;
 		public readonly string Folder = Directory.CreateTempSubdirectory("server").FullName;
 
-		public Server()
+		public Server() : this(null) { }
+
+		/// <summary>A server that keeps its players in stateFile between runs (--state); not public: fixtures have one public constructor.</summary>
+		internal Server(string stateFile)
 		{
 			var listener = new TcpListener(IPAddress.Loopback, 0);
 			listener.Start();
 			Port = ((IPEndPoint)listener.LocalEndpoint).Port;
 			listener.Stop();
-			_program = new Program("GameServer.dll", Folder, "--port", Port.ToString(), "--data", Repo.Data);
+			var args = new List<string> { "--port", Port.ToString(), "--data", Repo.Data };
+			if (stateFile != null) args.AddRange(new[] { "--state", stateFile });
+			_program = new Program("GameServer.dll", Folder, args.ToArray());
 			_program.ReadUntil(l => l.Contains("listening"), 30);
 		}
 
 		public string Address { get { return "ws://127.0.0.1:" + Port; } }
-		public string Log { get { return _program.Log; } }
+		/// <summary>The server's log (what it printed).</summary>
+		public string Log { get { return _program.Output + _program.Log; } }
 
 		public void Dispose() { _program.Dispose(); }
 	}
@@ -161,6 +171,27 @@ namespace Tests
 			WaitFor("buttonDeviceId");
 			Do("click buttonDeviceId");
 			return WaitFor("ViewWorkshop(Clone)");
+		}
+
+		/// <summary>Skips every tutorial as a dev build offers it (a double click on the guide's bubble, then OK),
+		/// and waits for the workshop's navigation.</summary>
+		public string SkipTutorials()
+		{
+			WaitFor("info_genericLeft(Clone)");
+			Do("click info_genericLeft(Clone)");
+			Do("click info_genericLeft(Clone)");
+			WaitFor("positiveButton");
+			Do("click positiveButton");
+			var screen = WaitFor("workers [button]");
+			// The flags go to the server one command at a time: wait for the answer to the last one.
+			int tutorials = File.ReadAllText(Path.Combine(Repo.Data, "src", "staticdata", "tutorials.json")).Split("\"index\"").Length - 1;
+			for (var deadline = DateTime.UtcNow.AddSeconds(30); ; Do("wait 0.3"))
+			{
+				var log = Log;
+				int sent = log.Split("\"command\":\"SetTutorial\"").Length - 1;
+				if (sent >= tutorials && log.IndexOf("ServerReceived", log.LastIndexOf("\"command\":\"SetTutorial\"")) > 0) return screen;
+				if (DateTime.UtcNow > deadline) throw new Xunit.Sdk.XunitException("the tutorials' flags never all reached the server:\n" + Program.Tail(log));
+			}
 		}
 
 		/// <summary>Quits through the game's own shutdown; true when the program ended by itself.</summary>

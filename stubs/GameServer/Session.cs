@@ -21,7 +21,7 @@ namespace GameServer
 		public CommandAttribute(string name = null) { Name = name; }
 	}
 
-	/// <summary>Marks a method of Session run once a second for each signed-in session: void Name(long now).</summary>
+	/// <summary>Marks a method of Session run once a second for each signed-in session, and right after a sign-in: void Name(long now).</summary>
 	[AttributeUsage(AttributeTargets.Method)]
 	public class TickAttribute : Attribute { }
 
@@ -126,6 +126,7 @@ namespace GameServer
 		{
 			_reply = new List<object>();
 			Command c = null;
+			Player before = Player;
 			try
 			{
 				var args = text == null ? null : Json.Parse(text) as Dictionary<string, object>;
@@ -165,6 +166,8 @@ namespace GameServer
 			_reply = null;
 			Server.Log("<- {0} -> [{1}]", c?.Name, string.Join(", ", events.Cast<Dictionary<string, object>>().Select(x => x["event"])));
 			SendText(Json.Write(new Dictionary<string, object> { { "events", events } }));
+			// What is due at a sign-in (daily gems...) follows its answer at once, not a second later.
+			if (Player != null && Player != before) RunTicks(Clock.Now);
 		}
 
 		/// <summary>Runs the [Tick] methods for this session.</summary>

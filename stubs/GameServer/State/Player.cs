@@ -22,6 +22,8 @@ namespace GameServer
 		public long Gold, Gems, Level = 1, Xp, Energy, ShopLevel, TutorialInvest, BlueprintFragments;
 		public bool BoughtGems;
 		public long DailyGems, DailyGemsAt, CanJoinCityAt, BannedUntil, ChatBannedUntil;
+		public long DailyGemsLastAt;   // the last daily gems grant (Handlers/Gems.cs)
+		public double[] QualityLuck = new double[6];   // per quality, the chances summed since it last came (Handlers/Crafting.cs)
 		public string Vote;
 		public List<string> Invitations = new List<string>();
 		public FlagWords Flags = new FlagWords();
@@ -34,6 +36,7 @@ namespace GameServer
 		public List<Slot> Slots = new List<Slot>();
 		public List<Hero> Customers = new List<Hero>();
 		public List<Visitor> Visitors = new List<Visitor>();
+		public long VisitorsCame;   // customers that came into the shop so far (Handlers/Customers.cs)
 		public List<Resource> Resources = new List<Resource>();
 		public List<Module> Modules = new List<Module>();
 		public List<Worker> Workers = new List<Worker>();

@@ -13,7 +13,8 @@ namespace GameServer
 	/// <summary>
 	/// Type is null (free), "item", "module", "fusion" or "item_refinement". Begin is a time in ms,
 	/// End the session's length in ms (as the client reads "end"), CompleteAt the ms time it is done
-	/// (sent as secondsCompletedIn).
+	/// (sent as secondsCompletedIn). Item and fusion crafts (Handlers/Crafting.cs) send End as the
+	/// ms time it ends, Begin + length: the client's progress bar reads End - Begin (CraftingSlotControl).
 	/// </summary>
 	public class Slot
 	{
@@ -23,6 +24,14 @@ namespace GameServer
 		public bool Locked, Auto, UsingAuto;
 		public long Begin, End, PausedAt, CompleteAt;
 		public List<FusionPart> FusionItems = new List<FusionPart>();
+		// Handlers/Crafting.cs: a fusion's result (shown at CompleteFusion), what a craft took
+		// (given back on cancel), and the last item stored from this slot (UpgradeLastStoredItem).
+		public string FusionUid;
+		public long FusionQuality;
+		public Dictionary<string, long> UsedResources = new Dictionary<string, long>();
+		public List<FusionPart> UsedItems = new List<FusionPart>();
+		public string LastUid;
+		public long LastQuality;
 
 		public bool IsFree { get { return Uid == null && Type == null && !Locked; } }
 
@@ -31,6 +40,7 @@ namespace GameServer
 			Uid = null; Type = null; Quality = 0; UsingAuto = false;
 			Begin = 0; End = 0; PausedAt = 0; CompleteAt = 0;
 			FusionItems.Clear();
+			FusionUid = null; FusionQuality = 0; UsedResources.Clear(); UsedItems.Clear();
 		}
 
 		public Dictionary<string, object> ToClient(long now)

@@ -11,6 +11,7 @@ namespace GameServer
 		public bool Complimented, Discounted, Surcharged;
 		public long Level, Bargain, Surcharge, Discount, CountChange, Seed, RequestedQuality;
 		public string RequestedUid, Racks;
+		public long EnterAt;              // ms: when the next customer takes this empty place (0: not scheduled; Handlers/Customers.cs)
 
 		public Dictionary<string, object> ToClient()
 		{

@@ -1,12 +1,18 @@
 // Stand-in for UnityEngine.Animator, AnimatorStateInfo and RuntimeAnimatorController.
 // No state machine runs: parameters and triggers are stored, and the current state is the one last
-// named by Play or CrossFade (none, hash 0, until then).
+// named by Play or CrossFade; until then it is the controller's default state (none, hash 0, without one); the controller's
+// transitions by exit time (scene data) move on from a state the frame after it was entered.
 using System.Collections.Generic;
 
 namespace UnityEngine
 {
 	public class RuntimeAnimatorController : Object
 	{
+		/// <summary>The name of the base layer's default state, where an Animator using this controller starts (scene data: no controller asset is here).</summary>
+		public string defaultState;
+		/// <summary>The base layer's transitions by exit time: state name -> the state it goes on to once played (scene data). No clip is
+		/// here, so a state so left ends the frame after it was entered.</summary>
+		public Dictionary<string, string> exitTransitions = new Dictionary<string, string>();
 	}
 
 	public struct AnimatorStateInfo
@@ -20,7 +26,7 @@ namespace UnityEngine
 		public float normalizedTime { get { return m_NormalizedTime; } }
 		public float length { get { return 0f; } }
 
-		public bool IsName(string name) { return m_Hash != 0 && Animator.StringToHash(name) == m_Hash; }
+		public bool IsName(string name) { return m_Hash != 0 && (Animator.StringToHash(name) == m_Hash || Animator.StringToHash("Base Layer." + name) == m_Hash); }
 	}
 
 	public class Animator : Behaviour
@@ -28,6 +34,7 @@ namespace UnityEngine
 		readonly Dictionary<string, bool> _bools = new Dictionary<string, bool>();
 		readonly HashSet<string> _triggers = new HashSet<string>();
 		readonly Dictionary<int, AnimatorStateInfo> _layers = new Dictionary<int, AnimatorStateInfo>();
+		int _enteredFrame;   // the frame the base layer's state was entered
 
 		[field: SerializeField] public RuntimeAnimatorController runtimeAnimatorController { get; set; }
 
@@ -39,7 +46,15 @@ namespace UnityEngine
 		public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex)
 		{
 			AnimatorStateInfo info;
-			_layers.TryGetValue(layerIndex, out info);
+			if (!_layers.TryGetValue(layerIndex, out info) && layerIndex == 0 && runtimeAnimatorController != null && runtimeAnimatorController.defaultState != null)
+			{
+				info.m_Hash = StringToHash("Base Layer." + runtimeAnimatorController.defaultState);
+				_layers[0] = info;
+				_enteredFrame = Time.frameCount;
+			}
+			if (layerIndex == 0 && Time.frameCount > _enteredFrame && runtimeAnimatorController != null)
+				foreach (var t in runtimeAnimatorController.exitTransitions)
+					if (info.IsName(t.Key)) { Play("Base Layer." + t.Value); return _layers[0]; }
 			return info;
 		}
 
@@ -47,6 +62,7 @@ namespace UnityEngine
 		public void Play(int stateNameHash, int layer, float normalizedTime)
 		{
 			_layers[layer < 0 ? 0 : layer] = new AnimatorStateInfo { m_Hash = stateNameHash, m_NormalizedTime = normalizedTime };
+			if (layer <= 0) _enteredFrame = Time.frameCount;
 		}
 		public void CrossFade(int stateNameHash, float transitionDuration, int layer, float normalizedTime)
 		{

@@ -192,7 +192,7 @@ namespace UnityEngine.Headless
 						Deactivate(b);
 				foreach (var g in tree)
 					foreach (var b in g._components.OfType<MonoBehaviour>().ToArray())
-						if (b._awakeCalled) Call(b, "OnDestroy");
+						if (b._awakeCalled && !b._destroyed) Call(b, "OnDestroy"); // not again for a part an OnDestroy destroyed at once
 				var t = go.transform;
 				if (t._parent != null) t._parent._children.Remove(t);
 				else RemoveRoot(go);
@@ -280,7 +280,7 @@ namespace UnityEngine.Headless
 		{
 			if (!go.activeInHierarchy) return false;
 			var line = new StringBuilder();
-			foreach (var c in go._components)
+			foreach (var c in go._components.OrderBy(c => c.GetType().Name == "Image" ? 1 : 0)) // a drawn image last
 			{
 				var label = Label(c);
 				if (label != null) line.Append(' ').Append(label);
@@ -307,6 +307,7 @@ namespace UnityEngine.Headless
 					case "InputField": return "[input \"" + Get(c, "text") + "\"]";
 					case "Slider": return "[slider " + Get(c, "value") + "]";
 					case "Text": case "TMP_Text": return "\"" + Get(c, "text") + "\"";
+					case "Image": return Get(c, "sprite") is Object sprite ? "[image " + sprite.name + "]" : null;
 				}
 			}
 			if (type.GetInterfaces().Any(i => i.Name == "IPointerClickHandler" || i.Name == "IPointerUpHandler")) return "[clickable]";

@@ -193,9 +193,10 @@ namespace UnityEngine.Headless
 				go._components.Add(copy);
 				map[c] = copy;
 			}
+			// Parents first, as Unity wakes and starts a prefab's instance.
+			foreach (var c in go._components) Engine.Attach(c);
 			foreach (var child in src.transform._children.ToArray())
 				CopyTree(child._gameObject, map).transform.SetParent(t, false);
-			foreach (var c in go._components) Engine.Attach(c);
 			return go;
 		}
 

@@ -1,0 +1,561 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net.WebSockets;
+using System.Text;
+using System.Text.Json;
+using System.Threading;
+using Xunit;
+
+namespace Tests
+{
+	/// <summary>Crafting jobs: craft, collect, upgrade, speed up, cancel, unlock slots, auto-craft, fusion, blueprints, inventory.</summary>
+	public class CraftingTests : IClassFixture<Server>
+	{
+		readonly Server _server;
+		public CraftingTests(Server server) { _server = server; }
+
+		// A new player: 1000 gold, 30 gems, 40 iron; the blacksmith (metalworking 10) knows the knife
+		// (3 iron, a minute), the iron cap (5 iron, 72 s) and the throwing knives (1 iron and 2 knives).
+
+		[Fact]
+		public void ANewPlayerCraftsTwoItemsSpeedsOneUpWithAGemAndCollectsIt()
+		{
+			using var client = NewPlayer("crafting-craft");
+			Craft(client, "CraftingSlotControl0", "knife");
+			Assert.Contains("resourceQuantity \"37\"", client.WaitFor("craftingTimer \"5"));
+			Craft(client, "CraftingSlotControl1", "ironcap");
+			client.WaitFor("resourceQuantity \"32\"");
+
+			client.Do("click CraftingSlotControl0");
+			Assert.Contains("buttonText \"1\"", Block(client.WaitFor("Speed up item"), "gemsButton"));
+			client.Do("click gemsButton");
+			client.Do("click confirmButton");
+			client.WaitFor("textGems \"29\"");
+			client.WaitFor("Call to action collect");
+			client.Do("click CraftingSlotControl0");
+			var screen = client.WaitFor("inventoryText \"1<");
+			Assert.Contains("fameProgress [slider 10]", screen);   // the knife's xp
+			Assert.Contains("idleText \"Call to action craft\"", Block(screen, "craftingSlotPrefab(Clone)"));
+			Assert.True(client.Quit());
+		}
+
+		[Fact]
+		public void TheThirdKnifeUnlocksTheShortSwordAndTheFifthComesGoodAndIsUpgradedWithAGem()
+		{
+			using var client = NewPlayer("crafting-quality");
+			for (int i = 1; i <= 5; i++)
+			{
+				Craft(client, "CraftingSlotControl0", "knife");
+				client.WaitFor("craftingTimer");
+				client.Do("click CraftingSlotControl0");
+				client.WaitFor("Speed up item");
+				client.Do("click gemsButton");
+				client.Do("click confirmButton");
+				client.WaitFor("Call to action collect");
+				client.Do("click CraftingSlotControl0");
+				client.WaitFor("inventoryText \"" + i + "<");
+				if (i == 3)
+				{
+					client.WaitFor("itemName \"SHORT SWORD\"");
+					client.Do("wait 1.2");   // the popup takes taps after its first second
+					client.Do("click exitPanel");
+					Gone(client, "RecipeUnlockPopupControl");
+				}
+			}
+			var popup = client.WaitFor("ExceptionnalCraftPopupControl");
+			Assert.Contains("itemName \"Good Knife\"", popup);
+			Assert.Contains("qualityText \"Great\"", popup);
+			Assert.Contains("textGems \"25\"", popup);
+			client.Do("wait 0.5");
+			client.Do("click upgradeButton");
+			client.Do("click upgradeConfirm/confirmButton");
+			client.WaitFor("textGems \"24\"");
+
+			client.Do("click inventoryButton");
+			client.WaitFor("InventoryItemCardControl_Inventory_knife");
+			client.Do("click InventoryItemCardControl_Inventory_knife/selectionButton");
+			var detail = client.WaitFor("itemQualityTxt");
+			Assert.Contains("itemQualityTxt \"Great\"", detail);
+			Assert.Contains("inventoryText \"1\"", detail);
+			Assert.True(client.Quit());
+		}
+
+		[Fact]
+		public void ANewPlayerUnlocksTheThirdSlotForGoldButNotTheFourthForGemsHeLacks()
+		{
+			using var client = NewPlayer("crafting-slots");
+			client.Do("click CraftingSlotControl2/button");
+			Assert.Contains("buttonText \"200\"", Block(client.WaitFor("Slot add craft"), "goldButton"));
+			client.Do("click goldButton");
+			client.WaitFor("textGold \"800\"");
+			Assert.Contains("Call to action craft", Block(client.WaitFor("CraftingSlotControl3"), "CraftingSlotControl2"));
+
+			client.Do("click CraftingSlotControl3/button");
+			var popup = client.WaitFor("Slot add craft");
+			Assert.Contains("customButton [button, disabled]", popup);   // gold from level 4
+			client.Do("click BuyWithGemsCraftSlotButton");
+			Assert.Contains("textGems \"30\"", client.WaitFor("Not enough gems"));
+			Assert.Single(client.Log.Split("\"command\":\"UnlockNextSlot\"").Skip(1));   // the gold one only
+			Assert.True(client.Quit());
+		}
+
+		[Fact]
+		public void AutoCraftingTheThrowingKnivesNeedsGemsUntilTheSlotIsMadeAnAutoCraftSlot()
+		{
+			using var client = NewPlayer("crafting-auto");
+			client.Do("click CraftingSlotControl0");
+			client.WaitFor("InventoryItemCardControl_Craft_throwingknives");
+			client.Do("click InventoryItemCardControl_Craft_throwingknives/selectionButton");
+			var missing = client.WaitFor("missingComponentsPrefab(Clone)");
+			Assert.Contains("componentQuantity \"0 / 2\"", missing);   // two knives
+			client.Do("click autoButton");
+			Assert.Contains("componentQuantity \"7 / 7\"", client.WaitFor("craftingTime \"2m 0s\""));   // the knives' iron too
+			client.Do("click missingComponentsPrefab(Clone)/craftButton");
+			client.WaitFor("Not enough gems");   // 50 gems a craft in a slot without auto-craft
+			client.Do("click AlertPopupPrefab(Clone)/exitButton");
+
+			client.Do("click unlockButton");
+			client.WaitFor("Single precraft confirmation title");
+			client.Do("click AlertPopupPrefab(Clone)/positiveButton");
+			client.WaitFor("textGems \"20\"");
+			client.Do("click missingComponentsPrefab(Clone)/craftButton");
+			var screen = client.WaitFor("resourceQuantity \"33\"");
+			Assert.Contains("textGems \"20\"", screen);
+			Assert.Contains("\"command\":\"CraftItem\",\"object\":\"throwingknives\",\"slot\":0,\"useAuto\":true,\"useGems\":false", client.Log);
+			Assert.True(client.Quit());
+		}
+
+		[Fact]
+		public void ALevelThreePlayerCancelsAKnifeAndGetsItsIronBack()
+		{
+			using var client = NewPlayer("crafting-cancel");
+			Cheats(client, "give(xp,400)");   // cancelling comes at level 3
+			CloseLevelUp(client);
+			Craft(client, "CraftingSlotControl0", "knife");
+			client.WaitFor("resourceQuantity \"37\"");
+			client.Do("click CraftingSlotControl0");
+			Assert.Contains("negativeButton [button]", client.WaitFor("Speed up item"));
+			client.Do("click negativeButton");
+			client.WaitFor("Slot cancel");
+			client.Do("click AlertPopupPrefab(Clone)/positiveButton");
+			var screen = client.WaitFor("resourceQuantity \"40\"");
+			Assert.Contains("idleText \"Call to action craft\"", Block(screen, "craftingSlotPrefab(Clone)"));
+			Assert.True(client.Quit());
+		}
+
+		[Fact]
+		public void APlayerFavoursDisablesAndTrashesAKnifeAndTheInventoryKeepsItsFilter()
+		{
+			using var client = NewPlayer("crafting-inventory");
+			Cheats(client, "give(xp,2000)");   // disabling a quality comes at level 5
+			CloseLevelUp(client);
+			CraftNow(client, "knife");
+			CraftNow(client, "knife");
+			client.Do("click inventoryButton");
+			client.WaitFor("InventoryItemCardControl_Inventory_chest_wood");
+			client.Do("click filter_wd");
+			Assert.DoesNotContain("chest_wood", client.WaitFor("InventoryItemCardControl_Inventory_knife"));
+			client.Do("click cardsListPrefab(Clone)/exitButton");
+			client.Do("click inventoryButton");
+			client.WaitFor("InventoryItemCardControl_Inventory_knife");
+			Assert.DoesNotContain("chest_wood", client.Screen());   // the filter is kept
+
+			client.Do("click InventoryItemCardControl_Inventory_knife/selectionButton");
+			var detail = client.WaitFor("itemNameTxt \"Knife\"");
+			Assert.Contains("leftText \"Iron\"", detail);   // the recipe: 3 iron, metalworking 10, a minute
+			Assert.Contains("rightText \"3\"", detail);
+			Assert.Contains("leftText \"Metalworking\"", detail);
+			Assert.Contains("timeText \"1m 0s\"", detail);
+			Assert.Contains("itemProgressText \"2/3\"", detail);
+			client.Do("click favButton");
+			client.WaitFor("favImage [image favoriteSprite]");
+			client.Do("click disableButton");
+			client.WaitFor("disableImage [image disabledSprite]");
+			client.Do("click trashButton");
+			client.WaitFor("Trash item confirmation");
+			client.Do("click AlertPopupPrefab(Clone)/positiveButton");
+			client.WaitFor("inventoryText \"1\"");
+			client.Do("click itemPrefab(Clone)/exitButton");
+			var list = client.WaitFor("backgroundImage [image starCardUp]");   // a favourite
+			Assert.Contains("inventoryText \"1\"", Block(list, "InventoryItemCardControl_Inventory_knife"));
+			// The trash goes out as the detail closes: one knife of quality 0.
+			WaitLog(client, "\"command\":\"DeleteInventoryItems\",\"items\":[{\"uid\":\"knife\",\"quality\":\"0\",\"quantity\":\"1\"}]");
+			Assert.Contains("\"command\":\"FavoriteItem\",\"itemUid\":\"knife\",\"favorite\":true", client.Log);
+			Assert.Contains("\"command\":\"DisableItem\",\"itemUid\":\"knife\",\"disable\":true,\"quality\":0", client.Log);
+			Assert.True(client.Quit());
+		}
+
+		[Fact]
+		public void ALevelFivePlayerWithAFusionTableFusesThreeKnivesAndTwoIronCapsIntoAGoodItem()
+		{
+			using (var client = NewPlayer("crafting-fusion"))
+			{
+				Cheats(client, "give(xp,2000)", "give(gold,3000)", "give(knife,3)", "give(ironcap,2)");
+				CloseLevelUp(client);
+				client.Do("click modules");
+				client.Do("click filter_workstation");
+				client.WaitFor("fusiontable01Card");
+				client.Do("click fusiontable01Card/selectionButton");
+				client.Do("click goldButton");
+				client.Do("click grass");
+				client.WaitFor("textGold \"1,000\"");
+				Assert.True(client.Quit());
+			}
+			using var again = new Client(_server, "crafting-fusion");   // the workshop offers fusion from the next visit on
+			again.SignIn();
+			again.Do("click fusionBtn");
+			foreach (var (button, item) in new[] { (1, "knife"), (2, "knife"), (3, "knife"), (4, "ironcap"), (5, "ironcap") })
+			{
+				again.WaitFor("ingredient" + button + "Button");
+				again.Do("click ingredient" + button + "Button");
+				again.WaitFor("InventoryItemCardControl_Fusion_" + item);
+				again.Do("click InventoryItemCardControl_Fusion_" + item + "/selectionButton");
+			}
+			again.WaitFor("fusionPrefab(Clone)");
+			again.Do("click startButton");
+			var screen = again.WaitFor("moduleImage [image icon_fusion]");
+			Assert.Contains("inventoryText \"0<", screen);
+			again.Do("click CraftingSlotControl0");
+			again.WaitFor("Speed up fusion");
+			again.Do("click gemsButton");
+			again.Do("click confirmButton");
+			again.WaitFor("Call to action collect");
+			again.Do("click CraftingSlotControl0");
+			Assert.Contains("buttonText \"Complete\"", again.WaitFor("fusionPrefab(Clone)"));
+			again.Do("click startButton");
+			again.WaitFor("inventoryText \"1<");
+			again.Do("click fusionPrefab(Clone)/exitButton");
+			again.Do("click inventoryButton");
+			var card = again.WaitFor("InventoryItemCardControl_Inventory_").Contains("Inventory_knife") ? "knife" : "ironcap";
+			again.Do("click InventoryItemCardControl_Inventory_" + card + "/selectionButton");
+			Assert.Contains("itemQualityTxt \"Good\"", again.WaitFor("itemQualityTxt"));   // one above the parts' quality
+			Assert.DoesNotContain("at Bellanor.SlotFusionEvent", again.Log);
+			Assert.True(again.Quit());
+		}
+
+		[Fact]
+		public void ALevelFivePlayerOpensTheUnlockTreeFromTheNewsAndSeesWhatTheCityBuildingsBring()
+		{
+			using (var client = new Client(_server, "crafting-tree"))
+			{
+				client.SignIn();
+				Cheats(client, "give(xp,2000)");
+				Assert.True(client.Quit());
+			}
+			using var again = new Client(_server, "crafting-tree");
+			again.SignIn();
+			again.WaitFor("PromotionTemplateCity(Clone)");
+			again.Do("click PromotionTemplateCity(Clone)/action");
+			var tree = again.WaitFor("closeTree");
+			var tavern = Block(tree, "tavern");
+			Assert.Contains("bubbleText \"Minh\"", tavern);   // open to this player
+			Assert.Contains("heroHeadImage [image karal_head]", tavern);
+			Assert.Contains("bubbleText \"???\"", tavern);    // Karal needs the tavern's next level
+			var guildhall = Block(tree, "guildhall");
+			Assert.Contains("bubbleText \"The carpenter\"", guildhall);
+			Assert.Contains("heroHeadImage [image bowyer_head]", guildhall);
+			Assert.Contains("townhall", tree);
+			again.Do("click closeTree");
+			Gone(again, "closeTree");
+			Assert.True(again.Quit());
+		}
+
+		[Fact]
+		public void TheBartenderOffersTheIronMaceBlueprintForFragmentsANewPlayerLacks()
+		{
+			using (var first = NewPlayer("crafting-blueprints"))
+			{
+				Cheats(first, "give(xp,100)");   // the tavern's art comes with level 2, from the next visit on
+				Assert.True(first.Quit());
+			}
+			using var client = new Client(_server, "crafting-blueprints");
+			client.SignIn();
+			client.WaitFor("TavernButton [button]");
+			client.Do("click TavernButton");
+			client.WaitFor("barman");
+			client.Do("click barman");
+			var offer = Block(client.WaitFor("blueprintsPrefab(Clone)"), "blueprintsPrefab(Clone)");
+			Assert.Contains("itemName \"Iron Mace\"", offer);
+			Assert.Contains("blueprintText \"31\"", offer);   // (level 1 × 10) ^ 1.5 fragments
+			Assert.Contains("text \"0\"", Block(offer, "blueprintsBannerPrefab(Clone)"));   // held
+			Assert.Contains("selectionButton [button, disabled]", offer);
+			client.Do("click blueprintsPrefab(Clone)/exitButton");
+			Gone(client, "blueprintsPrefab(Clone)");
+			Assert.DoesNotContain("PurchaseBlueprint", client.Log);
+			Assert.True(client.Quit());
+		}
+
+		// The rules the jobs rest on, straight against the server stand-in.
+
+		[Fact]
+		public void ACraftIsRefusedWithoutRecipeResourcesOrAFreeSlotAndLeavesEverythingAsItWas()
+		{
+			using var raw = new Raw(_server, "crafting-rules-craft");
+			var reply = raw.Send("command", "CraftItem", "object", "shortsword", "slot", 0, "useAuto", false, "useGems", false);
+			Assert.Null(Raw.Event(reply, "SlotCraftEvent"));   // not known yet
+			Assert.Equal(JsonValueKind.Null, Raw.Event(reply, "SlotUpdateEvent").Value.GetProperty("type").ValueKind);
+
+			reply = raw.Send("command", "CraftItem", "object", "knife", "slot", 0, "useAuto", false, "useGems", false);
+			var craft = Raw.Event(reply, "SlotCraftEvent").Value;
+			Assert.Equal(60000, craft.GetProperty("end").GetInt64() - craft.GetProperty("begin").GetInt64());
+			Assert.Equal(37, Raw.Long(reply, "ResourceChangeEvent", "stored"));
+			reply = raw.Send("command", "CraftItem", "object", "ironcap", "slot", 0, "useAuto", false, "useGems", false);
+			Assert.Null(Raw.Event(reply, "SlotCraftEvent"));   // busy
+			Assert.Equal("knife", Raw.Event(reply, "SlotUpdateEvent").Value.GetProperty("uid").GetString());
+
+			// Auto-crafting in a slot without auto-craft costs 50 gems, more than the 30 held.
+			reply = raw.Send("command", "CraftItem", "object", "throwingknives", "slot", 1, "useAuto", true, "useGems", true);
+			Assert.Null(Raw.Event(reply, "SlotCraftEvent"));
+			Assert.Equal(30, Raw.Long(reply, "GemsChangeEvent", "gems"));
+			// Without it, the two knives are missing.
+			reply = raw.Send("command", "CraftItem", "object", "throwingknives", "slot", 1, "useAuto", false, "useGems", false);
+			Assert.Null(Raw.Event(reply, "SlotCraftEvent"));
+			Assert.Equal(37, Raw.Long(reply, "ResourceChangeEvent", "stored"));
+
+			// Seven iron caps take 35 of the 37 iron: an eighth is refused.
+			raw.Send("command", "CraftItem", "object", "ironcap", "slot", 1, "useAuto", false, "useGems", false);
+			for (int i = 0; i < 6; i++)
+			{
+				raw.Send("command", "FinishSlotCraft", "slot", 1, "gemsPrediction", 2);
+				raw.Send("command", "StoreItem", "slot", 1);
+				raw.Send("command", "CraftItem", "object", "ironcap", "slot", 1, "useAuto", false, "useGems", false);
+			}
+			reply = raw.Send("command", "UnlockNextSlot", "useGems", false, "gemsPrediction", 0, "kind", "slots");
+			Assert.Equal(2, Raw.Long(reply, "UnlockNextSlotEvent", "index"));
+			Assert.Equal(800, Raw.Long(reply, "GoldChangeEvent", "gold"));
+			reply = raw.Send("command", "CraftItem", "object", "ironcap", "slot", 2, "useAuto", false, "useGems", false);
+			Assert.Null(Raw.Event(reply, "SlotCraftEvent"));
+			Assert.Equal(2, Raw.Long(reply, "ResourceChangeEvent", "stored"));
+			// The next slot needs level 4 for gold, 50 gems for gems.
+			reply = raw.Send("command", "UnlockNextSlot", "useGems", false, "gemsPrediction", 0, "kind", "slots");
+			Assert.Null(Raw.Event(reply, "UnlockNextSlotEvent"));
+			Assert.Equal(800, Raw.Long(reply, "GoldChangeEvent", "gold"));
+		}
+
+		[Fact]
+		public void SpeedingUpCostsTheGemsOfTheTimeLeftCancellingGivesTheIronBackAndAnItemIsStoredOnlyWhenDone()
+		{
+			using var raw = new Raw(_server, "crafting-rules-slots");
+			raw.Send("command", "CraftItem", "object", "ironcap", "slot", 0, "useAuto", false, "useGems", false);
+			var reply = raw.Send("command", "StoreItem", "slot", 0);
+			Assert.Equal(0, Raw.Event(reply, "StoreItemEvent").Value.GetProperty("inventoryItem").GetProperty("q").GetInt64());   // not done: settles the prediction only
+			Assert.Equal("ironcap", Raw.Event(reply, "SlotUpdateEvent").Value.GetProperty("uid").GetString());
+
+			reply = raw.Send("command", "FinishSlotCraft", "slot", 0, "gemsPrediction", 2);
+			Assert.Equal(28, Raw.Long(reply, "GemsChangeEvent", "gems"));   // 72 s: 1 gem a minute, then a bit more
+			reply = raw.Send("command", "StoreItem", "slot", 0);
+			Assert.Equal(1, Raw.Event(reply, "StoreItemEvent").Value.GetProperty("inventoryItem").GetProperty("q").GetInt64());
+			Assert.Equal(20, Raw.Long(reply, "XpChangeEvent", "xp"));   // the iron cap's xp, to the player
+			Assert.Equal(20, Raw.Long(reply, "WorkerGainXpEvent", "gained"));   // and to the blacksmith
+
+			raw.Send("command", "CraftItem", "object", "knife", "slot", 0, "useAuto", false, "useGems", false);
+			reply = raw.Send("command", "CancelSlotCraft", "slot", 0);
+			Assert.Equal(35, Raw.Long(reply, "ResourceChangeEvent", "stored"));
+			Assert.Equal(JsonValueKind.Null, Raw.Event(reply, "SlotUpdateEvent").Value.GetProperty("type").ValueKind);
+			reply = raw.Send("command", "FinishSlotCraft", "slot", 0, "gemsPrediction", 1);
+			Assert.Equal(28, Raw.Long(reply, "GemsChangeEvent", "gems"));   // nothing runs: nothing paid
+
+			// Auto-craft slots cost 10 gems, then 20.
+			reply = raw.Send("command", "UnlockSlotAutoCraft", "slot", 0, "gemsPrediction", 10);
+			Assert.True(Raw.Event(reply, "SlotUpdateEvent").Value.GetProperty("auto").GetBoolean());
+			Assert.Equal(18, Raw.Long(reply, "GemsChangeEvent", "gems"));
+			reply = raw.Send("command", "UnlockSlotAutoCraft", "slot", 1, "gemsPrediction", 20);
+			Assert.False(Raw.Event(reply, "SlotUpdateEvent").Value.GetProperty("auto").GetBoolean());
+			Assert.Equal(18, Raw.Long(reply, "GemsChangeEvent", "gems"));
+		}
+
+		[Fact]
+		public void AFusionNeedsATableAndFiveHeldItemsItsResultComesOneQualityHigherWhenDone()
+		{
+			using var raw = new Raw(_server, "crafting-rules-fusion");
+			raw.Send("command", "CheatCommand", "cheatCommand", "give(knife,4)");
+			var five = Enumerable.Repeat(new Dictionary<string, object> { { "u", "knife" }, { "q", 0 } }, 5).ToList();
+			var reply = raw.Send("command", "FuseItems", "slot", 0, "items", five);
+			Assert.Null(Raw.Event(reply, "SlotFusionEvent"));   // no fusion table
+
+			raw.Send("command", "CheatCommand", "cheatCommand", "give(xp,2000)");
+			raw.Send("command", "CheatCommand", "cheatCommand", "give(gold,3000)");
+			reply = raw.Send("command", "InstallModule", "module", "fusiontable", "x", 10, "y", 20, "o", 0, "useGems", false, "gemsPrediction", 0);
+			Assert.Equal(2, Raw.Long(reply, "UpdateModifierEvent", "fusion_max"));
+			reply = raw.Send("command", "FuseItems", "slot", 0, "items", five);
+			Assert.Null(Raw.Event(reply, "SlotFusionEvent"));   // four knives held
+			Assert.Null(Raw.Event(reply, "InventoryChangeEvent"));
+			reply = raw.Send("command", "FuseItems", "slot", 0, "items", five.Take(4).ToList());
+			Assert.Null(Raw.Event(reply, "SlotFusionEvent"));   // four given
+
+			raw.Send("command", "CheatCommand", "cheatCommand", "give(knife,1)");
+			reply = raw.Send("command", "FuseItems", "slot", 0, "items", five);
+			var fusion = Raw.Event(reply, "SlotFusionEvent").Value;
+			Assert.Equal(5, fusion.GetProperty("fItems").GetArrayLength());
+			Assert.Equal(JsonValueKind.Null, fusion.GetProperty("uid").ValueKind);   // shown when done
+			Assert.Equal(60000, fusion.GetProperty("end").GetInt64() - fusion.GetProperty("begin").GetInt64());   // a minute a level of the knife
+			Assert.Equal(0, Raw.Long(reply, "InventoryChangeEvent", "q"));
+			reply = raw.Send("command", "CompleteFusion", "slot", 0);
+			Assert.Null(Raw.Event(reply, "CompleteFusionEvent"));   // not done
+
+			raw.Send("command", "FinishSlotCraft", "slot", 0, "gemsPrediction", 1);
+			reply = raw.Send("command", "CompleteFusion", "slot", 0);
+			Assert.Equal("knife", Raw.Event(reply, "CompleteFusionEvent").Value.GetProperty("uid").GetString());
+			Assert.Equal(1, Raw.Long(reply, "CompleteFusionEvent", "quality"));
+			Assert.Equal(1, Raw.Long(reply, "InventoryChangeEvent", "q1"));
+		}
+
+		[Fact]
+		public void TheInventoryKeepsToWhatIsHeldAndOnlyBlueprintsBoughtWithFragmentsAreLearnt()
+		{
+			using var raw = new Raw(_server, "crafting-rules-inventory");
+			raw.Send("command", "CraftItem", "object", "knife", "slot", 0, "useAuto", false, "useGems", false);
+			raw.Send("command", "FinishSlotCraft", "slot", 0, "gemsPrediction", 1);
+			raw.Send("command", "StoreItem", "slot", 0);
+			var reply = raw.Send("command", "UpgradeLastStoredItem", "slot", 0, "gemsPrediction", 1);
+			Assert.Equal(1, Raw.Long(reply, "InventoryChangeEvent", "q"));   // a normal knife: nothing to upgrade
+			Assert.Equal(29, Raw.Long(reply, "GemsChangeEvent", "gems"));
+
+			reply = raw.Send("command", "FavoriteItem", "itemUid", "knife", "favorite", true);
+			Assert.True(Raw.Event(reply, "InventoryChangeEvent").Value.GetProperty("isFav").GetBoolean());
+			reply = raw.Send("command", "DisableItem", "itemUid", "knife", "disable", true, "quality", 0);
+			Assert.True(Raw.Event(reply, "InventoryChangeEvent").Value.GetProperty("disQ0").GetBoolean());
+			var trash = new List<Dictionary<string, string>> { new Dictionary<string, string> { { "uid", "knife" }, { "quality", "0" }, { "quantity", "5" } } };
+			reply = raw.Send("command", "DeleteInventoryItems", "items", trash);
+			Assert.Equal(0, Raw.Long(reply, "InventoryChangeEvent", "q"));   // the one held, not five
+
+			reply = raw.Send("command", "PurchaseBlueprint", "uid", "ironmace");
+			Assert.Null(Raw.Event(reply, "UnlockNewRecipeEvent"));   // 31 fragments, none held
+			Assert.Equal(0, Raw.Long(reply, "UpdateUserEvent", "bpf"));
+			reply = raw.Send("command", "PurchaseBlueprint", "uid", "shortsword");
+			Assert.Null(Raw.Event(reply, "UnlockNewRecipeEvent"));   // not a blueprint
+		}
+
+		/// <summary>A new player past the tutorials, in the workshop.</summary>
+		Client NewPlayer(string deviceId)
+		{
+			var client = new Client(_server, deviceId);
+			client.SignIn();
+			client.SkipTutorials();
+			return client;
+		}
+
+		/// <summary>Crafts the item in the first slot, finishes it with gems and collects it.</summary>
+		static void CraftNow(Client client, string item)
+		{
+			Craft(client, "CraftingSlotControl0", item);
+			client.WaitFor("craftingTimer");
+			client.Do("click CraftingSlotControl0");
+			client.WaitFor("Speed up item");
+			client.Do("click gemsButton");
+			client.Do("click confirmButton");
+			client.WaitFor("Call to action collect");
+			client.Do("click CraftingSlotControl0");
+			client.WaitFor("idleText \"Call to action craft\"");
+		}
+
+		/// <summary>Types each cheat in the dev console, one answer at a time, and closes it.</summary>
+		static void Cheats(Client client, params string[] cheats)
+		{
+			client.Do("click buttonCheat");
+			client.WaitFor("cheatLine");
+			foreach (var cheat in cheats)
+			{
+				client.Do("type cheatLine " + cheat);
+				// The answer: the next frame that isn't a push.
+				for (var deadline = DateTime.UtcNow.AddSeconds(20); !Answered(client.Log, cheat); client.Do("wait 0.2"))
+					if (DateTime.UtcNow > deadline) throw new Xunit.Sdk.XunitException("no answer to " + cheat);
+			}
+			client.Do("click closeCheats");
+		}
+
+		static bool Answered(string log, string cheat)
+		{
+			int sent = log.LastIndexOf("\"cheatCommand\":\"" + cheat + "\"");
+			return sent >= 0 && log.IndexOf("ServerReceived: {\"events\"", sent) > 0;
+		}
+
+		/// <summary>Closes the level-up popup (it takes taps after its first second).</summary>
+		static void CloseLevelUp(Client client)
+		{
+			client.WaitFor("PlayerLevelUpPopupControl");
+			client.Do("wait 1.2");
+			client.Do("click PlayerLevelUpPopupControl(Clone)/exitButton");
+			Gone(client, "PlayerLevelUpPopupControl");
+		}
+
+		/// <summary>Opens the slot's recipes and crafts the item.</summary>
+		static void Craft(Client client, string slot, string item)
+		{
+			client.Do("click " + slot);
+			client.WaitFor("InventoryItemCardControl_Craft_" + item);
+			client.Do("click InventoryItemCardControl_Craft_" + item + "/selectionButton");
+			client.WaitFor("workers [button]");
+		}
+
+		/// <summary>Lets the game run until its log shows the text.</summary>
+		static void WaitLog(Client client, string text)
+		{
+			for (var deadline = DateTime.UtcNow.AddSeconds(20); !client.Log.Contains(text); client.Do("wait 0.3"))
+				if (DateTime.UtcNow > deadline) throw new Xunit.Sdk.XunitException("the log never showed " + text);
+		}
+
+		/// <summary>Lets the game run until the screen no longer shows the text.</summary>
+		static void Gone(Client client, string text)
+		{
+			for (var deadline = DateTime.UtcNow.AddSeconds(20); client.Screen().Contains(text); client.Do("wait 0.3"))
+				if (DateTime.UtcNow > deadline) throw new Xunit.Sdk.XunitException("the screen still shows \"" + text + "\"");
+		}
+
+		/// <summary>The lines of the screen from the one naming name, as deep as it and below.</summary>
+		static string Block(string screen, string name)
+		{
+			var lines = screen.Split('\n');
+			int start = Array.FindIndex(lines, l => l.TrimStart().StartsWith(name));
+			if (start < 0) return string.Empty;
+			int indent = lines[start].Length - lines[start].TrimStart().Length;
+			var block = lines.Skip(start).TakeWhile((l, i) => i == 0 || l.Length - l.TrimStart().Length > indent);
+			return string.Join("\n", block);
+		}
+
+		/// <summary>A signed-in connection of its own to the server stand-in: commands in, the events of their replies out.</summary>
+		sealed class Raw : IDisposable
+		{
+			readonly ClientWebSocket _socket = new ClientWebSocket();
+
+			public Raw(Server server, string deviceId)
+			{
+				_socket.ConnectAsync(new Uri(server.Address), CancellationToken.None).Wait();
+				Send("command", "Authorize", "authType", "device", "deviceId", deviceId, "version", "v0.0.00000");
+			}
+
+			public JsonElement Send(params object[] keyValues)
+			{
+				var command = new Dictionary<string, object>();
+				for (int i = 0; i < keyValues.Length; i += 2) command[(string)keyValues[i]] = keyValues[i + 1];
+				_socket.SendAsync(JsonSerializer.SerializeToUtf8Bytes(command), WebSocketMessageType.Text, true, CancellationToken.None).Wait();
+				while (true)
+				{
+					var text = new StringBuilder();
+					var buffer = new byte[65536];
+					WebSocketReceiveResult result;
+					do
+					{
+						result = _socket.ReceiveAsync(buffer, new CancellationTokenSource(10000).Token).Result;
+						text.Append(Encoding.UTF8.GetString(buffer, 0, result.Count));
+					}
+					while (!result.EndOfMessage);
+					var frame = JsonDocument.Parse(text.ToString()).RootElement;
+					if (!frame.TryGetProperty("isLoop", out _)) return frame.GetProperty("events");
+				}
+			}
+
+			/// <summary>The data of the reply's last event of that name, or null.</summary>
+			public static JsonElement? Event(JsonElement events, string name)
+			{
+				var found = events.EnumerateArray().LastOrDefault(e => e.GetProperty("event").GetString() == name);
+				return found.ValueKind == JsonValueKind.Undefined ? null : found.GetProperty("data");
+			}
+
+			public static long Long(JsonElement events, string name, string key) { return Event(events, name).Value.GetProperty(key).GetInt64(); }
+
+			public void Dispose() { _socket.Dispose(); }
+		}
+	}
+}

@@ -1,0 +1,162 @@
+using System;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Text.Json;
+using System.Text.RegularExpressions;
+using Xunit;
+
+namespace Tests
+{
+	/// <summary>Customers in the shop: selling to buyers, buying from sellers, the dialog's actions, refilling energy.</summary>
+	public class CustomersTests : IClassFixture<Server>
+	{
+		readonly Server _server;
+		public CustomersTests(Server server) { _server = server; }
+
+		static JsonElement Data(string section)
+		{
+			return JsonDocument.Parse(File.ReadAllText(Path.Combine(Repo.Data, "src", "staticdata", section + ".json"))).RootElement;
+		}
+
+		// The customers a level 3 player meets, and the items they ask for at that level (levels 1 to 4, not chests or quest items).
+		static readonly string[] Customers = Data("customers").EnumerateObject().Where(c => c.Value.GetProperty("level").GetInt32() <= 3).Select(c => c.Name).ToArray();
+		static readonly string[] Wares = Data("items").EnumerateObject()
+			.Where(i => i.Value.GetProperty("level").GetInt32() is >= 1 and <= 4 && i.Value.GetProperty("type").GetString() is not ("ch" or "si")).Select(i => i.Name).ToArray();
+
+		/// <summary>A new player at level 3 (the dialog's options), its tutorials skipped, with the cheats given.</summary>
+		static void NewPlayerAtLevel3(Client client, params string[] cheats)
+		{
+			client.SignIn();
+			client.SkipTutorials();
+			Cheat(client, "give(xp,400)");
+			client.WaitFor("levelUp \"LEVEL UP\"");
+			client.Do("click exitButton");
+			client.WaitFor("fameLevel \"3\"");
+			Cheat(client, cheats);
+		}
+
+		/// <summary>Cheats typed one at a time in the dev console, each once the one before is answered.</summary>
+		static void Cheat(Client client, params string[] cheats)
+		{
+			Console.Error.WriteLine("TEMPT cheat " + DateTime.Now.ToString("HH:mm:ss"));
+			if (cheats.Length == 0) return;
+			client.Do("click buttonCheat");
+			client.WaitFor("cheatLine");
+			foreach (var cheat in cheats)
+			{
+				int answered = Answers(client);
+				client.Do("type cheatLine " + cheat);
+				for (var deadline = DateTime.UtcNow.AddSeconds(10); Answers(client) == answered && DateTime.UtcNow < deadline;) client.Do("wait 0.1");
+			}
+			client.Do("click closeCheats");
+		}
+
+		// The server's answers to commands so far (its pushes carry "isLoop").
+		static int Answers(Client client) { return Regex.Matches(client.Log, "ServerReceived: \\{\"events").Count; }
+
+		/// <summary>Clicks the customers of the shop until one that has come to the counter opens its dialog: the screen then.</summary>
+		static string NextCustomer(Client client, double seconds = 90)
+		{
+			Console.Error.WriteLine("TEMPT next customer " + DateTime.Now.ToString("HH:mm:ss"));
+			for (var deadline = DateTime.UtcNow.AddSeconds(seconds); DateTime.UtcNow < deadline; client.Do("wait 1"))
+			{
+				foreach (var name in Customers)
+				{
+					if (!client.Do("click " + name).StartsWith("clicked")) continue;
+					client.Do("wait 0.3");   // the prices shown count up to theirs
+					var screen = client.Screen();
+					if (screen.Contains("heroDescriptionPrefab(Clone)"))   // met for the first time: who it is
+					{
+						client.Do("click heroDescriptionPrefab(Clone)/exitButton");
+						screen = client.WaitFor("actionPanel");
+					}
+					if (screen.Contains("dialogPrefab(Clone)")) return screen;
+				}
+			}
+			throw new Xunit.Sdk.XunitException("no customer came to the counter:\n" + client.Screen() + "\nlog:\n" + Program.Tail(client.Log));
+		}
+
+		static long Number(string screen, string name)
+		{
+			var m = Regex.Match(screen, name + " \"[+]?(-?[0-9,]+)");
+			Assert.True(m.Success, "no " + name + " on the screen:\n" + screen);
+			return long.Parse(m.Groups[1].Value, NumberStyles.AllowThousands | NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture);
+		}
+
+		static string Gold(long gold) { return "textGold \"" + gold.ToString("#,0", CultureInfo.InvariantCulture) + "\""; }
+		static string Energy(long energy) { return "energyText \"" + energy + "<"; }
+
+		/// <summary>The server's account of the player's energy and gold after the dialog with a customer.</summary>
+		string ServerSays()
+		{
+			var lines = _server.Log.Split('\n').Where(l => l.Contains("VisitorDialog place")).ToList();
+			return lines.Count > 0 ? lines[^1] : "";
+		}
+
+		[Fact]
+		public void ANewPlayerRefusesABuyerOfWhatItLacksThenBuysFromASellerAndSellsToABuyer()
+		{
+			using var client = new Client(_server, "customers-serve");
+			NewPlayerAtLevel3(client);
+
+			// Nothing to sell yet: the first customers ask for what the player can craft or for anything.
+			var dialog = NextCustomer(client);
+			Assert.Contains("buyerButtons", dialog);
+			Assert.Contains("sellButton [button, disabled]", dialog);
+			client.Do("click sellButton");
+			client.Do("click buyerRefuseButton");
+			Assert.DoesNotContain("dialogPrefab(Clone)", client.Screen());
+			Cheat(client, Wares.Select(uid => "give(" + uid + ",1)").ToArray());
+			client.WaitFor("inventoryText \"" + Wares.Length + "<");
+
+			bool bought = false, sold = false;
+			while (!(bought && sold))
+			{
+				dialog = NextCustomer(client);
+				long gold = Number(dialog, "textGold"), energy = Number(dialog, "energyText"), price = Number(dialog, "goldText");
+				long count = Number(dialog, "inventoryText");
+				if (dialog.Contains("buyButton [button]"))
+				{
+					// A seller: half the price, less a tenth for a bargain.
+					long bargain = Number(dialog, "bargainEnergy");
+					client.Do("click bargainButton");
+					client.WaitFor("Let's talk about the price.");
+					client.Do("wait 0.3");   // the price counts down
+					var bargained = client.Screen();
+					long lower = Number(bargained, "goldText");
+					Assert.Equal(price - Math.Max(1, price - (long)Math.Round(price * 0.9, MidpointRounding.AwayFromZero)), lower);
+					Assert.Contains(Energy(energy + bargain), bargained);
+					client.Do("click buyButton");
+					var after = client.WaitFor(Gold(gold - lower));
+					Assert.Contains("inventoryText \"" + (count + 1) + "<", after);
+					client.Do("wait 1");
+					Assert.EndsWith("energy " + (energy + bargain + 1) + ", gold " + (gold - lower) + ", the customer leaves", ServerSays());
+					Assert.Contains(Energy(energy + bargain + 1), client.Screen());
+					bought = true;
+				}
+				else if (dialog.Contains("sellButton [button]"))
+				{
+					// A buyer of what the player holds: a fifth more, surcharged.
+					long surcharge = Number(dialog, "surchargeEnergy");
+					client.Do("click surchargeButton");
+					client.WaitFor("That is a bit pricey...");
+					client.Do("wait 0.3");
+					var surcharged = client.Screen();
+					long higher = Number(surcharged, "goldText");
+					Assert.Equal((long)Math.Round(price * 1.2, MidpointRounding.AwayFromZero), higher);
+					Assert.Contains("surchargeButton [button, disabled]", surcharged);
+					client.Do("click sellButton");
+					var after = client.WaitFor(Gold(gold + higher));
+					Assert.Contains("inventoryText \"" + (count - 1) + "<", after);
+					client.Do("wait 1");
+					Assert.EndsWith("energy " + (energy + surcharge + 1) + ", gold " + (gold + higher) + ", the customer leaves", ServerSays());
+					Assert.Contains(Energy(energy + surcharge + 1), client.Screen());
+					sold = true;
+				}
+				else client.Do("click buyerRefuseButton");   // came before the player held what it asks for
+			}
+			Assert.True(client.Quit());
+		}
+	}
+}
