@@ -48,6 +48,14 @@ namespace Player
 			new[] { 58, 7, 30, 7, 30, 15, 30, 7, 1, 7 }, new[] { 1, 9, 58, 9 }, new[] { 58, 11, 1, 11 },
 		};
 
+		// The shopkeeper's colour tables: their colour family, and the colour ShopkeeperPartsContainer falls back to.
+		static readonly Dictionary<string, string[]> ShopkeeperColors = new Dictionary<string, string[]>
+		{
+			{ "ShopkeeperSkinColors", new[] { "color_skin", "color_skin_white" } }, { "ShopkeeperHairColors", new[] { "color_hair", "color_hair_orange" } },
+			{ "ShopkeeperShirtColors", new[] { "color_shirt", "color_shirt_green" } }, { "ShopkeeperPantsColors", new[] { "color_pants", "color_pants_white" } },
+			{ "ShopkeeperEyesColors", new[] { "color_eyes", "color_eyes_black" } },
+		};
+
 		// The names TextMeshProControl.SetMaterial is called with.
 		static readonly string[] TextMaterials = { "normal", "disabled", "red", "blue", "set", "city", "boosted", "notboosted", "setboosted", "leader", "unique" };
 
@@ -66,6 +74,8 @@ namespace Player
 			WWW.hostMap["https://promotions-data.example/data/"] = options.data.TrimEnd('/') + "/";
 
 			Placeholders.IsPrefabField = IsPrefabField;
+			// A world object is tapped through InputManager (click presses it the same way).
+			Engine.IsClickable = c => c is InputBehaviour;
 			// A list's item control; a sprite loader on a UI control (the detail and popup windows) loads into an Image.
 			Placeholders.FieldComponent = (f, owner) => f.DeclaringType == typeof(ListView) && f.Name == "itemPrefab" ? ListItem((Component)owner)
 				: f.FieldType == typeof(SpriteLoader) ? typeof(ImageLoader) : null;
@@ -127,6 +137,7 @@ namespace Player
 					hud.buttonPlayer.gameObject.AddComponent<FameControl>();
 					hud.buttonEnergy.gameObject.AddComponent<EnergyControl>();
 					hud.buttonSettings.onClick.AddPersistentListener(hud.OnSettings);
+					hud.buttonRankings.onClick.AddPersistentListener(hud.OnRankings);
 					hud.exitScreenshotButton.gameObject.SetActive(false); // shown by the screenshot mode only
 					hud.textGold.transform.SetParent(hud.panelGold, false);
 					hud.textGems.transform.SetParent(hud.panelGold, false);
@@ -162,8 +173,55 @@ namespace Player
 				case UnlockTreeControl tree: // the unlock tree's close button
 					Child<UnityEngine.UI.Button>(tree, "closeTree").onClick.AddPersistentListener(tree.OnClose);
 					break;
-				case ShopHudControl shopHud: // the workshop's fusion button
+				case ShopHudControl shopHud: // the workshop's fusion button; the tavern's and the city's parts, each in its content (the city's hidden until reachable), the town hall's repair on its button
 					shopHud.fusionBtn.onClick.AddPersistentListener(shopHud.OnFusion);
+					foreach (var part in new Component[] { shopHud.TavernButton, shopHud.tavernNotification }) part.transform.SetParent(shopHud.TavernContent, false);
+					foreach (var part in new Component[] { shopHud.CityButton, shopHud.TutInvestButton }) part.transform.SetParent(shopHud.CityContent, false);
+					shopHud.cityNotification.transform.SetParent(shopHud.CityButton.transform, false);
+					foreach (var part in new Component[] { shopHud.topLabel, shopHud.btnLabel, shopHud.progressLabel }) part.transform.SetParent(shopHud.TutInvestButton.transform, false);
+					break;
+				case DetailBuildingControl building: // the tabs (boosts first) and the panels they show, each with its parts; three slots a kind of boost
+					foreach (var part in new Component[] { building.investGoldButton, building.investGemsButton, building.investmentGoldButton, building.investmentGemsButton, building.investmentSlider,
+						building.investmentTipText, building.investmentDescription, building.investmentCurrency, building.investmentOverButton, building.confirmControl })
+						part.transform.SetParent(building.investmentPanel, false);
+					foreach (var part in new Component[] { building.nextLevelTitle, building.nextLevelLevel, building.nextLevelDescription, building.nextLevelNewBackground, building.nextLevelImage,
+						building.nextLevelImageDescription })
+						part.transform.SetParent(building.nextLevelPanel, false);
+					foreach (var part in new Component[] { building.collectiveTitle, building.collectiveDescription }) part.transform.SetParent(building.collectivePanel, false);
+					foreach (var part in new Component[] { building.individualTitle, building.individualDescription }) part.transform.SetParent(building.individualPanel, false);
+					BoostSlots(building.collectivePanel, "collectiveBoost", out building.collectivesBoosts, out building.collectivesImages, out building.collectivesDescriptions);
+					BoostSlots(building.individualPanel, "individualBoost", out building.individualsBoosts, out building.individualsImages, out building.individualsDescriptions);
+					foreach (var part in new Component[] { building.unlockContent, building.unlockLayout, building.unlockScroll }) part.transform.SetParent(building.unlockPanel, false);
+					foreach (var part in new Component[] { building.investorsContent, building.investorsLayout, building.investorsScroll }) part.transform.SetParent(building.investorsPanel, false);
+					building.buildingTimerText.transform.SetParent(building.buildingTimerContent, false);
+					var buildingTabs = Child<ButtonsToggleController>(building, "tabs");
+					buildingTabs.toggles = new[] { building.buildingBoostsButton, building.buildingNextLevelButton, building.buildingTopInvestorsButton };
+					buildingTabs.selected = building.buildingBoostsButton;
+					break;
+				case DetailShopkeeperControl shopkeeper: // the user's own four tabs (in the user's panel), one at a time; the mayor's settings in the mayor's tab
+					foreach (var part in new Component[] { shopkeeper.toggles, shopkeeper.infoTabButton, shopkeeper.achievementsTabButton, shopkeeper.avatarTabButton, shopkeeper.mayorTabButton,
+						shopkeeper.infoTab, shopkeeper.achievementTab, shopkeeper.avatarTab, shopkeeper.mayorTab })
+						part.transform.SetParent(shopkeeper.userPanel, false);
+					UnityEngine.Object.DestroyImmediate(shopkeeper.toggles.selected.gameObject);
+					shopkeeper.toggles.toggles = new[] { shopkeeper.infoTabButton, shopkeeper.achievementsTabButton, shopkeeper.avatarTabButton, shopkeeper.mayorTabButton };
+					BlankChild<DetailShopkeeperMayorControl>(shopkeeper.mayorTab, "mayorControl");
+					// the statistics in the info tab, the achievements in theirs; the avatar's filters, list and buy button in its tab (the shopkeeper's
+					// preview stays in view, a city member's too), one filter and one gender at a time, its gems confirmation in place; a member's card in its panel
+					BlankChild<DetailShopkeeperInfoControl>(shopkeeper.infoTab, "infoControl");
+					var achievements = BlankChild<DetailShopkeeperAchievementsControl>(shopkeeper.achievementTab, "achievementsControl");
+					UnityEngine.Object.DestroyImmediate(achievements.tabButton.gameObject);
+					achievements.tabButton = shopkeeper.achievementsTabButton;
+					var avatar = shopkeeper.skCustomizationsControl;
+					foreach (var part in new Component[] { avatar.hatButton, avatar.eyewearsButton, avatar.capeButton, avatar.colorButton, avatar.armsButton, avatar.listView, avatar.buyButton })
+						part.transform.SetParent(shopkeeper.avatarTab, false);
+					UnityEngine.Object.DestroyImmediate(avatar.tabButton.gameObject);
+					avatar.tabButton = shopkeeper.avatarTabButton;
+					var avatarFilters = Child<ButtonsToggleController>(shopkeeper.avatarTab, "filters");
+					avatarFilters.toggles = new[] { avatar.colorButton, avatar.hatButton, avatar.eyewearsButton, avatar.capeButton, avatar.armsButton };
+					avatarFilters.selected = avatar.colorButton;
+					Child<ButtonsToggleController>(avatar, "genders").toggles = new[] { avatar.maleButton, avatar.femaleButton };
+					InlineConfirm(avatar.confirmControl);
+					shopkeeper.skCityMemberControl.transform.SetParent(shopkeeper.cityMemberPanel, false);
 					break;
 				case FusionControl fusion: // the five ingredient buttons, start (or complete), clear, exit
 					fusion.ingredient1Button.onClick.AddPersistentListener(fusion.AddIngredient1);
@@ -203,6 +261,19 @@ namespace Player
 					Child<UnityEngine.UI.Button>(cheats, "testITunesReceipt").onClick.AddPersistentListener(cheats.TestITunesPurchaseVerification);
 					Child<UnityEngine.UI.Button>(cheats, "crash").onClick.AddPersistentListener(cheats.Crash);
 					Child<UnityEngine.UI.Button>(cheats, "closeCheats").onClick.AddPersistentListener(cheats.CloseWindow);
+					break;
+				case ChatControl chat: // the first-open warning's text on its button; the tabs' unread marks, hidden until a line comes
+					chat.warningText.transform.SetParent(chat.warningButton.transform, false);
+					foreach (var mark in new[] { chat.worldNotificationImage, chat.cityNotificationImage })
+					{
+						mark.sprite = new Sprite { name = "unread" };
+						mark.gameObject.SetActive(false);
+					}
+					break;
+				case ChatPlayerControl chatLine: // a chat line's options in their panel, shown once the line is selected; the mayor's crown hidden
+					foreach (var part in new Component[] { chatLine.visitButton, chatLine.inviteButton, chatLine.reportButton }) part.transform.SetParent(chatLine.optionsPanel, false);
+					chatLine.optionsPanel.gameObject.SetActive(false);
+					chatLine.mayorIcon.gameObject.SetActive(false);
 					break;
 				case SettingsControl settings: // the setup tab holds the sound, language and help rows; the tabs are one group, setup shown first
 					foreach (var row in new Component[] { settings.soundBar, settings.musicBar, settings.soundText, settings.musicText, settings.volumeText, settings.languageText,
@@ -249,6 +320,33 @@ namespace Player
 					roulette.skipButton.gameObject.SetActive(false);
 					InlineConfirm(roulette.confirmControl);
 					break;
+				case TradeDetailControl trade: // the creation panel (offer or request?) and the trade's panel, priced in gold or gems, one at a time
+					foreach (var part in new Component[] { trade.creationTitle, trade.creationOfferButton, trade.creationRequestButton }) part.transform.SetParent(trade.creationPanel, false);
+					foreach (var part in new Component[] { trade.title1, trade.title2, trade.itemContent, trade.infoButton, trade.qualityTitle, trade.qualityText, trade.qualityPlus, trade.qualityMinus,
+						trade.amountTitle, trade.amount, trade.amountPlus, trade.amountMinus, trade.amountInput, trade.amountText, trade.quantityTitle, trade.quantityText, trade.quantityPlus,
+						trade.quantityMinus, trade.currencyTitle, trade.currencyGold, trade.currencyGems, trade.amountOtherTitle, trade.amountOther, trade.amountOtherGold, trade.amountOtherGems,
+						trade.inStockTitle, trade.inStock, trade.bestTitle, trade.best, trade.bestGold, trade.bestGems, trade.onTradeTitle, trade.onTrade, trade.createButton, trade.cancelButton })
+						part.transform.SetParent(trade.detailPanel, false);
+					var currency = Child<ButtonsToggleController>(trade.detailPanel, "currency");
+					currency.toggles = new[] { trade.currencyGold, trade.currencyGems };
+					currency.selected = trade.currencyGold;
+					break;
+				case TradingSlotControl tradeSlot: // its panels: active (the item or the call to action), proceeds to collect (an offer's coins, a request's items), cooldown
+					foreach (var part in new Component[] { tradeSlot.itemContent, tradeSlot.idleText }) part.transform.SetParent(tradeSlot.activePanel, false);
+					tradeSlot.quantityText.transform.SetParent(tradeSlot.quantityPanel.transform, false);
+					foreach (var part in new Component[] { tradeSlot.offerCurrency, tradeSlot.offerQuantity }) part.transform.SetParent(tradeSlot.offerGatherPanel, false);
+					foreach (var part in new Component[] { tradeSlot.requestItemContent, tradeSlot.requestQuantity }) part.transform.SetParent(tradeSlot.requestGatherPanel, false);
+					foreach (var part in new Component[] { tradeSlot.offerGatherPanel, tradeSlot.requestGatherPanel }) part.transform.SetParent(tradeSlot.gatherPanel, false);
+					foreach (var part in new Component[] { tradeSlot.cooldownTitle, tradeSlot.cooldownText }) part.transform.SetParent(tradeSlot.cooldownPanel, false);
+					break;
+				case TradeItemControl tradeItem: // the count held, shown for requests
+					tradeItem.inventoryQuantity.transform.SetParent(tradeItem.inventoryPanel, false);
+					break;
+				case TradeConfirmation tradeConfirmation: // the level gems need, shown when it's lacking; the gems confirmation in place
+					tradeConfirmation.gemsMinLevel.transform.SetParent(tradeConfirmation.gemsMinLevelContent, false);
+					tradeConfirmation.gemsMinLevelContent.gameObject.SetActive(false);
+					InlineConfirm(tradeConfirmation.confirmControl);
+					break;
 				case PlayerLevelUpPopupControl levelUp: // its animation plays the level-up in, then rests in AnimFinished, where the popup may close
 					levelUp.animator.runtimeAnimatorController = new RuntimeAnimatorController { name = "PlayerLevelUp", defaultState = "LevelUp", exitTransitions = { { "LevelUp", "AnimFinished" } } };
 					break;
@@ -258,6 +356,11 @@ namespace Player
 				case RouletteObjControl wheel: // the wheel's twelve slots
 					wheel.itemContent = Enumerable.Range(1, 12).Select(i => (RectTransform)new GameObject("slot" + i).transform).ToArray();
 					foreach (var slot in wheel.itemContent) slot.SetParent(wheel.transform, false);
+					break;
+				case RectTransform presets when presets.parent == null && ShopkeeperColors.ContainsKey(presets.name):
+					// a shopkeeper colour table: a preset (a renderer and its material) named after each colour of its family, and the rig's default
+					foreach (var uid in Game.instance.data.ShopkeeperCustomizationsByFamily[ShopkeeperColors[presets.name][0]].Select(x => x.uid).Append(ShopkeeperColors[presets.name][1]).Distinct())
+						Child<Renderer>(presets, uid).sharedMaterial = new Material { name = uid };
 					break;
 				case RectTransform layout when layout.parent == null && (layout.name == "Tavern1" || layout.name == "Tavern2" || layout.name == "Tavern3"):
 					// a tavern's room (heroes and patrons) with the bar along its far side (the barman), in its NavMesh (editor markers, hidden)
@@ -275,8 +378,31 @@ namespace Player
 							info.id = y == 35 ? eFloorId.eBarMan : eFloorId.eTavern;
 						}
 					break;
+				case InventoryItemCardControl card: // the break chance's colours: adequate, a little, far below, below the adequacy threshold
+					card.breakChanceMaterials = new[] { "breakGood", "breakFair", "breakBad", "breakPoor" }.Select(m => new Material { name = m }).ToArray();
+					break;
+				case QuestResultControl questResult: // the heal-all and loot-all gem confirmations, in place
+					InlineConfirm(questResult.healConfirm);
+					InlineConfirm(questResult.lootAllConfirm);
+					break;
 				case TavernHudControl tavernHud: // the city button in a panel of its own (hidden while the city is closed)
 					Row(tavernHud, tavernHud.city);
+					break;
+				case NeighbourCardControl neighbourCard: // the member's head goes in a plain holder (it holds no head of its own while hidden)
+					var headRoot = new GameObject(neighbourCard.headRoot.name);
+					headRoot.transform.SetParent(neighbourCard.headRoot.parent, false);
+					UnityEngine.Object.DestroyImmediate(neighbourCard.headRoot.gameObject);
+					neighbourCard.headRoot = (RectTransform)headRoot.transform;
+					break;
+				case ViewCityMap cityMap: // a street across the city's map (the buildings' paths), which heroes walk
+					var cityStreet = new GameObject("path");
+					cityStreet.transform.SetParent(cityMap.pathsRoot.transform, false);
+					foreach (float x in new[] { -450f, 450f })
+					{
+						var node = new GameObject("node");
+						node.transform.SetParent(cityStreet.transform, false);
+						node.transform.localPosition = new Vector3(x, -100f, 0f);
+					}
 					break;
 				case ViewTavern tavern: // the street into the tavern's door
 					var street = new GameObject("path");
@@ -336,6 +462,21 @@ namespace Player
 					foreach (var part in new Component[] { d.actionText, d.energyText, d.buyerButtons, d.sellerButton }) part.transform.SetParent(d.actionPanel, false);
 					foreach (var part in new Component[] { d.itemName, d.goldText, d.buyerItemContent, d.sellerItemContent, d.infoButton }) part.transform.SetParent(d.itemPanel, false);
 					break;
+			}
+		}
+
+		// A panel's slots for boosts: each a row with its picture and its text.
+		static void BoostSlots(Component panel, string name, out RectTransform[] slots, out ImageLoader[] images, out TMPro.TextMeshProUGUI[] texts)
+		{
+			slots = new RectTransform[3];
+			images = new ImageLoader[3];
+			texts = new TMPro.TextMeshProUGUI[3];
+			for (int i = 0; i < 3; i++)
+			{
+				slots[i] = (RectTransform)new GameObject(name + i).transform;
+				slots[i].SetParent(panel.transform, false);
+				images[i] = BlankChild<ImageLoader>(slots[i], "image");
+				texts[i] = Child<TMPro.TextMeshProUGUI>(slots[i], "text");
 			}
 		}
 

@@ -7,9 +7,11 @@ namespace Bellanor
     /// <summary>
     /// World and city chat, plus the feed of city notifications. Messages go through the game's
     /// own chat server (address in the cookie Cookie.chatServer) over a SocketManager; without an
-    /// address Connect does nothing and the chat stays offline. Received broadcasts are kept per
-    /// target and announced through onBroadcast. Player counts per channel come from the game
-    /// server's ChatChannelEvent (answer to the "ChatUpdate" command).
+    /// address Connect does nothing and the chat stays offline. Wire: the client sends
+    /// {targetType, text}; the server sends each line of a channel it listens to, its own
+    /// included. Received broadcasts are kept per target and announced through onBroadcast.
+    /// Player counts per channel come from the game server's ChatChannelEvent (answer to the
+    /// "ChatUpdate" command).
     /// </summary>
     public class Chat : Disposable
     {
@@ -33,7 +35,7 @@ namespace Bellanor
             public long targetType;
             public string text;
             /// <summary>
-            /// Unix time in seconds.
+            /// Unix time in milliseconds (Utils.FromUnixTime).
             /// </summary>
             public long time;
             /// <summary>
@@ -76,6 +78,10 @@ namespace Bellanor
             get { return _socket != null && _socket.socketState == SocketManager.SocketState.Connected; }
         }
 
+        /// <summary>
+        /// Opens the chat socket once per chat (a new Chat comes with every sign-in); the player shows who
+        /// it is with its id and the secret key of its game session, in the address.
+        /// </summary>
         public void Connect()
         {
             string address = Game.instance.gameCookie.GetString(Cookie.chatServer, string.Empty);
@@ -85,14 +91,10 @@ namespace Bellanor
                 return;
             }
 
-            if (_socket != null && _socket.socketAddress != address)
-            {
-                _socket.Dispose();
-                _socket = null;
-            }
             if (_socket == null)
             {
-                _socket = new SocketManager("Chat", address);
+                User user = Game.instance.user;
+                _socket = new SocketManager("Chat", string.Format("{0}?id={1}&key={2}", address, Uri.EscapeDataString(user.Id), Uri.EscapeDataString(user.SecretKey)));
                 _socket.OnMessage += OnSocketMessage;
             }
             _socket.Connect();

@@ -674,7 +674,6 @@ public class LoadingManager : MonoBehaviour
 		}
 		LoadingHandle handle = null;
 		nameHandleMapping.TryGetValue(name, out handle);
-		if (handle == null) UnityEngine.Debug.LogWarning("TEMPDEBUG missing asset " + name + " " + type.Name);
 		return handle;
 	}
 

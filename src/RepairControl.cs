@@ -37,6 +37,8 @@ namespace Bellanor
                     else
                     {
                         Game.instance.ServerSend("command", "UnequipHero", "hero", hero.Uid, "equip", slot);
+                        // Emptied whole, so that nothing reads a broken piece without an item (the repair cost) until the answer.
+                        equipment.broken.Set(false);
                         equipment.uid.Set(string.Empty);
                     }
                 }

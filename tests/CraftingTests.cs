@@ -272,15 +272,19 @@ namespace Tests
 			using var client = new Client(_server, "crafting-blueprints");
 			client.SignIn();
 			client.WaitFor("TavernButton [button]");
-			client.Do("click TavernButton");
-			client.WaitFor("barman");
+			// The button takes the player along once the workshop's views are idle.
+			for (var deadline = DateTime.UtcNow.AddSeconds(30); !client.Screen().Contains("barman"); client.Do("wait 1"))
+			{
+				if (DateTime.UtcNow > deadline) throw new Xunit.Sdk.XunitException("never in the tavern");
+				if (client.Screen().Contains("TavernButton [button]")) client.Do("click TavernButton");
+			}
 			client.Do("click barman");
 			var offer = Block(client.WaitFor("blueprintsPrefab(Clone)"), "blueprintsPrefab(Clone)");
 			Assert.Contains("itemName \"Iron Mace\"", offer);
 			Assert.Contains("blueprintText \"31\"", offer);   // (level 1 × 10) ^ 1.5 fragments
 			Assert.Contains("text \"0\"", Block(offer, "blueprintsBannerPrefab(Clone)"));   // held
 			Assert.Contains("selectionButton [button, disabled]", offer);
-			client.Do("click blueprintsPrefab(Clone)/exitButton");
+			client.Do("click cardsListPrefab(Clone)/exitButton");
 			Gone(client, "blueprintsPrefab(Clone)");
 			Assert.DoesNotContain("PurchaseBlueprint", client.Log);
 			Assert.True(client.Quit());

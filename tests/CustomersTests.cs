@@ -39,7 +39,6 @@ namespace Tests
 		/// <summary>Cheats typed one at a time in the dev console, each once the one before is answered.</summary>
 		static void Cheat(Client client, params string[] cheats)
 		{
-			Console.Error.WriteLine("TEMPT cheat " + DateTime.Now.ToString("HH:mm:ss"));
 			if (cheats.Length == 0) return;
 			client.Do("click buttonCheat");
 			client.WaitFor("cheatLine");
@@ -58,7 +57,6 @@ namespace Tests
 		/// <summary>Clicks the customers of the shop until one that has come to the counter opens its dialog: the screen then.</summary>
 		static string NextCustomer(Client client, double seconds = 90)
 		{
-			Console.Error.WriteLine("TEMPT next customer " + DateTime.Now.ToString("HH:mm:ss"));
 			for (var deadline = DateTime.UtcNow.AddSeconds(seconds); DateTime.UtcNow < deadline; client.Do("wait 1"))
 			{
 				foreach (var name in Customers)
@@ -156,6 +154,95 @@ namespace Tests
 				}
 				else client.Do("click buyerRefuseButton");   // came before the player held what it asks for
 			}
+			Assert.True(client.Quit());
+		}
+
+		/// <summary>Refuses the customers that come until a buyer of something the player holds: its dialog.</summary>
+		static string NextBuyerOfWares(Client client)
+		{
+			for (var dialog = NextCustomer(client); ; dialog = NextCustomer(client))
+			{
+				if (dialog.Contains("sellButton [button]")) return dialog;
+				client.Do(dialog.Contains("buyerButtons") ? "click buyerRefuseButton" : "click sellerRefuseButton");
+			}
+		}
+
+		[Fact]
+		public void EnergySpentOnASurchargeIsRefilledWithTenGemsButNotWithNine()
+		{
+			using var client = new Client(_server, "customers-refill");
+			NewPlayerAtLevel3(client, Wares.Select(uid => "give(" + uid + ",1)").Append("give(gems,-31)").ToArray());
+			var dialog = NextBuyerOfWares(client);
+			Assert.Contains("textGems \"9\"", dialog);
+			long energy = Number(dialog, "energyText"), surcharge = Number(dialog, "surchargeEnergy");
+			client.Do("click surchargeButton");
+			client.WaitFor(Energy(energy + surcharge));
+
+			// Nine gems: the refill (ten) sends the player to the gems instead.
+			client.Do("click buttonEnergy");
+			client.WaitFor("title \"Refill energy\"");
+			client.Do("click gemsButton");
+			client.WaitFor("title \"Not enough gems\"");
+			client.Do("click AlertPopupPrefab(Clone)/exitButton 2");
+			client.Do("click AlertPopupPrefab(Clone)/exitButton");
+			Assert.DoesNotContain("\"command\":\"RefillEnergy\"", client.Log);
+
+			// Ten: the surcharge waiting in the dialog goes first, then the refill fills the energy up.
+			Cheat(client, "give(gems,1)");
+			client.WaitFor("textGems \"10\"");
+			client.Do("click buttonEnergy");
+			client.WaitFor("title \"Refill energy\"");
+			client.Do("click gemsButton");
+			client.Do("click confirmButton");
+			var refilled = client.WaitFor("textGems \"0\"");
+			Assert.Contains(Energy(40), refilled);
+			var log = client.Log;
+			Assert.True(log.IndexOf("{\"d\":\"surcharge\",\"o\":20}") < log.IndexOf("\"command\":\"RefillEnergy\",\"gemsPrediction\":10"), "the surcharge goes before the refill");
+			long price = Number(client.Screen(), "goldText");
+			client.Do("click sellButton");
+			client.WaitFor(Gold(1000 + price));
+			client.Do("wait 1");
+			Assert.EndsWith("energy 40, gold " + (1000 + price) + ", the customer leaves", ServerSays());
+			Assert.True(client.Quit());
+		}
+
+		[Fact]
+		public void ASuggestionAComplimentAndADiscountMoveTheEnergyAsTheDialogShowsAndARefusalTakesTheDiscountBack()
+		{
+			using var client = new Client(_server, "customers-dialog");
+			NewPlayerAtLevel3(client, Wares.Select(uid => "give(" + uid + ",1)").ToArray());
+			var dialog = NextBuyerOfWares(client);
+			long energy = Number(dialog, "energyText");
+			string item = Regex.Match(dialog, "itemName \"([^\"]*)\"").Groups[1].Value;
+
+			long cost = Number(dialog, "suggestEnergy");
+			client.Do("click suggestButton");
+			client.Do("wait 0.3");
+			dialog = client.Screen();
+			Assert.Contains(Energy(energy += cost), dialog);
+			Assert.DoesNotContain("itemName \"" + item + "\"", dialog);
+
+			long gain = Number(dialog, "buyerComplimentEnergyGain");
+			client.Do("click buyerComplimentButton");
+			client.Do("wait 0.3");
+			dialog = client.Screen();
+			energy = dialog.Contains("Why, thank you!") ? Math.Min(40, energy + gain) : energy - 1;
+			Assert.Contains(Energy(energy), dialog);
+			Assert.Contains("buyerComplimentButton [button, disabled]", dialog);
+
+			long price = Number(dialog, "goldText"), discount = Number(dialog, "discountEnergy");
+			client.Do("click discountButton");
+			client.Do("wait 0.3");
+			dialog = client.Screen();
+			Assert.Equal((long)Math.Round(price * 0.8, MidpointRounding.AwayFromZero), Number(dialog, "goldText"));
+			Assert.Contains(Energy(energy = Math.Min(40, energy + discount)), dialog);
+			Assert.Equal(-discount, Number(dialog, "buyerRefuseHeartEnergy"));
+
+			client.Do("click buyerRefuseButton");
+			client.WaitFor(Energy(energy - discount));
+			client.Do("wait 1");
+			Assert.EndsWith("energy " + (energy - discount) + ", gold 1000, the customer leaves", ServerSays());
+			Assert.Contains(Energy(energy - discount), client.Screen());
 			Assert.True(client.Quit());
 		}
 	}

@@ -131,9 +131,9 @@ namespace Tests
 		readonly Program _program;
 		public readonly string Folder = Directory.CreateTempSubdirectory("player").FullName;
 
-		public Client(Server server, string deviceId = null, int build = 0)
+		public Client(Server server, string deviceId = null, int build = 0, string data = null)
 		{
-			var args = new List<string> { "--server", server.Address, "--data", Repo.Data, "--build", build.ToString() };
+			var args = new List<string> { "--server", server.Address, "--chat", server.Address + "/chat", "--data", data ?? Repo.Data, "--build", build.ToString() };
 			if (deviceId != null) { args.Add("--device-id"); args.Add(deviceId); }
 			_program = new Program("Player.dll", Folder, args.ToArray());
 		}

@@ -17,6 +17,7 @@ namespace Tests
 			using var client = new Client(_server, "new-player");
 			client.SignIn();
 			client.WaitFor("textGold \"" + gold + "\"");
+			Assert.Contains("StaticData.Init()", client.Log);
 			Assert.DoesNotContain("[Exception]", client.Log);
 			Assert.True(client.Quit());
 		}

@@ -45,5 +45,11 @@ namespace GameServer
 			if (atMs == 0) return 0;
 			return (long)Math.Ceiling((atMs - now) / 1000.0);
 		}
+
+		/// <summary>A stored time as a date the client's Convert.ToDateTime reads (ISO 8601, UTC); null for "never" (0).</summary>
+		public static string Text(long atMs)
+		{
+			return atMs == 0 ? null : DateTimeOffset.FromUnixTimeMilliseconds(atMs).UtcDateTime.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", System.Globalization.CultureInfo.InvariantCulture);
+		}
 	}
 }

@@ -18,6 +18,7 @@ namespace GameServer
 			StaticData d = Server.Data;
 			long max = d.ConstLong("maximumFameLevel");
 			long levelDelta = 0;
+			xp = (long)System.Math.Round(xp * (1 + Modifier.XpBoost(p)));   // the city's boosted buildings
 			p.Xp += xp;
 			while (p.Level < max)
 			{

@@ -24,7 +24,10 @@ namespace GameServer
 	///                      by neither whose recruit level the player has; &lt;hero&gt;_max_level likewise
 	///                      (maximumHeroLevel when no improvement names it)
 	///   adventures       = those named by built improvements or reached achievements
-	///   boost.upgrade, boost.&lt;hero&gt; = 0.0 (no city boost runs yet)
+	///   boost.upgrade, boost.&lt;hero&gt; = 0.0
+	/// then the collective boosts of the city's buildings boosted now (CityState.ActiveBoosts) change the
+	/// keys they name: op "+" adds val, "*" multiplies by 1 + val (whole values stay whole); "xp" is no
+	/// key: XpBoost gives it to Fame.GainXp.
 	/// </summary>
 	public static class Modifier
 	{
@@ -95,9 +98,27 @@ namespace GameServer
 			m["boost.upgrade"] = 0.0;
 			foreach (var c in d.Records("customers")) m["boost." + c.S("uid")] = 0.0;
 
+			CityState city = CityState.Of(p);
+			foreach (var imp in city?.ActiveBoosts(Clock.Now) ?? new List<Dictionary<string, object>>())
+				foreach (Dictionary<string, object> boost in (imp.GetValueOrDefault("collectives") as List<object> ?? new List<object>()).Cast<Dictionary<string, object>>())
+				{
+					string key = boost.S("modifies");
+					if (key == null || !m.TryGetValue(key, out object value)) continue;
+					double x = boost.S("op") == "*" ? Json.Double(value) * (1 + boost.D("val")) : Json.Double(value) + boost.D("val");
+					m[key] = value is long ? (object)(long)Math.Round(x, MidpointRounding.AwayFromZero) : x;
+				}
+
 			m["investments"] = investments.ToDictionary(kv => kv.Key, kv => (object)new Dictionary<string, object> { { "amount", kv.Value } });
 			m["improvements"] = built.Select(x => (object)x.S("uid")).ToList();
 			return m;
+		}
+
+		/// <summary>The share of xp the city's boosted buildings add (their collectives "xp" "*"), for Fame.GainXp.</summary>
+		public static double XpBoost(Player p)
+		{
+			return (CityState.Of(p)?.ActiveBoosts(Clock.Now) ?? new List<Dictionary<string, object>>())
+				.SelectMany(x => (x.GetValueOrDefault("collectives") as List<object> ?? new List<object>()).Cast<Dictionary<string, object>>())
+				.Where(b => b.S("modifies") == "xp" && b.S("op") == "*").Sum(b => b.D("val"));
 		}
 
 		/// <summary>The improvement records built with these investments (family -> amount).</summary>

@@ -3,9 +3,12 @@
 //
 //   GameServer [--port N] [--data DIR] [--state FILE]
 //     --port N      websocket port on 127.0.0.1 (default 8080); the client's address is ws://127.0.0.1:N
+//                   and the chat server stand-in (ChatServer.cs) is ws://127.0.0.1:N/chat
 //     --data DIR    the data folder (default "data" in the working folder); static data is read from
 //                   DIR/src/staticdata/*.json
-//     --state FILE  keeps the players in FILE between runs (JSON); without it they live in memory only
+//     --state FILE  keeps the players in FILE between runs (JSON); without it they live in memory only.
+//                   seed.json (next to this file) is such a state to start from: other shopkeepers (some with
+//                   offers and requests on the market) and their cities (Rivermoor, Greenhollow, Stonegate) to find, join and vote in; copy it to FILE
 //
 // Protocol (shared/notes/protocol.md): the client sends one JSON command per text frame,
 // {"command":Name,...}, and waits for exactly one reply frame {"events":[{"event":Name,"data":{...}}]}
@@ -54,6 +57,7 @@ namespace GameServer
 			var ws = new WebSocketServer(IPAddress.Loopback, port);
 			ws.Log.Output = (logData, path) => Server.Log("websocket: {0}", logData.Message);
 			ws.AddWebSocketService<Session>("/");
+			ws.AddWebSocketService<ChatSession>("/chat");
 			ws.Start();
 			Server.StartTick();
 			Server.Log("listening on ws://127.0.0.1:{0}", port);

@@ -153,6 +153,8 @@ namespace GameServer
 					try
 					{
 						handler.Invoke(this, new object[] { c });
+						// Achievement totals follow what the command changed (Handlers/Neighbours.cs); a sign-in's answer carries them already.
+						if (Player != null && Player == before) Emit(AchievementEvents().ToArray());
 					}
 					catch (TargetInvocationException ex)
 					{

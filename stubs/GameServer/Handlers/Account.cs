@@ -76,7 +76,7 @@ namespace GameServer
 				"user", p.ToClient(now),
 				"modifier", Modifier.Compute(p),
 				"city", CityState.ToClient(p, now),
-				"secretKey", NewSecret(),
+				"secretKey", SecretKey = NewSecret(),
 				"serverVersion", c.Str("version") ?? "v0.0.00000"));
 		}
 

@@ -168,7 +168,7 @@ namespace GameServer
 			Emit("SpinRouletteEvent", D("type", prize.Type, "uid", prize.Uid, "qty", prize.Quantity, "qual", prize.Quality));
 			switch (prize.Type)
 			{
-				case "gold": p.Gold += prize.Quantity; Emit(Gold(p)); break;
+				case "gold": p.EarnGold(prize.Quantity); Emit(Gold(p)); break;
 				case "gems": p.Gems += prize.Quantity; Emit(Gems(p)); break;
 				case "spin": r.RewardedSpins += prize.Quantity; break;
 				default:

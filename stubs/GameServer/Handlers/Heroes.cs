@@ -159,8 +159,10 @@ namespace GameServer
 					Equip e = h.Slot(key);
 					var item = Data.Record("items", e.U);
 					double chance = item == null || e.B ? 0 : BreakChance(h, item, e.Q) + powers[i]["break_chance"] + global["break_chance"];
-					bool broke = chance >= Data.ConstDouble("zeroBreakChanceThreshold") && Server.Random.NextDouble() < chance;
-					if (broke) { e.B = true; Server.Log("quest {0}: {1}'s {2} broke ({3:0.###})", q.Uid, h.Uid, e.U, chance); }
+					double draw = Server.Random.NextDouble();
+					bool broke = chance >= Data.ConstDouble("zeroBreakChanceThreshold") && draw < chance;
+					if (item != null) Server.Log("quest {0}: {1}'s {2} breaks with {3:0.###}: {4}", q.Uid, h.Uid, e.U, chance, broke ? "broke" : "held");
+					e.B |= broke;
 					s[key] = broke;
 				}
 				double mult = alive[i] ? powers[i]["xp_mult"] + global["xp_mult"] - 1 : powers[i]["xp_death_mult"] + global["xp_death_mult"];
@@ -173,6 +175,7 @@ namespace GameServer
 					var range = (data.S("q" + Math.Min(5, status?.Boss ?? 0)) ?? "1-1").Split('-');
 					long amount = Server.Random.NextInt64(long.Parse(range[0]), long.Parse(range[1]) + 1) + (long)powers[i]["loot_bonus"];
 					loot.Add(D("t", "item", "u", data.S("reward"), "q", 0L, "a", amount));
+					Server.Log("quest {0}: {1} finds {2} {3}", q.Uid, h.Uid, amount, data.S("reward"));
 				}
 				s["l"] = loot;
 				q.Status.Add(s);

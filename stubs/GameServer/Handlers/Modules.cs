@@ -131,8 +131,8 @@ namespace GameServer
 			slot.Type = "module";
 			slot.Uid = m.Id;
 			slot.Begin = now;
-			slot.End = next.L("time") * 1000;
-			slot.CompleteAt = now + slot.End;
+			slot.CompleteAt = now + next.L("time") * 1000;
+			slot.End = slot.CompleteAt;
 			Emit("SlotCraftEvent", D("index", slot.Index, "type", slot.Type, "uid", slot.Uid, "begin", slot.Begin, "end", slot.End,
 				"secondsCompletedIn", Clock.SecondsIn(slot.CompleteAt, now)));
 			Emit(Gold(p));

@@ -12,8 +12,9 @@ namespace GameServer
 	{
 		/// <summary>
 		/// RenamePlayer {name}: the shopkeeper's name (name_player tutorial), 3 to 20 characters once trimmed and
-		/// not another player's (names are compared ignoring case, as invitations send them lower case).
-		/// Answer: UpdateUserEvent{playername}; a refused name gets an empty answer (the client doesn't wait).
+		/// not another player's (names are compared ignoring case, as invitations send them lower case). It is kept
+		/// as the client reads player names, lower case with a tag after '#' (chat and rankings show the part before
+		/// it, invitations send it whole), e.g. "alice#4821". Answer: UpdateUserEvent{playername}; a refused name gets an empty answer (the client doesn't wait).
 		/// </summary>
 		[Command]
 		void RenamePlayer(Command c)
@@ -24,13 +25,13 @@ namespace GameServer
 				Server.Log("RenamePlayer {0} refused: 3 to 20 characters", name);
 				return;
 			}
-			if (Server.Store.Players.Any(x => x != Player && string.Equals(x.PlayerName, name, StringComparison.OrdinalIgnoreCase)))
+			if (Server.Store.Players.Any(x => x != Player && string.Equals(x.PlayerName?.Split('#')[0], name, StringComparison.OrdinalIgnoreCase)))
 			{
 				Server.Log("RenamePlayer {0} refused: taken", name);
 				return;
 			}
-			Player.PlayerName = name;
-			Emit("UpdateUserEvent", D("playername", name));
+			Player.PlayerName = (name + "#" + Server.Random.Next(1000, 10000)).ToLowerInvariant();
+			Emit("UpdateUserEvent", D("playername", Player.PlayerName));
 		}
 
 		/// <summary>
@@ -87,18 +88,23 @@ namespace GameServer
 		}
 
 		static readonly Regex Give = new Regex(@"^\s*give\s*\(\s*(\w+)\s*,\s*(-?\d+)\s*\)\s*$");
+		static readonly Regex Naming = new Regex(@"^\s*(name|city)\s*\((.*)\)\s*$");
 
 		/// <summary>
 		/// CheatCommand {cheatCommand} (dev builds): give(gold,N) and give(gems,N) add N (not below 0); give(xp,N) N xp (Fame.GainXp);
 		/// give(uid,N) gives N of an item (common quality), of a gem package, or of a starter package's gold,
 		/// gems, items and blueprints. Answer: the matching change events. Any other text is a command this
-		/// server doesn't know: an empty answer.
+		/// server doesn't know: an empty answer. name(TEXT) and city(TEXT) do what the name_player and name_city tutorials
+		/// do, which skipping all tutorials passes over: RenamePlayer and RenameCity with that name, and their answers.
 		/// </summary>
 		[Command]
 		void CheatCommand(Command c)
 		{
 			Player p = Player;
 			string text = c.Str("cheatCommand") ?? "";
+			Match named = Naming.Match(text);
+			if (named.Success && named.Groups[1].Value == "name") { RenamePlayer(new Command { Name = "RenamePlayer", Args = D("name", named.Groups[2].Value) }); return; }
+			if (named.Success) { RenameCity(new Command { Name = "RenameCity", Args = D("cityName", named.Groups[2].Value) }); return; }
 			Match m = Give.Match(text);
 			if (!m.Success || !long.TryParse(m.Groups[2].Value, out long n))
 			{

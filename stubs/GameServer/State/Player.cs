@@ -48,14 +48,24 @@ namespace GameServer
 		public Roulette Roulette = new Roulette();
 		public Shopkeeper Shopkeeper = new Shopkeeper();
 		public Dictionary<string, long> AchStats = new Dictionary<string, long>();
+		public Dictionary<string, long> AchStatsSent = new Dictionary<string, long>();   // the totals last sent (Handlers/Neighbours.cs)
+		public long PlayedAt;   // the last play time tick, ms (Handlers/Neighbours.cs)
 		public TempPower ExpandInventory = new TempPower();
 		public DailyGoal Daily = new DailyGoal();
 		public string CityId;
+		public Dictionary<string, long> CityInvestments = new Dictionary<string, long>();   // gold invested per improvement family, carried from city to city (State/City.cs)
 
 		public long LastId;   // for NewId
 
 		/// <summary>A new id, unique within this player (module ids...).</summary>
 		public string NewId(string prefix) { return prefix + (++LastId).ToString(CultureInfo.InvariantCulture); }
+
+		/// <summary>Gold earned (sales, loot, prizes): it counts toward the "gold" achievements too (Handlers/Neighbours.cs).</summary>
+		public void EarnGold(long amount)
+		{
+			Gold += amount;
+			AchStats["gold"] = AchStats.GetValueOrDefault("gold") + amount;
+		}
 
 		public Item FindItem(string uid) { return Inventory.FirstOrDefault(x => x.Uid == uid); }
 		public Module FindModule(string id) { return Modules.FirstOrDefault(x => x.Id == id); }
@@ -161,8 +171,8 @@ namespace GameServer
 		{
 			return new Dictionary<string, object>
 			{
-				{ "name", Name }, { "playername", PlayerName }, { "id", Id },
-				{ "signin", SignInAt.ToString(CultureInfo.InvariantCulture) }, { "signout", SignOutAt.ToString(CultureInfo.InvariantCulture) },
+				{ "name", Name }, { "playername", string.IsNullOrEmpty(PlayerName) ? Name : PlayerName }, { "id", Id },   // the name it is listed under (Handlers/Neighbours.cs ListedName)
+				{ "signin", Clock.Text(SignInAt) }, { "signout", Clock.Text(SignOutAt) },
 				{ "level", Level }, { "xp", Xp }, { "vote", Vote }, { "shopkeeper", Shopkeeper.ToClient() }, { "achStats", AchStatsToClient() },
 			};
 		}

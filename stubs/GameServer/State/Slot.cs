@@ -11,10 +11,9 @@ namespace GameServer
 	}
 
 	/// <summary>
-	/// Type is null (free), "item", "module", "fusion" or "item_refinement". Begin is a time in ms,
-	/// End the session's length in ms (as the client reads "end"), CompleteAt the ms time it is done
-	/// (sent as secondsCompletedIn). Item and fusion crafts (Handlers/Crafting.cs) send End as the
-	/// ms time it ends, Begin + length: the client's progress bar reads End - Begin (CraftingSlotControl).
+	/// Type is null (free), "item", "module", "fusion" or "item_refinement". Begin and End are the ms
+	/// times the session starts and ends (the client's progress bar reads End - Begin,
+	/// CraftingSlotControl), CompleteAt the ms time it is done (sent as secondsCompletedIn).
 	/// </summary>
 	public class Slot
 	{

@@ -28,6 +28,16 @@ namespace GameServer
 		public bool HasSold;
 		public TradeData Data = new TradeData();
 		public long CooldownAt;
+		public List<long> Received = new List<long>();   // a request's items given so far, by quality, until collected
+
+		/// <summary>Empties the slot (no trade, nothing incoming); its cooldown stays.</summary>
+		public void Clear()
+		{
+			Creation = Incoming = 0;
+			HasSold = false;
+			Data = new TradeData();
+			Received.Clear();
+		}
 
 		public Dictionary<string, object> ToClient(long now)
 		{

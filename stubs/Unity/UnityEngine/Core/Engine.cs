@@ -296,6 +296,7 @@ namespace UnityEngine.Headless
 		// A component's part of the screen: its text, or what it does when clicked.
 		static string Label(Component c)
 		{
+			if (c is SpriteRenderer sr) return sr.enabled && sr.sprite != null ? "[sprite " + sr.sprite.name + "]" : null;
 			if (c is Transform || !(c is Behaviour b) || !b.enabled) return null;
 			var type = c.GetType();
 			for (var t = type; t != null; t = t.BaseType)
@@ -312,8 +313,12 @@ namespace UnityEngine.Headless
 			}
 			if (type.GetInterfaces().Any(i => i.Name == "IPointerClickHandler" || i.Name == "IPointerUpHandler")) return "[clickable]";
 			if (!Placeholders.IsEngineType(type) && MouseMessages.Any(m => HasMouseHandler(c, m))) return "[clickable]";
+			if (IsClickable != null && IsClickable(c)) return "[clickable]";
 			return null;
 		}
+
+		/// <summary>Components that take a click in a way of their own (the program that runs the engine says which).</summary>
+		public static Func<Component, bool> IsClickable;
 
 		static readonly string[] MouseMessages = { "OnMouseDown", "OnMouseUp", "OnMouseUpAsButton" };
 

@@ -1,0 +1,190 @@
+using System;
+using System.Collections.Generic;
+using System.Net.WebSockets;
+using System.Text;
+using System.Text.Json;
+using System.Text.RegularExpressions;
+using System.Threading;
+using Xunit;
+
+namespace Tests
+{
+	/// <summary>Chat jobs: world and city chat, the channels' populations, reporting and inviting a player from a chat line.</summary>
+	public class ChatTests
+	{
+		const long World = 0, City = 1;
+
+		// A new player gets the chat once it has a name and its city one: after skipping the tutorials that name them,
+		// the dev console's name(...) and city(...) do it. The chat button follows at the next sign-in.
+		static Client Alice(Server server, string device)
+		{
+			using (var first = new Client(server, device))
+			{
+				first.SignIn();
+				first.SkipTutorials();
+				first.Do("click buttonCheat");
+				first.WaitFor("ViewCheats(Clone)");
+				first.Do("type cheatLine name(Alice)");
+				first.Do("wait 1");
+				Assert.DoesNotMatch("chat .*connected", server.Log);   // a name, no city yet: no chat
+				first.Do("type cheatLine city(Dragonford)");
+				for (var deadline = DateTime.UtcNow.AddSeconds(10); !Regex.IsMatch(server.Log, "chat .*connected"); first.Do("wait 0.3"))
+					Assert.True(DateTime.UtcNow < deadline, "the chat never connected:\n" + server.Log);
+				Assert.True(first.Quit());
+			}
+			var alice = new Client(server, device);
+			alice.SignIn();
+			alice.WaitFor("chat [button]");
+			return alice;
+		}
+
+		[Fact]
+		public void TwoPlayersChatInTheWorldAndEachInTheirCityAndSeeTheChannelsPopulations()
+		{
+			using var server = new Server();
+			using var alice = Alice(server, "chat-world-alice");
+			using var bob = new Speaker(server, "chat-world-bob", "Bob", "Stonebrook");
+			alice.Do("click chat");
+			var screen = alice.WaitFor("World (2)", 15);   // populations come with the next ChatUpdate
+			Assert.Contains("City (1)", screen);
+
+			alice.Do("click chatSendButton");   // the field is empty: nothing goes
+			alice.Do("type chatInput Hello from Alice");
+			alice.Do("click chatSendButton");
+			alice.WaitFor("text \"Hello from Alice\"");
+			var heard = bob.Hear();
+			Assert.Equal("Hello from Alice", heard.GetProperty("text").GetString());
+			Assert.StartsWith("alice#", heard.GetProperty("senderName").GetString());
+
+			bob.Say(World, "Hi Alice");
+			Assert.Equal("Hi Alice", bob.Hear().GetProperty("text").GetString());   // the speaker hears their own line too
+			screen = alice.WaitFor("text \"Hi Alice\"");
+			Assert.Contains("playerName \"bob\"", screen);
+			alice.Do("click chatPlayerPrefab(Clone)/selectionButton 1");   // one's own line offers nothing
+			Assert.DoesNotContain("optionsPanel", alice.Screen());
+
+			// City lines stay in their city: Bob doesn't hear Alice's, she sees hers, as a pop-up too, and not his.
+			alice.Do("click cityButton");
+			alice.Do("type chatInput Dragonford only");
+			alice.Do("click chatSendButton");
+			screen = alice.WaitFor("text \"Dragonford only\"");
+			Assert.Contains("You alice : <color=white>Dragonford only", screen);
+			bob.Say(City, "Stonebrook only");
+			Assert.Equal("Stonebrook only", bob.Hear().GetProperty("text").GetString());
+			bob.Say(World, "Bye");
+			alice.Do("click worldButton");
+			screen = alice.WaitFor("text \"Bye\"");
+			Assert.DoesNotContain("Stonebrook only", screen);
+			Assert.True(alice.Quit());
+		}
+
+		[Fact]
+		public void APlayerReportsAndInvitesAnotherFromTheirChatLineOnceAndTheInvitedOneJoinsTheCityChat()
+		{
+			using var server = new Server();
+			using var alice = Alice(server, "chat-invite-alice");
+			using var bob = new Speaker(server, "chat-invite-bob", "Bob", "Stonebrook");
+			alice.Do("click chat");
+			alice.WaitFor("chatPrefab(Clone)");
+			bob.Say(World, "Anyone here?");
+			alice.WaitFor("text \"Anyone here?\"");
+			alice.Do("click chatPlayerPrefab(Clone)/selectionButton");
+			alice.Do("click reportButton");
+			alice.Do("click confirmButton");
+			var screen = alice.WaitFor("Player reported");
+			Assert.Contains("reportButton [button, disabled]", screen);
+
+			alice.Do("click inviteButton");
+			alice.Do("click confirmButton");
+			screen = alice.WaitFor("Invitation sent");
+			Assert.Contains("inviteButton [button, disabled]", screen);
+			var invitation = bob.Push("UpdateCityInvitationsEvent").GetProperty("invitations")[0].GetString().Split(':');
+			Assert.Equal("Dragonford", invitation[1]);
+			bob.Send("command", "AcceptCityInvite", "cityId", invitation[0], "score", invitation[2]);
+
+			bob.Say(City, "Thanks, neighbour");
+			screen = alice.WaitFor("bob : <color=white>Thanks, neighbour");   // the city line's pop-up
+			alice.Do("click cityButton");
+			alice.WaitFor("text \"Thanks, neighbour\"");
+			alice.Do("click chatPlayerPrefab(Clone)/selectionButton");   // a city member is not offered an invitation
+			screen = alice.Screen();
+			Assert.Contains("reportButton [button, disabled]", screen);
+			Assert.DoesNotContain("inviteButton", screen);
+			alice.WaitFor("City (2)", 15);
+			Assert.True(alice.Quit());
+		}
+
+		/// <summary>A second player outside player/: a dev login on the game socket, named and in a city of its own by the dev console's cheats, and on the chat.</summary>
+		sealed class Speaker : IDisposable
+		{
+			readonly ClientWebSocket _game = new ClientWebSocket(), _chat = new ClientWebSocket();
+
+			public Speaker(Server server, string user, string name, string city)
+			{
+				Connect(_game, server.Address);
+				var events = Send("command", "Authorize", "authType", "dev", "username", user, "password", "secret", "version", "v0.0.00000");
+				var signIn = events[0].GetProperty("data");
+				Send("command", "CheatCommand", "cheatCommand", "name(" + name + ")");
+				Send("command", "CheatCommand", "cheatCommand", "city(" + city + ")");
+				Connect(_chat, server.Address + "/chat?id=" + signIn.GetProperty("user").GetProperty("id").GetString() + "&key=" + signIn.GetProperty("secretKey").GetString());
+			}
+
+			static void Connect(ClientWebSocket socket, string address)
+			{
+				socket.ConnectAsync(new Uri(address), CancellationToken.None).Wait();
+				Thread.Sleep(300);   // websocket-sharp drops a frame that comes before its OnOpen is done
+			}
+
+			/// <summary>A game command; the events of its reply.</summary>
+			public JsonElement Send(params object[] keyValues)
+			{
+				Write(_game, keyValues);
+				while (true)
+				{
+					var frame = Read(_game, 10);
+					if (!frame.TryGetProperty("isLoop", out _)) return frame.GetProperty("events");
+				}
+			}
+
+			/// <summary>The data of the first unasked event of that name.</summary>
+			public JsonElement Push(string eventName)
+			{
+				while (true)
+					foreach (var e in Read(_game, 10).GetProperty("events").EnumerateArray())
+						if (e.GetProperty("event").GetString() == eventName) return e.GetProperty("data");
+			}
+
+			public void Say(long target, string text) { Write(_chat, "targetType", target, "text", text); }
+
+			/// <summary>The next chat line heard.</summary>
+			public JsonElement Hear() { return Read(_chat, 10); }
+
+			static void Write(ClientWebSocket socket, params object[] keyValues)
+			{
+				var message = new Dictionary<string, object>();
+				for (int i = 0; i < keyValues.Length; i += 2) message[(string)keyValues[i]] = keyValues[i + 1];
+				socket.SendAsync(JsonSerializer.SerializeToUtf8Bytes(message), WebSocketMessageType.Text, true, CancellationToken.None).Wait();
+			}
+
+			static JsonElement Read(ClientWebSocket socket, double seconds)
+			{
+				var text = new StringBuilder();
+				var buffer = new byte[65536];
+				WebSocketReceiveResult result;
+				do
+				{
+					result = socket.ReceiveAsync(buffer, new CancellationTokenSource(TimeSpan.FromSeconds(seconds)).Token).Result;
+					text.Append(Encoding.UTF8.GetString(buffer, 0, result.Count));
+				}
+				while (!result.EndOfMessage);
+				return JsonDocument.Parse(text.ToString()).RootElement;
+			}
+
+			public void Dispose()
+			{
+				_game.Dispose();
+				_chat.Dispose();
+			}
+		}
+	}
+}

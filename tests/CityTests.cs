@@ -1,0 +1,400 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net.WebSockets;
+using System.Text;
+using System.Text.Json;
+using System.Threading;
+using Xunit;
+
+namespace Tests
+{
+	/// <summary>
+	/// City jobs: find, create and join a city, invitations, investments and top investors, the mayor's
+	/// election, kicks and settings. Each test starts a server from the stand-in's seed (stubs/GameServer/seed.json):
+	/// Rivermoor (Aldric, level 7, its mayor, and Brenna, level 4; 1,800 gold in its town hall, 750 in its iron
+	/// mine), Greenhollow (Dara, level 3, no vote; 400 in its iron mine), Stonegate (from level 10).
+	/// </summary>
+	public class CityTests
+	{
+		[Fact]
+		public void ANewPlayerFindsAndJoinsACityThenFoundsOneOfItsOwn()
+		{
+			using var server = Seeded();
+			using (var client = new Client(server, "city-find"))
+			{
+				client.SignIn();
+				ToTheCity(client);
+				client.Do("click cityFinder");
+				var finder = client.WaitFor("cityName \"Rivermoor\"");
+				Assert.Contains("cityName \"Greenhollow\"", finder);
+				Assert.DoesNotContain("Stonegate", finder);                   // from level 10
+				Assert.Contains("cityMembers \"Members: 2/10\"", finder);
+				client.Do("click joinButton 2");                               // the closest to the player's level first: Greenhollow
+				client.Do("click positiveButton");
+				client.WaitFor("improvementName \"Rivermoor\"");
+				client.Do("click cityFinder");
+				client.Do("click createButton");                               // just joined: the cooldown
+				client.WaitFor("Warning join cooldown");
+				Assert.True(client.Quit());
+			}
+			using (var again = new Client(server, "city-find"))
+			{
+				again.SignIn();                                                // the cooldown came from an unnamed city: none
+				again.WaitFor("CityButton");
+				again.Do("click CityButton");
+				again.WaitFor("improvementName \"Rivermoor\"");
+				again.Do("click cityFinder");
+				again.Do("click createButton");
+				again.WaitFor("Create city title");
+				again.Do("type inputField East");
+				Assert.Contains("positiveButton [button, disabled]", again.Screen());   // 6 to 20 characters
+				again.Do("type inputField rivermoor");
+				again.Do("click positiveButton");
+				again.WaitFor("City name already taken");
+				again.Do("click cityFinder");
+				again.Do("click createButton");
+				again.Do("type inputField Eastwatch");
+				again.Do("click positiveButton");
+				again.WaitFor("improvementName \"Eastwatch\"");
+				again.Do("click cityMembers");
+				Assert.Contains("descText2 \"1/10\"", again.WaitFor("topText \"Eastwatch\""));
+				Assert.True(again.Quit());
+			}
+		}
+
+		[Fact]
+		public void AMemberInvitesAPlayerWhoRefusesThenAccepts()
+		{
+			using var server = Seeded();
+			using var gwen = new Client(server, "city-invitee");
+			gwen.WaitFor("textUser");
+			gwen.Do("type textUser Gwen");
+			gwen.Do("type textPassword secret");
+			gwen.Do("click buttonDev");
+			gwen.WaitFor("ViewWorkshop(Clone)");
+			ToTheCity(gwen);
+			using var host = new Client(server, "city-host");
+			host.SignIn();
+			ToTheCity(host);
+			Join(host, 2, "Rivermoor");
+			host.Do("click cityMembers");
+			host.WaitFor("Call to action invite");
+			Invite(host, 4, "Nobody");                                          // Aldric, Brenna, the host, then the free places
+			host.WaitFor("Error city invite invalid");
+			Invite(host, 5, "gwen");
+			gwen.Do("click invites");
+			gwen.WaitFor("cityName \"Rivermoor\"");
+			gwen.Do("click refuseButton");
+			gwen.WaitFor("No invites");
+			Invite(host, 6, "Gwen");
+			gwen.WaitFor("cityName \"Rivermoor\"");
+			gwen.Do("click acceptButton");
+			gwen.Do("click positiveButton");
+			gwen.WaitFor("improvementName \"Rivermoor\"");
+			host.WaitFor("playerName \"Gwen\"");
+			Assert.Contains("descText2 \"4/10\"", host.Screen());
+			Assert.True(gwen.Quit());
+			Assert.True(host.Quit());
+		}
+
+		[Fact]
+		public void APlayerInvestsInTheIronMineWithGoldAndGemsAndSeesItsCitysTopInvestors()
+		{
+			using var server = Seeded();
+			using var client = new Client(server, "city-invest");
+			client.SignIn();
+			ToTheCity(client);                                                 // 500 gold left, 35 gems
+			client.Do("click building_ironmine");
+			client.WaitFor("progressText \"0 <color=#DDDDDD>/ 2,500\"");
+			Assert.Contains("buildingActiveText \"Building inactive\"", client.Screen());
+			client.Do("click investmentGoldButton");                          // the least: a tenth of the level
+			var screen = client.WaitFor("progressText \"250 <color=#DDDDDD>/ 2,500\"");
+			Assert.Contains("textGold \"250\"", screen);
+			Assert.Contains("buildingActiveText \"Building active\"", screen);   // boosted for an hour
+			client.Do("click investGemsButton");
+			client.Do("type investmentSlider 1000");
+			Assert.Matches("investmentGemsButton \\[button\\]\\s+buttonText \"10\"", client.Screen());   // the invest curve's price
+			client.Do("click investmentGemsButton");
+			client.Do("click confirmButton");
+			screen = client.WaitFor("progressText \"1,250 <color=#DDDDDD>/ 2,500\"");
+			Assert.Contains("textGems \"25\"", screen);
+			client.Do("click investGoldButton");
+			client.Do("type investmentSlider 1250");
+			Assert.Contains("investmentGoldButton [button, disabled]", client.Screen());   // 250 gold only
+			client.Do("click exitButton");
+			Join(client, 2, "Rivermoor");                                      // the investments go along
+			client.Do("click building_ironmine");
+			client.WaitFor("progressText \"2,000 <color=#DDDDDD>/ 2,500\"");
+			client.Do("click buildingTopInvestorsButton");
+			var top = client.WaitFor("username \"Brenna\"");
+			Assert.Matches("rank \"1. \"\\s+username \"\"\\s+amount \"1.2K\"\\s+investorPrefab\\(Clone\\)\\s+rank \"2. \"\\s+username \"Aldric\"\\s+amount \"600\"", top);
+			Assert.True(client.Quit());
+		}
+
+		[Fact]
+		public void APlayerVotesForThemselfAndAsMayorPutsAMemberOutAndSetsTheMinimumLevel()
+		{
+			using var server = Seeded();
+			using var client = new Client(server, "city-mayor");
+			client.SignIn();
+			ToTheCity(client);
+			Join(client, 1, "Greenhollow");                                    // Dara, no vote
+			client.Do("click building_ironmine");
+			client.WaitFor("progressText \"400 <color=#DDDDDD>/ 2,500\"");
+			client.Do("click exitButton");
+			client.Do("click cityMembers");
+			client.WaitFor("playerName \"Dara\"");
+			client.Do("click itemPrefab(Clone)/selectionButton 1");
+			Assert.DoesNotContain("kickButton", client.WaitFor("nextCityMember [button]"));   // no mayor yet
+			client.Do("click nextCityMember");                                // the player's own card
+			client.Do("click voteButton");
+			client.WaitFor("vote \"1\"");
+			client.Do("click prevCityMember");
+			client.WaitFor("kickButton");
+			client.Do("click kickButton");
+			client.Do("click positiveButton");
+			client.WaitFor("descText2 \"1/10\"");                               // Dara is out, and her 400 gold with her
+			client.Do("click exitButton");
+			client.Do("click building_ironmine");
+			client.WaitFor("progressText \"0 <color=#DDDDDD>/ 2,500\"");
+			client.Do("click exitButton");
+			client.Do("click buttonPlayer");
+			client.Do("click mayorTabButton");
+			client.WaitFor("cityName \"Greenhollow\"");
+			client.Do("click minusButton");                                    // not below 1
+			client.Do("click addButton");
+			client.Do("click addButton");
+			Assert.Contains("minPlayerLevelText \"3\"", client.Screen());
+			client.Do("click exitButton");                                     // sent as the window closes
+			client.Do("wait 1");
+			Assert.Contains("\"command\":\"SetCityMinLevel\",\"minLevel\":3", client.Log);
+			Assert.Contains("SetCityMinLevel -> [UpdateCityEvent]", server.Log);
+			Assert.True(client.Quit());
+		}
+
+		// ---------------------------------------------------------------------------------------
+		// The rules the jobs rest on, straight to the server.
+
+		[Fact]
+		public void JoiningNeedsAPublicCityTheLevelAPlaceAndNoCooldownAndANameOfItsOwn()
+		{
+			using var server = Seeded();
+			using var ws = Ws.Device(server, "city-rules-join");
+			var candidates = Ws.Data(ws.Send("command", "GetCities"), "GetCitiesEvent").GetProperty("candidates").EnumerateArray().Select(c => c.GetProperty("name").GetString()).ToList();
+			Assert.Equal(new[] { "Greenhollow", "Rivermoor" }, candidates);
+			Assert.Equal("city_level_too_low", Error(ws.Send("command", "JoinCity", "cityId", "city-stonegate")));
+			Assert.Equal("city_not_found", Error(ws.Send("command", "JoinCity", "cityId", "nowhere")));
+			var joined = ws.Send("command", "JoinCity", "cityId", "city-rivermoor");
+			Assert.Equal(3, Ws.Data(joined, "UpdateCityEvent").GetProperty("members").GetArrayLength());
+			Assert.Equal("city_already_member", Error(ws.Send("command", "JoinCity", "cityId", "city-rivermoor")));
+			Assert.Equal("taken", Ws.Data(ws.Send("command", "CreateCity", "cityName", " RIVERMOOR "), "NameCityEvent").GetProperty("message").GetString());
+			Assert.Equal("length", Ws.Data(ws.Send("command", "CreateCity", "cityName", "Abc"), "NameCityEvent").GetProperty("message").GetString());
+			var created = ws.Send("command", "CreateCity", "cityName", "Eastwatch");
+			Assert.Equal("success", Ws.Data(created, "NameCityEvent").GetProperty("message").GetString());
+			Assert.Equal(1, Ws.Data(created, "UpdateCityEvent").GetProperty("mLvl").GetInt64());
+			Assert.Equal(Ws.Data(created, "UpdateCityEvent").GetProperty("members")[0].GetProperty("id").GetString(), Ws.Data(created, "VoteUpdateEvent").GetProperty("vote").GetString());
+			Assert.Equal("city_join_cooldown", Error(ws.Send("command", "JoinCity", "cityId", "city-greenhollow")));   // Rivermoor was left
+			using var other = Ws.Device(server, "city-rules-join2");
+			Assert.Contains("Eastwatch", Ws.Data(other.Send("command", "GetCities"), "GetCitiesEvent").GetProperty("candidates").EnumerateArray().Select(c => c.GetProperty("name").GetString()));
+		}
+
+		[Fact]
+		public void AnInvestmentIsPricedByTheCurveBuildsTheLevelItReachesAndBoostsTheBuilding()
+		{
+			using var server = Seeded();
+			using var ws = Ws.Device(server, "city-rules-invest");
+			Assert.False(Has(ws.Send("command", "CityInvestment", "improvement", "ironmine01", "amount", 100, "useGems", false, "gemsPrediction", 0), "CityInvestmentEvent"));   // built: free
+			Assert.False(Has(ws.Send("command", "CityInvestment", "improvement", "tannery01", "amount", 100, "useGems", false, "gemsPrediction", 0), "CityInvestmentEvent"));   // its town hall isn't
+			Assert.False(Has(ws.Send("command", "CityInvestment", "improvement", "ironmine02", "amount", 500, "useGems", true, "gemsPrediction", 4), "CityInvestmentEvent"));   // 5 gems
+			Assert.False(Has(ws.Send("command", "CityInvestment", "improvement", "ironmine02", "amount", 5000, "useGems", false, "gemsPrediction", 0), "CityInvestmentEvent")); // 1,000 gold
+			var paid = ws.Send("command", "CityInvestment", "improvement", "ironmine02", "amount", 500, "useGems", true, "gemsPrediction", 5);
+			Assert.Equal(25, Ws.Data(paid, "GemsChangeEvent").GetProperty("gems").GetInt64());
+			var boost = Ws.Data(paid, "UpdateCityEvent").GetProperty("boost")[0];
+			Assert.Equal("ironmine", boost.GetProperty("uid").GetString());
+			Assert.InRange(boost.GetProperty("secondsCompletedIn").GetInt64(), 3590, 3600);
+			Assert.Equal(5 + 2, Ws.Data(paid, "UpdateModifierEvent").GetProperty("iron_rate").GetInt64());   // the mine's own, and its boost
+			var built = ws.Send("command", "CityInvestment", "improvement", "ironmine02", "amount", 2000, "useGems", false, "gemsPrediction", 0);
+			var modifier = Ws.Data(built, "UpdateModifierEvent");
+			Assert.Contains("ironmine02", modifier.GetProperty("improvements").EnumerateArray().Select(x => x.GetString()));
+			Assert.Equal(5 + 10 + 4, modifier.GetProperty("iron_rate").GetInt64());
+			Assert.Equal(2500, modifier.GetProperty("investments").GetProperty("ironmine").GetProperty("amount").GetInt64());
+			Assert.False(Has(ws.Send("command", "CityInvestment", "improvement", "ironmine02", "amount", 0, "useGems", false, "gemsPrediction", 0), "CityInvestmentEvent"));
+			Assert.Equal(24, Ws.Data(ws.Send("command", "CityInvestment", "improvement", "ironmine02", "amount", 10, "useGems", true, "gemsPrediction", 1), "GemsChangeEvent")
+				.GetProperty("gems").GetInt64());   // the top level: still offered (a boost)
+		}
+
+		[Fact]
+		public void OnlyTheMayorPutsOutOrSetsTheLevelAndAMemberPutOutTakesTheirInvestmentsAlong()
+		{
+			using var server = Seeded();
+			using var mayor = Ws.Device(server, "city-rules-mayor");
+			using var member = Ws.Device(server, "city-rules-member");
+			string mayorId = MemberId(mayor.Send("command", "JoinCity", "cityId", "city-greenhollow"));
+			member.Send("command", "CityInvestment", "improvement", "ironmine02", "amount", 300, "useGems", false, "gemsPrediction", 0);
+			string memberId = MemberId(member.Send("command", "JoinCity", "cityId", "city-greenhollow"));
+			Assert.Equal("city_kick_not_mayor", Error(mayor.Send("command", "KickCityMember", "memberId", "seed-dara")));   // no votes: no mayor
+			Assert.False(Has(mayor.Send("command", "VoteForMayor", "memberId", "seed-aldric"), "VoteUpdateEvent"));               // not a member
+			mayor.Send("command", "VoteForMayor", "memberId", mayorId);
+			member.Send("command", "VoteForMayor", "memberId", memberId);                                                       // a tie: no mayor
+			Assert.Equal("city_kick_not_mayor", Error(mayor.Send("command", "KickCityMember", "memberId", "seed-dara")));
+			member.Send("command", "VoteForMayor", "memberId", mayorId);
+			Assert.Equal("city_kick_not_mayor", Error(member.Send("command", "KickCityMember", "memberId", mayorId)));
+			Assert.Equal(1, Ws.Data(member.Send("command", "SetCityMinLevel", "minLevel", 5), "UpdateCityEvent").GetProperty("mLvl").GetInt64());    // not the mayor's: stays
+			Assert.Equal(1, Ws.Data(mayor.Send("command", "SetCityMinLevel", "minLevel", 41), "UpdateCityEvent").GetProperty("mLvl").GetInt64());
+			Assert.Equal(0, Ws.Data(mayor.Send("command", "SetCityMinLevel", "minLevel", 0), "UpdateCityEvent").GetProperty("mLvl").GetInt64());     // private
+			Assert.Equal("city_kick_invalid_member", Error(mayor.Send("command", "KickCityMember", "memberId", mayorId)));
+			var kicked = mayor.Send("command", "KickCityMember", "memberId", memberId);
+			Assert.Equal(2, Ws.Data(kicked, "UpdateCityEvent").GetProperty("members").GetArrayLength());
+			Assert.Equal(400, Ws.Data(kicked, "UpdateModifierEvent").GetProperty("investments").GetProperty("ironmine").GetProperty("amount").GetInt64());   // Dara's
+			var pushed = member.ReadPush("UpdateFullModifierEvent", 5);
+			Assert.Equal(JsonValueKind.Null, Ws.Data(pushed, "UpdateCityEvent").GetProperty("name").ValueKind);              // alone again, unnamed
+			Assert.Equal(300, Ws.Data(pushed, "UpdateFullModifierEvent").GetProperty("investments").GetProperty("ironmine").GetProperty("amount").GetInt64());
+			Assert.Equal("city_join_cooldown", Error(member.Send("command", "JoinCity", "cityId", "city-rivermoor")));
+		}
+
+		[Fact]
+		public void AnInvitationNamesAListedPlayerOutsideTheCityAndLetsThemIntoAPrivateOne()
+		{
+			using var server = Seeded();
+			using var host = Ws.Device(server, "city-rules-host");
+			using var gwen = Ws.Dev(server, "Gwen");
+			Assert.Equal("city_invite_no_city", Error(host.Send("command", "InviteCityMember", "memberName", "gwen")));   // the host's own city has no name
+			host.Send("command", "CreateCity", "cityName", "Eastwatch");
+			host.Send("command", "SetCityMinLevel", "minLevel", 0);
+			Assert.Equal("city_invite_invalid_user", Error(host.Send("command", "InviteCityMember", "memberName", "nobody")));
+			Assert.False(Has(host.Send("command", "InviteCityMember", "memberName", "gwen"), "CityActionErrorEvent"));
+			string invitation = Ws.Data(gwen.ReadPush("UpdateCityInvitationsEvent", 5), "UpdateCityInvitationsEvent").GetProperty("invitations")[0].GetString();
+			var parts = invitation.Split(':');
+			Assert.Equal("Eastwatch", parts[1]);
+			Assert.Equal("city_private", Error(gwen.Send("command", "JoinCity", "cityId", parts[0])));
+			Assert.Equal("city_invite_invalid", Error(gwen.Send("command", "AcceptCityInvite", "cityId", parts[0], "score", "1")));
+			var accepted = gwen.Send("command", "AcceptCityInvite", "cityId", parts[0], "score", parts[2]);
+			Assert.Equal(0, Ws.Data(accepted, "UpdateCityInvitationsEvent").GetProperty("invitations").GetArrayLength());
+			Assert.Equal("Eastwatch", Ws.Data(accepted, "UpdateCityEvent").GetProperty("name").GetString());
+			Assert.Equal("city_invite_own_member", Error(host.Send("command", "InviteCityMember", "memberName", "GWEN")));
+		}
+
+		// ---------------------------------------------------------------------------------------
+
+		static Server Seeded()
+		{
+			string state = Path.Combine(Directory.CreateTempSubdirectory("state").FullName, "state.json");
+			File.Copy(Path.Combine(Repo.Root, "stubs", "GameServer", "seed.json"), state);
+			return new Server(state);
+		}
+
+		/// <summary>
+		/// From the workshop, as a new player: past the tutorials, level 2 (the dev console's xp), the town
+		/// hall repaired with five steps of 100 gold, into the city.
+		/// </summary>
+		static void ToTheCity(Client client)
+		{
+			client.SkipTutorials();
+			client.Do("click buttonCheat");
+			client.Do("type cheatLine give(xp,100)");
+			client.Do("click closeCheats");
+			client.WaitFor("PlayerLevelUpPopupControl(Clone)");
+			client.Do("click exitButton");
+			for (int step = 1; step <= 5; step++)
+			{
+				client.WaitFor("progressLabel \"" + (step - 1) * 100 + "/500\"");
+				client.Do("click TutInvestButton");
+			}
+			client.WaitFor("CityButton");
+			client.Do("click CityButton");
+			client.WaitFor("improvementName \"Town hall\"");
+		}
+
+		/// <summary>Joins the finder's nth city, of that name.</summary>
+		static void Join(Client client, int nth, string name)
+		{
+			client.Do("click cityFinder");
+			client.WaitFor("joinButton");
+			client.Do("click joinButton " + nth);
+			client.Do("click positiveButton");
+			client.WaitFor("improvementName \"" + name + "\"");
+		}
+
+		/// <summary>Invites by name from the members' nth card (a free place; one not selected yet).</summary>
+		static void Invite(Client host, int card, string name)
+		{
+			host.Do("click itemPrefab(Clone)/selectionButton " + card);
+			host.WaitFor("Invite a friend");
+			host.Do("type inputField " + name);
+			host.Do("click positiveButton");
+		}
+
+		static bool Has(JsonElement events, string name) { return events.EnumerateArray().Any(e => e.GetProperty("event").GetString() == name); }
+
+		static string Error(JsonElement events) { return Ws.Data(events, "CityActionErrorEvent").GetProperty("error").GetString(); }
+
+		static string MemberId(JsonElement joined) { return Ws.Data(joined, "UpdateCityEvent").GetProperty("members").EnumerateArray().Last().GetProperty("id").GetString(); }
+
+		/// <summary>A signed-in connection of its own to the server: commands in, the events of their replies (or pushes) out.</summary>
+		sealed class Ws : IDisposable
+		{
+			readonly ClientWebSocket _socket = new ClientWebSocket();
+
+			Ws(Server server, params object[] authorize)
+			{
+				_socket.ConnectAsync(new Uri(server.Address), CancellationToken.None).Wait();
+				Thread.Sleep(300);   // websocket-sharp drops a first frame sent before its OnOpen is done
+				Send(new object[] { "command", "Authorize", "version", "v0.0.00000" }.Concat(authorize).ToArray());
+			}
+
+			public static Ws Device(Server server, string deviceId) { return new Ws(server, "authType", "device", "deviceId", deviceId); }
+			public static Ws Dev(Server server, string user) { return new Ws(server, "authType", "dev", "username", user, "password", "secret"); }
+
+			public JsonElement Send(params object[] keyValues)
+			{
+				var command = new Dictionary<string, object>();
+				for (int i = 0; i < keyValues.Length; i += 2) command[(string)keyValues[i]] = keyValues[i + 1];
+				_socket.SendAsync(JsonSerializer.SerializeToUtf8Bytes(command), WebSocketMessageType.Text, true, CancellationToken.None).Wait();
+				while (true)
+				{
+					var frame = Receive(10);
+					if (!frame.TryGetProperty("isLoop", out _)) return frame.GetProperty("events");
+				}
+			}
+
+			/// <summary>The events of the first unasked frame holding that event.</summary>
+			public JsonElement ReadPush(string name, double seconds)
+			{
+				var deadline = DateTime.UtcNow.AddSeconds(seconds);
+				while (true)
+				{
+					var events = Receive((deadline - DateTime.UtcNow).TotalSeconds).GetProperty("events");
+					if (events.EnumerateArray().Any(e => e.GetProperty("event").GetString() == name)) return events;
+				}
+			}
+
+			JsonElement Receive(double seconds)
+			{
+				var text = new StringBuilder();
+				var buffer = new byte[65536];
+				WebSocketReceiveResult result;
+				do
+				{
+					result = _socket.ReceiveAsync(buffer, new CancellationTokenSource(TimeSpan.FromSeconds(Math.Max(seconds, 0.1))).Token).Result;
+					text.Append(Encoding.UTF8.GetString(buffer, 0, result.Count));
+				}
+				while (!result.EndOfMessage);
+				return JsonDocument.Parse(text.ToString()).RootElement;
+			}
+
+			/// <summary>The data of the last event of that name.</summary>
+			public static JsonElement Data(JsonElement events, string name)
+			{
+				return events.EnumerateArray().Last(e => e.GetProperty("event").GetString() == name).GetProperty("data");
+			}
+
+			public void Dispose()
+			{
+				try { _socket.CloseAsync(WebSocketCloseStatus.NormalClosure, "", CancellationToken.None).Wait(5000); } catch (AggregateException) { }
+				_socket.Dispose();
+			}
+		}
+	}
+}
