@@ -22,9 +22,8 @@ namespace Tests
 		public void ANewPlayerFindsAndJoinsACityThenFoundsOneOfItsOwn()
 		{
 			using var server = Seeded();
-			using (var client = new Client(server, "city-find"))
+			using (var client = SignedIn(server, "city-find", "Hana"))
 			{
-				client.SignIn();
 				ToTheCity(client);
 				client.Do("click cityFinder");
 				var finder = client.WaitFor("cityName \"Rivermoor\"");
@@ -39,11 +38,9 @@ namespace Tests
 				client.WaitFor("Warning join cooldown");
 				Assert.True(client.Quit());
 			}
-			using (var again = new Client(server, "city-find"))
+			using (var again = SignedIn(server, "city-find", "Hana"))        // the cooldown came from an unnamed city: none
 			{
-				again.SignIn();                                                // the cooldown came from an unnamed city: none
-				again.WaitFor("CityButton");
-				again.Do("click CityButton");
+				GoToTheCity(again);
 				again.WaitFor("improvementName \"Rivermoor\"");
 				again.Do("click cityFinder");
 				again.Do("click createButton");
@@ -68,15 +65,9 @@ namespace Tests
 		public void AMemberInvitesAPlayerWhoRefusesThenAccepts()
 		{
 			using var server = Seeded();
-			using var gwen = new Client(server, "city-invitee");
-			gwen.WaitFor("textUser");
-			gwen.Do("type textUser Gwen");
-			gwen.Do("type textPassword secret");
-			gwen.Do("click buttonDev");
-			gwen.WaitFor("ViewWorkshop(Clone)");
+			using var gwen = SignedIn(server, "city-invitee", "Gwen");
 			ToTheCity(gwen);
-			using var host = new Client(server, "city-host");
-			host.SignIn();
+			using var host = SignedIn(server, "city-host", "Hana");
 			ToTheCity(host);
 			Join(host, 2, "Rivermoor");
 			host.Do("click cityMembers");
@@ -103,23 +94,21 @@ namespace Tests
 		public void APlayerInvestsInTheIronMineWithGoldAndGemsAndSeesItsCitysTopInvestors()
 		{
 			using var server = Seeded();
-			using var client = new Client(server, "city-invest");
-			client.SignIn();
+			using var client = SignedIn(server, "city-invest", "Ivo");
 			ToTheCity(client);                                                 // 500 gold left, 35 gems
 			client.Do("click building_ironmine");
 			client.WaitFor("progressText \"0 <color=#DDDDDD>/ 2,500\"");
 			Assert.Contains("buildingActiveText \"Building inactive\"", client.Screen());
 			client.Do("click investmentGoldButton");                          // the least: a tenth of the level
-			var screen = client.WaitFor("progressText \"250 <color=#DDDDDD>/ 2,500\"");
-			Assert.Contains("textGold \"250\"", screen);
-			Assert.Contains("buildingActiveText \"Building active\"", screen);   // boosted for an hour
+			Assert.Contains("buildingActiveText \"Building active\"", client.WaitFor("progressText \"250 <color=#DDDDDD>/ 2,500\""));   // boosted for an hour
+			client.WaitFor("textGold \"250\"");
 			client.Do("click investGemsButton");
 			client.Do("type investmentSlider 1000");
 			Assert.Matches("investmentGemsButton \\[button\\]\\s+buttonText \"10\"", client.Screen());   // the invest curve's price
 			client.Do("click investmentGemsButton");
 			client.Do("click confirmButton");
-			screen = client.WaitFor("progressText \"1,250 <color=#DDDDDD>/ 2,500\"");
-			Assert.Contains("textGems \"25\"", screen);
+			client.WaitFor("progressText \"1,250 <color=#DDDDDD>/ 2,500\"");
+			client.WaitFor("textGems \"25\"");
 			client.Do("click investGoldButton");
 			client.Do("type investmentSlider 1250");
 			Assert.Contains("investmentGoldButton [button, disabled]", client.Screen());   // 250 gold only
@@ -129,7 +118,7 @@ namespace Tests
 			client.WaitFor("progressText \"2,000 <color=#DDDDDD>/ 2,500\"");
 			client.Do("click buildingTopInvestorsButton");
 			var top = client.WaitFor("username \"Brenna\"");
-			Assert.Matches("rank \"1. \"\\s+username \"\"\\s+amount \"1.2K\"\\s+investorPrefab\\(Clone\\)\\s+rank \"2. \"\\s+username \"Aldric\"\\s+amount \"600\"", top);
+			Assert.Matches("rank \"1. \"\\s+username \"Ivo\"\\s+amount \"1.2K\"\\s+investorPrefab\\(Clone\\)\\s+rank \"2. \"\\s+username \"Aldric\"\\s+amount \"600\"", top);
 			Assert.True(client.Quit());
 		}
 
@@ -137,8 +126,7 @@ namespace Tests
 		public void APlayerVotesForThemselfAndAsMayorPutsAMemberOutAndSetsTheMinimumLevel()
 		{
 			using var server = Seeded();
-			using var client = new Client(server, "city-mayor");
-			client.SignIn();
+			using var client = SignedIn(server, "city-mayor", "Mara");
 			ToTheCity(client);
 			Join(client, 1, "Greenhollow");                                    // Dara, no vote
 			client.Do("click building_ironmine");
@@ -215,13 +203,13 @@ namespace Tests
 			Assert.Equal("ironmine", boost.GetProperty("uid").GetString());
 			Assert.InRange(boost.GetProperty("secondsCompletedIn").GetInt64(), 3590, 3600);
 			Assert.Equal(5 + 2, Ws.Data(paid, "UpdateModifierEvent").GetProperty("iron_rate").GetInt64());   // the mine's own, and its boost
-			var built = ws.Send("command", "CityInvestment", "improvement", "ironmine02", "amount", 2000, "useGems", false, "gemsPrediction", 0);
+			var built = ws.Send("command", "CityInvestment", "improvement", "ironmine02", "amount", 2000, "useGems", true, "gemsPrediction", 16);
 			var modifier = Ws.Data(built, "UpdateModifierEvent");
 			Assert.Contains("ironmine02", modifier.GetProperty("improvements").EnumerateArray().Select(x => x.GetString()));
 			Assert.Equal(5 + 10 + 4, modifier.GetProperty("iron_rate").GetInt64());
 			Assert.Equal(2500, modifier.GetProperty("investments").GetProperty("ironmine").GetProperty("amount").GetInt64());
 			Assert.False(Has(ws.Send("command", "CityInvestment", "improvement", "ironmine02", "amount", 0, "useGems", false, "gemsPrediction", 0), "CityInvestmentEvent"));
-			Assert.Equal(24, Ws.Data(ws.Send("command", "CityInvestment", "improvement", "ironmine02", "amount", 10, "useGems", true, "gemsPrediction", 1), "GemsChangeEvent")
+			Assert.Equal(8, Ws.Data(ws.Send("command", "CityInvestment", "improvement", "ironmine02", "amount", 10, "useGems", true, "gemsPrediction", 1), "GemsChangeEvent")
 				.GetProperty("gems").GetInt64());   // the top level: still offered (a boost)
 		}
 
@@ -296,15 +284,41 @@ namespace Tests
 			client.Do("type cheatLine give(xp,100)");
 			client.Do("click closeCheats");
 			client.WaitFor("PlayerLevelUpPopupControl(Clone)");
-			client.Do("click exitButton");
+			while (client.Screen().Contains("PlayerLevelUpPopupControl(Clone)"))   // it closes once its animation is done
+			{
+				client.Do("click PlayerLevelUpPopupControl(Clone)/exitButton");
+				client.Do("wait 0.5");
+			}
 			for (int step = 1; step <= 5; step++)
 			{
 				client.WaitFor("progressLabel \"" + (step - 1) * 100 + "/500\"");
 				client.Do("click TutInvestButton");
 			}
-			client.WaitFor("CityButton");
-			client.Do("click CityButton");
+			GoToTheCity(client);
 			client.WaitFor("improvementName \"Town hall\"");
+		}
+
+		/// <summary>From the workshop to the city (once the workshop is idle).</summary>
+		static void GoToTheCity(Client client)
+		{
+			client.WaitFor("CityButton");
+			for (var deadline = DateTime.UtcNow.AddSeconds(30); !client.Screen().Contains("ViewCity(Clone)"); client.Do("wait 0.5"))
+			{
+				if (DateTime.UtcNow > deadline) throw new Xunit.Sdk.XunitException("the city never showed:\n" + client.Screen());
+				client.Do("click CityButton");
+			}
+		}
+
+		/// <summary>A player signed in with a dev login (listed under that name, as a named player is), in the workshop.</summary>
+		static Client SignedIn(Server server, string deviceId, string user)
+		{
+			var client = new Client(server, deviceId);
+			client.WaitFor("textUser");
+			client.Do("type textUser " + user);
+			client.Do("type textPassword secret");
+			client.Do("click buttonDev");
+			client.WaitFor("ViewWorkshop(Clone)");
+			return client;
 		}
 
 		/// <summary>Joins the finder's nth city, of that name.</summary>
