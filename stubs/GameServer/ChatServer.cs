@@ -3,8 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using WebSocketSharp;
-using WebSocketSharp.Server;
 
 namespace GameServer
 {
@@ -17,7 +15,7 @@ namespace GameServer
 	/// any other target, a city line from a player in no city or without a name, a line from a chat-banned player.
 	/// The speaker's name and city are read from the game server's state when the line comes.
 	/// </summary>
-	public class ChatSession : WebSocketBehavior
+	public class ChatSession : Connection
 	{
 		public const long World = 0, City = 1;
 
@@ -38,13 +36,12 @@ namespace GameServer
 		{
 			lock (Server.Lock)
 			{
-				string id = Context.QueryString["id"], key = Context.QueryString["key"];
+				string id = Query["id"], key = Query["key"];
 				Session game = Server.LiveSession(id);
 				if (game == null || string.IsNullOrEmpty(key) || game.SecretKey != key)
 				{
 					Server.Log("chat {0}: refused, player {1} is not signed in with that key", ID, id);
-					string sessionId = ID;
-					Task.Run(() => { try { Sessions.CloseSession(sessionId, 4001, "not signed in"); } catch (Exception) { } });
+					Close(4001, "not signed in");
 					return;
 				}
 				_playerId = id;
@@ -53,21 +50,21 @@ namespace GameServer
 			}
 		}
 
-		protected override void OnClose(CloseEventArgs e)
+		protected override void OnClose(ushort code)
 		{
 			lock (Server.Lock)
 			{
-				if (Open.Remove(this)) Server.Log("chat {0}: player {1} left ({2})", ID, _playerId, e.Code);
+				if (Open.Remove(this)) Server.Log("chat {0}: player {1} left ({2})", ID, _playerId, code);
 			}
 		}
 
-		protected override void OnMessage(MessageEventArgs e)
+		protected override void OnMessage(string data)
 		{
 			lock (Server.Lock)
 			{
 				if (_playerId == null) return;
 				Player p = Server.Store.ById(_playerId);
-				var line = e.IsText ? Parse(e.Data) : null;
+				var line = data != null ? Parse(data) : null;
 				string text = Json.Str(line?.GetValueOrDefault("text"))?.Trim();
 				long target = line != null && line.ContainsKey("targetType") ? Json.Long(line["targetType"]) : -1;
 				string refusal = null;
@@ -78,7 +75,7 @@ namespace GameServer
 				else if (p.ChatBannedUntil > Clock.Now) refusal = "chat banned";
 				if (refusal != null)
 				{
-					Server.Log("chat {0}: line from {1} dropped ({2}): {3}", ID, _playerId, refusal, e.Data);
+					Server.Log("chat {0}: line from {1} dropped ({2}): {3}", ID, _playerId, refusal, data);
 					return;
 				}
 
@@ -91,7 +88,7 @@ namespace GameServer
 				Server.Log("chat: {0} to {1} listener(s): {2}", target == World ? "world" : "city " + p.CityId, listeners.Count, message);
 				foreach (ChatSession s in listeners)
 				{
-					if (s.State == WebSocketState.Open) s.Send(message);
+					s.Send(message);
 				}
 			}
 		}

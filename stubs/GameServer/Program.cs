@@ -21,10 +21,10 @@
 // modifier, StaticData.cs the static data, Store.cs the players and the state file, Events.cs the
 // event helpers and the clock.
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.Net;
 using System.Threading;
-using WebSocketSharp.Server;
 
 namespace GameServer
 {
@@ -54,11 +54,7 @@ namespace GameServer
 			Server.Store = Store.Load(state);
 			Server.Log("static data from {0}: {1}; {2} players", data, string.Join(",", Server.Data.SectionNames), Server.Store.Players.Count);
 
-			var ws = new WebSocketServer(IPAddress.Loopback, port);
-			ws.Log.Output = (logData, path) => Server.Log("websocket: {0}", logData.Message);
-			ws.AddWebSocketService<Session>("/");
-			ws.AddWebSocketService<ChatSession>("/chat");
-			ws.Start();
+			var ws = WebSocketHost.Start(port, new Dictionary<string, Func<Connection>> { { "/", () => new Session() }, { "/chat", () => new ChatSession() } });
 			Server.StartTick();
 			Server.Log("listening on ws://127.0.0.1:{0}", port);
 

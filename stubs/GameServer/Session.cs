@@ -4,8 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
-using WebSocketSharp;
-using WebSocketSharp.Server;
 
 namespace GameServer
 {
@@ -47,7 +45,7 @@ namespace GameServer
 	/// all the events it caused (an empty list when none, also for an unknown command or a failed
 	/// handler), and every unasked frame (Push) carries "isLoop":true.
 	/// </summary>
-	public partial class Session : WebSocketBehavior
+	public partial class Session : Connection
 	{
 		static readonly Dictionary<string, MethodInfo> Commands = new Dictionary<string, MethodInfo>();
 		static readonly List<MethodInfo> Ticks = new List<MethodInfo>();
@@ -87,37 +85,26 @@ namespace GameServer
 			SendText(Json.Write(new Dictionary<string, object> { { "isLoop", true }, { "events", events.ToList() } }));
 		}
 
-		public void Close(ushort code, string reason)
-		{
-			string id = ID;
-			Task.Run(() => { try { Sessions.CloseSession(id, code, reason); } catch (Exception) { } });
-		}
-
 		protected override void OnOpen()
 		{
 			Server.Log("connection {0} opened", ID);
 		}
 
-		protected override void OnClose(CloseEventArgs e)
+		protected override void OnClose(ushort code)
 		{
 			lock (Server.Lock)
 			{
-				Server.Log("connection {0} closed ({1}){2}", ID, e.Code, Player != null ? " player " + Player.Id : "");
+				Server.Log("connection {0} closed ({1}){2}", ID, code, Player != null ? " player " + Player.Id : "");
 				Server.Detach(this);
 				Server.Save();
 			}
 		}
 
-		protected override void OnError(ErrorEventArgs e)
-		{
-			Server.Log("connection {0} error: {1}", ID, e.Message);
-		}
-
-		protected override void OnMessage(MessageEventArgs e)
+		protected override void OnMessage(string text)
 		{
 			lock (Server.Lock)
 			{
-				Handle(e.IsText ? e.Data : null);
+				Handle(text);
 				Server.Save();
 			}
 		}
@@ -190,7 +177,7 @@ namespace GameServer
 
 		void SendText(string text)
 		{
-			if (State == WebSocketState.Open) Send(text);
+			Send(text);
 		}
 	}
 }
