@@ -5,10 +5,12 @@ namespace Bellanor
 {
     /// <summary>
     /// The resource bin of one module: Id is the module id, Quantity what it holds now, and
-    /// Begin/End (milliseconds) with LocalNextAt the current fill period.
+    /// Begin/End (milliseconds) with LocalNextAt the current fill period. Comparable to the raw
+    /// dictionary of a bin by its id, so that a resource's updated list keeps the same Bin objects
+    /// (the module bubbles hold them).
     /// </summary>
     [NetworkObjectMetaData]
-    public class Bin : NetworkObject
+    public class Bin : NetworkObject, IComparable
     {
         [NetworkObjectAttributeAlias("id")]
         public string Id;
@@ -24,5 +26,11 @@ namespace Bellanor
 
         [NetworkObjectAttributeAlias("secondsNextIn")]
         public FieldTime LocalNextAt;
+
+        public int CompareTo(object obj)
+        {
+            var dict = obj as Dictionary<string, object>;
+            return Id.CompareTo(dict["id"]);
+        }
     }
 }

@@ -109,7 +109,7 @@ namespace UnityEngine
 		public Component GetComponentInChildren(Type type, bool includeInactive)
 		{
 			var found = Walk(includeInactive).SelectMany(g => g._components).FirstOrDefault(type.IsInstanceOfType);
-			return found ?? (_blank ? GetComponent(type) : null);
+			return found ?? (_blank && (includeInactive || activeInHierarchy) ? GetComponent(type) : null);
 		}
 
 		public T[] GetComponentsInChildren<T>() { return GetComponentsInChildren<T>(false); }
