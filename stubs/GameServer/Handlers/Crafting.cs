@@ -1,9 +1,8 @@
 // Stand-in game server, crafting area: craft and collect items, upgrade a high-quality result, speed up or
-// cancel, unlock craft and auto-craft slots, fusion, blueprints, and the inventory's favourite, disable and trash.
+// cancel, unlock craft and auto-craft slots (and those of the other areas), fusion, blueprints, and the inventory's favourite, disable and trash.
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using static GameServer.Events;
 
 namespace GameServer
@@ -102,7 +101,8 @@ namespace GameServer
 		/// its max level (workerLevels xp × xpScale a level, pointsPerLevel free points).
 		/// Answer: StoreItemEvent (exactly one: the client settles its prediction on it), the slot
 		/// emptied, XpChangeEvent, WorkerGainXpEvent / WorkerLevelUpEvent, CraftHighQualityEvent above
-		/// mQual, ItemLevelUpEvent per level, UnlockNewRecipeEvent per new recipe.
+		/// mQual, ItemLevelUpEvent per level, UnlockNewRecipeEvent per new recipe, and the daily goal's
+		/// progress (DailyGoals.cs).
 		/// </summary>
 		[Command]
 		void StoreItem(Command c)
@@ -145,6 +145,7 @@ namespace GameServer
 				Emit("ItemLevelUpEvent", D("inventoryItem", item.ToClient()));
 			}
 			foreach (Item recipe in recipes) Emit("UnlockNewRecipeEvent", recipe.ToClient());
+			Emit(DailyGoalCrafted(p, item.Uid, now).ToArray());
 		}
 
 		/// <summary>
@@ -237,43 +238,37 @@ namespace GameServer
 		}
 
 		/// <summary>
-		/// UnlockNextSlot {useGems, gemsPrediction, kind}: "slots" here; "employees", "quests" and
-		/// "trades" go to Unlock{Employee,Quest,Trade}Slot(Command) of their areas' files.
+		/// UnlockNextSlot {useGems, gemsPrediction, kind}: unlocks the first locked slot of that kind
+		/// ("slots" to craft, "employees", "quests", "trades") for its price in the kind's table of
+		/// levels (craftSlotLevels...): its gems, or its gold once the player has its level. Answer:
+		/// UnlockNextSlotEvent, and the gold or gems.
 		/// </summary>
 		[Command]
 		void UnlockNextSlot(Command c)
 		{
-			string kind = c.Str("kind");
-			string method = kind == "slots" ? "UnlockCraftSlot" : kind == "employees" ? "UnlockEmployeeSlot"
-				: kind == "quests" ? "UnlockQuestSlot" : kind == "trades" ? "UnlockTradeSlot" : null;
-			MethodInfo handler = method == null ? null : typeof(Session).GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, new[] { typeof(Command) });
-			if (handler == null) { Server.Log("UnlockNextSlot: no handler for kind {0}", kind); return; }
-			handler.Invoke(this, new object[] { c });
-		}
-
-		/// <summary>
-		/// UnlockNextSlot kind "slots": unlocks the first locked craft slot for its craftSlotLevels
-		/// gems, or its gold once the player has its level. Answer: UnlockNextSlotEvent, and the gold or gems.
-		/// </summary>
-		void UnlockCraftSlot(Command c)
-		{
 			Player p = Player;
-			Slot next = p.Slots.OrderBy(s => s.Index).FirstOrDefault(s => s.Locked);
-			var level = next == null ? null : Data.At("craftSlotLevels", next.Index);
+			string kind = c.Str("kind");
+			var (locked, table) = kind switch
+			{
+				"slots" => (p.Slots.Where(s => s.Locked).Select(s => (s.Index, Unlock: (Action)(() => s.Locked = false))), "craftSlotLevels"),
+				"employees" => (p.Employees.Where(e => e.Locked).Select(e => (e.Index, Unlock: (Action)(() => e.Locked = false))), "employeeSlotLevels"),
+				"quests" => (p.Quests.Where(q => q.Locked).Select(q => (q.Index, Unlock: (Action)(() => q.Locked = false))), "questSlotLevels"),
+				"trades" => (p.Trades.Where(t => t.Locked).Select(t => (t.Index, Unlock: (Action)(() => t.Locked = false))), "tradeSlotLevels"),
+				_ => (null, null)
+			};
+			if (locked == null) { Server.Log("UnlockNextSlot: no slots of kind {0}", kind); return; }
+			var next = locked.OrderBy(s => s.Index).FirstOrDefault();
+			var level = next.Unlock == null ? null : Data.At(table, next.Index);
 			bool useGems = c.Bool("useGems");
 			string refusal = level == null ? "no slot to unlock"
 				: useGems && p.Gems < level.L("gems") ? "not enough gems"
 				: !useGems && p.Level < level.L("level") ? "player level too low"
 				: !useGems && p.Gold < level.L("gold") ? "not enough gold" : null;
-			if (refusal != null)
-			{
-				Server.Log("UnlockNextSlot slots refused: {0}", refusal);
-				Emit(useGems ? Gems(p) : Gold(p));
-				return;
-			}
+			if (refusal != null) { Server.Log("UnlockNextSlot {0}: {1}", kind, refusal); Emit(useGems ? Gems(p) : Gold(p)); return; }
+
 			if (useGems) p.Gems -= level.L("gems"); else p.Gold -= level.L("gold");
-			next.Locked = false;
-			Emit(Ev("UnlockNextSlotEvent", D("index", next.Index, "kind", "slots")), useGems ? Gems(p) : Gold(p));
+			next.Unlock();
+			Emit(Ev("UnlockNextSlotEvent", D("index", next.Index, "kind", kind)), useGems ? Gems(p) : Gold(p));
 		}
 
 		/// <summary>

@@ -1,4 +1,4 @@
-// Stand-in game server, heroes and quests area: start a quest or an adventure, its end, its result and loot; equip, heal and repair heroes; unlock quest slots.
+// Stand-in game server, heroes and quests area: start a quest or an adventure, its end, its result and loot; equip, heal and repair heroes.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -384,27 +384,6 @@ namespace GameServer
 			p.Gems -= gems;
 			foreach (Hero h in party) Emit(Heal(h, now));
 			Emit(Gems(p));
-		}
-
-		/// <summary>
-		/// UnlockNextSlot for kind "quests": unlocks the first locked quest slot for its
-		/// questSlotLevels gems, or gold once the player has its level.
-		/// </summary>
-		void UnlockQuestSlot(Command c)
-		{
-			Player p = Player;
-			Quest next = p.Quests.OrderBy(q => q.Index).FirstOrDefault(q => q.Locked);
-			var level = next == null ? null : Data.At("questSlotLevels", next.Index);
-			bool useGems = c.Bool("useGems");
-			string refusal = level == null ? "no slot to unlock"
-				: useGems && p.Gems < level.L("gems") ? "not enough gems"
-				: !useGems && p.Level < level.L("level") ? "player level too low"
-				: !useGems && p.Gold < level.L("gold") ? "not enough gold" : null;
-			if (refusal != null) { Server.Log("UnlockNextSlot quests: {0}", refusal); Emit(useGems ? Gems(p) : Gold(p)); return; }
-
-			if (useGems) p.Gems -= level.L("gems"); else p.Gold -= level.L("gold");
-			next.Locked = false;
-			Emit(Ev("UnlockNextSlotEvent", D("index", next.Index, "kind", "quests")), useGems ? Gems(p) : Gold(p));
 		}
 
 		// ---- the rules the client shows ----

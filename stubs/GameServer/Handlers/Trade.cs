@@ -1,4 +1,4 @@
-// Stand-in game server, trade market area: browse the market, buy offers and fulfil requests of other players, post, cancel and collect one's own trades, unlock trade slots.
+// Stand-in game server, trade market area: browse the market, buy offers and fulfil requests of other players, post, cancel and collect one's own trades.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -213,27 +213,6 @@ namespace GameServer
 			Collect(Player, t);
 			if (t.Data.Quantity == 0) t.Clear();
 			Emit("UpdateTradeEvent", t.ToClient(Clock.Now));
-		}
-
-		/// <summary>
-		/// UnlockNextSlot kind "trades": unlocks the first locked trade slot for its
-		/// tradeSlotLevels gems, or gold once the player has its level.
-		/// </summary>
-		void UnlockTradeSlot(Command c)
-		{
-			Player p = Player;
-			Trade next = p.Trades.OrderBy(t => t.Index).FirstOrDefault(t => t.Locked);
-			var level = next == null ? null : Data.At("tradeSlotLevels", next.Index);
-			bool useGems = c.Bool("useGems");
-			string refusal = level == null ? "no slot to unlock"
-				: useGems && p.Gems < level.L("gems") ? "not enough gems"
-				: !useGems && p.Level < level.L("level") ? "player level too low"
-				: !useGems && p.Gold < level.L("gold") ? "not enough gold" : null;
-			if (refusal != null) { Server.Log("UnlockNextSlot trades: {0}", refusal); Emit(useGems ? Gems(p) : Gold(p)); return; }
-
-			if (useGems) p.Gems -= level.L("gems"); else p.Gold -= level.L("gold");
-			next.Locked = false;
-			Emit(Ev("UnlockNextSlotEvent", D("index", next.Index, "kind", "trades")), useGems ? Gems(p) : Gold(p));
 		}
 
 		/// <summary>Every player's trades of that kind with units still on the market.</summary>

@@ -1,4 +1,4 @@
-// Stand-in game server, workers area: hire and fire workers, spend and reset their discipline points, unlock employee slots.
+// Stand-in game server, workers area: hire and fire workers, spend and reset their discipline points.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -114,27 +114,6 @@ namespace GameServer
 			w.Free += spent;
 			Emit(Ev("WorkerUpdateEvent", w.ToClient()), useGems ? Gems(p) : Gold(p));
 			if (p.Employees.Any(e => e.Uid == w.Uid)) Emit(FullModifier(p));
-		}
-
-		/// <summary>
-		/// UnlockNextSlot for kind "employees": unlocks the first locked employee slot for its
-		/// employeeSlotLevels gems, or gold once the player has its level.
-		/// </summary>
-		void UnlockEmployeeSlot(Command c)
-		{
-			Player p = Player;
-			Employee next = p.Employees.OrderBy(e => e.Index).FirstOrDefault(e => e.Locked);
-			var level = next == null ? null : Data.At("employeeSlotLevels", next.Index);
-			bool useGems = c.Bool("useGems");
-			string refusal = level == null ? "no slot to unlock"
-				: useGems && p.Gems < level.L("gems") ? "not enough gems"
-				: !useGems && p.Level < level.L("level") ? "player level too low"
-				: !useGems && p.Gold < level.L("gold") ? "not enough gold" : null;
-			if (refusal != null) { Server.Log("UnlockNextSlot employees: {0}", refusal); Emit(useGems ? Gems(p) : Gold(p)); return; }
-
-			if (useGems) p.Gems -= level.L("gems"); else p.Gold -= level.L("gold");
-			next.Locked = false;
-			Emit(Ev("UnlockNextSlotEvent", D("index", next.Index, "kind", "employees")), useGems ? Gems(p) : Gold(p));
 		}
 
 		/// <summary>The modifier's "workers" list: the workers the player may hire.</summary>
