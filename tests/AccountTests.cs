@@ -11,15 +11,6 @@ namespace Tests
 		readonly Server _server;
 		public AccountTests(Server server) { _server = server; }
 
-		static string DevSignIn(Client client, string user, string password)
-		{
-			client.WaitFor("textUser");
-			client.Do("type textUser " + user);
-			client.Do("type textPassword " + password);
-			client.Do("click buttonDev");
-			return client.WaitFor("ViewWorkshop(Clone)");
-		}
-
 		static long NewPlayerGold()
 		{
 			using var constants = JsonDocument.Parse(File.ReadAllText(Path.Combine(Repo.Data, "src", "staticdata", "constants.json")));
@@ -40,7 +31,7 @@ namespace Tests
 			string gold;
 			using (var client = new Client(_server, "dev-first"))
 			{
-				DevSignIn(client, "dana", "secret");
+				client.DevSignIn("dana", "secret");
 				client.Do("click buttonCheat");
 				client.WaitFor("giveGold");
 				client.Do("click giveGold");
@@ -51,7 +42,7 @@ namespace Tests
 			}
 			using (var client = new Client(_server, "dev-second"))
 			{
-				Assert.Contains("textName \"dana\"", DevSignIn(client, "dana", "secret"));
+				Assert.Contains("textName \"dana\"", client.DevSignIn("dana", "secret"));
 				client.WaitFor(gold);
 				Assert.True(client.Quit());
 			}
@@ -74,7 +65,7 @@ namespace Tests
 		{
 			using (var client = new Client(_server, "link-device"))
 			{
-				DevSignIn(client, "fay", "pw");
+				client.DevSignIn("fay", "pw");
 				OpenAccountTab(client);
 				client.Do("click googleplay/authToggleButton");
 				client.Do("click device/authToggleButton");
@@ -100,7 +91,7 @@ namespace Tests
 			}
 			using (var client = new Client(_server, "taken-device"))
 			{
-				DevSignIn(client, "hal", "pw");
+				client.DevSignIn("hal", "pw");
 				OpenAccountTab(client);
 				client.Do("click device/authToggleButton");
 				client.WaitFor("body \"This account belongs to another game. Restart with it?\"");

@@ -117,68 +117,26 @@ namespace Tests
 		/// <summary>A second player outside player/: a dev login on the game socket, named and in a city of its own by the dev console's cheats, and on the chat.</summary>
 		sealed class Speaker : IDisposable
 		{
-			readonly ClientWebSocket _game = new ClientWebSocket(), _chat = new ClientWebSocket();
+			readonly Raw _game, _chat;
 
 			public Speaker(Server server, string user, string name, string city)
 			{
-				Connect(_game, server.Address);
-				var events = Send("command", "Authorize", "authType", "dev", "username", user, "password", "secret", "version", "v0.0.00000");
-				var signIn = events[0].GetProperty("data");
-				Send("command", "CheatCommand", "cheatCommand", "name(" + name + ")");
-				Send("command", "CheatCommand", "cheatCommand", "city(" + city + ")");
-				Connect(_chat, server.Address + "/chat?id=" + signIn.GetProperty("user").GetProperty("id").GetString() + "&key=" + signIn.GetProperty("secretKey").GetString());
-			}
-
-			static void Connect(ClientWebSocket socket, string address)
-			{
-				socket.ConnectAsync(new Uri(address), CancellationToken.None).Wait();
-				Thread.Sleep(300);   // websocket-sharp drops a frame that comes before its OnOpen is done
+				_game = Raw.Dev(server, user);
+				var signIn = _game.SignIn[0].GetProperty("data");
+				_game.Cheat("name(" + name + ")", "city(" + city + ")");
+				_chat = new Raw(server.Address + "/chat?id=" + signIn.GetProperty("user").GetProperty("id").GetString() + "&key=" + signIn.GetProperty("secretKey").GetString());
 			}
 
 			/// <summary>A game command; the events of its reply.</summary>
-			public JsonElement Send(params object[] keyValues)
-			{
-				Write(_game, keyValues);
-				while (true)
-				{
-					var frame = Read(_game, 10);
-					if (!frame.TryGetProperty("isLoop", out _)) return frame.GetProperty("events");
-				}
-			}
+			public JsonElement Send(params object[] keyValues) { return _game.Send(keyValues); }
 
 			/// <summary>The data of the first unasked event of that name.</summary>
-			public JsonElement Push(string eventName)
-			{
-				while (true)
-					foreach (var e in Read(_game, 10).GetProperty("events").EnumerateArray())
-						if (e.GetProperty("event").GetString() == eventName) return e.GetProperty("data");
-			}
+			public JsonElement Push(string eventName) { return Raw.Data(_game.ReadPush(eventName, 10), eventName); }
 
-			public void Say(long target, string text) { Write(_chat, "targetType", target, "text", text); }
+			public void Say(long target, string text) { _chat.Write("targetType", target, "text", text); }
 
 			/// <summary>The next chat line heard.</summary>
-			public JsonElement Hear() { return Read(_chat, 10); }
-
-			static void Write(ClientWebSocket socket, params object[] keyValues)
-			{
-				var message = new Dictionary<string, object>();
-				for (int i = 0; i < keyValues.Length; i += 2) message[(string)keyValues[i]] = keyValues[i + 1];
-				socket.SendAsync(JsonSerializer.SerializeToUtf8Bytes(message), WebSocketMessageType.Text, true, CancellationToken.None).Wait();
-			}
-
-			static JsonElement Read(ClientWebSocket socket, double seconds)
-			{
-				var text = new StringBuilder();
-				var buffer = new byte[65536];
-				WebSocketReceiveResult result;
-				do
-				{
-					result = socket.ReceiveAsync(buffer, new CancellationTokenSource(TimeSpan.FromSeconds(seconds)).Token).Result;
-					text.Append(Encoding.UTF8.GetString(buffer, 0, result.Count));
-				}
-				while (!result.EndOfMessage);
-				return JsonDocument.Parse(text.ToString()).RootElement;
-			}
+			public JsonElement Hear() { return _chat.Receive(10); }
 
 			public void Dispose()
 			{

@@ -16,26 +16,13 @@ namespace Tests
 			return JsonDocument.Parse(File.ReadAllText(Path.Combine(Repo.Data, "src", "staticdata", "items.json"))).RootElement;
 		}
 
-		/// <summary>Types each cheat into the dev console's line (one at a time: the console sends one command at a time).</summary>
-		static void Cheat(Client client, params string[] cheats)
-		{
-			client.Do("click buttonCheat");
-			client.WaitFor("cheatLine");
-			foreach (var cheat in cheats)
-			{
-				client.Do("type cheatLine " + cheat);
-				client.Do("wait 1");
-			}
-			client.Do("click closeCheats");
-		}
-
 		/// <summary>A new player who skipped the tutorials and took a level-5 player's xp: the roulette opens at level 5.</summary>
 		static Client LevelFivePlayer(Server server, string deviceId)
 		{
 			var client = new Client(server, deviceId);
 			client.SignIn();
 			client.SkipTutorials();
-			Cheat(client, "give(xp,2000)");
+			client.Cheat("give(xp,2000)");
 			client.WaitFor("fameLevel \"5\"");
 			return client;
 		}
@@ -87,7 +74,7 @@ namespace Tests
 			client.Do("click AlertPopupPrefab(Clone)/exitButton");
 			Assert.DoesNotContain("\"command\":\"OpenChest\"", client.Log);
 
-			Cheat(client, "give(gems,100)", "give(chest_iron,1)", "give(key_chest_iron,1)", "give(key_chest_gold,1)");
+			client.Cheat("give(gems,100)", "give(chest_iron,1)", "give(key_chest_iron,1)", "give(key_chest_gold,1)");
 			client.WaitFor("textGems \"130\"");
 			client.Do("click gemsButton");
 			client.Do("click confirmButton");
@@ -146,7 +133,7 @@ namespace Tests
 			screen = Spin(client);
 			while (!screen.Contains("freeSpinsText \"x0\"")) screen = Spin(client);   // spins won are spun first
 
-			Cheat(client, "give(gems,-1000)");
+			client.Cheat("give(gems,-1000)");
 			client.WaitFor("textGems \"0\"");
 			int spins = Regex.Matches(client.Log, "\"command\":\"SpinRoulette\"").Count;
 			client.Do("click rollButton");

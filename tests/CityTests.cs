@@ -169,56 +169,72 @@ namespace Tests
 		public void JoiningNeedsAPublicCityTheLevelAPlaceAndNoCooldownAndANameOfItsOwn()
 		{
 			using var server = Seeded();
-			using var ws = Ws.Device(server, "city-rules-join");
-			var candidates = Ws.Data(ws.Send("command", "GetCities"), "GetCitiesEvent").GetProperty("candidates").EnumerateArray().Select(c => c.GetProperty("name").GetString()).ToList();
+			using var ws = Raw.Device(server, "city-rules-join");
+			var candidates = Raw.Data(ws.Send("command", "GetCities"), "GetCitiesEvent").GetProperty("candidates").EnumerateArray().Select(c => c.GetProperty("name").GetString()).ToList();
 			Assert.Equal(new[] { "Greenhollow", "Rivermoor" }, candidates);
 			Assert.Equal("city_level_too_low", Error(ws.Send("command", "JoinCity", "cityId", "city-stonegate")));
 			Assert.Equal("city_not_found", Error(ws.Send("command", "JoinCity", "cityId", "nowhere")));
 			var joined = ws.Send("command", "JoinCity", "cityId", "city-rivermoor");
-			Assert.Equal(3, Ws.Data(joined, "UpdateCityEvent").GetProperty("members").GetArrayLength());
+			Assert.Equal(3, Raw.Data(joined, "UpdateCityEvent").GetProperty("members").GetArrayLength());
 			Assert.Equal("city_already_member", Error(ws.Send("command", "JoinCity", "cityId", "city-rivermoor")));
-			Assert.Equal("taken", Ws.Data(ws.Send("command", "CreateCity", "cityName", " RIVERMOOR "), "NameCityEvent").GetProperty("message").GetString());
-			Assert.Equal("length", Ws.Data(ws.Send("command", "CreateCity", "cityName", "Abc"), "NameCityEvent").GetProperty("message").GetString());
+			Assert.Equal("taken", Raw.Data(ws.Send("command", "CreateCity", "cityName", " RIVERMOOR "), "NameCityEvent").GetProperty("message").GetString());
+			Assert.Equal("length", Raw.Data(ws.Send("command", "CreateCity", "cityName", "Abc"), "NameCityEvent").GetProperty("message").GetString());
 			var created = ws.Send("command", "CreateCity", "cityName", "Eastwatch");
-			Assert.Equal("success", Ws.Data(created, "NameCityEvent").GetProperty("message").GetString());
-			Assert.Equal(1, Ws.Data(created, "UpdateCityEvent").GetProperty("mLvl").GetInt64());
-			Assert.Equal(Ws.Data(created, "UpdateCityEvent").GetProperty("members")[0].GetProperty("id").GetString(), Ws.Data(created, "VoteUpdateEvent").GetProperty("vote").GetString());
+			Assert.Equal("success", Raw.Data(created, "NameCityEvent").GetProperty("message").GetString());
+			Assert.Equal(1, Raw.Data(created, "UpdateCityEvent").GetProperty("mLvl").GetInt64());
+			Assert.Equal(Raw.Data(created, "UpdateCityEvent").GetProperty("members")[0].GetProperty("id").GetString(), Raw.Data(created, "VoteUpdateEvent").GetProperty("vote").GetString());
 			Assert.Equal("city_join_cooldown", Error(ws.Send("command", "JoinCity", "cityId", "city-greenhollow")));   // Rivermoor was left
-			using var other = Ws.Device(server, "city-rules-join2");
-			Assert.Contains("Eastwatch", Ws.Data(other.Send("command", "GetCities"), "GetCitiesEvent").GetProperty("candidates").EnumerateArray().Select(c => c.GetProperty("name").GetString()));
+			using var other = Raw.Device(server, "city-rules-join2");
+			Assert.Contains("Eastwatch", Raw.Data(other.Send("command", "GetCities"), "GetCitiesEvent").GetProperty("candidates").EnumerateArray().Select(c => c.GetProperty("name").GetString()));
 		}
 
 		[Fact]
 		public void AnInvestmentIsPricedByTheCurveBuildsTheLevelItReachesAndBoostsTheBuilding()
 		{
 			using var server = Seeded();
-			using var ws = Ws.Device(server, "city-rules-invest");
+			using var ws = Raw.Device(server, "city-rules-invest");
 			Assert.False(Has(ws.Send("command", "CityInvestment", "improvement", "ironmine01", "amount", 100, "useGems", false, "gemsPrediction", 0), "CityInvestmentEvent"));   // built: free
 			Assert.False(Has(ws.Send("command", "CityInvestment", "improvement", "tannery01", "amount", 100, "useGems", false, "gemsPrediction", 0), "CityInvestmentEvent"));   // its town hall isn't
 			Assert.False(Has(ws.Send("command", "CityInvestment", "improvement", "ironmine02", "amount", 500, "useGems", true, "gemsPrediction", 4), "CityInvestmentEvent"));   // 5 gems
 			Assert.False(Has(ws.Send("command", "CityInvestment", "improvement", "ironmine02", "amount", 5000, "useGems", false, "gemsPrediction", 0), "CityInvestmentEvent")); // 1,000 gold
 			var paid = ws.Send("command", "CityInvestment", "improvement", "ironmine02", "amount", 500, "useGems", true, "gemsPrediction", 5);
-			Assert.Equal(25, Ws.Data(paid, "GemsChangeEvent").GetProperty("gems").GetInt64());
-			var boost = Ws.Data(paid, "UpdateCityEvent").GetProperty("boost")[0];
+			Assert.Equal(25, Raw.Data(paid, "GemsChangeEvent").GetProperty("gems").GetInt64());
+			var boost = Raw.Data(paid, "UpdateCityEvent").GetProperty("boost")[0];
 			Assert.Equal("ironmine", boost.GetProperty("uid").GetString());
 			Assert.InRange(boost.GetProperty("secondsCompletedIn").GetInt64(), 3590, 3600);
-			Assert.Equal(5 + 2, Ws.Data(paid, "UpdateModifierEvent").GetProperty("iron_rate").GetInt64());   // the mine's own, and its boost
+			Assert.Equal(5 + 2, Raw.Data(paid, "UpdateModifierEvent").GetProperty("iron_rate").GetInt64());   // the mine's own, and its boost
 			var built = ws.Send("command", "CityInvestment", "improvement", "ironmine02", "amount", 2000, "useGems", true, "gemsPrediction", 16);
-			var modifier = Ws.Data(built, "UpdateModifierEvent");
+			var modifier = Raw.Data(built, "UpdateModifierEvent");
 			Assert.Contains("ironmine02", modifier.GetProperty("improvements").EnumerateArray().Select(x => x.GetString()));
 			Assert.Equal(5 + 10 + 4, modifier.GetProperty("iron_rate").GetInt64());
 			Assert.Equal(2500, modifier.GetProperty("investments").GetProperty("ironmine").GetProperty("amount").GetInt64());
 			Assert.False(Has(ws.Send("command", "CityInvestment", "improvement", "ironmine02", "amount", 0, "useGems", false, "gemsPrediction", 0), "CityInvestmentEvent"));
-			Assert.Equal(8, Ws.Data(ws.Send("command", "CityInvestment", "improvement", "ironmine02", "amount", 10, "useGems", true, "gemsPrediction", 1), "GemsChangeEvent")
+			Assert.Equal(8, Raw.Data(ws.Send("command", "CityInvestment", "improvement", "ironmine02", "amount", 10, "useGems", true, "gemsPrediction", 1), "GemsChangeEvent")
 				.GetProperty("gems").GetInt64());   // the top level: still offered (a boost)
+			var townhall = ws.Send("command", "CityInvestment", "improvement", "townhall02", "amount", 200, "useGems", false, "gemsPrediction", 0);
+			Assert.Equal(21, Raw.Data(townhall, "XpChangeEvent").GetProperty("xp").GetInt64());   // the town hall's instant 20 xp, and its boost's 5% more
+		}
+
+		[Fact]
+		public void ABoostEndsOnTimeAndItsMembersModifiersLoseIt()
+		{
+			var seed = System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(Path.Combine(Repo.Root, "stubs", "GameServer", "seed.json")));
+			seed["Cities"].AsArray().First(c => (string)c["Name"] == "Greenhollow")["Boosts"] = new System.Text.Json.Nodes.JsonObject { ["ironmine"] = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + 3000 };
+			using var server = Server.Of(seed.ToJsonString());
+			using var ws = Raw.Device(server, "city-rules-boost");
+			var joined = ws.Send("command", "JoinCity", "cityId", "city-greenhollow");
+			Assert.Equal(5 + 2, Raw.Data(joined, "UpdateModifierEvent").GetProperty("iron_rate").GetInt64());   // Dara's boosted mine
+			var ended = ws.ReadPush("UpdateFullModifierEvent", 10);
+			Assert.Equal(0, Raw.Data(ended, "UpdateCityEvent").GetProperty("boost").GetArrayLength());
+			Assert.Equal(5, Raw.Data(ended, "UpdateFullModifierEvent").GetProperty("iron_rate").GetInt64());
 		}
 
 		[Fact]
 		public void OnlyTheMayorPutsOutOrSetsTheLevelAndAMemberPutOutTakesTheirInvestmentsAlong()
 		{
 			using var server = Seeded();
-			using var mayor = Ws.Device(server, "city-rules-mayor");
-			using var member = Ws.Device(server, "city-rules-member");
+			using var mayor = Raw.Device(server, "city-rules-mayor");
+			using var member = Raw.Device(server, "city-rules-member");
 			string mayorId = MemberId(mayor.Send("command", "JoinCity", "cityId", "city-greenhollow"));
 			member.Send("command", "CityInvestment", "improvement", "ironmine02", "amount", 300, "useGems", false, "gemsPrediction", 0);
 			string memberId = MemberId(member.Send("command", "JoinCity", "cityId", "city-greenhollow"));
@@ -229,16 +245,16 @@ namespace Tests
 			Assert.Equal("city_kick_not_mayor", Error(mayor.Send("command", "KickCityMember", "memberId", "seed-dara")));
 			member.Send("command", "VoteForMayor", "memberId", mayorId);
 			Assert.Equal("city_kick_not_mayor", Error(member.Send("command", "KickCityMember", "memberId", mayorId)));
-			Assert.Equal(1, Ws.Data(member.Send("command", "SetCityMinLevel", "minLevel", 5), "UpdateCityEvent").GetProperty("mLvl").GetInt64());    // not the mayor's: stays
-			Assert.Equal(1, Ws.Data(mayor.Send("command", "SetCityMinLevel", "minLevel", 41), "UpdateCityEvent").GetProperty("mLvl").GetInt64());
-			Assert.Equal(0, Ws.Data(mayor.Send("command", "SetCityMinLevel", "minLevel", 0), "UpdateCityEvent").GetProperty("mLvl").GetInt64());     // private
+			Assert.Equal(1, Raw.Data(member.Send("command", "SetCityMinLevel", "minLevel", 5), "UpdateCityEvent").GetProperty("mLvl").GetInt64());    // not the mayor's: stays
+			Assert.Equal(1, Raw.Data(mayor.Send("command", "SetCityMinLevel", "minLevel", 41), "UpdateCityEvent").GetProperty("mLvl").GetInt64());
+			Assert.Equal(0, Raw.Data(mayor.Send("command", "SetCityMinLevel", "minLevel", 0), "UpdateCityEvent").GetProperty("mLvl").GetInt64());     // private
 			Assert.Equal("city_kick_invalid_member", Error(mayor.Send("command", "KickCityMember", "memberId", mayorId)));
 			var kicked = mayor.Send("command", "KickCityMember", "memberId", memberId);
-			Assert.Equal(2, Ws.Data(kicked, "UpdateCityEvent").GetProperty("members").GetArrayLength());
-			Assert.Equal(400, Ws.Data(kicked, "UpdateModifierEvent").GetProperty("investments").GetProperty("ironmine").GetProperty("amount").GetInt64());   // Dara's
+			Assert.Equal(2, Raw.Data(kicked, "UpdateCityEvent").GetProperty("members").GetArrayLength());
+			Assert.Equal(400, Raw.Data(kicked, "UpdateModifierEvent").GetProperty("investments").GetProperty("ironmine").GetProperty("amount").GetInt64());   // Dara's
 			var pushed = member.ReadPush("UpdateFullModifierEvent", 5);
-			Assert.Equal(JsonValueKind.Null, Ws.Data(pushed, "UpdateCityEvent").GetProperty("name").ValueKind);              // alone again, unnamed
-			Assert.Equal(300, Ws.Data(pushed, "UpdateFullModifierEvent").GetProperty("investments").GetProperty("ironmine").GetProperty("amount").GetInt64());
+			Assert.Equal(JsonValueKind.Null, Raw.Data(pushed, "UpdateCityEvent").GetProperty("name").ValueKind);              // alone again, unnamed
+			Assert.Equal(300, Raw.Data(pushed, "UpdateFullModifierEvent").GetProperty("investments").GetProperty("ironmine").GetProperty("amount").GetInt64());
 			Assert.Equal("city_join_cooldown", Error(member.Send("command", "JoinCity", "cityId", "city-rivermoor")));
 		}
 
@@ -246,21 +262,21 @@ namespace Tests
 		public void AnInvitationNamesAListedPlayerOutsideTheCityAndLetsThemIntoAPrivateOne()
 		{
 			using var server = Seeded();
-			using var host = Ws.Device(server, "city-rules-host");
-			using var gwen = Ws.Dev(server, "Gwen");
+			using var host = Raw.Device(server, "city-rules-host");
+			using var gwen = Raw.Dev(server, "Gwen");
 			Assert.Equal("city_invite_no_city", Error(host.Send("command", "InviteCityMember", "memberName", "gwen")));   // the host's own city has no name
 			host.Send("command", "CreateCity", "cityName", "Eastwatch");
 			host.Send("command", "SetCityMinLevel", "minLevel", 0);
 			Assert.Equal("city_invite_invalid_user", Error(host.Send("command", "InviteCityMember", "memberName", "nobody")));
 			Assert.False(Has(host.Send("command", "InviteCityMember", "memberName", "gwen"), "CityActionErrorEvent"));
-			string invitation = Ws.Data(gwen.ReadPush("UpdateCityInvitationsEvent", 5), "UpdateCityInvitationsEvent").GetProperty("invitations")[0].GetString();
+			string invitation = Raw.Data(gwen.ReadPush("UpdateCityInvitationsEvent", 5), "UpdateCityInvitationsEvent").GetProperty("invitations")[0].GetString();
 			var parts = invitation.Split(':');
 			Assert.Equal("Eastwatch", parts[1]);
 			Assert.Equal("city_private", Error(gwen.Send("command", "JoinCity", "cityId", parts[0])));
 			Assert.Equal("city_invite_invalid", Error(gwen.Send("command", "AcceptCityInvite", "cityId", parts[0], "score", "1")));
 			var accepted = gwen.Send("command", "AcceptCityInvite", "cityId", parts[0], "score", parts[2]);
-			Assert.Equal(0, Ws.Data(accepted, "UpdateCityInvitationsEvent").GetProperty("invitations").GetArrayLength());
-			Assert.Equal("Eastwatch", Ws.Data(accepted, "UpdateCityEvent").GetProperty("name").GetString());
+			Assert.Equal(0, Raw.Data(accepted, "UpdateCityInvitationsEvent").GetProperty("invitations").GetArrayLength());
+			Assert.Equal("Eastwatch", Raw.Data(accepted, "UpdateCityEvent").GetProperty("name").GetString());
 			Assert.Equal("city_invite_own_member", Error(host.Send("command", "InviteCityMember", "memberName", "GWEN")));
 		}
 
@@ -268,9 +284,7 @@ namespace Tests
 
 		static Server Seeded()
 		{
-			string state = Path.Combine(Directory.CreateTempSubdirectory("state").FullName, "state.json");
-			File.Copy(Path.Combine(Repo.Root, "stubs", "GameServer", "seed.json"), state);
-			return new Server(state);
+			return Server.Of(File.ReadAllText(Path.Combine(Repo.Root, "stubs", "GameServer", "seed.json")));
 		}
 
 		/// <summary>
@@ -313,11 +327,7 @@ namespace Tests
 		static Client SignedIn(Server server, string deviceId, string user)
 		{
 			var client = new Client(server, deviceId);
-			client.WaitFor("textUser");
-			client.Do("type textUser " + user);
-			client.Do("type textPassword secret");
-			client.Do("click buttonDev");
-			client.WaitFor("ViewWorkshop(Clone)");
+			client.DevSignIn(user);
 			return client;
 		}
 
@@ -342,73 +352,9 @@ namespace Tests
 
 		static bool Has(JsonElement events, string name) { return events.EnumerateArray().Any(e => e.GetProperty("event").GetString() == name); }
 
-		static string Error(JsonElement events) { return Ws.Data(events, "CityActionErrorEvent").GetProperty("error").GetString(); }
+		static string Error(JsonElement events) { return Raw.Data(events, "CityActionErrorEvent").GetProperty("error").GetString(); }
 
-		static string MemberId(JsonElement joined) { return Ws.Data(joined, "UpdateCityEvent").GetProperty("members").EnumerateArray().Last().GetProperty("id").GetString(); }
+		static string MemberId(JsonElement joined) { return Raw.Data(joined, "UpdateCityEvent").GetProperty("members").EnumerateArray().Last().GetProperty("id").GetString(); }
 
-		/// <summary>A signed-in connection of its own to the server: commands in, the events of their replies (or pushes) out.</summary>
-		sealed class Ws : IDisposable
-		{
-			readonly ClientWebSocket _socket = new ClientWebSocket();
-
-			Ws(Server server, params object[] authorize)
-			{
-				_socket.ConnectAsync(new Uri(server.Address), CancellationToken.None).Wait();
-				Thread.Sleep(300);   // websocket-sharp drops a first frame sent before its OnOpen is done
-				Send(new object[] { "command", "Authorize", "version", "v0.0.00000" }.Concat(authorize).ToArray());
-			}
-
-			public static Ws Device(Server server, string deviceId) { return new Ws(server, "authType", "device", "deviceId", deviceId); }
-			public static Ws Dev(Server server, string user) { return new Ws(server, "authType", "dev", "username", user, "password", "secret"); }
-
-			public JsonElement Send(params object[] keyValues)
-			{
-				var command = new Dictionary<string, object>();
-				for (int i = 0; i < keyValues.Length; i += 2) command[(string)keyValues[i]] = keyValues[i + 1];
-				_socket.SendAsync(JsonSerializer.SerializeToUtf8Bytes(command), WebSocketMessageType.Text, true, CancellationToken.None).Wait();
-				while (true)
-				{
-					var frame = Receive(10);
-					if (!frame.TryGetProperty("isLoop", out _)) return frame.GetProperty("events");
-				}
-			}
-
-			/// <summary>The events of the first unasked frame holding that event.</summary>
-			public JsonElement ReadPush(string name, double seconds)
-			{
-				var deadline = DateTime.UtcNow.AddSeconds(seconds);
-				while (true)
-				{
-					var events = Receive((deadline - DateTime.UtcNow).TotalSeconds).GetProperty("events");
-					if (events.EnumerateArray().Any(e => e.GetProperty("event").GetString() == name)) return events;
-				}
-			}
-
-			JsonElement Receive(double seconds)
-			{
-				var text = new StringBuilder();
-				var buffer = new byte[65536];
-				WebSocketReceiveResult result;
-				do
-				{
-					result = _socket.ReceiveAsync(buffer, new CancellationTokenSource(TimeSpan.FromSeconds(Math.Max(seconds, 0.1))).Token).Result;
-					text.Append(Encoding.UTF8.GetString(buffer, 0, result.Count));
-				}
-				while (!result.EndOfMessage);
-				return JsonDocument.Parse(text.ToString()).RootElement;
-			}
-
-			/// <summary>The data of the last event of that name.</summary>
-			public static JsonElement Data(JsonElement events, string name)
-			{
-				return events.EnumerateArray().Last(e => e.GetProperty("event").GetString() == name).GetProperty("data");
-			}
-
-			public void Dispose()
-			{
-				try { _socket.CloseAsync(WebSocketCloseStatus.NormalClosure, "", CancellationToken.None).Wait(5000); } catch (AggregateException) { }
-				_socket.Dispose();
-			}
-		}
 	}
 }

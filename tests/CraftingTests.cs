@@ -28,7 +28,7 @@ namespace Tests
 			client.WaitFor("resourceQuantity \"32\"");
 
 			client.Do("click CraftingSlotControl0");
-			Assert.Contains("buttonText \"1\"", Block(client.WaitFor("Speed up item"), "gemsButton"));
+			Assert.Contains("buttonText \"1\"", Client.Block(client.WaitFor("Speed up item"), "gemsButton"));
 			client.Do("click gemsButton");
 			client.Do("click confirmButton");
 			client.WaitFor("textGems \"29\"");
@@ -36,7 +36,7 @@ namespace Tests
 			client.Do("click CraftingSlotControl0");
 			var screen = client.WaitFor("inventoryText \"1<");
 			Assert.Contains("fameProgress [slider 10]", screen);   // the knife's xp
-			Assert.Contains("idleText \"Call to action craft\"", Block(screen, "craftingSlotPrefab(Clone)"));
+			Assert.Contains("idleText \"Call to action craft\"", Client.Block(screen, "craftingSlotPrefab(Clone)"));
 			Assert.True(client.Quit());
 		}
 
@@ -46,21 +46,13 @@ namespace Tests
 			using var client = NewPlayer("crafting-quality");
 			for (int i = 1; i <= 5; i++)
 			{
-				Craft(client, "CraftingSlotControl0", "knife");
-				client.WaitFor("craftingTimer");
-				client.Do("click CraftingSlotControl0");
-				client.WaitFor("Speed up item");
-				client.Do("click gemsButton");
-				client.Do("click confirmButton");
-				client.WaitFor("Call to action collect");
-				client.Do("click CraftingSlotControl0");
-				client.WaitFor("inventoryText \"" + i + "<");
+				CraftNow(client, "knife", "inventoryText \"" + i + "<");
 				if (i == 3)
 				{
 					client.WaitFor("itemName \"SHORT SWORD\"");
 					client.Do("wait 1.2");   // the popup takes taps after its first second
 					client.Do("click exitPanel");
-					Gone(client, "RecipeUnlockPopupControl");
+					client.Gone("RecipeUnlockPopupControl");
 				}
 			}
 			var popup = client.WaitFor("ExceptionnalCraftPopupControl");
@@ -86,10 +78,10 @@ namespace Tests
 		{
 			using var client = NewPlayer("crafting-slots");
 			client.Do("click CraftingSlotControl2/button");
-			Assert.Contains("buttonText \"200\"", Block(client.WaitFor("Slot add craft"), "goldButton"));
+			Assert.Contains("buttonText \"200\"", Client.Block(client.WaitFor("Slot add craft"), "goldButton"));
 			client.Do("click goldButton");
 			client.WaitFor("textGold \"800\"");
-			Assert.Contains("Call to action craft", Block(client.WaitFor("CraftingSlotControl3"), "CraftingSlotControl2"));
+			Assert.Contains("Call to action craft", Client.Block(client.WaitFor("CraftingSlotControl3"), "CraftingSlotControl2"));
 
 			client.Do("click CraftingSlotControl3/button");
 			var popup = client.WaitFor("Slot add craft");
@@ -130,7 +122,7 @@ namespace Tests
 		public void ALevelThreePlayerCancelsAKnifeAndGetsItsIronBack()
 		{
 			using var client = NewPlayer("crafting-cancel");
-			Cheats(client, "give(xp,400)");   // cancelling comes at level 3
+			client.Cheat("give(xp,400)");   // cancelling comes at level 3
 			CloseLevelUp(client);
 			Craft(client, "CraftingSlotControl0", "knife");
 			client.WaitFor("resourceQuantity \"37\"");
@@ -140,7 +132,7 @@ namespace Tests
 			client.WaitFor("Slot cancel");
 			client.Do("click AlertPopupPrefab(Clone)/positiveButton");
 			var screen = client.WaitFor("resourceQuantity \"40\"");
-			Assert.Contains("idleText \"Call to action craft\"", Block(screen, "craftingSlotPrefab(Clone)"));
+			Assert.Contains("idleText \"Call to action craft\"", Client.Block(screen, "craftingSlotPrefab(Clone)"));
 			Assert.True(client.Quit());
 		}
 
@@ -148,7 +140,7 @@ namespace Tests
 		public void APlayerFavoursDisablesAndTrashesAKnifeAndTheInventoryKeepsItsFilter()
 		{
 			using var client = NewPlayer("crafting-inventory");
-			Cheats(client, "give(xp,2000)");   // disabling a quality comes at level 5
+			client.Cheat("give(xp,2000)");   // disabling a quality comes at level 5
 			CloseLevelUp(client);
 			CraftNow(client, "knife");
 			CraftNow(client, "knife");
@@ -178,7 +170,7 @@ namespace Tests
 			client.WaitFor("inventoryText \"1\"");
 			client.Do("click itemPrefab(Clone)/exitButton");
 			var list = client.WaitFor("backgroundImage [image starCardUp]");   // a favourite
-			Assert.Contains("inventoryText \"1\"", Block(list, "InventoryItemCardControl_Inventory_knife"));
+			Assert.Contains("inventoryText \"1\"", Client.Block(list, "InventoryItemCardControl_Inventory_knife"));
 			// The trash goes out as the detail closes: one knife of quality 0.
 			WaitLog(client, "\"command\":\"DeleteInventoryItems\",\"items\":[{\"uid\":\"knife\",\"quality\":\"0\",\"quantity\":\"1\"}]");
 			Assert.Contains("\"command\":\"FavoriteItem\",\"itemUid\":\"knife\",\"favorite\":true", client.Log);
@@ -191,7 +183,7 @@ namespace Tests
 		{
 			using (var client = NewPlayer("crafting-fusion"))
 			{
-				Cheats(client, "give(xp,2000)", "give(gold,3000)", "give(knife,3)", "give(ironcap,2)");
+				client.Cheat("give(xp,2000)", "give(gold,3000)", "give(knife,3)", "give(ironcap,2)");
 				CloseLevelUp(client);
 				client.Do("click modules");
 				client.Do("click filter_workstation");
@@ -240,7 +232,7 @@ namespace Tests
 			using (var client = new Client(_server, "crafting-tree"))
 			{
 				client.SignIn();
-				Cheats(client, "give(xp,2000)");
+				client.Cheat("give(xp,2000)");
 				Assert.True(client.Quit());
 			}
 			using var again = new Client(_server, "crafting-tree");
@@ -248,46 +240,80 @@ namespace Tests
 			again.WaitFor("PromotionTemplateCity(Clone)");
 			again.Do("click PromotionTemplateCity(Clone)/action");
 			var tree = again.WaitFor("closeTree");
-			var tavern = Block(tree, "tavern");
+			var tavern = Client.Block(tree, "tavern");
 			Assert.Contains("bubbleText \"Minh\"", tavern);   // open to this player
 			Assert.Contains("heroHeadImage [image karal_head]", tavern);
 			Assert.Contains("bubbleText \"???\"", tavern);    // Karal needs the tavern's next level
-			var guildhall = Block(tree, "guildhall");
+			var guildhall = Client.Block(tree, "guildhall");
 			Assert.Contains("bubbleText \"The carpenter\"", guildhall);
 			Assert.Contains("heroHeadImage [image bowyer_head]", guildhall);
 			Assert.Contains("townhall", tree);
 			again.Do("click closeTree");
-			Gone(again, "closeTree");
+			again.Gone("closeTree");
 			Assert.True(again.Quit());
 		}
 
 		[Fact]
-		public void TheBartenderOffersTheIronMaceBlueprintForFragmentsANewPlayerLacks()
+		public void ADailyGoalMetBringsAFragmentThatBuysTheIronMaceBlueprintANewPlayerCouldNot()
 		{
+			string goal;   // today's: craft 3 of a known recipe
 			using (var first = NewPlayer("crafting-blueprints"))
 			{
-				Cheats(first, "give(xp,100)");   // the tavern's art comes with level 2, from the next visit on
+				first.Cheat("give(xp,3600)", "give(knife,6)");   // level 6, where daily goals start; knives for throwing knives
+				const string pushed = "\"event\":\"DailyGoalUpdateEvent\",\"data\":{\"uid\":\"dg_craft_item\",\"type\":\"ci\",\"what\":\"";
+				WaitLog(first, pushed);
+				goal = first.Log.Substring(first.Log.IndexOf(pushed) + pushed.Length).Split('"')[0];
 				Assert.True(first.Quit());
 			}
 			using var client = new Client(_server, "crafting-blueprints");
 			client.SignIn();
+			client.WaitFor("promotionsPrefab(Clone)");   // the news, from level 5
+			client.Do("click promotionsPrefab(Clone)/exitButton");
+			client.Gone("promotionsPrefab(Clone)");
+			var offer = Blueprints(client);
+			Assert.Contains("itemName \"Iron Mace\"", offer);
+			Assert.Contains("blueprintText \"1\"", offer);   // (level 1 × 1) ^ 1.5 fragments
+			Assert.Contains("text \"0\"", Client.Block(offer, "blueprintsBannerPrefab(Clone)"));   // held
+			Assert.Contains("selectionButton [button, disabled]", offer);
+			client.Do("click cardsListPrefab(Clone)/exitButton");
+			client.Gone("blueprintsPrefab(Clone)");
+			Assert.DoesNotContain("PurchaseBlueprint", client.Log);
+
+			// The goal, on the objectives panel.
+			client.Do("click shop");
+			client.WaitFor("descriptionText \"Craft 3 ");
+			for (int i = 1; i <= 3; i++)
+				CraftNow(client, goal, i < 3 ? "descriptionText \"Craft " + (3 - i) + " " : "PopupControl(Clone)");
+			// The item's level-up from its third craft comes first: a recipe (knife, iron cap) or a better price.
+			for (var deadline = DateTime.UtcNow.AddSeconds(30); !client.Screen().Contains("FragmentPopupControl"); client.Do("wait 0.5"))
+			{
+				if (DateTime.UtcNow > deadline) throw new Xunit.Sdk.XunitException("no fragment popup:\n" + client.Screen());
+				if (client.Screen().Contains("ItemPopupControl")) client.Do("click ItemPopupControl(Clone)/okButton");
+				if (!client.Screen().Contains("RecipeUnlockPopupControl")) continue;
+				client.Do("wait 1.2");   // the popup takes taps after its first second
+				client.Do("click exitPanel");
+			}
+			client.Do("click FragmentPopupControl(Clone)/okButton");
+			offer = Blueprints(client);
+			Assert.Contains("text \"1\"", Client.Block(offer, "blueprintsBannerPrefab(Clone)"));
+			client.Do("click selectionButton");
+			client.WaitFor("Blueprint purchase confirmation");
+			client.Do("click AlertPopupPrefab(Clone)/positiveButton");
+			Assert.Contains("itemName \"IRON MACE\"", client.WaitFor("RecipeUnlockPopupControl"));
+			Assert.True(client.Quit());
+		}
+
+		/// <summary>Goes to the tavern (its button takes the player once the workshop's views are idle) and opens the bartender's blueprints.</summary>
+		static string Blueprints(Client client)
+		{
 			client.WaitFor("TavernButton [button]");
-			// The button takes the player along once the workshop's views are idle.
 			for (var deadline = DateTime.UtcNow.AddSeconds(30); !client.Screen().Contains("barman"); client.Do("wait 1"))
 			{
 				if (DateTime.UtcNow > deadline) throw new Xunit.Sdk.XunitException("never in the tavern");
 				if (client.Screen().Contains("TavernButton [button]")) client.Do("click TavernButton");
 			}
 			client.Do("click barman");
-			var offer = Block(client.WaitFor("blueprintsPrefab(Clone)"), "blueprintsPrefab(Clone)");
-			Assert.Contains("itemName \"Iron Mace\"", offer);
-			Assert.Contains("blueprintText \"31\"", offer);   // (level 1 × 10) ^ 1.5 fragments
-			Assert.Contains("text \"0\"", Block(offer, "blueprintsBannerPrefab(Clone)"));   // held
-			Assert.Contains("selectionButton [button, disabled]", offer);
-			client.Do("click cardsListPrefab(Clone)/exitButton");
-			Gone(client, "blueprintsPrefab(Clone)");
-			Assert.DoesNotContain("PurchaseBlueprint", client.Log);
-			Assert.True(client.Quit());
+			return Client.Block(client.WaitFor("blueprintsPrefab(Clone)"), "blueprintsPrefab(Clone)");
 		}
 
 		// The rules the jobs rest on, straight against the server stand-in.
@@ -295,7 +321,7 @@ namespace Tests
 		[Fact]
 		public void ACraftIsRefusedWithoutRecipeResourcesOrAFreeSlotAndLeavesEverythingAsItWas()
 		{
-			using var raw = new Raw(_server, "crafting-rules-craft");
+			using var raw = Raw.Device(_server, "crafting-rules-craft");
 			var reply = raw.Send("command", "CraftItem", "object", "shortsword", "slot", 0, "useAuto", false, "useGems", false);
 			Assert.Null(Raw.Event(reply, "SlotCraftEvent"));   // not known yet
 			Assert.Equal(JsonValueKind.Null, Raw.Event(reply, "SlotUpdateEvent").Value.GetProperty("type").ValueKind);
@@ -340,7 +366,7 @@ namespace Tests
 		[Fact]
 		public void SpeedingUpCostsTheGemsOfTheTimeLeftCancellingGivesTheIronBackAndAnItemIsStoredOnlyWhenDone()
 		{
-			using var raw = new Raw(_server, "crafting-rules-slots");
+			using var raw = Raw.Device(_server, "crafting-rules-slots");
 			raw.Send("command", "CraftItem", "object", "ironcap", "slot", 0, "useAuto", false, "useGems", false);
 			var reply = raw.Send("command", "StoreItem", "slot", 0);
 			Assert.Equal(0, Raw.Event(reply, "StoreItemEvent").Value.GetProperty("inventoryItem").GetProperty("q").GetInt64());   // not done: settles the prediction only
@@ -372,7 +398,7 @@ namespace Tests
 		[Fact]
 		public void AFusionNeedsATableAndFiveHeldItemsItsResultComesOneQualityHigherWhenDone()
 		{
-			using var raw = new Raw(_server, "crafting-rules-fusion");
+			using var raw = Raw.Device(_server, "crafting-rules-fusion");
 			raw.Send("command", "CheatCommand", "cheatCommand", "give(knife,4)");
 			var five = Enumerable.Repeat(new Dictionary<string, object> { { "u", "knife" }, { "q", 0 } }, 5).ToList();
 			var reply = raw.Send("command", "FuseItems", "slot", 0, "items", five);
@@ -408,7 +434,7 @@ namespace Tests
 		[Fact]
 		public void TheInventoryKeepsToWhatIsHeldAndOnlyBlueprintsBoughtWithFragmentsAreLearnt()
 		{
-			using var raw = new Raw(_server, "crafting-rules-inventory");
+			using var raw = Raw.Device(_server, "crafting-rules-inventory");
 			raw.Send("command", "CraftItem", "object", "knife", "slot", 0, "useAuto", false, "useGems", false);
 			raw.Send("command", "FinishSlotCraft", "slot", 0, "gemsPrediction", 1);
 			raw.Send("command", "StoreItem", "slot", 0);
@@ -425,7 +451,7 @@ namespace Tests
 			Assert.Equal(0, Raw.Long(reply, "InventoryChangeEvent", "q"));   // the one held, not five
 
 			reply = raw.Send("command", "PurchaseBlueprint", "uid", "ironmace");
-			Assert.Null(Raw.Event(reply, "UnlockNewRecipeEvent"));   // 31 fragments, none held
+			Assert.Null(Raw.Event(reply, "UnlockNewRecipeEvent"));   // a fragment, none held
 			Assert.Equal(0, Raw.Long(reply, "UpdateUserEvent", "bpf"));
 			reply = raw.Send("command", "PurchaseBlueprint", "uid", "shortsword");
 			Assert.Null(Raw.Event(reply, "UnlockNewRecipeEvent"));   // not a blueprint
@@ -440,8 +466,8 @@ namespace Tests
 			return client;
 		}
 
-		/// <summary>Crafts the item in the first slot, finishes it with gems and collects it.</summary>
-		static void CraftNow(Client client, string item)
+		/// <summary>Crafts the item in the first slot, finishes it with gems, collects it and waits for the screen to show that text.</summary>
+		static void CraftNow(Client client, string item, string collected = "idleText \"Call to action craft\"")
 		{
 			Craft(client, "CraftingSlotControl0", item);
 			client.WaitFor("craftingTimer");
@@ -451,28 +477,7 @@ namespace Tests
 			client.Do("click confirmButton");
 			client.WaitFor("Call to action collect");
 			client.Do("click CraftingSlotControl0");
-			client.WaitFor("idleText \"Call to action craft\"");
-		}
-
-		/// <summary>Types each cheat in the dev console, one answer at a time, and closes it.</summary>
-		static void Cheats(Client client, params string[] cheats)
-		{
-			client.Do("click buttonCheat");
-			client.WaitFor("cheatLine");
-			foreach (var cheat in cheats)
-			{
-				client.Do("type cheatLine " + cheat);
-				// The answer: the next frame that isn't a push.
-				for (var deadline = DateTime.UtcNow.AddSeconds(20); !Answered(client.Log, cheat); client.Do("wait 0.2"))
-					if (DateTime.UtcNow > deadline) throw new Xunit.Sdk.XunitException("no answer to " + cheat);
-			}
-			client.Do("click closeCheats");
-		}
-
-		static bool Answered(string log, string cheat)
-		{
-			int sent = log.LastIndexOf("\"cheatCommand\":\"" + cheat + "\"");
-			return sent >= 0 && log.IndexOf("ServerReceived: {\"events\"", sent) > 0;
+			client.WaitFor(collected);
 		}
 
 		/// <summary>Closes the level-up popup (it takes taps after its first second).</summary>
@@ -481,14 +486,18 @@ namespace Tests
 			client.WaitFor("PlayerLevelUpPopupControl");
 			client.Do("wait 1.2");
 			client.Do("click PlayerLevelUpPopupControl(Clone)/exitButton");
-			Gone(client, "PlayerLevelUpPopupControl");
+			client.Gone("PlayerLevelUpPopupControl");
 		}
 
 		/// <summary>Opens the slot's recipes and crafts the item.</summary>
 		static void Craft(Client client, string slot, string item)
 		{
-			client.Do("click " + slot);
-			client.WaitFor("InventoryItemCardControl_Craft_" + item);
+			// The slot opens the list once the views are idle (after a change of layout, a moment later).
+			for (var deadline = DateTime.UtcNow.AddSeconds(30); !client.Screen().Contains("InventoryItemCardControl_Craft_" + item); client.Do("wait 1"))
+			{
+				if (DateTime.UtcNow > deadline) throw new Xunit.Sdk.XunitException("the list to craft in " + slot + " never showed " + item);
+				client.Do("click " + slot);
+			}
 			client.Do("click InventoryItemCardControl_Craft_" + item + "/selectionButton");
 			client.WaitFor("workers [button]");
 		}
@@ -500,66 +509,5 @@ namespace Tests
 				if (DateTime.UtcNow > deadline) throw new Xunit.Sdk.XunitException("the log never showed " + text);
 		}
 
-		/// <summary>Lets the game run until the screen no longer shows the text.</summary>
-		static void Gone(Client client, string text)
-		{
-			for (var deadline = DateTime.UtcNow.AddSeconds(20); client.Screen().Contains(text); client.Do("wait 0.3"))
-				if (DateTime.UtcNow > deadline) throw new Xunit.Sdk.XunitException("the screen still shows \"" + text + "\"");
-		}
-
-		/// <summary>The lines of the screen from the one naming name, as deep as it and below.</summary>
-		static string Block(string screen, string name)
-		{
-			var lines = screen.Split('\n');
-			int start = Array.FindIndex(lines, l => l.TrimStart().StartsWith(name));
-			if (start < 0) return string.Empty;
-			int indent = lines[start].Length - lines[start].TrimStart().Length;
-			var block = lines.Skip(start).TakeWhile((l, i) => i == 0 || l.Length - l.TrimStart().Length > indent);
-			return string.Join("\n", block);
-		}
-
-		/// <summary>A signed-in connection of its own to the server stand-in: commands in, the events of their replies out.</summary>
-		sealed class Raw : IDisposable
-		{
-			readonly ClientWebSocket _socket = new ClientWebSocket();
-
-			public Raw(Server server, string deviceId)
-			{
-				_socket.ConnectAsync(new Uri(server.Address), CancellationToken.None).Wait();
-				Send("command", "Authorize", "authType", "device", "deviceId", deviceId, "version", "v0.0.00000");
-			}
-
-			public JsonElement Send(params object[] keyValues)
-			{
-				var command = new Dictionary<string, object>();
-				for (int i = 0; i < keyValues.Length; i += 2) command[(string)keyValues[i]] = keyValues[i + 1];
-				_socket.SendAsync(JsonSerializer.SerializeToUtf8Bytes(command), WebSocketMessageType.Text, true, CancellationToken.None).Wait();
-				while (true)
-				{
-					var text = new StringBuilder();
-					var buffer = new byte[65536];
-					WebSocketReceiveResult result;
-					do
-					{
-						result = _socket.ReceiveAsync(buffer, new CancellationTokenSource(10000).Token).Result;
-						text.Append(Encoding.UTF8.GetString(buffer, 0, result.Count));
-					}
-					while (!result.EndOfMessage);
-					var frame = JsonDocument.Parse(text.ToString()).RootElement;
-					if (!frame.TryGetProperty("isLoop", out _)) return frame.GetProperty("events");
-				}
-			}
-
-			/// <summary>The data of the reply's last event of that name, or null.</summary>
-			public static JsonElement? Event(JsonElement events, string name)
-			{
-				var found = events.EnumerateArray().LastOrDefault(e => e.GetProperty("event").GetString() == name);
-				return found.ValueKind == JsonValueKind.Undefined ? null : found.GetProperty("data");
-			}
-
-			public static long Long(JsonElement events, string name, string key) { return Event(events, name).Value.GetProperty(key).GetInt64(); }
-
-			public void Dispose() { _socket.Dispose(); }
-		}
 	}
 }

@@ -29,30 +29,12 @@ namespace Tests
 		{
 			client.SignIn();
 			client.SkipTutorials();
-			Cheat(client, "give(xp,400)");
+			client.Cheat("give(xp,400)");
 			client.WaitFor("levelUp \"LEVEL UP\"");
 			client.Do("click exitButton");
 			client.WaitFor("fameLevel \"3\"");
-			Cheat(client, cheats);
+			if (cheats.Length > 0) client.Cheat(cheats);
 		}
-
-		/// <summary>Cheats typed one at a time in the dev console, each once the one before is answered.</summary>
-		static void Cheat(Client client, params string[] cheats)
-		{
-			if (cheats.Length == 0) return;
-			client.Do("click buttonCheat");
-			client.WaitFor("cheatLine");
-			foreach (var cheat in cheats)
-			{
-				int answered = Answers(client);
-				client.Do("type cheatLine " + cheat);
-				for (var deadline = DateTime.UtcNow.AddSeconds(10); Answers(client) == answered && DateTime.UtcNow < deadline;) client.Do("wait 0.1");
-			}
-			client.Do("click closeCheats");
-		}
-
-		// The server's answers to commands so far (its pushes carry "isLoop").
-		static int Answers(Client client) { return Regex.Matches(client.Log, "ServerReceived: \\{\"events").Count; }
 
 		/// <summary>Clicks the customers of the shop until one that has come to the counter opens its dialog: the screen then.</summary>
 		static string NextCustomer(Client client, double seconds = 90)
@@ -105,7 +87,7 @@ namespace Tests
 			client.Do("click sellButton");
 			client.Do("click buyerRefuseButton");
 			Assert.DoesNotContain("dialogPrefab(Clone)", client.Screen());
-			Cheat(client, Wares.Select(uid => "give(" + uid + ",1)").ToArray());
+			client.Cheat(Wares.Select(uid => "give(" + uid + ",1)").ToArray());
 			client.WaitFor("inventoryText \"" + Wares.Length + "<");
 
 			bool bought = false, sold = false;
@@ -188,7 +170,7 @@ namespace Tests
 			Assert.DoesNotContain("\"command\":\"RefillEnergy\"", client.Log);
 
 			// Ten: the surcharge waiting in the dialog goes first, then the refill fills the energy up.
-			Cheat(client, "give(gems,1)");
+			client.Cheat("give(gems,1)");
 			client.WaitFor("textGems \"10\"");
 			client.Do("click buttonEnergy");
 			client.WaitFor("title \"Refill energy\"");

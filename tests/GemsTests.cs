@@ -44,7 +44,7 @@ namespace Tests
 			using var client = new Client(_server, "gems-missing");
 			client.SignIn();
 			client.SkipTutorials();
-			Cheat(client, "give(gems,-30)");
+			client.Cheat("give(gems,-30)");
 			client.WaitFor("textGems \"0\"");
 			client.Do("click CraftingSlotControl2/button");
 			client.WaitFor("BuyWithGemsCraftSlotButton");
@@ -63,7 +63,7 @@ namespace Tests
 			using (var client = new Client(_server, "gems-fountain"))
 			{
 				client.SignIn();
-				Cheat(client, "give(offer0,1)");
+				client.Cheat("give(offer0,1)");
 				Assert.True(client.Quit());
 			}
 			using (var client = new Client(_server, "gems-fountain"))
@@ -99,7 +99,7 @@ namespace Tests
 				client.SignIn();
 				client.Do("wait 2");
 				Assert.DoesNotContain("promotionsPrefab", client.Screen());   // below level 5: no news
-				Cheat(client, "give(xp,2000)");
+				client.Cheat("give(xp,2000)");
 				client.WaitFor("fameLevel \"5\"");
 				Assert.True(client.Quit());
 			}
@@ -116,15 +116,6 @@ namespace Tests
 				client.WaitFor("Gem store");
 				Assert.True(client.Quit());
 			}
-		}
-
-		static void Cheat(Client client, string cheat)
-		{
-			client.Do("click buttonCheat");
-			client.WaitFor("cheatLine");
-			client.Do("type cheatLine " + cheat);
-			client.Do("click closeCheats");
-			client.Do("wait 1");
 		}
 
 		[Fact]
@@ -189,7 +180,7 @@ namespace Tests
 	/// output in place of the console's), so that a test's own call may set a static of the stand-ins,
 	/// which no start command can. One at a time: the engine's state is the process's.
 	/// </summary>
-	sealed class InProcessClient : IDisposable
+	sealed class InProcessClient : Game
 	{
 		readonly BlockingCollection<string> _input = new BlockingCollection<string>();
 		readonly LineWriter _output = new LineWriter();
@@ -212,37 +203,15 @@ namespace Tests
 			_thread.Start();
 		}
 
-		public string Log { get { lock (_log) return _log.ToString(); } }
+		public override string Log { get { lock (_log) return _log.ToString(); } }
 
-		public string Do(string command, double seconds = 60)
+		public override string Do(string command, double seconds = 60)
 		{
 			_input.Add(command);
 			return _output.ReadUntilEnd(seconds, () => Program.Tail(Log));
 		}
 
-		public string Screen() { return Do("screen"); }
-
-		public string WaitFor(string text, double seconds = 30)
-		{
-			var deadline = DateTime.UtcNow.AddSeconds(seconds);
-			string screen;
-			while (!(screen = Screen()).Contains(text))
-			{
-				if (DateTime.UtcNow > deadline)
-					throw new Xunit.Sdk.XunitException("the screen never showed \"" + text + "\":\n" + screen + "\nlog:\n" + Program.Tail(Log));
-				Do("wait 0.3");
-			}
-			return screen;
-		}
-
-		public string SignIn()
-		{
-			WaitFor("buttonDeviceId");
-			Do("click buttonDeviceId");
-			return WaitFor("ViewWorkshop(Clone)");
-		}
-
-		public void Dispose()
+		public override void Dispose()
 		{
 			_input.Add("quit");
 			_thread.Join(20000);

@@ -2,9 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Net.WebSockets;
 using System.Text;
+using System.Text.Json;
+using System.Text.Json.Nodes;
 using System.Threading;
 using Xunit;
 
@@ -118,6 +122,29 @@ namespace Tests
 			_program.ReadUntil(l => l.Contains("listening"), 30);
 		}
 
+		/// <summary>A server started from that state (its players and cities, as the server keeps them).</summary>
+		internal static Server Of(string state)
+		{
+			string file = Path.Combine(Directory.CreateTempSubdirectory("state").FullName, "state.json");
+			File.WriteAllText(file, state);
+			return new Server(file);
+		}
+
+		/// <summary>A server holding the new player that device's sign-in made on a first server, edited.</summary>
+		internal static Server WithPlayer(string deviceId, Action<JsonNode> edit)
+		{
+			string first = Path.Combine(Directory.CreateTempSubdirectory("state").FullName, "new.json");
+			using (var server = new Server(first))
+			using (Raw.Device(server, deviceId))
+			{
+				var deadline = DateTime.UtcNow.AddSeconds(10);
+				while (!(File.Exists(first) && File.ReadAllText(first).Contains(deviceId)) && DateTime.UtcNow < deadline) Thread.Sleep(100);
+			}
+			var doc = JsonNode.Parse(File.ReadAllText(first));
+			edit(doc["Players"][0]);
+			return Of(doc.ToJsonString());
+		}
+
 		public string Address { get { return "ws://127.0.0.1:" + Port; } }
 		/// <summary>The server's log (what it printed).</summary>
 		public string Log { get { return _program.Output + _program.Log; } }
@@ -125,27 +152,16 @@ namespace Tests
 		public void Dispose() { _program.Dispose(); }
 	}
 
-	/// <summary>One player's game: player/ in its own folder (its own PlayerPrefs), typed commands in, screens out.</summary>
-	public sealed class Client : IDisposable
+	/// <summary>A player's game driven by typed commands (player/'s): what every test does with it.</summary>
+	public abstract class Game : IDisposable
 	{
-		readonly Program _program;
-		public readonly string Folder = Directory.CreateTempSubdirectory("player").FullName;
-
-		public Client(Server server, string deviceId = null, int build = 0, string data = null)
-		{
-			var args = new List<string> { "--server", server.Address, "--chat", server.Address + "/chat", "--data", data ?? Repo.Data, "--build", build.ToString() };
-			if (deviceId != null) { args.Add("--device-id"); args.Add(deviceId); }
-			_program = new Program("Player.dll", Folder, args.ToArray());
-		}
-
 		/// <summary>Runs one typed command and gives what it printed.</summary>
-		public string Do(string command, double seconds = 60)
-		{
-			_program.Send(command);
-			var lines = _program.ReadUntil(l => l == "--", seconds);
-			lines.RemoveAt(lines.Count - 1);
-			return string.Join("\n", lines);
-		}
+		public abstract string Do(string command, double seconds = 60);
+
+		/// <summary>What the game logged.</summary>
+		public abstract string Log { get; }
+
+		public abstract void Dispose();
 
 		public string Screen() { return Do("screen"); }
 
@@ -163,13 +179,58 @@ namespace Tests
 			return screen;
 		}
 
-		public string Log { get { return _program.Log; } }
+		/// <summary>Types each cheat into the dev console's line, one at a time (it sends one command at a time), waiting for each one's answer; then closes the console.</summary>
+		public void Cheat(params string[] cheats)
+		{
+			Do("click buttonCheat");
+			WaitFor("cheatLine");
+			foreach (var cheat in cheats)
+			{
+				Do("type cheatLine " + cheat);
+				for (var deadline = DateTime.UtcNow.AddSeconds(20); ; Do("wait 0.2"))
+				{
+					var log = Log;
+					int sent = log.LastIndexOf("\"cheatCommand\":\"" + cheat + "\"");
+					if (sent >= 0 && log.IndexOf("ServerReceived: {\"events\"", sent) > 0) break;
+					if (DateTime.UtcNow > deadline) throw new Xunit.Sdk.XunitException("no answer to " + cheat);
+				}
+			}
+			Do("click closeCheats");
+		}
+
+		/// <summary>Lets the game run until the screen no longer shows the text.</summary>
+		public void Gone(string text)
+		{
+			for (var deadline = DateTime.UtcNow.AddSeconds(20); Screen().Contains(text); Do("wait 0.3"))
+				if (DateTime.UtcNow > deadline) throw new Xunit.Sdk.XunitException("the screen still shows \"" + text + "\"");
+		}
+
+		/// <summary>The lines of a screen from the first one naming name (else the first whose name begins so), as deep as it and below.</summary>
+		public static string Block(string screen, string name)
+		{
+			var lines = screen.Split('\n');
+			int start = Array.FindIndex(lines, l => l.TrimStart() == name || l.TrimStart().StartsWith(name + " "));
+			if (start < 0) start = Array.FindIndex(lines, l => l.TrimStart().StartsWith(name));
+			Assert.True(start >= 0, "no " + name + " on the screen:\n" + screen);
+			int indent = lines[start].Length - lines[start].TrimStart().Length;
+			return string.Join("\n", lines.Skip(start).TakeWhile((l, i) => i == 0 || l.Length - l.TrimStart().Length > indent));
+		}
 
 		/// <summary>Signs in with this device's id from the dev options screen and waits for the workshop.</summary>
 		public string SignIn()
 		{
 			WaitFor("buttonDeviceId");
 			Do("click buttonDeviceId");
+			return WaitFor("ViewWorkshop(Clone)");
+		}
+
+		/// <summary>Signs in with a dev login from the login screen and waits for the workshop.</summary>
+		public string DevSignIn(string user, string password = "secret")
+		{
+			WaitFor("textUser");
+			Do("type textUser " + user);
+			Do("type textPassword " + password);
+			Do("click buttonDev");
 			return WaitFor("ViewWorkshop(Clone)");
 		}
 
@@ -193,6 +254,30 @@ namespace Tests
 				if (DateTime.UtcNow > deadline) throw new Xunit.Sdk.XunitException("the tutorials' flags never all reached the server:\n" + Program.Tail(log));
 			}
 		}
+	}
+
+	/// <summary>One player's game: player/ in its own folder (its own PlayerPrefs), typed commands in, screens out.</summary>
+	public sealed class Client : Game
+	{
+		readonly Program _program;
+		public readonly string Folder = Directory.CreateTempSubdirectory("player").FullName;
+
+		public Client(Server server, string deviceId = null, int build = 0, string data = null)
+		{
+			var args = new List<string> { "--server", server.Address, "--chat", server.Address + "/chat", "--data", data ?? Repo.Data, "--build", build.ToString() };
+			if (deviceId != null) { args.Add("--device-id"); args.Add(deviceId); }
+			_program = new Program("Player.dll", Folder, args.ToArray());
+		}
+
+		public override string Do(string command, double seconds = 60)
+		{
+			_program.Send(command);
+			var lines = _program.ReadUntil(l => l == "--", seconds);
+			lines.RemoveAt(lines.Count - 1);
+			return string.Join("\n", lines);
+		}
+
+		public override string Log { get { return _program.Log; } }
 
 		/// <summary>Quits through the game's own shutdown; true when the program ended by itself.</summary>
 		public bool Quit()
@@ -201,6 +286,122 @@ namespace Tests
 			return _program.WaitForExit(20000) && _program.ExitCode == 0;
 		}
 
-		public void Dispose() { _program.Dispose(); }
+		public override void Dispose() { _program.Dispose(); }
+	}
+
+	/// <summary>A connection of its own to the server stand-in, speaking the game's protocol: commands in, the events of their replies (or pushes) out.</summary>
+	public sealed class Raw : IDisposable
+	{
+		readonly ClientWebSocket _socket = new ClientWebSocket();
+
+		/// <summary>The events of the reply to Authorize.</summary>
+		public JsonElement SignIn { get; }
+
+		/// <summary>A connection to that address that sends nothing yet (the chat's).</summary>
+		public Raw(string address) { _socket.ConnectAsync(new Uri(address), CancellationToken.None).Wait(); }
+
+		Raw(Server server, params object[] authorize) : this(server.Address)
+		{
+			SignIn = Send(new object[] { "command", "Authorize", "version", "v0.0.00000" }.Concat(authorize).ToArray());
+		}
+
+		public static Raw Device(Server server, string deviceId) { return new Raw(server, "authType", "device", "deviceId", deviceId); }
+		public static Raw Dev(Server server, string user) { return new Raw(server, "authType", "dev", "username", user, "password", "secret"); }
+
+		/// <summary>Sends {key: value, ...}.</summary>
+		public void Write(params object[] keyValues)
+		{
+			var message = new Dictionary<string, object>();
+			for (int i = 0; i < keyValues.Length; i += 2) message[(string)keyValues[i]] = keyValues[i + 1];
+			_socket.SendAsync(JsonSerializer.SerializeToUtf8Bytes(message), WebSocketMessageType.Text, true, CancellationToken.None).Wait();
+		}
+
+		/// <summary>Sends {key: value, ...} and gives the events of its reply (frames pushed meanwhile are skipped).</summary>
+		public JsonElement Send(params object[] keyValues)
+		{
+			Write(keyValues);
+			return JsonDocument.Parse(Reply()).RootElement.GetProperty("events");
+		}
+
+		/// <summary>Sends a command whose values are JSON text, and gives the events of its reply as text ("[]" when none).</summary>
+		public string Ask(string command, string args)
+		{
+			_socket.SendAsync(Encoding.UTF8.GetBytes("{\"command\":\"" + command + "\"," + args + "}"), WebSocketMessageType.Text, true, CancellationToken.None).Wait();
+			string reply = Reply();
+			return reply.Substring(reply.IndexOf('['), reply.LastIndexOf(']') - reply.IndexOf('[') + 1);
+		}
+
+		public void Cheat(params string[] cheats)
+		{
+			foreach (var cheat in cheats) Send("command", "CheatCommand", "cheatCommand", cheat);
+		}
+
+		/// <summary>The next frame that isn't a push.</summary>
+		string Reply()
+		{
+			while (true)
+			{
+				string frame = Text(10);
+				if (!JsonDocument.Parse(frame).RootElement.TryGetProperty("isLoop", out _)) return frame;
+			}
+		}
+
+		/// <summary>The events of the first unasked frame holding that event.</summary>
+		public JsonElement ReadPush(string name, double seconds) { return ReadPush(e => e.GetProperty("event").GetString() == name, seconds); }
+
+		/// <summary>The events of the first unasked frame holding an event that matches.</summary>
+		public JsonElement ReadPush(Func<JsonElement, bool> match, double seconds)
+		{
+			var deadline = DateTime.UtcNow.AddSeconds(seconds);
+			while (true)
+			{
+				var events = Receive((deadline - DateTime.UtcNow).TotalSeconds).GetProperty("events");
+				if (events.EnumerateArray().Any(match)) return events;
+			}
+		}
+
+		/// <summary>The next frame.</summary>
+		public JsonElement Receive(double seconds) { return JsonDocument.Parse(Text(seconds)).RootElement; }
+
+		string Text(double seconds)
+		{
+			var text = new StringBuilder();
+			var buffer = new byte[65536];
+			WebSocketReceiveResult result;
+			do
+			{
+				result = _socket.ReceiveAsync(buffer, new CancellationTokenSource(TimeSpan.FromSeconds(Math.Max(seconds, 0.1))).Token).Result;
+				text.Append(Encoding.UTF8.GetString(buffer, 0, result.Count));
+			}
+			while (!result.EndOfMessage);
+			return text.ToString();
+		}
+
+		/// <summary>The data of the last event of that name, or null.</summary>
+		public static JsonElement? Event(JsonElement events, string name)
+		{
+			var found = events.EnumerateArray().LastOrDefault(e => e.GetProperty("event").GetString() == name);
+			return found.ValueKind == JsonValueKind.Undefined ? null : found.GetProperty("data");
+		}
+
+		/// <summary>The data of the last event of that name.</summary>
+		public static JsonElement Data(JsonElement events, string name) { return Event(events, name).Value; }
+
+		/// <summary>A number in the data of the last event of that name, by its path of keys.</summary>
+		public static long Long(JsonElement events, string name, params string[] path)
+		{
+			var value = Data(events, name);
+			foreach (var key in path) value = value.GetProperty(key);
+			return value.GetInt64();
+		}
+
+		public static string Str(JsonElement events, string name, string key) { return Data(events, name).GetProperty(key).GetString(); }
+
+		/// <summary>Signs out as the client does, by closing the connection.</summary>
+		public void Dispose()
+		{
+			try { _socket.CloseAsync(WebSocketCloseStatus.NormalClosure, "", CancellationToken.None).Wait(5000); } catch (AggregateException) { }
+			_socket.Dispose();
+		}
 	}
 }

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
 using System.Text.Json.Nodes;
@@ -58,10 +57,10 @@ namespace Tests
 			client.Do("wait 0.3");   // the gems confirmation starts its next frame
 			client.Do("click confirmButton");
 			client.WaitFor("textGems \"38\"");   // 2 minutes left: 1 + 60 × 0.005367, rounded up
-			Assert.Contains("questTimer \"Completed\"", Block(client.Screen(), "QuestSlotControl1"));
+			Assert.Contains("questTimer \"Completed\"", Client.Block(client.Screen(), "QuestSlotControl1"));
 
 			// The story ends on the server's clock (a minute), then Theor brings his reward.
-			for (var deadline = DateTime.UtcNow.AddSeconds(75); !Block(client.Screen(), "QuestSlotControl0").Contains("questTimer \"Completed\""); client.Do("wait 1"))
+			for (var deadline = DateTime.UtcNow.AddSeconds(75); !Client.Block(client.Screen(), "QuestSlotControl0").Contains("questTimer \"Completed\""); client.Do("wait 1"))
 				Assert.True(DateTime.UtcNow < deadline, "the story never ended");
 			Assert.Contains("\"isLoop\":true,\"events\":[{\"event\":\"UpdateQuestsEvent\",\"data\":{\"0\":true}}", client.Log);
 			client.Do("click QuestSlotControl0/button");
@@ -69,7 +68,7 @@ namespace Tests
 			client.WaitFor("exitButton [button]\n            buttonText \"Confirm\"");
 			client.Do("click questResultPrefab(Clone)/exitButton");
 			WaitForLog(client, "\"command\":\"AcknowledgeQuest\",\"quest\":0,\"lootAll\":false,\"loot\":[]");
-			Assert.Contains("\"uid\":\"crowfeather\",\"q\":2,", client.Log);
+			WaitForLog(client, "\"uid\":\"crowfeather\",\"q\":2,");   // the reply
 
 			// Then the explorers: each living hero may find 1 or 2 feathers; one pick from a party of two.
 			client.Do("click QuestSlotControl1/button");
@@ -82,7 +81,7 @@ namespace Tests
 			var found = Regex.Matches(_server.Log, @"quest forest: (\w+) finds (\d) crowfeather").Select(m => int.Parse(m.Groups[2].Value)).ToList();
 			WaitForLog(client, "\"command\":\"AcknowledgeQuest\",\"quest\":1,\"lootAll\":false,\"loot\":[\"garreth\",\"minh\"]");   // both kept: two picks for two
 			client.Do("click inventoryButton");
-			var feathers = Block(client.WaitFor("InventoryItemCardControl_Inventory_crowfeather"), "InventoryItemCardControl_Inventory_crowfeather");
+			var feathers = Client.Block(client.WaitFor("InventoryItemCardControl_Inventory_crowfeather"), "InventoryItemCardControl_Inventory_crowfeather");
 			Assert.Contains("inventoryText \"" + (2 + found.Sum()) + " / 30\"", feathers);
 			Assert.True(client.Quit());
 		}
@@ -97,7 +96,7 @@ namespace Tests
 			Assert.Contains("powerText \"400\"", client.WaitFor("EquipButtonwp"));
 			client.Do("click EquipButtonwp");
 			// The break chance shown is the server's rule: 1 - adequacy² for a level 5 sword on a level 1 swordsman.
-			Assert.Contains("questBreakText \"51%\"", Block(client.WaitFor("InventoryItemCardControl_Quest_steelsword"), "InventoryItemCardControl_Quest_steelsword"));
+			Assert.Contains("questBreakText \"51%\"", Client.Block(client.WaitFor("InventoryItemCardControl_Quest_steelsword"), "InventoryItemCardControl_Quest_steelsword"));
 			client.Do("click InventoryItemCardControl_Quest_steelsword/selectionButton");
 			client.WaitFor("Equipsteelsword");
 			client.Do("click EquipButtonbd");
@@ -136,7 +135,7 @@ namespace Tests
 			// The first piece is mended for its repair cost (1 gem: price over the repair curve / 10), the others are thrown away.
 			client.Do("click repairButton");
 			var repair = client.WaitFor("InventoryItemCardControl_Repair_" + pieces[0]);
-			Assert.Contains("repairGemsCost \"1\"", Block(repair, "InventoryItemCardControl_Repair_" + pieces[0]));
+			Assert.Contains("repairGemsCost \"1\"", Client.Block(repair, "InventoryItemCardControl_Repair_" + pieces[0]));
 			string gems = Regex.Match(repair, "textGems \"(\\d+)\"").Groups[1].Value;
 			client.Do("click InventoryItemCardControl_Repair_" + pieces[0] + "/selectionButton");
 			client.Do("click contextButton");
@@ -168,13 +167,13 @@ namespace Tests
 			client.Do("click theorCard/selectionButton");
 			var hero = client.WaitFor("healButton [button]");
 			Assert.Contains("statusIcon [image statusHealing]", hero);
-			Assert.Contains("buttonText \"4\"", Block(hero, "healButton"));   // 10 minutes left: 1 + 540 × 0.003955, rounded up
+			Assert.Contains("buttonText \"4\"", Client.Block(hero, "healButton"));   // 10 minutes left: 1 + 540 × 0.003955, rounded up
 			client.Do("click healButton");   // 1 gem held
 			client.WaitFor("Not enough gems");
 			client.Do("click AlertPopupPrefab(Clone)/exitButton");
 			client.Do("click heroPrefab(Clone)/exitButton");
 			client.Do("click cardsListPrefab(Clone)/exitButton");
-			Cheat(client, "give(gems,20)");
+			client.Cheat("give(gems,20)");
 			client.WaitFor("textGems \"21\"");
 			client.Do("click heroes");
 			client.Do("click theorCard/selectionButton");
@@ -210,7 +209,7 @@ namespace Tests
 		[Fact]
 		public void TheServerRefusesTheQuestsGearAndHealingItsRulesForbid()
 		{
-			using var socket = new Socket(_server, "heroes-rules");
+			using var socket = Raw.Device(_server, "web_heroes-rules");
 			const string forest = "\"adventure\":\"forest\",\"boss\":false,\"quest\":0,\"adventurers\":";
 			Refused(socket, "StartQuest", forest + "[{\"uid\":\"garreth\"},{\"uid\":\"minh\"},{\"uid\":\"theor\"}]", "too many companions");   // one at level 1
 			Refused(socket, "StartQuest", forest.Replace("false", "true") + "[{\"uid\":\"garreth\"}]", "boss not found yet");   // ten clears first
@@ -232,7 +231,7 @@ namespace Tests
 		}
 
 		/// <summary>Sends a command the server must refuse for that reason: its answer changes nothing the command asked.</summary>
-		void Refused(Socket socket, string command, string args, string reason)
+		void Refused(Raw socket, string command, string args, string reason)
 		{
 			int logged = _server.Log.Length;
 			var reply = socket.Ask(command, args);
@@ -249,7 +248,7 @@ namespace Tests
 		{
 			client.SignIn();
 			client.SkipTutorials();
-			Cheat(client, new[] { "give(xp,400)" }.Concat(cheats).ToArray());
+			client.Cheat(new[] { "give(xp,400)" }.Concat(cheats).ToArray());
 			client.WaitFor("levelUp \"LEVEL UP\"");
 			client.Do("wait 0.3");   // it may close once its animation has played
 			client.Do("click PlayerLevelUpPopupControl(Clone)/exitButton");
@@ -264,19 +263,6 @@ namespace Tests
 			for (var deadline = DateTime.UtcNow.AddSeconds(30); !client.Screen().Contains("QuestSlotControl0") && DateTime.UtcNow < deadline; client.Do("wait 1"))
 				client.Do("click TavernButton");
 			client.WaitFor("QuestSlotControl0");
-		}
-
-		static void Cheat(Client client, params string[] cheats)
-		{
-			client.Do("click buttonCheat");
-			client.WaitFor("cheatLine");
-			foreach (var cheat in cheats)
-			{
-				int answers = Regex.Matches(client.Log, "ServerReceived: \\{\"events").Count;
-				client.Do("type cheatLine " + cheat);
-				for (var deadline = DateTime.UtcNow.AddSeconds(10); Regex.Matches(client.Log, "ServerReceived: \\{\"events").Count == answers && DateTime.UtcNow < deadline;) client.Do("wait 0.2");
-			}
-			client.Do("click closeCheats");
 		}
 
 		/// <summary>The hero explores the forest from slot 0, back at once for gems: the result screen once it can be left.</summary>
@@ -305,16 +291,6 @@ namespace Tests
 				Assert.True(DateTime.UtcNow < deadline, "the game never logged " + text);
 		}
 
-		static string Block(string screen, string name)
-		{
-			var lines = screen.Split('\n');
-			int start = Array.FindIndex(lines, l => l.TrimStart().StartsWith(name));
-			Assert.True(start >= 0, "no " + name + " on the screen:\n" + screen);
-			int indent = lines[start].Length - lines[start].TrimStart().Length;
-			var block = lines.Skip(start + 1).TakeWhile(l => l.Length - l.TrimStart().Length > indent);
-			return string.Join("\n", new[] { lines[start] }.Concat(block));
-		}
-
 		/// <summary>
 		/// A server holding one player of that device at level 3, tutorials done, 1 gem, whose Theor is back
 		/// hurt from a quest (10 minutes to heal) with his steel sword broken: the player is made by signing
@@ -322,51 +298,17 @@ namespace Tests
 		/// </summary>
 		static Server HurtTheor(string deviceId)
 		{
-			string folder = Directory.CreateTempSubdirectory("heroes-state").FullName;
-			string first = Path.Combine(folder, "new.json"), state = Path.Combine(folder, "hurt.json");
-			using (var server = new Server(first))
-			using (new Socket(server, deviceId))
+			return Server.WithPlayer("web_" + deviceId, player =>
 			{
-				var deadline = DateTime.UtcNow.AddSeconds(10);
-				while (!(File.Exists(first) && File.ReadAllText(first).Contains(deviceId)) && DateTime.UtcNow < deadline) Thread.Sleep(100);
-			}
-			var doc = JsonNode.Parse(File.ReadAllText(first));
-			var player = doc["Players"][0];
-			player["Level"] = 3;
-			player["Gems"] = 1;
-			player["Tutorials"]["Words"] = new JsonArray(-2, 63, 0, 0, 0, 0, 0, 0);
-			var theor = player["Customers"].AsArray().First(c => (string)c["Uid"] == "theor");
-			theor["Injured"] = true;
-			theor["NextQuestAt"] = DateTimeOffset.UtcNow.AddMinutes(10).ToUnixTimeMilliseconds();
-			theor["Equipment"] = new JsonObject { ["wp"] = new JsonObject { ["U"] = "steelsword", ["Q"] = 0, ["B"] = true } };
-			File.WriteAllText(state, doc.ToJsonString());
-			return new Server(state);
+				player["Level"] = 3;
+				player["Gems"] = 1;
+				player["Tutorials"]["Words"] = new JsonArray(-2, 63, 0, 0, 0, 0, 0, 0);
+				var theor = player["Customers"].AsArray().First(c => (string)c["Uid"] == "theor");
+				theor["Injured"] = true;
+				theor["NextQuestAt"] = DateTimeOffset.UtcNow.AddMinutes(10).ToUnixTimeMilliseconds();
+				theor["Equipment"] = new JsonObject { ["wp"] = new JsonObject { ["U"] = "steelsword", ["Q"] = 0, ["B"] = true } };
+			});
 		}
 
-		/// <summary>A signed-in connection to the server as the device player/ would use (its "web_" id).</summary>
-		sealed class Socket : IDisposable
-		{
-			readonly WebSocketSharp.WebSocket _ws;
-			readonly BlockingCollection<string> _replies = new BlockingCollection<string>();
-
-			public Socket(Server server, string deviceId)
-			{
-				_ws = new WebSocketSharp.WebSocket(server.Address);
-				_ws.OnMessage += (s, e) => { if (!e.Data.Contains("\"isLoop\"")) _replies.Add(e.Data); };
-				_ws.Connect();
-				Thread.Sleep(200);   // websocket-sharp's server can't take a frame that comes while it opens the session
-				Assert.Contains("SignInEvent", Ask("Authorize", "\"authType\":\"device\",\"deviceId\":\"web_" + deviceId + "\",\"version\":\"v0.0.00000\""));
-			}
-
-			/// <summary>Sends a command and gives the events of its reply ("[]" when none).</summary>
-			public string Ask(string command, string args)
-			{
-				_ws.Send("{\"command\":\"" + command + "\"," + args + "}");
-				Assert.True(_replies.TryTake(out string reply, 10000), "no reply to " + command);
-				return reply.Substring(reply.IndexOf('['), reply.LastIndexOf(']') - reply.IndexOf('[') + 1);
-			}
-
-			public void Dispose() { ((IDisposable)_ws).Dispose(); }
-		}
 	}
 }

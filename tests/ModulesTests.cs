@@ -53,7 +53,7 @@ namespace Tests
 		[Fact]
 		public void APlayerUpgradesTheIronBinFinishesItWithGemsAndUpgradesTheWardrobeAtOnce()
 		{
-			Wire.Prepare(_server, "web_modules-upgrade", 400);   // level 3: 40 gems
+			Prepare(_server, "web_modules-upgrade", 400);   // level 3: 40 gems
 			using var client = new Client(_server, "modules-upgrade");
 			client.SignIn();
 			client.Do("click iron01");
@@ -88,7 +88,7 @@ namespace Tests
 		[Fact]
 		public void APlayerCollectsTheIronBinOnceTheStoreHasRoomAndRefillsTheStoreWithGems()
 		{
-			Wire.Prepare(_server, "web_modules-bins", 400);   // level 3: refills allowed
+			Prepare(_server, "web_modules-bins", 400);   // level 3: refills allowed
 			using var client = new Client(_server, "modules-bins");
 			client.SignIn();
 			client.Do("click iron01");              // the store is full (40/40): no bubble, the tap selects the bin
@@ -103,6 +103,11 @@ namespace Tests
 			client.WaitFor("textGold \"900\"");
 			client.Do("click iron01 1");            // the first bin's bubble: its 20 go to the store
 			client.WaitFor("resourceQuantity \"60\"");
+			client.Do("wait 1");
+			client.Do("click iron01 1");            // empty now: the tap selects the bin, and nothing goes
+			client.WaitFor("disciplineTxt \"0\"");
+			Assert.Single(System.Text.RegularExpressions.Regex.Matches(client.Log, "\"command\":\"StoreResource\""));
+			client.Do("click exitBtn");
 			client.Do("click iron01");              // the new bin: empty, so the tap selects it
 			client.Do("click refillBtn");
 			client.Do("click confirmButton");       // 20 iron for 2 gems
@@ -134,87 +139,87 @@ namespace Tests
 		[Fact]
 		public void BuyingAModuleIsRefusedBeyondItsMaximumOrWithoutThePriceAndCostsDoubleGemsBelowItsLevel()
 		{
-			using var wire = new Wire(_server, "modules-rules-buy");
+			using var wire = Raw.Device(_server, "modules-rules-buy");
 			var reply = wire.Send("command", "InstallModule", "module", "counter", "x", 10, "y", 20, "o", 0, "useGems", false, "gemsPrediction", 0);
-			Assert.Null(Wire.Event(reply, "InstallModuleEvent"));                   // one counter at most
+			Assert.Null(Raw.Event(reply, "InstallModuleEvent"));                   // one counter at most
 			reply = wire.Send("command", "InstallModule", "module", "fusiontable", "x", 10, "y", 20, "o", 0, "useGems", false, "gemsPrediction", 0);
-			Assert.Null(Wire.Event(reply, "InstallModuleEvent"));                   // 3,000 gold
-			Assert.Equal(1000, Wire.Long(reply, "GoldChangeEvent", "gold"));
+			Assert.Null(Raw.Event(reply, "InstallModuleEvent"));                   // 3,000 gold
+			Assert.Equal(1000, Raw.Long(reply, "GoldChangeEvent", "gold"));
 			reply = wire.Send("command", "InstallModule", "module", "textileworking", "x", 10, "y", 20, "o", 1, "useGems", true, "gemsPrediction", 30);
-			Assert.Equal(0, Wire.Long(reply, "GemsChangeEvent", "gems"));            // 15 gems twice: level 1 of 2
-			Assert.Equal(1, Wire.Event(reply, "InstallModuleEvent").Value.GetProperty("module").GetProperty("o").GetInt64());
-			Assert.Equal(10, Wire.Long(reply, "UpdateModifierEvent", "textileworking_capacity"));
+			Assert.Equal(0, Raw.Long(reply, "GemsChangeEvent", "gems"));            // 15 gems twice: level 1 of 2
+			Assert.Equal(1, Raw.Event(reply, "InstallModuleEvent").Value.GetProperty("module").GetProperty("o").GetInt64());
+			Assert.Equal(10, Raw.Long(reply, "UpdateModifierEvent", "textileworking_capacity"));
 			reply = wire.Send("command", "InstallModule", "module", "iron", "x", 12, "y", 20, "o", 0, "useGems", false, "gemsPrediction", 0);
-			var resource = Wire.Event(reply, "InstallModuleEvent").Value.GetProperty("resource");
+			var resource = Raw.Event(reply, "InstallModuleEvent").Value.GetProperty("resource");
 			Assert.Equal(2, resource.GetProperty("bins").GetArrayLength());          // an empty bin more
-			Assert.Equal(80, Wire.Long(reply, "UpdateModifierEvent", "iron_storage"));
-			Assert.Equal(900, Wire.Long(reply, "GoldChangeEvent", "gold"));
+			Assert.Equal(80, Raw.Long(reply, "UpdateModifierEvent", "iron_storage"));
+			Assert.Equal(900, Raw.Long(reply, "GoldChangeEvent", "gold"));
 		}
 
 		[Fact]
 		public void TheModuleUpgradeSlotTakesOneFinishedUpgradeAtATime()
 		{
-			using var wire = new Wire(_server, "modules-rules-upgrade");
+			using var wire = Raw.Device(_server, "modules-rules-upgrade");
 			wire.Send("command", "CheatCommand", "cheatCommand", "give(xp,400)");   // level 3, 40 gems
 			wire.Send("command", "CheatCommand", "cheatCommand", "give(gold,1000)");
 			var reply = wire.Send("command", "CraftUpgradeModule", "moduleId", "m1");
-			Assert.Equal(900, Wire.Long(reply, "SlotCraftEvent", "secondsCompletedIn"));   // the counter: 800 gold, 15 minutes
-			Assert.Equal(1200, Wire.Long(reply, "GoldChangeEvent", "gold"));
+			Assert.Equal(900, Raw.Long(reply, "SlotCraftEvent", "secondsCompletedIn"));   // the counter: 800 gold, 15 minutes
+			Assert.Equal(1200, Raw.Long(reply, "GoldChangeEvent", "gold"));
 			reply = wire.Send("command", "CraftUpgradeModule", "moduleId", "m3");
-			Assert.Null(Wire.Event(reply, "SlotCraftEvent"));                         // the slot is busy
-			Assert.Equal("m1", Wire.Event(reply, "SlotUpdateEvent").Value.GetProperty("uid").GetString());
+			Assert.Null(Raw.Event(reply, "SlotCraftEvent"));                         // the slot is busy
+			Assert.Equal("m1", Raw.Event(reply, "SlotUpdateEvent").Value.GetProperty("uid").GetString());
 			reply = wire.Send("command", "UpgradeModule", "x", 27, "y", 18, "o", 0);
-			Assert.Equal(1, Wire.Event(reply, "MoveModuleEvent").Value.GetProperty("module").GetProperty("level").GetInt64());   // not finished
+			Assert.Equal(1, Raw.Event(reply, "MoveModuleEvent").Value.GetProperty("module").GetProperty("level").GetInt64());   // not finished
 			reply = wire.Send("command", "CancelSlotCraft", "slot", "module");
-			Assert.Equal(2000, Wire.Long(reply, "GoldChangeEvent", "gold"));          // the gold back
+			Assert.Equal(2000, Raw.Long(reply, "GoldChangeEvent", "gold"));          // the gold back
 			reply = wire.Send("command", "CraftUpgradeModule", "moduleId", "m3");
 			reply = wire.Send("command", "FinishSlotCraft", "slot", "module", "gemsPrediction", 6);
-			Assert.Equal(34, Wire.Long(reply, "GemsChangeEvent", "gems"));            // ceil(1 + 840 s x 0.005367)
+			Assert.Equal(34, Raw.Long(reply, "GemsChangeEvent", "gems"));            // ceil(1 + 840 s x 0.005367)
 			reply = wire.Send("command", "UpgradeModule", "x", 30, "y", 33, "o", 1);
-			var module = Wire.Event(reply, "MoveModuleEvent").Value.GetProperty("module");
+			var module = Raw.Event(reply, "MoveModuleEvent").Value.GetProperty("module");
 			Assert.Equal(2, module.GetProperty("level").GetInt64());
 			Assert.Equal(30, module.GetProperty("x").GetInt64());
-			Assert.Equal(40, Wire.Long(reply, "UpdateModifierEvent", "iron_capacity"));
+			Assert.Equal(40, Raw.Long(reply, "UpdateModifierEvent", "iron_capacity"));
 			reply = wire.Send("command", "InstantUpgradeModule", "moduleId", "m4", "x", 33, "y", 15, "o", 0, "gemsPrediction", 30);
-			Assert.Equal(2, Wire.Event(reply, "MoveModuleEvent").Value.GetProperty("module").GetProperty("level").GetInt64());
-			Assert.Equal(4, Wire.Long(reply, "GemsChangeEvent", "gems"));
+			Assert.Equal(2, Raw.Event(reply, "MoveModuleEvent").Value.GetProperty("module").GetProperty("level").GetInt64());
+			Assert.Equal(4, Raw.Long(reply, "GemsChangeEvent", "gems"));
 			reply = wire.Send("command", "InstantUpgradeModule", "moduleId", "m1", "x", 27, "y", 18, "o", 0, "gemsPrediction", 30);
-			Assert.Equal(1, Wire.Event(reply, "MoveModuleEvent").Value.GetProperty("module").GetProperty("level").GetInt64());   // 30 gems, 4 owned
-			Assert.Equal(4, Wire.Long(reply, "GemsChangeEvent", "gems"));
+			Assert.Equal(1, Raw.Event(reply, "MoveModuleEvent").Value.GetProperty("module").GetProperty("level").GetInt64());   // 30 gems, 4 owned
+			Assert.Equal(4, Raw.Long(reply, "GemsChangeEvent", "gems"));
 		}
 
 		[Fact]
 		public void StoringRefillingAndExpandingAreBoundByTheStoreTheGemsAndTheLastLevel()
 		{
-			using var wire = new Wire(_server, "modules-rules-store");
+			using var wire = Raw.Device(_server, "modules-rules-store");
 			var reply = wire.Send("command", "StoreResource", "resource", "iron", "moduleId", "m3", "amount", 20);
-			Assert.Equal(40, Wire.Long(reply, "ResourceChangeEvent", "stored"));      // the store is full
-			Assert.Null(Wire.Event(reply, "UpdateResourcesEvent"));
+			Assert.Equal(40, Raw.Long(reply, "ResourceChangeEvent", "stored"));      // the store is full
+			Assert.Null(Raw.Event(reply, "UpdateResourcesEvent"));
 			reply = wire.Send("command", "RefillResource", "resource", "iron", "amount", 10, "gemsPrediction", 2);
-			Assert.Equal(30, Wire.Long(reply, "GemsChangeEvent", "gems"));            // no room: nothing bought
+			Assert.Equal(30, Raw.Long(reply, "GemsChangeEvent", "gems"));            // no room: nothing bought
 			wire.Send("command", "InstallModule", "module", "iron", "x", 12, "y", 20, "o", 0, "useGems", false, "gemsPrediction", 0);
 			reply = wire.Send("command", "StoreResource", "resource", "iron", "amount", 50);
-			Assert.Equal(60, Wire.Long(reply, "ResourceChangeEvent", "stored"));      // every bin: the first held 20
-			Assert.Equal(0, Wire.Event(reply, "UpdateResourcesEvent").Value.GetProperty("m3").GetProperty("quantity").GetInt64());
+			Assert.Equal(60, Raw.Long(reply, "ResourceChangeEvent", "stored"));      // every bin: the first held 20
+			Assert.Equal(0, Raw.Event(reply, "UpdateResourcesEvent").Value.GetProperty("m3").GetProperty("quantity").GetInt64());
 			reply = wire.Send("command", "RefillResource", "resource", "iron", "amount", 20, "gemsPrediction", 2);
-			Assert.Equal(80, Wire.Long(reply, "ResourceChangeEvent", "stored"));
-			Assert.Equal(28, Wire.Long(reply, "GemsChangeEvent", "gems"));            // ceil(1 + 10 x 0.055556)
+			Assert.Equal(80, Raw.Long(reply, "ResourceChangeEvent", "stored"));
+			Assert.Equal(28, Raw.Long(reply, "GemsChangeEvent", "gems"));            // ceil(1 + 10 x 0.055556)
 
 			reply = wire.Send("command", "UpgradeShop", "useGems", true, "gemsPrediction", 50);
-			Assert.Null(Wire.Event(reply, "UpgradeShopEvent"));                       // 50 gems, 28 owned
+			Assert.Null(Raw.Event(reply, "UpgradeShopEvent"));                       // 50 gems, 28 owned
 			wire.Send("command", "CheatCommand", "cheatCommand", "give(gold,40000)");
 			var unlocked = new List<long>();
 			for (int level = 1; level <= 4; level++)
 			{
 				reply = wire.Send("command", "UpgradeShop", "useGems", false, "gemsPrediction", 0);
-				var upgrade = Wire.Event(reply, "UpgradeShopEvent").Value;
+				var upgrade = Raw.Event(reply, "UpgradeShopEvent").Value;
 				Assert.Equal(level, upgrade.GetProperty("level").GetInt64());
 				unlocked.AddRange(upgrade.GetProperty("unlockedVisitors").EnumerateArray().Select(v => v.GetProperty("index").GetInt64()));
 			}
 			Assert.Equal(new long[] { 3, 4, 5, 6 }, unlocked);                        // up to 7 customer places
-			Assert.Equal(8900, Wire.Long(reply, "GoldChangeEvent", "gold"));          // 40,900 - 32,000
+			Assert.Equal(8900, Raw.Long(reply, "GoldChangeEvent", "gold"));          // 40,900 - 32,000
 			reply = wire.Send("command", "UpgradeShop", "useGems", false, "gemsPrediction", 0);
-			Assert.Null(Wire.Event(reply, "UpgradeShopEvent"));                       // the last level
+			Assert.Null(Raw.Event(reply, "UpgradeShopEvent"));                       // the last level
 		}
 
 		[Fact]
@@ -225,11 +230,7 @@ namespace Tests
 			var p = GameServer.NewPlayer.Create(now);
 			var bin = p.FindResource("iron").Bins.Single();
 			bin.Quantity = 0;
-			Assert.Empty(GameServer.Session.FillBins(p, now));                        // no iron mine: nothing comes
-			var city = new GameServer.CityState { Id = "c-" + p.Id, Investments = { ["ironmine"] = 500 } };   // iron mine 1: 5 an hour
-			GameServer.Server.Store.Cities.Add(city);
-			p.CityId = city.Id;
-			GameServer.Session.FillBins(p, now);
+			GameServer.Session.FillBins(p, now);                                       // a new player's iron mine 1: 5 an hour
 			Assert.Equal(now + 720_000, bin.NextAt);
 			Assert.Single(GameServer.Session.FillBins(p, now + 3_600_000));
 			Assert.Equal(5, bin.Quantity);
@@ -242,71 +243,18 @@ namespace Tests
 			p.FindModule(bin.ModuleId).InLimbo = true;
 			Assert.Empty(GameServer.Session.FillBins(p, now));
 		}
-	}
-
-	/// <summary>The game's protocol spoken straight to the server stand-in: a signed-in device, one command and its reply.</summary>
-	sealed class Wire : IDisposable
-	{
-		readonly ClientWebSocket _socket = new ClientWebSocket();
-
-		public Wire(Server server, string deviceId)
-		{
-			_socket.ConnectAsync(new Uri(server.Address), CancellationToken.None).Wait();
-			Send("command", "Authorize", "authType", "device", "deviceId", deviceId, "version", "v0.0.00000");
-		}
 
 		/// <summary>
 		/// A player who played a while: every tutorial done (the flags SkipTutorials sends) and xp
 		/// from the dev console's cheat; signed out again.
 		/// </summary>
-		public static void Prepare(Server server, string deviceId, long xp)
+		static void Prepare(Server server, string deviceId, long xp)
 		{
-			using var wire = new Wire(server, deviceId);
+			using var wire = Raw.Device(server, deviceId);
 			var tutorials = JsonDocument.Parse(System.IO.File.ReadAllText(System.IO.Path.Combine(Repo.Data, "src", "staticdata", "tutorials.json")));
 			foreach (var tutorial in tutorials.RootElement.EnumerateObject())
 				wire.Send("command", "SetTutorial", "flag", tutorial.Value.GetProperty("index").GetInt64(), "value", true);
-			wire.Send("command", "CheatCommand", "cheatCommand", "give(xp," + xp + ")");
+			wire.Cheat("give(xp," + xp + ")");
 		}
-
-		/// <summary>Sends {key: value, ...} and gives the events of its reply (frames pushed meanwhile are skipped).</summary>
-		public JsonElement Send(params object[] keyValues)
-		{
-			var command = new Dictionary<string, object>();
-			for (int i = 0; i < keyValues.Length; i += 2) command[(string)keyValues[i]] = keyValues[i + 1];
-			_socket.SendAsync(JsonSerializer.SerializeToUtf8Bytes(command), WebSocketMessageType.Text, true, CancellationToken.None).Wait();
-			while (true)
-			{
-				var frame = JsonDocument.Parse(Receive()).RootElement;
-				if (!frame.TryGetProperty("isLoop", out _)) return frame.GetProperty("events");
-			}
-		}
-
-		string Receive()
-		{
-			var text = new StringBuilder();
-			var buffer = new byte[65536];
-			WebSocketReceiveResult result;
-			do
-			{
-				result = _socket.ReceiveAsync(buffer, new CancellationTokenSource(10000).Token).Result;
-				text.Append(Encoding.UTF8.GetString(buffer, 0, result.Count));
-			}
-			while (!result.EndOfMessage);
-			return text.ToString();
-		}
-
-		/// <summary>The data of the reply's last event of that name, or null.</summary>
-		public static JsonElement? Event(JsonElement events, string name)
-		{
-			var found = events.EnumerateArray().LastOrDefault(e => e.GetProperty("event").GetString() == name);
-			return found.ValueKind == JsonValueKind.Undefined ? null : found.GetProperty("data");
-		}
-
-		public static long Long(JsonElement events, string name, string key)
-		{
-			return Event(events, name).Value.GetProperty(key).GetInt64();
-		}
-
-		public void Dispose() { _socket.Dispose(); }
 	}
 }

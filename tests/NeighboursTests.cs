@@ -65,14 +65,14 @@ namespace Tests
 			var profile = client.WaitFor("playerName \"pf-bob\"");
 			Assert.Contains("itemCrafted \"2\"", profile);
 			Assert.Matches("lastActive \"\\d+s ago\"", profile);
-			Assert.Contains("visitButton", Block(profile, "skCityMemberControl"));
+			Assert.Contains("visitButton", Client.Block(profile, "skCityMemberControl"));
 
 			client.Do("click shopkeeperPrefab(Clone)/exitButton");
 			client.WaitFor("rankingsControlPrefab");
 			client.Do("click rankingCtrlPrefab(Clone)/selectionButton 2");
 			profile = client.WaitFor("playerName \"pf-me\"");
 			Assert.Contains("lastActive \"Online\"", profile);
-			Assert.DoesNotContain("visitButton", Block(profile, "skCityMemberControl"));
+			Assert.DoesNotContain("visitButton", Client.Block(profile, "skCityMemberControl"));
 			Assert.True(client.Quit());
 		}
 
@@ -93,13 +93,13 @@ namespace Tests
 			client.Do("click visitButton");
 			var visit = client.WaitFor("ViewVisit(Clone)");
 			Assert.Contains("ViewShopVisit(Clone)", visit);
-			Assert.Contains("craftingTimer \"Call to action collect\"", Block(visit, "ViewVisit(Clone)"));   // bob's knife
+			Assert.Contains("craftingTimer \"Call to action collect\"", Client.Block(visit, "ViewVisit(Clone)"));   // bob's knife
 			Assert.DoesNotContain("ViewWorkshop(Clone)", visit);
 
 			client.Do("click ViewVisit(Clone)/exitButton");
 			var workshop = client.WaitFor("ViewWorkshop(Clone)");
 			Assert.DoesNotContain("ViewVisit(Clone)", workshop);
-			Assert.Contains("idleText \"Call to action craft\"", Block(workshop, "craftingSlotPrefab(Clone)"));   // its own slot is empty
+			Assert.Contains("idleText \"Call to action craft\"", Client.Block(workshop, "craftingSlotPrefab(Clone)"));   // its own slot is empty
 			Assert.True(client.Quit());
 		}
 
@@ -119,11 +119,11 @@ namespace Tests
 			Assert.Equal(25, gems);
 
 			client.Do("click buttonPlayer");
-			var card = Block(client.WaitFor("achievementName \"Factory\""), "itemPrefab(Clone)");   // the tab opens on what is to claim, first
+			var card = Client.Block(client.WaitFor("achievementName \"Factory\""), "itemPrefab(Clone)");   // the tab opens on what is to claim, first
 			Assert.Contains("achievementDescription \"Craft 5 items.\"", card);
 			Assert.Contains("rewardTypeIcon [image icon_gem]", card);
 			client.Do("click claimButton");
-			card = Block(client.WaitFor("Craft 50 items."), "itemPrefab(Clone)");
+			card = Client.Block(client.WaitFor("Craft 50 items."), "itemPrefab(Clone)");
 			Assert.Contains("achievementProgressText \"45 left\"", card);
 			Assert.Contains("star1 [image enabledStar]", card);
 			Assert.DoesNotContain("claimButton", card);
@@ -138,7 +138,7 @@ namespace Tests
 			using var client = new Client(_server, "customise-new");
 			client.SignIn();
 			client.SkipTutorials();
-			Cheat(client, "give(xp,1000)");   // level 4: 45 gems
+			client.Cheat("give(xp,1000)");   // level 4: 45 gems
 			ClosePopup(client, "PlayerLevelUpPopupControl", "exitButton");
 
 			client.Do("click buttonPlayer");
@@ -157,7 +157,7 @@ namespace Tests
 			client.WaitFor("textGems \"30\"");
 			Assert.Equal(new[] { "Customization equiped" }, Cards(client.Screen()));
 
-			Cheat(client, "give(gems,-25)");
+			client.Cheat("give(gems,-25)");
 			client.WaitFor("textGems \"5\"");
 			client.Do("click eyewearsButton");
 			Assert.Equal(new[] { "5", "10" }, Cards(client.WaitFor("itemImage [image face_beard]")));
@@ -253,9 +253,7 @@ namespace Tests
 		public void PlayTimeCountsWhileSignedInAndReachesItsAchievement()
 		{
 			// A player an hour of play but two seconds old, from the server's readable state file.
-			string state = Path.Combine(Directory.CreateTempSubdirectory("state").FullName, "state.json");
-			File.WriteAllText(state, "{\"Players\":[{\"Id\":\"played\",\"DeviceId\":\"playtime-seed\",\"AchStats\":{\"timePlayed\":3598000},\"AchStatsSent\":{\"timePlayed\":3598000}}],\"Cities\":[]}");
-			using var server = new Server(state);
+			using var server = Server.Of("{\"Players\":[{\"Id\":\"played\",\"DeviceId\":\"playtime-seed\",\"AchStats\":{\"timePlayed\":3598000},\"AchStatsSent\":{\"timePlayed\":3598000}}],\"Cities\":[]}");
 			using var raw = Raw.Device(server, "playtime-seed");
 			var pushed = raw.ReadPush(e => e.GetProperty("event").GetString() == "AchievementUnlockedEvent", 10);
 			Assert.Equal("timePlayed01", Raw.Str(pushed, "AchievementUnlockedEvent", "uid"));
@@ -268,11 +266,7 @@ namespace Tests
 		static Client DevPlayer(Server server, string deviceId, string user)
 		{
 			var client = new Client(server, deviceId);
-			client.WaitFor("textUser");
-			client.Do("type textUser " + user);
-			client.Do("type textPassword secret");
-			client.Do("click buttonDev");
-			client.WaitFor("ViewWorkshop(Clone)");
+			client.DevSignIn(user);
 			client.SkipTutorials();
 			return client;
 		}
@@ -311,22 +305,6 @@ namespace Tests
 				if (DateTime.UtcNow > deadline) throw new Xunit.Sdk.XunitException("the screen still shows " + popup);
 		}
 
-		/// <summary>Types a cheat in the dev console, waits for its answer and closes the console.</summary>
-		static void Cheat(Client client, string cheat)
-		{
-			client.Do("click buttonCheat");
-			client.WaitFor("cheatLine");
-			client.Do("type cheatLine " + cheat);
-			for (var deadline = DateTime.UtcNow.AddSeconds(20); ; client.Do("wait 0.2"))
-			{
-				var log = client.Log;
-				int sent = log.LastIndexOf("\"cheatCommand\":\"" + cheat + "\"");
-				if (sent >= 0 && log.IndexOf("ServerReceived: {\"events\"", sent) > 0) break;
-				if (DateTime.UtcNow > deadline) throw new Xunit.Sdk.XunitException("no answer to " + cheat);
-			}
-			client.Do("click closeCheats");
-		}
-
 		static long Gems(string screen) { return long.Parse(Regex.Match(screen, "textGems \"([\\d,]+)\"").Groups[1].Value.Replace(",", "")); }
 
 		/// <summary>The filled rows of the rankings: "rank. name score".</summary>
@@ -339,7 +317,7 @@ namespace Tests
 		/// <summary>What the customisation cards of the avatar tab say: owned, worn or their price.</summary>
 		static List<string> Cards(string screen)
 		{
-			return Regex.Matches(Block(screen, "avatarTab"), "contextText \"([^\"]*)\"").Select(m => m.Groups[1].Value).ToList();
+			return Regex.Matches(Client.Block(screen, "avatarTab"), "contextText \"([^\"]*)\"").Select(m => m.Groups[1].Value).ToList();
 		}
 
 		static List<string> Ranks(JsonElement reply)
@@ -348,86 +326,5 @@ namespace Tests
 				.Select(r => r.GetProperty("rank").GetInt64() + " " + r.GetProperty("name").GetString() + " " + r.GetProperty("score").GetInt64()).ToList();
 		}
 
-		/// <summary>The lines of the screen from the one naming name, as deep as it and below.</summary>
-		static string Block(string screen, string name)
-		{
-			var lines = screen.Split('\n');
-			int start = Array.FindIndex(lines, l => l.TrimStart() == name || l.TrimStart().StartsWith(name + " "));
-			if (start < 0) return string.Empty;
-			int indent = lines[start].Length - lines[start].TrimStart().Length;
-			return string.Join("\n", lines.Skip(start).TakeWhile((l, i) => i == 0 || l.Length - l.TrimStart().Length > indent));
-		}
-
-		/// <summary>A signed-in connection of its own to the server stand-in: commands in, the events of their replies (or pushes) out.</summary>
-		sealed class Raw : IDisposable
-		{
-			readonly ClientWebSocket _socket = new ClientWebSocket();
-
-			Raw(Server server, params object[] authorize)
-			{
-				_socket.ConnectAsync(new Uri(server.Address), CancellationToken.None).Wait();
-				// websocket-sharp drops a connection whose first frame comes before its OnOpen is done (it calls
-				// BeginInvoke, which .NET doesn't support): the game's client never sends that soon.
-				Thread.Sleep(300);
-				Send(new object[] { "command", "Authorize", "version", "v0.0.00000" }.Concat(authorize).ToArray());
-			}
-
-			public static Raw Device(Server server, string deviceId) { return new Raw(server, "authType", "device", "deviceId", deviceId); }
-			public static Raw Dev(Server server, string user) { return new Raw(server, "authType", "dev", "username", user, "password", "secret"); }
-
-			public JsonElement Send(params object[] keyValues)
-			{
-				var command = new Dictionary<string, object>();
-				for (int i = 0; i < keyValues.Length; i += 2) command[(string)keyValues[i]] = keyValues[i + 1];
-				_socket.SendAsync(JsonSerializer.SerializeToUtf8Bytes(command), WebSocketMessageType.Text, true, CancellationToken.None).Wait();
-				while (true)
-				{
-					var frame = Receive(10);
-					if (!frame.TryGetProperty("isLoop", out _)) return frame.GetProperty("events");
-				}
-			}
-
-			/// <summary>The events of the first unasked frame holding an event that matches.</summary>
-			public JsonElement ReadPush(Func<JsonElement, bool> match, double seconds)
-			{
-				var deadline = DateTime.UtcNow.AddSeconds(seconds);
-				while (true)
-				{
-					var events = Receive((deadline - DateTime.UtcNow).TotalSeconds).GetProperty("events");
-					if (events.EnumerateArray().Any(match)) return events;
-				}
-			}
-
-			JsonElement Receive(double seconds)
-			{
-				var text = new StringBuilder();
-				var buffer = new byte[65536];
-				WebSocketReceiveResult result;
-				do
-				{
-					result = _socket.ReceiveAsync(buffer, new CancellationTokenSource(TimeSpan.FromSeconds(Math.Max(seconds, 0.1))).Token).Result;
-					text.Append(Encoding.UTF8.GetString(buffer, 0, result.Count));
-				}
-				while (!result.EndOfMessage);
-				return JsonDocument.Parse(text.ToString()).RootElement;
-			}
-
-			/// <summary>The data of the reply's last event of that name, or null.</summary>
-			public static JsonElement? Event(JsonElement events, string name)
-			{
-				var found = events.EnumerateArray().LastOrDefault(e => e.GetProperty("event").GetString() == name);
-				return found.ValueKind == JsonValueKind.Undefined ? null : found.GetProperty("data");
-			}
-
-			public static long Long(JsonElement events, string name, string key) { return Event(events, name).Value.GetProperty(key).GetInt64(); }
-			public static string Str(JsonElement events, string name, string key) { return Event(events, name).Value.GetProperty(key).GetString(); }
-
-			/// <summary>Signs out as the client does, by closing the connection.</summary>
-			public void Dispose()
-			{
-				try { _socket.CloseAsync(WebSocketCloseStatus.NormalClosure, "", CancellationToken.None).Wait(5000); } catch (AggregateException) { }
-				_socket.Dispose();
-			}
-		}
 	}
 }

@@ -76,7 +76,7 @@ namespace Tests
 			client.Do("click languageButtonToggle 2");
 			client.WaitFor("body \"The game must restart to change the language.\"");
 			client.Do("click positiveButton");
-			Assert.Contains("buttonText \"Taverne\"", client.WaitFor("buttonText \"Ville\""));
+			Assert.Contains("descriptionText \"Fabriquer un couteau\"", client.WaitFor("buttonText \"Taverne\""));
 			Assert.Contains("topTitle \"Paramètres\"", OpenTab(client, "setupTabButton"));
 			Assert.Matches("setting lang = \"fr\"", _server.Log);
 			Assert.True(client.Quit());

@@ -20,7 +20,7 @@ namespace Tests
 		public void APlayerBrowsesTheOffersAndRequestsOfAnotherByTypeAndLooksOneUp()
 		{
 			using var server = new Server();
-			using var seller = new Raw(server, "trade-browse-seller");
+			using var seller = Raw.Device(server, "trade-browse-seller");
 			seller.Cheat("give(knife,2)", "give(ironcap,1)", "give(gems,200)");
 			seller.Send("command", "UnlockNextSlot", "useGems", true, "gemsPrediction", 40, "kind", "trades");
 			seller.Send("command", "UnlockNextSlot", "useGems", true, "gemsPrediction", 100, "kind", "trades");
@@ -36,9 +36,9 @@ namespace Tests
 			Assert.Contains("itemPrice \"5\"", offers);   // the iron cap for gems
 			Assert.Contains("itemQuantity \"x2\"", offers);
 			client.Do("click filter_wd");
-			Gone(client, "itemPrice \"5\"");
+			client.Gone("itemPrice \"5\"");
 			client.Do("click itemPrefab(Clone)/selectionButton");
-			var detail = Block(client.WaitFor("buyConfirmationPrefab"), "buyConfirmationPrefab");
+			var detail = Client.Block(client.WaitFor("buyConfirmationPrefab"), "buyConfirmationPrefab");
 			Assert.Contains("itemName \" Knife\"", detail);
 			Assert.Contains("tradeQuantityLeft \"x2\"", detail);
 			client.Do("click buyConfirmationPrefab(Clone)/exitButton");
@@ -47,9 +47,9 @@ namespace Tests
 			// The requests of the same filter: none is a dagger; all of them: the walking sticks, which this player
 			// can't fill holding none.
 			client.Do("click requestButton");
-			Gone(client, "itemPrefab(Clone)");
+			client.Gone("itemPrefab(Clone)");
 			client.Do("click filter_all");
-			var requests = Block(client.WaitFor("itemPrice \"22\""), "itemPrefab(Clone)");
+			var requests = Client.Block(client.WaitFor("itemPrice \"22\""), "itemPrefab(Clone)");
 			Assert.Contains("selectionButton [button, disabled]", requests);
 			Assert.Contains("itemQuantity \"x3\"", requests);
 			Assert.Contains("inventoryQuantity \"0\"", requests);
@@ -60,7 +60,7 @@ namespace Tests
 		public void APlayerBuysAnotherPlayersOfferAndFillsTheirRequestUntilTheOfferIsGone()
 		{
 			using var server = new Server();
-			using var other = new Raw(server, "trade-buy-other");
+			using var other = Raw.Device(server, "trade-buy-other");
 			other.Cheat("give(knife,2)", "give(gems,100)");
 			other.Send("command", "UnlockNextSlot", "useGems", true, "gemsPrediction", 40, "kind", "trades");
 			other.Post("TradeCreateOffer", 0, "knife", 2, 0, 30, 0);
@@ -69,7 +69,7 @@ namespace Tests
 			using var client = new Client(server, "trade-buy");
 			client.SignIn();
 			client.SkipTutorials();
-			Cheat(client, "give(walkingstick,1)");
+			client.Cheat("give(walkingstick,1)");
 			OpenTradeHouse(client);
 			client.WaitFor("itemPrice \"30\"");
 			client.Do("click itemPrefab(Clone)/selectionButton");
@@ -108,7 +108,7 @@ namespace Tests
 			{
 				client.SignIn();
 				client.SkipTutorials();
-				Cheat(client, "give(knife,3)");
+				client.Cheat("give(knife,3)");
 				OpenTradeHouse(client);
 				client.Do("click myStuffButton");
 				client.Do("click creationOfferButton");
@@ -124,7 +124,7 @@ namespace Tests
 				Assert.Contains("quantityText \"x2\"", posted);
 				Assert.Contains("inStock \"1\"", posted);
 
-				using (var buyer = new Raw(server, "trade-post-buyer"))
+				using (var buyer = Raw.Device(server, "trade-post-buyer"))
 					Assert.Equal(970, Raw.Long(buyer.Send("command", "TradePurchase", "itemUid", "knife", "itemQuality", 0, "useGems", false, "cost", 30), "GoldChangeEvent", "gold"));
 				client.WaitFor("offerQuantity \"x27\"");
 				client.Do("click tradingSlotPrefab(Clone)/button 1");
@@ -148,7 +148,7 @@ namespace Tests
 			}
 
 			// A walking stick given while the player is away waits in the slot.
-			using (var giver = new Raw(server, "trade-post-giver"))
+			using (var giver = Raw.Device(server, "trade-post-giver"))
 			{
 				giver.Cheat("give(walkingstick,1)");
 				Assert.Equal(1022, Raw.Long(giver.Send("command", "TradeFulfill", "itemUid", "walkingstick", "itemQuality", 0, "useGems", false, "cost", 22, "usedItemQuality", 0), "GoldChangeEvent", "gold"));
@@ -177,9 +177,9 @@ namespace Tests
 		public void AnOfferSellsAtItsPriceOrLessToOthersOnlyAndBringsItsPriceLessTheTax()
 		{
 			using var server = new Server();
-			using var first = new Raw(server, "trade-rules-first");
-			using var second = new Raw(server, "trade-rules-second");
-			using var buyer = new Raw(server, "trade-rules-buyer");
+			using var first = Raw.Device(server, "trade-rules-first");
+			using var second = Raw.Device(server, "trade-rules-second");
+			using var buyer = Raw.Device(server, "trade-rules-buyer");
 			first.Cheat("give(knife,2)");
 			second.Cheat("give(knife,1)", "give(ironcap,1)");
 			first.Post("TradeCreateOffer", 0, "knife", 2, 0, 30, 0);
@@ -218,8 +218,8 @@ namespace Tests
 		public void ARequestHoldsItsPriceTakesWhatIsGivenAndGivesBackWhatIsLeft()
 		{
 			using var server = new Server();
-			using var asker = new Raw(server, "trade-rules-asker");
-			using var giver = new Raw(server, "trade-rules-giver");
+			using var asker = Raw.Device(server, "trade-rules-asker");
+			using var giver = Raw.Device(server, "trade-rules-giver");
 			var posted = asker.Post("TradeCreateRequest", 0, "knife", 2, 0, 25, 0);
 			Assert.Equal(950, Raw.Long(posted, "GoldChangeEvent", "gold"));
 			Assert.Equal(22, Raw.Long(posted, "UpdateTradeEvent", "data", "gold"));   // what the giver gets
@@ -251,7 +251,7 @@ namespace Tests
 		public void ATradeIsRefusedWhereTheFormsWouldNotSendItAndSlotsUnlockForTheirPrice()
 		{
 			using var server = new Server();
-			using var raw = new Raw(server, "trade-rules-create");
+			using var raw = Raw.Device(server, "trade-rules-create");
 			raw.Cheat("give(knife,12)", "give(crowfeather,1)");
 			foreach (var (command, slot, uid, quantity, quality, gold, gems) in new[]
 			{
@@ -288,19 +288,6 @@ namespace Tests
 			Assert.Equal(1, Raw.Long(raw.Post("TradeCreateOffer", 1, "knife", 1, 0, 30, 0), "InventoryChangeEvent", "q"));
 		}
 
-		/// <summary>Types each cheat into the dev console's line, one at a time.</summary>
-		static void Cheat(Client client, params string[] cheats)
-		{
-			client.Do("click buttonCheat");
-			client.WaitFor("cheatLine");
-			foreach (var cheat in cheats)
-			{
-				client.Do("type cheatLine " + cheat);
-				client.Do("wait 1");
-			}
-			client.Do("click closeCheats");
-		}
-
 		/// <summary>Opens the trade house from the navigation (it opens only while no view is changing: after a sign-in, a moment later).</summary>
 		static void OpenTradeHouse(Client client)
 		{
@@ -313,94 +300,24 @@ namespace Tests
 			}
 		}
 
-		/// <summary>Lets the game run until the screen no longer shows the text.</summary>
-		static void Gone(Client client, string text)
+	}
+
+	/// <summary>The trade commands, as the trade house's screens send them.</summary>
+	static class TradeCommands
+	{
+		public static JsonElement Post(this Raw raw, string command, int slot, string uid, int quantity, int quality, int gold, int gems)
 		{
-			for (var deadline = DateTime.UtcNow.AddSeconds(20); client.Screen().Contains(text); client.Do("wait 0.3"))
-				if (DateTime.UtcNow > deadline) throw new Xunit.Sdk.XunitException("the screen still shows \"" + text + "\"");
+			return raw.Send("command", command, "trade", slot, "itemQuantity", quantity, "itemUid", uid, "itemQuality", quality, "gold", gold, "gems", gems);
 		}
 
-		/// <summary>The lines of the screen from the first one naming name, as deep as it and below.</summary>
-		static string Block(string screen, string name)
+		public static JsonElement Buy(this Raw raw, string uid, bool useGems, int cost)
 		{
-			var lines = screen.Split('\n');
-			int start = Array.FindIndex(lines, l => l.TrimStart().StartsWith(name));
-			Assert.True(start >= 0, "no " + name + " on the screen:\n" + screen);
-			int indent = lines[start].Length - lines[start].TrimStart().Length;
-			return string.Join("\n", lines.Skip(start).TakeWhile((l, i) => i == 0 || l.Length - l.TrimStart().Length > indent));
+			return raw.Send("command", "TradePurchase", "itemUid", uid, "itemQuality", 0, "useGems", useGems, "cost", cost);
 		}
 
-		/// <summary>Another player, signed in on a connection of its own to the server stand-in: commands in, the events of their replies out.</summary>
-		sealed class Raw : IDisposable
+		public static JsonElement Fill(this Raw raw, string uid, int cost, int usedQuality)
 		{
-			readonly ClientWebSocket _socket = new ClientWebSocket();
-
-			public Raw(Server server, string deviceId)
-			{
-				_socket.ConnectAsync(new Uri(server.Address), CancellationToken.None).Wait();
-				// websocket-sharp's server can't take a frame that comes while it opens the session (it hands it on with
-				// Delegate.BeginInvoke, which .NET doesn't support): it drops the connection. So not at once.
-				Thread.Sleep(300);
-				Send("command", "Authorize", "authType", "device", "deviceId", deviceId, "version", "v0.0.00000");
-			}
-
-			public JsonElement Send(params object[] keyValues)
-			{
-				var command = new Dictionary<string, object>();
-				for (int i = 0; i < keyValues.Length; i += 2) command[(string)keyValues[i]] = keyValues[i + 1];
-				_socket.SendAsync(JsonSerializer.SerializeToUtf8Bytes(command), WebSocketMessageType.Text, true, CancellationToken.None).Wait();
-				while (true)   // the reply: the next frame that isn't a push
-				{
-					var text = new StringBuilder();
-					var buffer = new byte[65536];
-					WebSocketReceiveResult result;
-					do
-					{
-						result = _socket.ReceiveAsync(buffer, new CancellationTokenSource(10000).Token).Result;
-						text.Append(Encoding.UTF8.GetString(buffer, 0, result.Count));
-					}
-					while (!result.EndOfMessage);
-					var frame = JsonDocument.Parse(text.ToString()).RootElement;
-					if (!frame.TryGetProperty("isLoop", out _)) return frame.GetProperty("events");
-				}
-			}
-
-			public void Cheat(params string[] cheats)
-			{
-				foreach (var cheat in cheats) Send("command", "CheatCommand", "cheatCommand", cheat);
-			}
-
-			public JsonElement Post(string command, int slot, string uid, int quantity, int quality, int gold, int gems)
-			{
-				return Send("command", command, "trade", slot, "itemQuantity", quantity, "itemUid", uid, "itemQuality", quality, "gold", gold, "gems", gems);
-			}
-
-			public JsonElement Buy(string uid, bool useGems, int cost)
-			{
-				return Send("command", "TradePurchase", "itemUid", uid, "itemQuality", 0, "useGems", useGems, "cost", cost);
-			}
-
-			public JsonElement Fill(string uid, int cost, int usedQuality)
-			{
-				return Send("command", "TradeFulfill", "itemUid", uid, "itemQuality", 0, "useGems", false, "cost", cost, "usedItemQuality", usedQuality);
-			}
-
-			/// <summary>The data of the reply's last event of that name, or null.</summary>
-			public static JsonElement? Event(JsonElement events, string name)
-			{
-				var found = events.EnumerateArray().LastOrDefault(e => e.GetProperty("event").GetString() == name);
-				return found.ValueKind == JsonValueKind.Undefined ? null : found.GetProperty("data");
-			}
-
-			/// <summary>A number in the data of the reply's last event of that name, by its path of keys.</summary>
-			public static long Long(JsonElement events, string name, params string[] path)
-			{
-				var value = Event(events, name).Value;
-				foreach (var key in path) value = value.GetProperty(key);
-				return value.GetInt64();
-			}
-
-			public void Dispose() { _socket.Dispose(); }
+			return raw.Send("command", "TradeFulfill", "itemUid", uid, "itemQuality", 0, "useGems", false, "cost", cost, "usedItemQuality", usedQuality);
 		}
 	}
 }

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
 using System.Text.Json.Nodes;
@@ -21,9 +20,9 @@ namespace Tests
 			client.SkipTutorials();
 			client.Do("click workers");
 			var list = client.WaitFor("carpenterCardControl");
-			Assert.Contains("goldText \"100\"", Block(list, "carpenterCardControl"));
-			Assert.Contains("goldText \"300\"", Block(list, "leatherworkerCardControl"));
-			Assert.Contains("Guild hall unlocks at level 2", Block(list, "druidCardControl"));
+			Assert.Contains("goldText \"100\"", Client.Block(list, "carpenterCardControl"));
+			Assert.Contains("goldText \"300\"", Client.Block(list, "leatherworkerCardControl"));
+			Assert.Contains("Guild hall unlocks at level 2", Client.Block(list, "druidCardControl"));
 
 			client.Do("click carpenterCardControl/selectionButton");
 			client.WaitFor("workerNameTxt \"Carpenter\"");
@@ -34,12 +33,12 @@ namespace Tests
 			client.Do("click hireButton");
 			client.Do("click hireConfirm");
 			var hired = client.WaitFor("textGold \"800\"");
-			Assert.DoesNotContain("hireButton", Block(hired, "workerPrefab(Clone)"));
+			Assert.DoesNotContain("hireButton", Client.Block(hired, "workerPrefab(Clone)"));
 
 			client.Do("click workerPrefab(Clone)/exitButton");
 			client.Do("click workers");
 			list = client.WaitFor("carpenterCardControl");
-			Assert.Contains("hiredText \"Hired\"", Block(list, "carpenterCardControl"));
+			Assert.Contains("hiredText \"Hired\"", Client.Block(list, "carpenterCardControl"));
 			Assert.Contains("descText2 \"2/2\"", list);
 
 			// A second hire needs a third slot: level 3 for gold, or 40 gems of the 30 held.
@@ -66,9 +65,9 @@ namespace Tests
 				client.SkipTutorials();
 				client.Do("click workers");
 				var list = client.WaitFor("carpenterCardControl");
-				Assert.Contains("notificationText \"New!\"", Block(list, "carpenterCardControl"));
+				Assert.Contains("notificationText \"New!\"", Client.Block(list, "carpenterCardControl"));
 				client.Do("click heroes");
-				Assert.Contains("notificationText \"New!\"", Block(client.WaitFor("melinaCard"), "melinaCard"));
+				Assert.Contains("notificationText \"New!\"", Client.Block(client.WaitFor("melinaCard"), "melinaCard"));
 				Assert.Contains("\"command\":\"SetFlag\",\"flag\":102,\"value\":true", client.Log);   // the carpenter
 				client.Do("wait 1");   // the flags go one command at a time
 				Assert.True(client.Quit());
@@ -76,9 +75,9 @@ namespace Tests
 			using var again = new Client(_server, "workers-seen");
 			again.SignIn();
 			again.Do("click workers");
-			Assert.Contains("notificationText \"\"", Block(again.WaitFor("carpenterCardControl"), "carpenterCardControl"));
+			Assert.Contains("notificationText \"\"", Client.Block(again.WaitFor("carpenterCardControl"), "carpenterCardControl"));
 			again.Do("click heroes");
-			Assert.Contains("notificationText \"\"", Block(again.WaitFor("melinaCard"), "melinaCard"));
+			Assert.Contains("notificationText \"\"", Client.Block(again.WaitFor("melinaCard"), "melinaCard"));
 			Assert.True(!again.Log.Contains("\"command\":\"SetFlag\""), string.Join("\n", again.Log.Split('\n').Where(l => l.Contains("SetFlag"))));
 			Assert.True(again.Quit());
 		}
@@ -138,7 +137,7 @@ namespace Tests
 		[Fact]
 		public void TheServerHiresOnlyUnlockedWorkersIntoOpenSlotsAndFiresFromLevelFive()
 		{
-			using var ws = new Socket(_server, "workers-hire-rules");
+			using var ws = Raw.Device(_server, "web_workers-hire-rules");
 			Assert.Equal("[]", ws.Ask("HireWorker", "\"worker\":\"druid\""));        // locked: guild hall level 2
 			Assert.Equal("[]", ws.Ask("HireWorker", "\"worker\":\"carpenter\""));    // no open slot
 			var unlock = ws.Ask("UnlockNextSlot", "\"kind\":\"employees\",\"useGems\":true,\"gemsPrediction\":10");
@@ -155,7 +154,7 @@ namespace Tests
 			Assert.Equal("[]", ws.Ask("FireEmployee", "\"worker\":\"carpenter\""));  // level 1
 
 			using var five = LevelFive("workers-fire-rules");
-			using var ws5 = new Socket(five, "workers-fire-rules");
+			using var ws5 = Raw.Device(five, "web_workers-fire-rules");
 			Assert.Equal("[]", ws5.Ask("FireEmployee", "\"worker\":\"blacksmith\""));  // the last worker
 			Assert.Equal("[]", ws5.Ask("FireEmployee", "\"worker\":\"carpenter\""));   // not hired
 		}
@@ -164,7 +163,7 @@ namespace Tests
 		public void TheServerSpendsOnlyFreePointsOnHeldDisciplinesAndChargesTheResetInGoldOrGems()
 		{
 			using var five = LevelFive("workers-points-rules");
-			using var ws = new Socket(five, "workers-points-rules");
+			using var ws = Raw.Device(five, "web_workers-points-rules");
 			string Set(string disciplines) { return ws.Ask("SetWorkerDisciplines", "\"worker\":\"carpenter\",\"disciplines\":{" + disciplines + "}"); }
 			Assert.Equal("[]", Set("\"woodworking\":9"));                          // points taken off
 			Assert.Equal("[]", Set("\"woodworking\":10,\"metalworking\":1"));      // a discipline he hasn't
@@ -188,17 +187,6 @@ namespace Tests
 			Assert.Contains("\"woodworking\":10,\"woodworking_capacity\"", hired);   // hired: the shop's points follow
 		}
 
-		/// <summary>The lines of a screen's object and of everything under it.</summary>
-		static string Block(string screen, string name)
-		{
-			var lines = screen.Split('\n');
-			int start = Array.FindIndex(lines, l => l.TrimStart().StartsWith(name));
-			Assert.True(start >= 0, "no " + name + " on the screen:\n" + screen);
-			int indent = lines[start].Length - lines[start].TrimStart().Length;
-			var block = lines.Skip(start + 1).TakeWhile(l => l.Length - l.TrimStart().Length > indent);
-			return string.Join("\n", new[] { lines[start] }.Concat(block));
-		}
-
 		/// <summary>
 		/// A server holding one player of that device at level 5, tutorials done, whose blacksmith and
 		/// carpenter reached level 3 with their 4 skill points (what crafting gives) unspent: the player
@@ -206,51 +194,17 @@ namespace Tests
 		/// </summary>
 		static Server LevelFive(string deviceId)
 		{
-			string folder = Directory.CreateTempSubdirectory("workers-state").FullName;
-			string first = Path.Combine(folder, "new.json"), state = Path.Combine(folder, "five.json");
-			using (var server = new Server(first))
-			using (new Socket(server, deviceId))
+			return Server.WithPlayer("web_" + deviceId, player =>
 			{
-				var deadline = DateTime.UtcNow.AddSeconds(10);
-				while (!(File.Exists(first) && File.ReadAllText(first).Contains(deviceId)) && DateTime.UtcNow < deadline) Thread.Sleep(100);
-			}
-			var doc = JsonNode.Parse(File.ReadAllText(first));
-			var player = doc["Players"][0];
-			player["Level"] = 5;
-			player["Tutorials"]["Words"] = new JsonArray(-2, 63, 0, 0, 0, 0, 0, 0);
-			foreach (var worker in player["Workers"].AsArray().Where(w => (string)w["Uid"] == "blacksmith" || (string)w["Uid"] == "carpenter"))
-			{
-				worker["Level"] = 3;
-				worker["Free"] = 4;
-			}
-			File.WriteAllText(state, doc.ToJsonString());
-			return new Server(state);
+				player["Level"] = 5;
+				player["Tutorials"]["Words"] = new JsonArray(-2, 63, 0, 0, 0, 0, 0, 0);
+				foreach (var worker in player["Workers"].AsArray().Where(w => (string)w["Uid"] == "blacksmith" || (string)w["Uid"] == "carpenter"))
+				{
+					worker["Level"] = 3;
+					worker["Free"] = 4;
+				}
+			});
 		}
 
-		/// <summary>A signed-in connection to the server as the device player/ would use (its "web_" id).</summary>
-		sealed class Socket : IDisposable
-		{
-			readonly WebSocketSharp.WebSocket _ws;
-			readonly BlockingCollection<string> _replies = new BlockingCollection<string>();
-
-			public Socket(Server server, string deviceId)
-			{
-				_ws = new WebSocketSharp.WebSocket(server.Address);
-				_ws.OnMessage += (s, e) => { if (!e.Data.Contains("\"isLoop\"")) _replies.Add(e.Data); };
-				_ws.Connect();
-				Thread.Sleep(200);   // websocket-sharp's server can't take a frame that comes while it opens the session (a BeginInvoke, unsupported on .NET)
-				Assert.Contains("SignInEvent", Ask("Authorize", "\"authType\":\"device\",\"deviceId\":\"web_" + deviceId + "\",\"version\":\"v0.0.00000\""));
-			}
-
-			/// <summary>Sends a command and gives the events of its reply ("[]" when none).</summary>
-			public string Ask(string command, string args)
-			{
-				_ws.Send("{\"command\":\"" + command + "\"," + args + "}");
-				Assert.True(_replies.TryTake(out string reply, 10000), "no reply to " + command);
-				return reply.Substring(reply.IndexOf('['), reply.LastIndexOf(']') - reply.IndexOf('[') + 1);
-			}
-
-			public void Dispose() { ((IDisposable)_ws).Dispose(); }
-		}
 	}
 }
