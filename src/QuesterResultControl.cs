@@ -592,12 +592,12 @@ namespace Bellanor
                     else if(type == "item")
                     {
                         var item = Game.instance.user.FindInventoryItemByUid(status.loot[0].rewardUid);
-                        if (item != null)
+                        // The sprite comes from the item control made in OnUpdateUI: a story
+                        // leader's reward isn't shown there, so it flies nowhere.
+                        if (item != null && itemControl != null)
                         {
                             if(item.itemData.type == "si")
                             {
-                                // Uses the item control made in OnUpdateUI. An item reward that
-                                // was not shown there leaves no control to take the sprite from.
                                 Game.instance.fxManager.StoreSI(item, itemControl.itemSpriteImage.GetTargetSprite(), heroPanel, status.loot[0].amount);
                             }else
                             {

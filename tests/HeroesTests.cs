@@ -18,7 +18,7 @@ namespace Tests
 		public void ANewPlayerSendsHeroesOnAnAdventureAndAStoryInASlotBoughtForGoldAndCollectsWhatTheyBringBack()
 		{
 			using var client = new Client(_server, "heroes-quests");
-			ToTavern(client);
+			ToTavern(client, "give(crowfeather,1)");   // a feather held already: the story's reward adds to it
 
 			client.Do("click QuestSlotControl1/button");   // the second slot: level 3 reached, 500 gold
 			client.WaitFor("Slot add quest");
@@ -68,7 +68,7 @@ namespace Tests
 			client.WaitFor("exitButton [button]\n            buttonText \"Confirm\"");
 			client.Do("click questResultPrefab(Clone)/exitButton");
 			WaitForLog(client, "\"command\":\"AcknowledgeQuest\",\"quest\":0,\"lootAll\":false,\"loot\":[]");
-			WaitForLog(client, "\"uid\":\"crowfeather\",\"q\":2,");   // the reply
+			WaitForLog(client, "\"uid\":\"crowfeather\",\"q\":3,");   // the reply
 
 			// Then the explorers: each living hero may find 1 or 2 feathers; one pick from a party of two.
 			client.Do("click QuestSlotControl1/button");
@@ -82,7 +82,7 @@ namespace Tests
 			WaitForLog(client, "\"command\":\"AcknowledgeQuest\",\"quest\":1,\"lootAll\":false,\"loot\":[\"garreth\",\"minh\"]");   // both kept: two picks for two
 			client.Do("click inventoryButton");
 			var feathers = Client.Block(client.WaitFor("InventoryItemCardControl_Inventory_crowfeather"), "InventoryItemCardControl_Inventory_crowfeather");
-			Assert.Contains("inventoryText \"" + (2 + found.Sum()) + " / 30\"", feathers);
+			Assert.Contains("inventoryText \"" + (3 + found.Sum()) + " / 30\"", feathers);
 			Assert.True(client.Quit());
 		}
 
