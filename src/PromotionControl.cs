@@ -10,12 +10,16 @@ namespace Bellanor
     {
         Promotion promotion { get { return data as Promotion; } }
 
+        GameObject _template;
+
         protected override void OnUpdateUI() 
 		{
             if (data != null)
             {
-                // Each UI update clones another template, so repeated updates stack copies.
+                // Each UI update clones the template again, in place of the one before.
+                if (_template != null) Destroy(_template);
                 GameObject newOne = Game.instance.assets.CloneGameObject("PromotionTemplate" + promotion.name);
+                _template = newOne;
                 if (newOne != null)
                 {
                     var template = newOne.GetComponent<PromotionTemplateData>();

@@ -106,8 +106,10 @@ namespace Tests
 			using (var client = new Client(_server, "gems-news"))
 			{
 				client.SignIn();
-				var news = client.WaitFor("promotionsPrefab(Clone)");
-				Assert.Contains("title \"Gem fountain\"", news);
+				client.WaitFor("promotionsPrefab(Clone)");
+				client.Do("wait 0.5");
+				var news = client.Screen();
+				Assert.Single(System.Text.RegularExpressions.Regex.Matches(news, "title \"Gem fountain\""));   // one template an entry
 				Assert.Contains("title \"Community\"", news);
 				Assert.DoesNotContain("Winter sale", news);   // past its end
 				client.Do("click PromotionTemplateForum(Clone)/action");
