@@ -66,7 +66,14 @@ namespace GameServer
 				while (true)
 				{
 					var received = await _socket.ReceiveAsync(buffer, CancellationToken.None);
-					if (received.MessageType == WebSocketMessageType.Close) break;
+					if (received.MessageType == WebSocketMessageType.Close)
+					{
+						// The close handshake: the client waits for this answer before it lets go.
+						await _sending.WaitAsync();
+						try { await _socket.CloseOutputAsync(_socket.CloseStatus ?? WebSocketCloseStatus.NormalClosure, _socket.CloseStatusDescription, CancellationToken.None); }
+						finally { _sending.Release(); }
+						break;
+					}
 					message.Write(buffer, 0, received.Count);
 					if (!received.EndOfMessage) continue;
 					string text = received.MessageType == WebSocketMessageType.Text ? Encoding.UTF8.GetString(message.ToArray()) : null;
