@@ -45,13 +45,16 @@ namespace GameServer
 		/// <summary>Closes the connection with a code the client reads (e.g. 4002, signed in elsewhere).</summary>
 		public void Close(ushort code, string reason)
 		{
-			Task.Run(async () =>
-			{
-				await _sending.WaitAsync();
-				try { if (IsOpen) await _socket.CloseOutputAsync((WebSocketCloseStatus)code, reason, CancellationToken.None); }
-				catch (WebSocketException) { }
-				finally { _sending.Release(); }
-			});
+			Task.Run(() => CloseOutput((WebSocketCloseStatus)code, reason));
+		}
+
+		/// <summary>Sends the close frame, between other frames: to close, or to answer the client's close.</summary>
+		async Task CloseOutput(WebSocketCloseStatus status, string reason)
+		{
+			await _sending.WaitAsync();
+			try { if (_socket.State is WebSocketState.Open or WebSocketState.CloseReceived) await _socket.CloseOutputAsync(status, reason, CancellationToken.None); }
+			catch (WebSocketException) { }
+			finally { _sending.Release(); }
 		}
 
 		internal async Task Run(HttpListenerContext context)
@@ -69,9 +72,7 @@ namespace GameServer
 					if (received.MessageType == WebSocketMessageType.Close)
 					{
 						// The close handshake: the client waits for this answer before it lets go.
-						await _sending.WaitAsync();
-						try { await _socket.CloseOutputAsync(_socket.CloseStatus ?? WebSocketCloseStatus.NormalClosure, _socket.CloseStatusDescription, CancellationToken.None); }
-						finally { _sending.Release(); }
+						await CloseOutput(_socket.CloseStatus ?? WebSocketCloseStatus.NormalClosure, _socket.CloseStatusDescription);
 						break;
 					}
 					message.Write(buffer, 0, received.Count);

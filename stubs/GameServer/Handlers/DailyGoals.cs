@@ -21,8 +21,9 @@ namespace GameServer
 		{
 			Player p = Player;
 			DailyGoal goal = p.Daily;
+			if (p.Level < DailyGoalLevel || goal.EndsAt > now) return;
 			var known = p.Inventory.Where(i => i.CanCraft).ToList();
-			if (p.Level < DailyGoalLevel || goal.EndsAt > now || known.Count == 0) return;
+			if (known.Count == 0) return;
 			if (goal.Uid != null) goal.Streak = 0;
 			goal.Uid = "dg_craft_item";
 			goal.Type = Data.Record("dailygoals", goal.Uid).S("type");
