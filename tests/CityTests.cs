@@ -2,10 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net.WebSockets;
-using System.Text;
 using System.Text.Json;
-using System.Threading;
 using Xunit;
 
 namespace Tests
@@ -193,10 +190,10 @@ namespace Tests
 		{
 			using var server = Seeded();
 			using var ws = Raw.Device(server, "city-rules-invest");
-			Assert.False(Has(ws.Send("command", "CityInvestment", "improvement", "ironmine01", "amount", 100, "useGems", false, "gemsPrediction", 0), "CityInvestmentEvent"));   // built: free
-			Assert.False(Has(ws.Send("command", "CityInvestment", "improvement", "tannery01", "amount", 100, "useGems", false, "gemsPrediction", 0), "CityInvestmentEvent"));   // its town hall isn't
-			Assert.False(Has(ws.Send("command", "CityInvestment", "improvement", "ironmine02", "amount", 500, "useGems", true, "gemsPrediction", 4), "CityInvestmentEvent"));   // 5 gems
-			Assert.False(Has(ws.Send("command", "CityInvestment", "improvement", "ironmine02", "amount", 5000, "useGems", false, "gemsPrediction", 0), "CityInvestmentEvent")); // 1,000 gold
+			Assert.Null(Raw.Event(ws.Send("command", "CityInvestment", "improvement", "ironmine01", "amount", 100, "useGems", false, "gemsPrediction", 0), "CityInvestmentEvent"));   // built: free
+			Assert.Null(Raw.Event(ws.Send("command", "CityInvestment", "improvement", "tannery01", "amount", 100, "useGems", false, "gemsPrediction", 0), "CityInvestmentEvent"));   // its town hall isn't
+			Assert.Null(Raw.Event(ws.Send("command", "CityInvestment", "improvement", "ironmine02", "amount", 500, "useGems", true, "gemsPrediction", 4), "CityInvestmentEvent"));   // 5 gems
+			Assert.Null(Raw.Event(ws.Send("command", "CityInvestment", "improvement", "ironmine02", "amount", 5000, "useGems", false, "gemsPrediction", 0), "CityInvestmentEvent")); // 1,000 gold
 			var paid = ws.Send("command", "CityInvestment", "improvement", "ironmine02", "amount", 500, "useGems", true, "gemsPrediction", 5);
 			Assert.Equal(25, Raw.Data(paid, "GemsChangeEvent").GetProperty("gems").GetInt64());
 			var boost = Raw.Data(paid, "UpdateCityEvent").GetProperty("boost")[0];
@@ -208,7 +205,7 @@ namespace Tests
 			Assert.Contains("ironmine02", modifier.GetProperty("improvements").EnumerateArray().Select(x => x.GetString()));
 			Assert.Equal(5 + 10 + 4, modifier.GetProperty("iron_rate").GetInt64());
 			Assert.Equal(2500, modifier.GetProperty("investments").GetProperty("ironmine").GetProperty("amount").GetInt64());
-			Assert.False(Has(ws.Send("command", "CityInvestment", "improvement", "ironmine02", "amount", 0, "useGems", false, "gemsPrediction", 0), "CityInvestmentEvent"));
+			Assert.Null(Raw.Event(ws.Send("command", "CityInvestment", "improvement", "ironmine02", "amount", 0, "useGems", false, "gemsPrediction", 0), "CityInvestmentEvent"));
 			Assert.Equal(8, Raw.Data(ws.Send("command", "CityInvestment", "improvement", "ironmine02", "amount", 10, "useGems", true, "gemsPrediction", 1), "GemsChangeEvent")
 				.GetProperty("gems").GetInt64());   // the top level: still offered (a boost)
 			var townhall = ws.Send("command", "CityInvestment", "improvement", "townhall02", "amount", 200, "useGems", false, "gemsPrediction", 0);
@@ -239,7 +236,7 @@ namespace Tests
 			member.Send("command", "CityInvestment", "improvement", "ironmine02", "amount", 300, "useGems", false, "gemsPrediction", 0);
 			string memberId = MemberId(member.Send("command", "JoinCity", "cityId", "city-greenhollow"));
 			Assert.Equal("city_kick_not_mayor", Error(mayor.Send("command", "KickCityMember", "memberId", "seed-dara")));   // no votes: no mayor
-			Assert.False(Has(mayor.Send("command", "VoteForMayor", "memberId", "seed-aldric"), "VoteUpdateEvent"));               // not a member
+			Assert.Null(Raw.Event(mayor.Send("command", "VoteForMayor", "memberId", "seed-aldric"), "VoteUpdateEvent"));               // not a member
 			mayor.Send("command", "VoteForMayor", "memberId", mayorId);
 			member.Send("command", "VoteForMayor", "memberId", memberId);                                                       // a tie: no mayor
 			Assert.Equal("city_kick_not_mayor", Error(mayor.Send("command", "KickCityMember", "memberId", "seed-dara")));
@@ -268,7 +265,7 @@ namespace Tests
 			host.Send("command", "CreateCity", "cityName", "Eastwatch");
 			host.Send("command", "SetCityMinLevel", "minLevel", 0);
 			Assert.Equal("city_invite_invalid_user", Error(host.Send("command", "InviteCityMember", "memberName", "nobody")));
-			Assert.False(Has(host.Send("command", "InviteCityMember", "memberName", "gwen"), "CityActionErrorEvent"));
+			Assert.Null(Raw.Event(host.Send("command", "InviteCityMember", "memberName", "gwen"), "CityActionErrorEvent"));
 			string invitation = Raw.Data(gwen.ReadPush("UpdateCityInvitationsEvent", 5), "UpdateCityInvitationsEvent").GetProperty("invitations")[0].GetString();
 			var parts = invitation.Split(':');
 			Assert.Equal("Eastwatch", parts[1]);
@@ -349,8 +346,6 @@ namespace Tests
 			host.Do("type inputField " + name);
 			host.Do("click positiveButton");
 		}
-
-		static bool Has(JsonElement events, string name) { return events.EnumerateArray().Any(e => e.GetProperty("event").GetString() == name); }
 
 		static string Error(JsonElement events) { return Raw.Data(events, "CityActionErrorEvent").GetProperty("error").GetString(); }
 

@@ -1,10 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Net.WebSockets;
-using System.Text;
 using System.Text.Json;
-using System.Threading;
 using Xunit;
 
 namespace Tests
@@ -50,9 +47,7 @@ namespace Tests
 				if (i == 3)
 				{
 					client.WaitFor("itemName \"SHORT SWORD\"");
-					client.Do("wait 1.2");   // the popup takes taps after its first second
-					client.Do("click exitPanel");
-					client.Gone("RecipeUnlockPopupControl");
+					client.ClosePopup("RecipeUnlockPopupControl", "exitPanel");
 				}
 			}
 			var popup = client.WaitFor("ExceptionnalCraftPopupControl");
@@ -123,7 +118,7 @@ namespace Tests
 		{
 			using var client = NewPlayer("crafting-cancel");
 			client.Cheat("give(xp,400)");   // cancelling comes at level 3
-			CloseLevelUp(client);
+			client.ClosePopup("PlayerLevelUpPopupControl", "exitButton");
 			Craft(client, "CraftingSlotControl0", "knife");
 			client.WaitFor("resourceQuantity \"37\"");
 			client.Do("click CraftingSlotControl0");
@@ -141,7 +136,7 @@ namespace Tests
 		{
 			using var client = NewPlayer("crafting-inventory");
 			client.Cheat("give(xp,2000)");   // disabling a quality comes at level 5
-			CloseLevelUp(client);
+			client.ClosePopup("PlayerLevelUpPopupControl", "exitButton");
 			CraftNow(client, "knife");
 			CraftNow(client, "knife");
 			client.Do("click inventoryButton");
@@ -172,7 +167,7 @@ namespace Tests
 			var list = client.WaitFor("backgroundImage [image starCardUp]");   // a favourite
 			Assert.Contains("inventoryText \"1\"", Client.Block(list, "InventoryItemCardControl_Inventory_knife"));
 			// The trash goes out as the detail closes: one knife of quality 0.
-			WaitLog(client, "\"command\":\"DeleteInventoryItems\",\"items\":[{\"uid\":\"knife\",\"quality\":\"0\",\"quantity\":\"1\"}]");
+			client.WaitForLog("\"command\":\"DeleteInventoryItems\",\"items\":[{\"uid\":\"knife\",\"quality\":\"0\",\"quantity\":\"1\"}]");
 			Assert.Contains("\"command\":\"FavoriteItem\",\"itemUid\":\"knife\",\"favorite\":true", client.Log);
 			Assert.Contains("\"command\":\"DisableItem\",\"itemUid\":\"knife\",\"disable\":true,\"quality\":0", client.Log);
 			Assert.True(client.Quit());
@@ -184,7 +179,7 @@ namespace Tests
 			using (var client = NewPlayer("crafting-fusion"))
 			{
 				client.Cheat("give(xp,2000)", "give(gold,3000)", "give(knife,3)", "give(ironcap,2)");
-				CloseLevelUp(client);
+				client.ClosePopup("PlayerLevelUpPopupControl", "exitButton");
 				client.Do("click modules");
 				client.Do("click filter_workstation");
 				client.WaitFor("fusiontable01Card");
@@ -261,7 +256,7 @@ namespace Tests
 			{
 				first.Cheat("give(xp,3600)", "give(knife,6)");   // level 6, where daily goals start; knives for throwing knives
 				const string pushed = "\"event\":\"DailyGoalUpdateEvent\",\"data\":{\"uid\":\"dg_craft_item\",\"type\":\"ci\",\"what\":\"";
-				WaitLog(first, pushed);
+				first.WaitForLog(pushed);
 				goal = first.Log.Substring(first.Log.IndexOf(pushed) + pushed.Length).Split('"')[0];
 				Assert.True(first.Quit());
 			}
@@ -467,7 +462,7 @@ namespace Tests
 		}
 
 		/// <summary>Crafts the item in the first slot, finishes it with gems, collects it and waits for the screen to show that text.</summary>
-		static void CraftNow(Client client, string item, string collected = "idleText \"Call to action craft\"")
+		internal static void CraftNow(Client client, string item, string collected = "idleText \"Call to action craft\"")
 		{
 			Craft(client, "CraftingSlotControl0", item);
 			client.WaitFor("craftingTimer");
@@ -478,15 +473,6 @@ namespace Tests
 			client.WaitFor("Call to action collect");
 			client.Do("click CraftingSlotControl0");
 			client.WaitFor(collected);
-		}
-
-		/// <summary>Closes the level-up popup (it takes taps after its first second).</summary>
-		static void CloseLevelUp(Client client)
-		{
-			client.WaitFor("PlayerLevelUpPopupControl");
-			client.Do("wait 1.2");
-			client.Do("click PlayerLevelUpPopupControl(Clone)/exitButton");
-			client.Gone("PlayerLevelUpPopupControl");
 		}
 
 		/// <summary>Opens the slot's recipes and crafts the item.</summary>
@@ -500,13 +486,6 @@ namespace Tests
 			}
 			client.Do("click InventoryItemCardControl_Craft_" + item + "/selectionButton");
 			client.WaitFor("workers [button]");
-		}
-
-		/// <summary>Lets the game run until its log shows the text.</summary>
-		static void WaitLog(Client client, string text)
-		{
-			for (var deadline = DateTime.UtcNow.AddSeconds(20); !client.Log.Contains(text); client.Do("wait 0.3"))
-				if (DateTime.UtcNow > deadline) throw new Xunit.Sdk.XunitException("the log never showed " + text);
 		}
 
 	}

@@ -198,6 +198,22 @@ namespace Tests
 			Do("click closeCheats");
 		}
 
+		/// <summary>Lets the game run until its log shows the text.</summary>
+		public void WaitForLog(string text, double seconds = 20)
+		{
+			for (var deadline = DateTime.UtcNow.AddSeconds(seconds); !Log.Contains(text); Do("wait 0.2"))
+				if (DateTime.UtcNow > deadline) throw new Xunit.Sdk.XunitException("the game never logged " + text);
+		}
+
+		/// <summary>Closes a popup by its button once it takes taps (after its first second) and waits until it is gone.</summary>
+		public void ClosePopup(string popup, string button)
+		{
+			WaitFor(popup);
+			Do("wait 1.2");
+			Do("click " + popup + "(Clone)/" + button);
+			Gone(popup);
+		}
+
 		/// <summary>Lets the game run until the screen no longer shows the text.</summary>
 		public void Gone(string text)
 		{

@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
@@ -67,8 +66,8 @@ namespace Tests
 			Assert.Contains("storyText \"The quest went well.\"", client.WaitFor("questResultPrefab(Clone)"));
 			client.WaitFor("exitButton [button]\n            buttonText \"Confirm\"");
 			client.Do("click questResultPrefab(Clone)/exitButton");
-			WaitForLog(client, "\"command\":\"AcknowledgeQuest\",\"quest\":0,\"lootAll\":false,\"loot\":[]");
-			WaitForLog(client, "\"uid\":\"crowfeather\",\"q\":3,");   // the reply
+			client.WaitForLog("\"command\":\"AcknowledgeQuest\",\"quest\":0,\"lootAll\":false,\"loot\":[]", 10);
+			client.WaitForLog("\"uid\":\"crowfeather\",\"q\":3,", 10);   // the reply
 
 			// Then the explorers: each living hero may find 1 or 2 feathers; one pick from a party of two.
 			client.Do("click QuestSlotControl1/button");
@@ -79,7 +78,7 @@ namespace Tests
 			client.WaitFor("exitButton [button]\n            buttonText \"Confirm\"");
 			client.Do("click questResultPrefab(Clone)/exitButton");
 			var found = Regex.Matches(_server.Log, @"quest forest: (\w+) finds (\d) crowfeather").Select(m => int.Parse(m.Groups[2].Value)).ToList();
-			WaitForLog(client, "\"command\":\"AcknowledgeQuest\",\"quest\":1,\"lootAll\":false,\"loot\":[\"garreth\",\"minh\"]");   // both kept: two picks for two
+			client.WaitForLog("\"command\":\"AcknowledgeQuest\",\"quest\":1,\"lootAll\":false,\"loot\":[\"garreth\",\"minh\"]", 10);   // both kept: two picks for two
 			client.Do("click inventoryButton");
 			var feathers = Client.Block(client.WaitFor("InventoryItemCardControl_Inventory_crowfeather"), "InventoryItemCardControl_Inventory_crowfeather");
 			Assert.Contains("inventoryText \"" + (3 + found.Sum()) + " / 30\"", feathers);
@@ -283,12 +282,6 @@ namespace Tests
 			client.WaitFor("questTimer \"Completed\"");
 			client.Do("click QuestSlotControl0/button");
 			return client.WaitFor("exitButton [button]\n            buttonText \"Confirm\"");
-		}
-
-		static void WaitForLog(Client client, string text)
-		{
-			for (var deadline = DateTime.UtcNow.AddSeconds(10); !client.Log.Contains(text); client.Do("wait 0.2"))
-				Assert.True(DateTime.UtcNow < deadline, "the game never logged " + text);
 		}
 
 		/// <summary>

@@ -1,12 +1,8 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
-using System.Net.WebSockets;
-using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
-using System.Threading;
 using Xunit;
 
 namespace Tests
@@ -111,10 +107,10 @@ namespace Tests
 			client.SkipTutorials();
 			for (int i = 1; i <= 5; i++)
 			{
-				CraftNow(client, "knife");
-				if (i == 3) ClosePopup(client, "RecipeUnlockPopupControl", "exitPanel");   // the short sword
+				CraftingTests.CraftNow(client, "knife");
+				if (i == 3) client.ClosePopup("RecipeUnlockPopupControl", "exitPanel");   // the short sword
 			}
-			ClosePopup(client, "ExceptionnalCraftPopupControl", "okButton");   // a good knife
+			client.ClosePopup("ExceptionnalCraftPopupControl", "okButton");   // a good knife
 			long gems = Gems(client.Screen());
 			Assert.Equal(25, gems);
 
@@ -139,7 +135,7 @@ namespace Tests
 			client.SignIn();
 			client.SkipTutorials();
 			client.Cheat("give(xp,1000)");   // level 4: 45 gems
-			ClosePopup(client, "PlayerLevelUpPopupControl", "exitButton");
+			client.ClosePopup("PlayerLevelUpPopupControl", "exitButton");
 
 			client.Do("click buttonPlayer");
 			client.WaitFor("avatarTabButton");
@@ -277,32 +273,6 @@ namespace Tests
 			raw.Send("command", "CraftItem", "object", "knife", "slot", 0, "useAuto", false, "useGems", false);
 			var finished = raw.Send("command", "FinishSlotCraft", "slot", 0, "gemsPrediction", 1);
 			return store ? raw.Send("command", "StoreItem", "slot", 0) : finished;
-		}
-
-		/// <summary>Crafts the item in the first slot, finishes it with gems and collects it.</summary>
-		static void CraftNow(Client client, string item)
-		{
-			client.Do("click CraftingSlotControl0");
-			client.WaitFor("InventoryItemCardControl_Craft_" + item);
-			client.Do("click InventoryItemCardControl_Craft_" + item + "/selectionButton");
-			client.WaitFor("craftingTimer");
-			client.Do("click CraftingSlotControl0");
-			client.WaitFor("Speed up item");
-			client.Do("click gemsButton");
-			client.Do("click confirmButton");
-			client.WaitFor("Call to action collect");
-			client.Do("click CraftingSlotControl0");
-			client.WaitFor("idleText \"Call to action craft\"");
-		}
-
-		/// <summary>Closes a popup by its button once it takes taps (after its first second) and waits until it is gone.</summary>
-		static void ClosePopup(Client client, string popup, string button)
-		{
-			client.WaitFor(popup);
-			client.Do("wait 1.2");
-			client.Do("click " + popup + "(Clone)/" + button);
-			for (var deadline = DateTime.UtcNow.AddSeconds(20); client.Screen().Contains(popup); client.Do("wait 0.3"))
-				if (DateTime.UtcNow > deadline) throw new Xunit.Sdk.XunitException("the screen still shows " + popup);
 		}
 
 		static long Gems(string screen) { return long.Parse(Regex.Match(screen, "textGems \"([\\d,]+)\"").Groups[1].Value.Replace(",", "")); }
