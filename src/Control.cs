@@ -58,14 +58,14 @@ namespace Bellanor
 
         /// <summary>
         /// Shuts the control down at once and destroys its whole object (not only the component)
-        /// at the end of the frame.
+        /// through the game's own destroy: at the end of the frame, or at once while the game tears down.
         /// </summary>
         public static void Destroy(Control control)
         {
             if (control != null)
             {
                 control.ShutdownOnce();
-                UnityEngine.Object.Destroy(control.gameObject);
+                Game.Destroy(control.gameObject);
             }
         }
 

@@ -115,6 +115,9 @@ namespace Tests
 			client.WaitFor("body \"Sign out of Device?\"");
 			client.Do("click positiveButton");
 			client.WaitFor("ControlDevOptionsPrefab(Clone)");
+			// The HUD went while the user still stood; signing in again (a relog) brings it back.
+			Assert.Contains("textName \"\"", client.SignIn());
+			Assert.DoesNotContain("[Exception]", client.Log);
 			Assert.True(client.Quit());
 		}
 	}
