@@ -56,7 +56,8 @@ namespace Bellanor
 					}
 					else
 					{
-						// Not yet viewed, so it goes straight into the list without a uid entry.
+						// Not yet viewed, so it goes into the list, and its uid is remembered too.
+						this._uWorkers.Add(worker.uid);
 						this.workers.AddNotSeen(worker);
 					}
 				}
@@ -73,6 +74,7 @@ namespace Bellanor
 					}
 					else
 					{
+						this._uCustomers.Add(hero.uid);
 						this.customers.AddNotSeen(hero);
 					}
 				}

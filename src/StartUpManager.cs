@@ -197,7 +197,7 @@ namespace Bellanor
 				{
 					var pop = Control.Clone(WindowManager.instance.PopupsControls.DailyGemsPopupControl);
 					pop.Init(dailyGems.gems, null);
-					WindowManager.instance.SetFullScreenWindow(pop);
+					WindowManager.instance.SetPopupWindow(pop);
 				}
 			}
 

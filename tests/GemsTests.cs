@@ -72,6 +72,7 @@ namespace Tests
 				var popup = client.WaitFor("DailyGemsPopupControl(Clone)");
 				Assert.Contains("gems \"x100\"", popup);
 				client.Do("click okButton");
+				client.Gone("DailyGemsPopupControl(Clone)");
 				client.WaitFor("textGems \"130\"");
 				// Another fountain while this one runs: the store asks first, with the days left.
 				client.Do("click buttonGems");

@@ -67,6 +67,15 @@ namespace Tests
 				client.Do("click heroes");
 				Assert.Contains("notificationText \"New!\"", Client.Block(client.WaitFor("melinaCard"), "melinaCard"));
 				Assert.Contains("\"command\":\"SetFlag\",\"flag\":102,\"value\":true", client.Log);   // the carpenter
+				// A level-up shows as new only the heroes it unlocks (Albert comes at level 3).
+				client.Cheat("give(xp,400)");
+				client.ClosePopup("PlayerLevelUpPopupControl", "exitButton");
+				client.Do("click heroes");
+				var heroes = client.WaitFor("albertCard");
+				Assert.Contains("notificationText \"New!\"", Client.Block(heroes, "albertCard"));
+				Assert.Contains("notificationText \"\"", Client.Block(heroes, "melinaCard"));
+				client.Do("click workers");
+				Assert.Contains("notificationText \"\"", Client.Block(client.WaitFor("carpenterCardControl"), "carpenterCardControl"));
 				client.Do("wait 1");   // the flags go one command at a time
 				Assert.True(client.Quit());
 			}
