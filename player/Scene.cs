@@ -74,8 +74,9 @@ namespace Player
 			WWW.hostMap["https://promotions-data.example/data/"] = options.data.TrimEnd('/') + "/";
 
 			Placeholders.IsPrefabField = IsPrefabField;
-			// A world object is tapped through InputManager (click presses it the same way).
-			Engine.IsClickable = c => c is InputBehaviour;
+			// A world object is tapped through InputManager (click presses it the same way). A window stack's click catcher,
+			// up while the views change or a window closes, takes every tap meanwhile: the screen shows it while it is up.
+			Engine.IsClickable = c => c is InputBehaviour || c is UnityEngine.UI.Image i && i.GetComponentInParent<WindowStackManager>()?.clickCatcher == i;
 			// A list's item control; a sprite loader on a UI control (the detail and popup windows) loads into an Image.
 			Placeholders.FieldComponent = (f, owner) => f.DeclaringType == typeof(ListView) && f.Name == "itemPrefab" ? ListItem((Component)owner)
 				: f.FieldType == typeof(SpriteLoader) ? typeof(ImageLoader) : null;
@@ -244,9 +245,10 @@ namespace Player
 					windows.baseCanvas = windows.gameObject.AddComponent<Canvas>();
 					windows.baseCanvas.worldCamera = windows.baseCamera;
 					break;
-				case WindowStackManager stack:
+				case WindowStackManager stack: // its click catcher is down until the views change or a window closes
 					stack.baseCanvas = stack.gameObject.AddComponent<Canvas>();
 					stack.baseCanvas.worldCamera = stack.baseCamera;
+					stack.clickCatcher.gameObject.SetActive(false);
 					break;
 				case Tutorial tutorial: // a tutorial's dialogue, objective and goals
 					TutorialScripts.Fill(tutorial);

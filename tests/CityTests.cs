@@ -309,15 +309,12 @@ namespace Tests
 			client.WaitFor("improvementName \"Town hall\"");
 		}
 
-		/// <summary>From the workshop to the city (once the workshop is idle).</summary>
+		/// <summary>From the workshop to the city.</summary>
 		static void GoToTheCity(Client client)
 		{
 			client.WaitFor("CityButton");
-			for (var deadline = DateTime.UtcNow.AddSeconds(30); !client.Screen().Contains("ViewCity(Clone)"); client.Do("wait 0.5"))
-			{
-				if (DateTime.UtcNow > deadline) throw new Xunit.Sdk.XunitException("the city never showed:\n" + client.Screen());
-				client.Do("click CityButton");
-			}
+			client.Do("click CityButton");
+			client.WaitFor("ViewCity(Clone)");
 		}
 
 		/// <summary>A player signed in with a dev login (listed under that name, as a named player is), in the workshop.</summary>

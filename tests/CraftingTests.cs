@@ -298,15 +298,12 @@ namespace Tests
 			Assert.True(client.Quit());
 		}
 
-		/// <summary>Goes to the tavern (its button takes the player once the workshop's views are idle) and opens the bartender's blueprints.</summary>
+		/// <summary>Goes to the tavern and opens the bartender's blueprints.</summary>
 		static string Blueprints(Client client)
 		{
 			client.WaitFor("TavernButton [button]");
-			for (var deadline = DateTime.UtcNow.AddSeconds(30); !client.Screen().Contains("barman"); client.Do("wait 1"))
-			{
-				if (DateTime.UtcNow > deadline) throw new Xunit.Sdk.XunitException("never in the tavern");
-				if (client.Screen().Contains("TavernButton [button]")) client.Do("click TavernButton");
-			}
+			client.Do("click TavernButton");
+			client.WaitFor("barman");
 			client.Do("click barman");
 			return Client.Block(client.WaitFor("blueprintsPrefab(Clone)"), "blueprintsPrefab(Clone)");
 		}
@@ -478,12 +475,9 @@ namespace Tests
 		/// <summary>Opens the slot's recipes and crafts the item.</summary>
 		static void Craft(Client client, string slot, string item)
 		{
-			// The slot opens the list once the views are idle (after a change of layout, a moment later).
-			for (var deadline = DateTime.UtcNow.AddSeconds(30); !client.Screen().Contains("InventoryItemCardControl_Craft_" + item); client.Do("wait 1"))
-			{
-				if (DateTime.UtcNow > deadline) throw new Xunit.Sdk.XunitException("the list to craft in " + slot + " never showed " + item);
-				client.Do("click " + slot);
-			}
+			client.WaitFor(slot);
+			client.Do("click " + slot);
+			client.WaitFor("InventoryItemCardControl_Craft_" + item);
 			client.Do("click InventoryItemCardControl_Craft_" + item + "/selectionButton");
 			client.WaitFor("workers [button]");
 		}

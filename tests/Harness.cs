@@ -165,12 +165,13 @@ namespace Tests
 
 		public string Screen() { return Do("screen"); }
 
-		/// <summary>Lets the game run until the screen shows the text, and gives that screen.</summary>
+		/// <summary>Lets the game run until the screen shows the text and takes taps (no window stack's click catcher is up, as
+		/// while the views change: the game drops taps meanwhile), and gives that screen.</summary>
 		public string WaitFor(string text, double seconds = 30)
 		{
 			var deadline = DateTime.UtcNow.AddSeconds(seconds);
 			string screen;
-			while (!(screen = Screen()).Contains(text))
+			while (!(screen = Screen()).Contains(text) || screen.Contains("clickCatcher [clickable]"))
 			{
 				if (DateTime.UtcNow > deadline)
 					throw new Xunit.Sdk.XunitException("the screen never showed \"" + text + "\":\n" + screen + "\nlog:\n" + Program.Tail(Log));

@@ -255,12 +255,11 @@ namespace Tests
 			EnterTavern(client);
 		}
 
-		/// <summary>Taps the tavern's button (open with the level 2 bundles; taps while the views change are lost) until the tavern shows.</summary>
+		/// <summary>Taps the tavern's button (open with the level 2 bundles) and waits for the tavern.</summary>
 		static void EnterTavern(Client client)
 		{
 			client.WaitFor("TavernButton [button]");
-			for (var deadline = DateTime.UtcNow.AddSeconds(30); !client.Screen().Contains("QuestSlotControl0") && DateTime.UtcNow < deadline; client.Do("wait 1"))
-				client.Do("click TavernButton");
+			client.Do("click TavernButton");
 			client.WaitFor("QuestSlotControl0");
 		}
 

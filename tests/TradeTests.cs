@@ -285,16 +285,12 @@ namespace Tests
 			Assert.Equal(1, Raw.Long(raw.Post("TradeCreateOffer", 1, "knife", 1, 0, 30, 0), "InventoryChangeEvent", "q"));
 		}
 
-		/// <summary>Opens the trade house from the navigation (it opens only while no view is changing: after a sign-in, a moment later).</summary>
+		/// <summary>Opens the trade house from the navigation.</summary>
 		static void OpenTradeHouse(Client client)
 		{
 			client.WaitFor("tradeHouse [button]");
-			for (var deadline = DateTime.UtcNow.AddSeconds(20); ; client.Do("wait 0.5"))
-			{
-				client.Do("click tradeHouse");
-				if (client.Screen().Contains("myStuffButton")) return;
-				if (DateTime.UtcNow > deadline) throw new Xunit.Sdk.XunitException("the trade house never opened");
-			}
+			client.Do("click tradeHouse");
+			client.WaitFor("myStuffButton");
 		}
 
 	}

@@ -308,7 +308,7 @@ namespace UnityEngine.Headless
 					case "InputField": return "[input \"" + Get(c, "text") + "\"]";
 					case "Slider": return "[slider " + Get(c, "value") + "]";
 					case "Text": case "TMP_Text": return "\"" + Get(c, "text") + "\"";
-					case "Image": return Get(c, "sprite") is Object sprite ? "[image " + sprite.name + "]" : null;
+					case "Image": if (Get(c, "sprite") is Object sprite) return "[image " + sprite.name + "]"; break;
 				}
 			}
 			if (type.GetInterfaces().Any(i => i.Name == "IPointerClickHandler" || i.Name == "IPointerUpHandler")) return "[clickable]";
