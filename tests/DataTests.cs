@@ -8,19 +8,10 @@ namespace Tests
 		readonly Server _server;
 		public DataTests(Server server) { _server = server; }
 
-		static void Copy(string from, string to)
-		{
-			Directory.CreateDirectory(to);
-			foreach (var file in Directory.GetFiles(from)) File.Copy(file, Path.Combine(to, Path.GetFileName(file)));
-			foreach (var dir in Directory.GetDirectories(from)) Copy(dir, Path.Combine(to, Path.GetFileName(dir)));
-		}
-
 		[Fact]
 		public void StaticDataOfAnotherCodeHashStopsTheLoadWith4102()
 		{
-			var data = Path.Combine(Directory.CreateTempSubdirectory("data").FullName, "data");
-			Copy(Path.Combine(Repo.Data, "web"), Path.Combine(data, "web"));
-			Copy(Path.Combine(Repo.Data, "lang"), Path.Combine(data, "lang"));
+			var data = Repo.CopyData();
 			File.WriteAllText(Path.Combine(data, "web", "high", "staticdata", "staticdata_hash"), "{\"codeHash\": \"00000000000000000000000000000000\"}");
 
 			using var client = new Client(_server, "other-hash", data: data);

@@ -23,6 +23,22 @@ namespace Tests
 		public static string Data { get { return Path.Combine(Root, "data"); } }
 		public static string Bin { get { return AppContext.BaseDirectory; } }
 
+		/// <summary>A copy of what the data address hands out (web and lang) in a folder of its own, to edit.</summary>
+		public static string CopyData()
+		{
+			var data = Path.Combine(Directory.CreateTempSubdirectory("data").FullName, "data");
+			Copy(Path.Combine(Data, "web"), Path.Combine(data, "web"));
+			Copy(Path.Combine(Data, "lang"), Path.Combine(data, "lang"));
+			return data;
+		}
+
+		static void Copy(string from, string to)
+		{
+			Directory.CreateDirectory(to);
+			foreach (var file in Directory.GetFiles(from)) File.Copy(file, Path.Combine(to, Path.GetFileName(file)));
+			foreach (var dir in Directory.GetDirectories(from)) Copy(dir, Path.Combine(to, Path.GetFileName(dir)));
+		}
+
 		static string Find()
 		{
 			foreach (var a in typeof(Repo).Assembly.GetCustomAttributes(typeof(System.Reflection.AssemblyMetadataAttribute), false))
