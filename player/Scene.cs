@@ -97,6 +97,8 @@ namespace Player
 			var bootstrap = root.AddComponent<Bootstrap>();
 			bootstrap.Languages.AddRange(Languages(Path.Combine(options.DataFolder, "lang")));
 			root.SetActive(true);
+			// The data's fixed address outside the dev options (it names the build) is served from the data address too.
+			WWW.hostMap[Game.DATA_DEFAULT_SERVER + "/"] = options.data.TrimEnd('/') + "/";
 		}
 
 		// The text assets the build embedded: English first, as the fallback.
