@@ -487,9 +487,9 @@ public class LoadingManager : MonoBehaviour
 			{
 				_loadingSetting = JsonSerializer.Deserialize<LoadingSetting>(_settingsWWW.text);
 
-				// Only when the client still points at this default address does it switch to the
+				// Only when the client still points at its default address does it switch to the
 				// server named in settings. Any other address is kept.
-				if (Game.instance.serverAddress == "wss://live-server.example")
+				if (Game.instance.serverAddress == Game.WS_GAME_SERVER)
 				{
 					Logger.Log(LogCategory.Loading, "LoadingManager : set server address to {0}", _loadingSetting.server);
 					Game.instance.serverAddress = _loadingSetting.server;
