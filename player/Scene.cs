@@ -347,8 +347,11 @@ namespace Player
 					tradeConfirmation.gemsMinLevelContent.gameObject.SetActive(false);
 					InlineConfirm(tradeConfirmation.confirmControl);
 					break;
-				case PlayerLevelUpPopupControl levelUp: // its animation plays the level-up in, then rests in AnimFinished, where the popup may close
-					levelUp.animator.runtimeAnimatorController = new RuntimeAnimatorController { name = "PlayerLevelUp", defaultState = "LevelUp", exitTransitions = { { "LevelUp", "AnimFinished" } } };
+				case PlayerLevelUpPopupControl levelUp: // its animator, on the popup, plays the level-up in (its clip's event shows the new level), then rests in AnimFinished, where the popup may close
+					UnityEngine.Object.DestroyImmediate(levelUp.animator.gameObject);
+					levelUp.animator = levelUp.gameObject.AddComponent<Animator>();
+					levelUp.animator.runtimeAnimatorController = new RuntimeAnimatorController { name = "PlayerLevelUp", defaultState = "LevelUp", exitTransitions = { { "LevelUp", "AnimFinished" } },
+						events = { { "LevelUp", "levelUpText" } } };
 					break;
 				case RouletteItemControl slot: // a wheel slot's animator rests in its None state (Won and Lost run from it and back)
 					slot.animator.runtimeAnimatorController = new RuntimeAnimatorController { name = "RouletteItem", defaultState = "None" };

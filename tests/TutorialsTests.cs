@@ -82,6 +82,18 @@ namespace Tests
 		}
 
 		[Fact]
+		public void TheLevelUpPopupEndsOnTheNewLevel()
+		{
+			using var client = new Client(_server, "tutorials-level-up");
+			client.SignIn();
+			client.WaitFor("info_genericLeft(Clone)");   // the workshop is settled
+			client.Cheat("give(xp,400)");
+			client.WaitFor("levelUp \"LEVEL UP\"");
+			client.WaitFor("playerLevel \"3\"");   // from level 1: its animation goes from the level before to this one
+			Assert.True(client.Quit());
+		}
+
+		[Fact]
 		public void TheDevConsoleGivesGoldGemsAndItemsAndAnUnknownCheatChangesNothing()
 		{
 			using var client = new Client(_server, "tutorials-cheats");

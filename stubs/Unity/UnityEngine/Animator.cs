@@ -1,7 +1,8 @@
 // Stand-in for UnityEngine.Animator, AnimatorStateInfo and RuntimeAnimatorController.
 // No state machine runs: parameters and triggers are stored, and the current state is the one last
 // named by Play or CrossFade; until then it is the controller's default state (none, hash 0, without one); the controller's
-// transitions by exit time (scene data) move on from a state the frame after it was entered.
+// transitions by exit time (scene data) move on from a state the frame after it was entered, its clip's animation events sent
+// to the animator's object as it does.
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -13,6 +14,9 @@ namespace UnityEngine
 		/// <summary>The base layer's transitions by exit time: state name -> the state it goes on to once played (scene data). No clip is
 		/// here, so a state so left ends the frame after it was entered.</summary>
 		public Dictionary<string, string> exitTransitions = new Dictionary<string, string>();
+		/// <summary>The function an animation event of a state's clip calls (scene data), by state name: sent to the animator's object
+		/// as the state is left by its exit time, the clip played.</summary>
+		public Dictionary<string, string> events = new Dictionary<string, string>();
 	}
 
 	public struct AnimatorStateInfo
@@ -54,7 +58,11 @@ namespace UnityEngine
 			}
 			if (layerIndex == 0 && Time.frameCount > _enteredFrame && runtimeAnimatorController != null)
 				foreach (var t in runtimeAnimatorController.exitTransitions)
-					if (info.IsName(t.Key)) { Play("Base Layer." + t.Value); return _layers[0]; }
+					if (info.IsName(t.Key))
+					{
+						if (runtimeAnimatorController.events.TryGetValue(t.Key, out var e)) SendMessage(e);
+						Play("Base Layer." + t.Value); return _layers[0];
+					}
 			return info;
 		}
 
