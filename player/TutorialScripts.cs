@@ -68,6 +68,7 @@ namespace Player
 			if (!Scripts.TryGetValue(tutorial.gameObject.name, out var script)) return;
 			tutorial.description = script.goal;
 			tutorial.autoFinishIfNoGoal = script.goal == null;   // a word of advice, over once read
+			if (tutorial.gameObject.name == "TutorialCollectKnife") tutorial.timeToStart = 60f;   // it waits out the knife's minute of crafting
 			foreach (var line in script.intro)
 			{
 				var who = line.Substring(0, line.IndexOf(':'));

@@ -18,12 +18,11 @@ namespace Tests
 				client.Do("click CraftingSlotControl0");
 				client.WaitFor("InventoryItemCardControl_Craft_knife");
 				client.Do("click InventoryItemCardControl_Craft_knife/selectionButton");
-				client.WaitFor("descriptionText \"Collect the knife\"");
-				client.WaitFor("Call to action collect", 90);
+				client.WaitFor("descriptionText \"Collect the knife\"", 90);   // once the knife is done
 				NextBubbles(client, 1);
 				client.Do("click CraftingSlotControl0");
 				// The next tutorial gives gems of its own for the slot; they are taken back once it is unlocked.
-				client.WaitFor("descriptionText \"Unlock a crafting slot\"");
+				Assert.Contains("inventoryText \"1<", client.WaitFor("descriptionText \"Unlock a crafting slot\""));   // the tap collected the knife
 				NextBubbles(client, 2);
 				Assert.Contains("textGems \"55\"", client.Screen());
 				client.Do("click CraftingSlotControl1");   // a slot changes: the locked one shows
