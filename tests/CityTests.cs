@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace Tests
@@ -71,12 +72,13 @@ namespace Tests
 			host.WaitFor("Call to action invite");
 			Invite(host, 4, "Nobody");                                          // Aldric, Brenna, the host, then the free places
 			host.WaitFor("Error city invite invalid");
-			Invite(host, 5, "gwen");
+			string name = Regex.Match(gwen.Log, "\"playername\":\"(gwen#\\d+)\"").Groups[1].Value;   // as she would tell it
+			Invite(host, 5, name);
 			gwen.Do("click invites");
 			gwen.WaitFor("cityName \"Rivermoor\"");
 			gwen.Do("click refuseButton");
 			gwen.WaitFor("No invites");
-			Invite(host, 6, "Gwen");
+			Invite(host, 6, name.ToUpperInvariant());
 			gwen.WaitFor("cityName \"Rivermoor\"");
 			gwen.Do("click acceptButton");
 			gwen.Do("click positiveButton");
@@ -132,7 +134,9 @@ namespace Tests
 			client.Do("click cityMembers");
 			client.WaitFor("playerName \"Dara\"");
 			client.Do("click itemPrefab(Clone)/selectionButton 1");
-			Assert.DoesNotContain("kickButton", client.WaitFor("nextCityMember [button]"));   // no mayor yet
+			var dara = client.WaitFor("nextCityMember [button]");
+			Assert.DoesNotContain("kickButton", dara);                         // no mayor yet
+			Assert.DoesNotContain("inviteButton", dara);                       // a fellow member
 			client.Do("click nextCityMember");                                // the player's own card
 			client.Do("click voteButton");
 			client.WaitFor("vote \"1\"");
@@ -261,11 +265,11 @@ namespace Tests
 			using var server = Seeded();
 			using var host = Raw.Device(server, "city-rules-host");
 			using var gwen = Raw.Dev(server, "Gwen");
-			Assert.Equal("city_invite_no_city", Error(host.Send("command", "InviteCityMember", "memberName", "gwen")));   // the host's own city has no name
+			Assert.Equal("city_invite_no_city", Error(host.Send("command", "InviteCityMember", "memberName", gwen.PlayerName)));   // the host's own city has no name
 			host.Send("command", "CreateCity", "cityName", "Eastwatch");
 			host.Send("command", "SetCityMinLevel", "minLevel", 0);
 			Assert.Equal("city_invite_invalid_user", Error(host.Send("command", "InviteCityMember", "memberName", "nobody")));
-			Assert.Null(Raw.Event(host.Send("command", "InviteCityMember", "memberName", "gwen"), "CityActionErrorEvent"));
+			Assert.Null(Raw.Event(host.Send("command", "InviteCityMember", "memberName", gwen.PlayerName), "CityActionErrorEvent"));
 			string invitation = Raw.Data(gwen.ReadPush("UpdateCityInvitationsEvent", 5), "UpdateCityInvitationsEvent").GetProperty("invitations")[0].GetString();
 			var parts = invitation.Split(':');
 			Assert.Equal("Eastwatch", parts[1]);
@@ -274,7 +278,7 @@ namespace Tests
 			var accepted = gwen.Send("command", "AcceptCityInvite", "cityId", parts[0], "score", parts[2]);
 			Assert.Equal(0, Raw.Data(accepted, "UpdateCityInvitationsEvent").GetProperty("invitations").GetArrayLength());
 			Assert.Equal("Eastwatch", Raw.Data(accepted, "UpdateCityEvent").GetProperty("name").GetString());
-			Assert.Equal("city_invite_own_member", Error(host.Send("command", "InviteCityMember", "memberName", "GWEN")));
+			Assert.Equal("city_invite_own_member", Error(host.Send("command", "InviteCityMember", "memberName", gwen.PlayerName.ToUpperInvariant())));
 		}
 
 		// ---------------------------------------------------------------------------------------
@@ -320,7 +324,7 @@ namespace Tests
 			}
 		}
 
-		/// <summary>A player signed in with a dev login (listed under that name, as a named player is), in the workshop.</summary>
+		/// <summary>A player signed in with a dev login (named after it), in the workshop.</summary>
 		static Client SignedIn(Server server, string deviceId, string user)
 		{
 			var client = new Client(server, deviceId);

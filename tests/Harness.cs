@@ -313,6 +313,9 @@ namespace Tests
 		/// <summary>The events of the reply to Authorize.</summary>
 		public JsonElement SignIn { get; }
 
+		/// <summary>The player name its sign-in holds.</summary>
+		public string PlayerName { get { return SignIn[0].GetProperty("data").GetProperty("user").GetProperty("playername").GetString(); } }
+
 		/// <summary>A connection to that address that sends nothing yet (the chat's).</summary>
 		public Raw(string address) { _socket.ConnectAsync(new Uri(address), CancellationToken.None).Wait(); }
 

@@ -13,7 +13,7 @@ namespace Tests
 		readonly Server _server;
 		public NeighboursTests(Server server) { _server = server; }
 
-		// Players are listed under their name (a dev login's user name); a new player has 1000 gold and 30 gems.
+		// Players are listed under their player name (a dev login's user name, tagged); a new player has 1000 gold and 30 gems.
 
 		[Fact]
 		public void TheRankingsOpenAroundThePlayerPageToTheTopAndAnEmptyRowOpensNothing()
@@ -45,7 +45,7 @@ namespace Tests
 		}
 
 		[Fact]
-		public void AnotherPlayersProfileShowsTheirCraftsAndVisitButOnesOwnHasNoVisit()
+		public void AnotherPlayersProfileShowsTheirCraftsAndVisitButOnesOwnRowOpensNothing()
 		{
 			using var server = new Server();
 			using (var bob = Raw.Dev(server, "pf-bob"))
@@ -57,18 +57,13 @@ namespace Tests
 			using var client = DevPlayer(server, "profile-me", "pf-me");
 			client.Do("click buttonRankings");
 			client.WaitFor("nameTxt \"pf-me\"");
+			client.Do("click rankingCtrlPrefab(Clone)/selectionButton 2");   // one's own row
 			client.Do("click rankingCtrlPrefab(Clone)/selectionButton 1");
 			var profile = client.WaitFor("playerName \"pf-bob\"");
+			Assert.DoesNotContain("\"GetUserInfo\",\"playername\":\"pf-me", client.Log);
 			Assert.Contains("itemCrafted \"2\"", profile);
 			Assert.Matches("lastActive \"\\d+s ago\"", profile);
 			Assert.Contains("visitButton", Client.Block(profile, "skCityMemberControl"));
-
-			client.Do("click shopkeeperPrefab(Clone)/exitButton");
-			client.WaitFor("rankingsControlPrefab");
-			client.Do("click rankingCtrlPrefab(Clone)/selectionButton 2");
-			profile = client.WaitFor("playerName \"pf-me\"");
-			Assert.Contains("lastActive \"Online\"", profile);
-			Assert.DoesNotContain("visitButton", Client.Block(profile, "skCityMemberControl"));
 			Assert.True(client.Quit());
 		}
 
@@ -226,23 +221,24 @@ namespace Tests
 			using var a = Raw.Dev(server, "rr-a");
 			a.Send("command", "CheatCommand", "cheatCommand", "give(gold,300)");
 
-			var ranks = Ranks(a.Send("command", "GetRankings", "ranking", "Rankings:Users:Richest", "rank", 0, "nearby", true));
-			Assert.Equal(new[] { "1 rr-a 1300", "2 rr-b 1100", "3 rr-c 1100" }, ranks);
+			var reply = a.Send("command", "GetRankings", "ranking", "Rankings:Users:Richest", "rank", 0, "nearby", true);
+			Assert.Equal(new[] { "1 rr-a 1300", "2 rr-b 1100", "3 rr-c 1100" }, Ranks(reply));
 			Assert.Equal(new[] { "3 rr-c 1100" }, Ranks(a.Send("command", "GetRankings", "ranking", "Rankings:Users:Richest", "rank", 3, "nearby", true)));
 			Assert.Empty(Ranks(a.Send("command", "GetRankings", "ranking", "Rankings:Users:Richest", "rank", 4, "nearby", true)));
 			Assert.False(Raw.Event(a.Send("command", "GetRankings", "ranking", "Rankings:Users:Nobody", "rank", 0, "nearby", true), "GetRankingsEvent").Value.TryGetProperty("ranks", out _));
 
-			var info = Raw.Event(a.Send("command", "GetUserInfo", "playername", "RR-B"), "GetUserInfoEvent").Value;
-			Assert.Equal("rr-b", info.GetProperty("playername").GetString());
+			var names = Raw.Data(reply, "GetRankingsEvent").GetProperty("ranks").EnumerateArray().Select(r => r.GetProperty("name").GetString()).ToList();
+			var info = Raw.Event(a.Send("command", "GetUserInfo", "playername", names[1].ToUpperInvariant()), "GetUserInfoEvent").Value;
+			Assert.Equal(names[1], info.GetProperty("playername").GetString());
 			Assert.True(DateTime.Parse(info.GetProperty("signout").GetString()) >= DateTime.Parse(info.GetProperty("signin").GetString()));   // signed out
 			Assert.False(string.IsNullOrEmpty(info.GetProperty("_id").GetString()));
 			Assert.False(Raw.Event(a.Send("command", "GetUserInfo", "playername", "nobody"), "GetUserInfoEvent").Value.TryGetProperty("_id", out _));
 
-			var visit = Raw.Event(a.Send("command", "VisitUser", "playername", "rr-c"), "UpdateVisitingUser").Value;
+			var visit = Raw.Event(a.Send("command", "VisitUser", "playername", names[2]), "UpdateVisitingUser").Value;
 			Assert.Equal("rr-c", visit.GetProperty("name").GetString());
 			Assert.Equal(JsonValueKind.Null, visit.GetProperty("deviceId").ValueKind);
 			Assert.Equal(0, a.Send("command", "VisitUser", "playername", "nobody").GetArrayLength());
-			Assert.Equal(0, a.Send("command", "VisitUser", "playername", "rr-a").GetArrayLength());
+			Assert.Equal(0, a.Send("command", "VisitUser", "playername", names[0]).GetArrayLength());
 		}
 
 		[Fact]
@@ -293,7 +289,7 @@ namespace Tests
 		static List<string> Ranks(JsonElement reply)
 		{
 			return Raw.Event(reply, "GetRankingsEvent").Value.GetProperty("ranks").EnumerateArray()
-				.Select(r => r.GetProperty("rank").GetInt64() + " " + r.GetProperty("name").GetString() + " " + r.GetProperty("score").GetInt64()).ToList();
+				.Select(r => r.GetProperty("rank").GetInt64() + " " + r.GetProperty("name").GetString().Split('#')[0] + " " + r.GetProperty("score").GetInt64()).ToList();
 		}
 
 	}

@@ -10,7 +10,7 @@ namespace GameServer
 		/// <summary>
 		/// Authorize {authType, version, os, device, platform, + deviceId | username, password}.
 		/// "device" finds or starts the player of that device id; "dev" finds the player of that
-		/// user name, or starts one with that password (MD5 hex as the client sends it) on first use,
+		/// user name, or starts one named after it with that password (MD5 hex as the client sends it) on first use,
 		/// and refuses a wrong password. Facebook, Google Play and Kongregate are refused: the
 		/// stand-in can't check their tokens. Answer: SignInEvent or SignInErrorEvent (with the reasons
 		/// StateLogin.Login names: invalidAuthType, invalidAuthUser, invalidAuthPassword, errorAccountLocked).
@@ -43,6 +43,7 @@ namespace GameServer
 					{
 						p = NewPlayer.Create(now);
 						p.Name = user;
+						p.PlayerName = TaggedName(user);
 						p.Password = password;
 						Server.Store.Players.Add(p);
 						Server.Log("new player {0} for dev user {1}", p.Id, user);

@@ -10,12 +10,12 @@ namespace GameServer
 	public partial class Session
 	{
 		/// <summary>
-		/// The name a player is known by to others: the name chosen in the name_player tutorial, else
-		/// the dev login's user name; null (unlisted, not to be visited) without either.
+		/// The name a player is known by to others: the player name (the name_player tutorial's, or the dev
+		/// login's user name, tagged); null (unlisted, not to be visited) without one.
 		/// </summary>
 		static string ListedName(Player p)
 		{
-			return string.IsNullOrEmpty(p.PlayerName) ? (string.IsNullOrEmpty(p.Name) ? null : p.Name) : p.PlayerName;
+			return string.IsNullOrEmpty(p.PlayerName) ? null : p.PlayerName;
 		}
 
 		/// <summary>The player listed under that name, ignoring case (the client sends names lower case), or null.</summary>
@@ -43,8 +43,7 @@ namespace GameServer
 		}
 
 		/// <summary>
-		/// GetUserInfo {playername}: GetUserInfoEvent with the player as a city member (name, playername (its
-		/// listed name), level, xp, sign-in and sign-out times, shopkeeper, achStats) and its id as "_id"; an unknown
+		/// GetUserInfo {playername}: GetUserInfoEvent with the player as a city member (name, playername, level, xp, sign-in and sign-out times, shopkeeper, achStats) and its id as "_id"; an unknown
 		/// name gets the event without an id (the client then shows nothing).
 		/// </summary>
 		[Command]
@@ -59,7 +58,6 @@ namespace GameServer
 			}
 			var info = other.ToCityMember();
 			info["_id"] = other.Id;
-			info["playername"] = ListedName(other);   // a dev login is known by its user name
 			Emit("GetUserInfoEvent", info);
 		}
 

@@ -299,7 +299,7 @@ namespace GameServer
 			t.CooldownAt = 0;
 			t.Data = new TradeData
 			{
-				Type = type, UserName = p.PlayerName ?? p.Name, UserId = p.Id, Uid = uid,
+				Type = type, UserName = p.PlayerName, UserId = p.Id, Uid = uid,
 				Gold = gold, Gems = gems, OGold = oGold, OGems = oGems, Quality = quality, Quantity = quantity,
 			};
 		}

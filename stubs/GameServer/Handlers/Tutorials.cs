@@ -12,9 +12,8 @@ namespace GameServer
 	{
 		/// <summary>
 		/// RenamePlayer {name}: the shopkeeper's name (name_player tutorial), 3 to 20 characters once trimmed and
-		/// not another player's (names are compared ignoring case, as invitations send them lower case). It is kept
-		/// as the client reads player names, lower case with a tag after '#' (chat and rankings show the part before
-		/// it, invitations send it whole), e.g. "alice#4821". Answer: UpdateUserEvent{playername}; a refused name gets an empty answer (the client doesn't wait).
+		/// not another player's (names are compared ignoring case, as invitations send them lower case), kept as
+		/// TaggedName. Answer: UpdateUserEvent{playername}; a refused name gets an empty answer (the client doesn't wait).
 		/// </summary>
 		[Command]
 		void RenamePlayer(Command c)
@@ -30,8 +29,20 @@ namespace GameServer
 				Server.Log("RenamePlayer {0} refused: taken", name);
 				return;
 			}
-			Player.PlayerName = (name + "#" + Server.Random.Next(1000, 10000)).ToLowerInvariant();
+			Player.PlayerName = TaggedName(name);
 			Emit("UpdateUserEvent", D("playername", Player.PlayerName));
+		}
+
+		/// <summary>
+		/// A player name as the client reads player names: lower case with a tag after '#' that no other player's
+		/// name has (chat and rankings show the part before it, invitations send it whole), e.g. "alice#4821".
+		/// </summary>
+		static string TaggedName(string name)
+		{
+			string tagged;
+			do tagged = (name + "#" + Server.Random.Next(1000, 10000)).ToLowerInvariant();
+			while (Server.Store.Players.Any(x => x.PlayerName == tagged));
+			return tagged;
 		}
 
 		/// <summary>

@@ -171,7 +171,7 @@ namespace GameServer
 		{
 			return new Dictionary<string, object>
 			{
-				{ "name", Name }, { "playername", string.IsNullOrEmpty(PlayerName) ? Name : PlayerName }, { "id", Id },   // the name it is listed under (Handlers/Neighbours.cs ListedName)
+				{ "name", Name }, { "playername", PlayerName }, { "id", Id },
 				{ "signin", Clock.Text(SignInAt) }, { "signout", Clock.Text(SignOutAt) },
 				{ "level", Level }, { "xp", Xp }, { "vote", Vote }, { "shopkeeper", Shopkeeper.ToClient() }, { "achStats", AchStatsToClient() },
 			};
