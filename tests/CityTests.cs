@@ -69,7 +69,8 @@ namespace Tests
 			ToTheCity(host);
 			Join(host, 2, "Rivermoor");
 			host.Do("click cityMembers");
-			host.WaitFor("Call to action invite");
+			var cards = host.WaitFor("Call to action invite");
+			Assert.Equal(new[] { "offlineSprite", "offlineSprite", "onlineSprite" }, Regex.Matches(cards, @"statusImage \[image (\w+)\]").Select(m => m.Groups[1].Value).Take(3));   // the host signed in for the first time
 			Invite(host, 4, "Nobody");                                          // Aldric, Brenna, the host, then the free places
 			host.WaitFor("Error city invite invalid");
 			string name = Regex.Match(gwen.Log, "\"playername\":\"(gwen#\\d+)\"").Groups[1].Value;   // as she would tell it

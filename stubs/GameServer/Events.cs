@@ -46,10 +46,10 @@ namespace GameServer
 			return (long)Math.Ceiling((atMs - now) / 1000.0);
 		}
 
-		/// <summary>A stored time as a date the client's Convert.ToDateTime reads (ISO 8601, UTC); null for "never" (0).</summary>
+		/// <summary>A stored time as a date the client's Convert.ToDateTime reads (ISO 8601, UTC); "never" (0) is the epoch, before any other.</summary>
 		public static string Text(long atMs)
 		{
-			return atMs == 0 ? null : DateTimeOffset.FromUnixTimeMilliseconds(atMs).UtcDateTime.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", System.Globalization.CultureInfo.InvariantCulture);
+			return DateTimeOffset.FromUnixTimeMilliseconds(atMs).UtcDateTime.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", System.Globalization.CultureInfo.InvariantCulture);
 		}
 	}
 }
