@@ -82,6 +82,17 @@ namespace Tests
 		}
 
 		[Fact]
+		public void ANameAnotherPlayerHoldsIsTakenWithATagOfItsOwn()
+		{
+			using var first = Raw.Device(_server, "tutorials-name-first");
+			using var second = Raw.Device(_server, "tutorials-name-second");
+			string held = Raw.Str(first.Send("command", "RenamePlayer", "name", "Wren"), "UpdateUserEvent", "playername");
+			string taken = Raw.Str(second.Send("command", "RenamePlayer", "name", "wren"), "UpdateUserEvent", "playername");
+			Assert.Matches("^wren#\\d{4}$", taken);
+			Assert.NotEqual(held, taken);
+		}
+
+		[Fact]
 		public void TheDevConsoleGivesGoldGemsAndItemsAndAnUnknownCheatChangesNothing()
 		{
 			using var client = new Client(_server, "tutorials-cheats");

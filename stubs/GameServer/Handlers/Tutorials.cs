@@ -11,9 +11,8 @@ namespace GameServer
 	public partial class Session
 	{
 		/// <summary>
-		/// RenamePlayer {name}: the shopkeeper's name (name_player tutorial), 3 to 20 characters once trimmed and
-		/// not another player's (names are compared ignoring case, as invitations send them lower case), kept as
-		/// TaggedName. Answer: UpdateUserEvent{playername}; a refused name gets an empty answer (the client doesn't wait).
+		/// RenamePlayer {name}: the shopkeeper's name (name_player tutorial), 3 to 20 characters once trimmed,
+		/// another player's too (TaggedName). Answer: UpdateUserEvent{playername}; a refused name gets an empty answer (the client doesn't wait).
 		/// </summary>
 		[Command]
 		void RenamePlayer(Command c)
@@ -22,11 +21,6 @@ namespace GameServer
 			if (name.Length < 3 || name.Length > 20)
 			{
 				Server.Log("RenamePlayer {0} refused: 3 to 20 characters", name);
-				return;
-			}
-			if (Server.Store.Players.Any(x => x != Player && string.Equals(x.PlayerName?.Split('#')[0], name, StringComparison.OrdinalIgnoreCase)))
-			{
-				Server.Log("RenamePlayer {0} refused: taken", name);
 				return;
 			}
 			Player.PlayerName = TaggedName(name);
