@@ -209,13 +209,15 @@ namespace Tests
 			again.Do("click confirmButton");
 			again.WaitFor("Call to action collect");
 			again.Do("click CraftingSlotControl0");
-			Assert.Contains("buttonText \"Complete\"", again.WaitFor("fusionPrefab(Clone)"));
+			var window = again.WaitFor("fusionPrefab(Clone)");
+			Assert.Contains("buttonText \"Complete\"", window);
+			var result = Client.Block(window, "result1Rect").Contains("[sprite knife]") ? "knife" : "ironcap";   // what comes out
 			again.Do("click startButton");
 			again.WaitFor("inventoryText \"1<");
 			again.Do("click fusionPrefab(Clone)/exitButton");
 			again.Do("click inventoryButton");
-			var card = again.WaitFor("InventoryItemCardControl_Inventory_").Contains("Inventory_knife") ? "knife" : "ironcap";
-			again.Do("click InventoryItemCardControl_Inventory_" + card + "/selectionButton");
+			again.WaitFor("InventoryItemCardControl_Inventory_" + result);
+			again.Do("click InventoryItemCardControl_Inventory_" + result + "/selectionButton");
 			Assert.Contains("itemQualityTxt \"Good\"", again.WaitFor("itemQualityTxt"));   // one above the parts' quality
 			Assert.DoesNotContain("at Bellanor.SlotFusionEvent", again.Log);
 			Assert.True(again.Quit());
@@ -413,7 +415,7 @@ namespace Tests
 			reply = raw.Send("command", "FuseItems", "slot", 0, "items", five);
 			var fusion = Raw.Event(reply, "SlotFusionEvent").Value;
 			Assert.Equal(5, fusion.GetProperty("fItems").GetArrayLength());
-			Assert.Equal(JsonValueKind.Null, fusion.GetProperty("uid").ValueKind);   // shown when done
+			Assert.Equal("knife", fusion.GetProperty("uid").GetString());   // what comes out
 			Assert.Equal(60000, fusion.GetProperty("end").GetInt64() - fusion.GetProperty("begin").GetInt64());   // a minute a level of the knife
 			Assert.Equal(0, Raw.Long(reply, "InventoryChangeEvent", "q"));
 			reply = raw.Send("command", "CompleteFusion", "slot", 0);

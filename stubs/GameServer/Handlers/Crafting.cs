@@ -302,8 +302,8 @@ namespace GameServer
 		/// FuseItems {slot, items: five {u, q}}: fuses five held items, none a chest or "si" and none
 		/// above the modifier's fusion_max level, in a free slot. The result is drawn as the client's
 		/// FusionControl shows its odds: each uid weighs 2^(times given), each quality likewise, the
-		/// quality comes one higher (5 at most). It takes a minute per level of the result, and shows
-		/// at CompleteFusion. Answer: SlotFusionEvent{..., fItems}, InventoryChangeEvent per part.
+		/// quality comes one higher (5 at most). It takes a minute per level of the result, which the slot
+		/// holds as its uid and quality (the client's FusionControl shows it). Answer: SlotFusionEvent{..., fItems}, InventoryChangeEvent per part.
 		/// </summary>
 		[Command]
 		void FuseItems(Command c)
@@ -330,15 +330,14 @@ namespace GameServer
 			long quality = Math.Min(5, long.Parse(WeightedDraw(parts.Select(x => x.Q.ToString()))) + 1);
 			long length = 60000 * Math.Max(1, Data.Record("items", uid).L("level"));
 			slot.Type = "fusion";
-			slot.Uid = null;
-			slot.FusionUid = uid;
-			slot.FusionQuality = quality;
+			slot.Uid = uid;
+			slot.Quality = quality;
 			slot.FusionItems.AddRange(parts);
 			slot.Begin = now;
 			slot.End = now + length;
 			slot.CompleteAt = now + length;
 			var data = slot.ToClient(now);
-			Emit("SlotFusionEvent", D("index", slot.Index, "type", slot.Type, "uid", null, "begin", slot.Begin, "end", slot.End,
+			Emit("SlotFusionEvent", D("index", slot.Index, "type", slot.Type, "uid", slot.Uid, "begin", slot.Begin, "end", slot.End,
 				"secondsCompletedIn", data["secondsCompletedIn"], "fItems", data["fItems"]));
 			foreach (string part in parts.Select(x => x.U).Distinct()) Emit("InventoryChangeEvent", p.FindItem(part).ToClient());
 		}
@@ -356,9 +355,9 @@ namespace GameServer
 				if (slot != null) Emit("SlotUpdateEvent", slot.ToClient(now));
 				return;
 			}
-			Item item = p.GetItem(slot.FusionUid);
-			item.Q[slot.FusionQuality]++;
-			Emit("CompleteFusionEvent", D("index", slot.Index, "uid", item.Uid, "quality", slot.FusionQuality));
+			Item item = p.GetItem(slot.Uid);
+			item.Q[slot.Quality]++;
+			Emit("CompleteFusionEvent", D("index", slot.Index, "uid", item.Uid, "quality", slot.Quality));
 			slot.Clear();
 			Emit("InventoryChangeEvent", item.ToClient());
 			Emit("SlotUpdateEvent", slot.ToClient(now));

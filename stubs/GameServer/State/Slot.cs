@@ -23,10 +23,8 @@ namespace GameServer
 		public bool Locked, Auto, UsingAuto;
 		public long Begin, End, PausedAt, CompleteAt;
 		public List<FusionPart> FusionItems = new List<FusionPart>();
-		// Handlers/Crafting.cs: a fusion's result (shown at CompleteFusion), what a craft took
-		// (given back on cancel), and the last item stored from this slot (UpgradeLastStoredItem).
-		public string FusionUid;
-		public long FusionQuality;
+		// Handlers/Crafting.cs: what a craft took (given back on cancel), and the last item stored
+		// from this slot (UpgradeLastStoredItem).
 		public Dictionary<string, long> UsedResources = new Dictionary<string, long>();
 		public List<FusionPart> UsedItems = new List<FusionPart>();
 		public string LastUid;
@@ -39,7 +37,7 @@ namespace GameServer
 			Uid = null; Type = null; Quality = 0; UsingAuto = false;
 			Begin = 0; End = 0; PausedAt = 0; CompleteAt = 0;
 			FusionItems.Clear();
-			FusionUid = null; FusionQuality = 0; UsedResources.Clear(); UsedItems.Clear();
+			UsedResources.Clear(); UsedItems.Clear();
 		}
 
 		public Dictionary<string, object> ToClient(long now)
