@@ -1,5 +1,3 @@
-using System.IO;
-using System.Text.Json;
 using System.Text.RegularExpressions;
 using Xunit;
 
@@ -10,12 +8,6 @@ namespace Tests
 	{
 		readonly Server _server;
 		public AccountTests(Server server) { _server = server; }
-
-		static long NewPlayerGold()
-		{
-			using var constants = JsonDocument.Parse(File.ReadAllText(Path.Combine(Repo.Data, "src", "staticdata", "constants.json")));
-			return constants.RootElement.GetProperty("startingGold").GetInt64();
-		}
 
 		static void OpenAccountTab(Client client)
 		{
@@ -37,7 +29,7 @@ namespace Tests
 				client.Do("click giveGold");
 				client.Do("wait 2"); // the answer, and the counter rolling up for a second
 				gold = Regex.Match(client.Screen(), "textGold \"[^\"]*\"").Value;
-				Assert.NotEqual("textGold \"" + Bellanor.Utils.FormatNumber(NewPlayerGold()) + "\"", gold);
+				Assert.NotEqual("textGold \"" + SignInTests.StartingGold() + "\"", gold);
 				Assert.True(client.Quit());
 			}
 			using (var client = new Client(_server, "dev-second"))

@@ -299,12 +299,7 @@ namespace Tests
 			client.Do("click buttonCheat");
 			client.Do("type cheatLine give(xp,100)");
 			client.Do("click closeCheats");
-			client.WaitFor("PlayerLevelUpPopupControl(Clone)");
-			while (client.Screen().Contains("PlayerLevelUpPopupControl(Clone)"))   // it closes once its animation is done
-			{
-				client.Do("click PlayerLevelUpPopupControl(Clone)/exitButton");
-				client.Do("wait 0.5");
-			}
+			client.ClosePopup("PlayerLevelUpPopupControl", "exitButton");
 			for (int step = 1; step <= 5; step++)
 			{
 				client.WaitFor("progressLabel \"" + (step - 1) * 100 + "/500\"");

@@ -9,7 +9,8 @@ namespace Tests
 		readonly Server _server;
 		public SignInTests(Server server) { _server = server; }
 
-		static string StartingGold()
+		/// <summary>A new player's gold as the HUD shows it.</summary>
+		internal static string StartingGold()
 		{
 			using var constants = JsonDocument.Parse(File.ReadAllText(Path.Combine(Repo.Data, "src", "staticdata", "constants.json")));
 			return Bellanor.Utils.FormatNumber(constants.RootElement.GetProperty("startingGold").GetInt64());
