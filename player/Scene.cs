@@ -65,13 +65,14 @@ namespace Player
 			if (options.deviceId != null) SystemInfo.deviceUniqueIdentifier = options.deviceId;
 
 			// The addresses go where the dev options screen reads them.
+			string data = options.data.TrimEnd('/');
 			var cookie = new Cookie();
 			cookie.SetString(Cookie.server, options.server);
-			cookie.SetString(Cookie.dataServer, options.data.TrimEnd('/'));
+			cookie.SetString(Cookie.dataServer, data);
 			if (options.chat != null) cookie.SetString(Cookie.chatServer, options.chat);
 			cookie.Flush();
 			// The promotions' fixed address (StartUpManager) is served from the data address, like a hosts file.
-			WWW.hostMap["https://promotions-data.example/data/"] = options.data.TrimEnd('/') + "/";
+			WWW.hostMap["https://promotions-data.example/data/"] = data + "/";
 
 			Placeholders.IsPrefabField = IsPrefabField;
 			// A world object is tapped through InputManager (click presses it the same way). A window stack's click catcher,
@@ -99,7 +100,7 @@ namespace Player
 			bootstrap.Languages.AddRange(Languages(Path.Combine(options.DataFolder, "lang")));
 			root.SetActive(true);
 			// The data's fixed address outside the dev options (it names the build) is served from the data address too.
-			WWW.hostMap[Game.DATA_DEFAULT_SERVER + "/"] = options.data.TrimEnd('/') + "/";
+			WWW.hostMap[Game.DATA_DEFAULT_SERVER + "/"] = data + "/";
 		}
 
 		// The text assets the build embedded: English first, as the fallback.
