@@ -200,13 +200,14 @@ namespace Bellanor
 		}
 
 		/// <summary>
-		/// Each tap adds another handler. Repeated taps before a response arrives can stack
-		/// handlers and remove more than one entry.
+		/// Each tap adds a handler and disables the button until the response refreshes the card,
+		/// so only one claim is pending at a time.
 		/// </summary>
 		private void OnClaim()
 		{
 			if (unclaimedRewards.Count > 0)
 			{
+				claimButton.interactable = false;
 				_command.onServerResponseEvent += OnRewardClaimed;
 				_command.Send("command", "ClaimReward", "uid", unclaimedRewards[0].uid);
 			}
