@@ -69,9 +69,12 @@ namespace Bellanor
       SpriteRenderer sprRend = innerImage.GetComponent<SpriteRenderer>();
       sprRend.sprite = _innerSprite.GetAsset<Sprite>();
 
-      _glow.SetFloat("_TextureWidth", sprRend.sprite.texture.width);
-      _glow.SetFloat("_TextureHeight", sprRend.sprite.texture.height);
-      sprRend.material = _useOutline ? _glow : defaultMaterial;
+      if (_glow != null)
+      {
+        _glow.SetFloat("_TextureWidth", sprRend.sprite.texture.width);
+        _glow.SetFloat("_TextureHeight", sprRend.sprite.texture.height);
+      }
+      sprRend.material = (_useOutline && _glow != null) ? _glow : defaultMaterial;
       innerImage.renderer.material.color = this.renderer.material.color;
     }
 
