@@ -19,7 +19,7 @@ namespace Bellanor
             if (Enable)
             {
                 SettingsGA.SetCustomUserID(playerId);
-                API.GenericInfo.SetSessionUUID(secretKey);
+                API.GenericInfo.SetSessionUUID(System.Guid.NewGuid().ToString());
                 SettingsGA.Build = Bootstrap.instance.buildSettings.GetVersion();
             }
         }
