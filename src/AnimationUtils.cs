@@ -21,7 +21,9 @@ namespace Bellanor {
 		/// </summary>
 		public static IEnumerator PlayWithOptions(this Animation animation, string animName, float delay, System.Action onComplete) {
 			yield return new WaitForSeconds(delay);
-			animation.Play(animName);
+			if (animation != null) {
+				animation.Play(animName);
+			}
 			while(animation != null && animation.isPlaying) {
 				yield return null;
 			}
@@ -41,7 +43,9 @@ namespace Bellanor {
 
 		public static IEnumerator PlayWithOptions(this Animation animation, string animName, float delay, System.Action onUpdate, System.Action onComplete) {
 			yield return new WaitForSeconds(delay);
-			animation.Play(animName);
+			if (animation != null) {
+				animation.Play(animName);
+			}
 			while(animation != null && animation.isPlaying) {
 				onUpdate();
 				yield return null;
