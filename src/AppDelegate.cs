@@ -838,7 +838,9 @@ public class Cookie {
 		// A missing or empty entry gives null rather than an empty list.
 		if(String.IsNullOrEmpty(val)) return null;
 		
-		return MiniJSON.Json.Deserialize(val) as List<string>;
+		var list = MiniJSON.Json.Deserialize(val) as List<object>;
+		if (list == null) return null;
+		return list.Select(o => o as string).ToList();
 	}
 
 	public bool HasKey(string key) {
