@@ -162,6 +162,11 @@ namespace Bellanor
 			// Base camera goes back to drawing only the UI layer.
 			baseCamera.cullingMask = 1 << LayerMask.NameToLayer("UI");
 			destImage.enabled = false;
+			renderImage.enabled = false;
+			_blur.enabled = false;
+			tempRenderCamera.enabled = false;
+			tempDestImage.texture = null;
+			tempDestImage.enabled = false;
 
 	        _stopCameras = -1;
 		}
