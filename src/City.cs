@@ -466,7 +466,7 @@ namespace Bellanor
                     {
                         signin = Convert.ToDateTime(member.signin);
                     }
-                    var signout = signin;
+                    var signout = DateTime.MinValue;
                     if (!string.IsNullOrEmpty(member.signout))
                     {
                         signout = Convert.ToDateTime(member.signout);

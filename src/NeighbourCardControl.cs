@@ -238,7 +238,7 @@ namespace Bellanor
                     if (!string.IsNullOrEmpty(this.cityMember.signin))
                         signInTime = System.Convert.ToDateTime(this.cityMember.signin);
 
-                    var signOutTime = signInTime;
+                    var signOutTime = System.DateTime.MinValue;
                     if (!string.IsNullOrEmpty(this.cityMember.signout))
                         signOutTime = System.Convert.ToDateTime(this.cityMember.signout);
 
