@@ -79,6 +79,7 @@ namespace Bellanor
         public void Init(System.Action<DialogResult> callback)
         {
             this.callback = callback;
+            _hasResultBeenSent = false;
         }
 
         private void OnConfirmClick()
@@ -91,7 +92,10 @@ namespace Bellanor
             if (isPopup)
                 Close();
             else
+            {
+                _hasResultBeenSent = true;
                 Cancel();
+            }
         }
 
         private void OnCancelClick()
