@@ -193,16 +193,18 @@ namespace Bellanor
                             {
                                 moduleImage.gameObject.SetActive(true);
                                 Module module = Game.instance.user.FindModuleById(slot.Uid.value);
-                                // Cost data is looked up for the next level, since the slot holds
-                                // the upgrade from the current level; module is used here before
-                                // its null check below, so a missing module fails at this line.
-                                ModuleData moduleData = Game.instance.data.FindModule(module.Data.family, module.Level + 1);
+                                if (module != null)
+                                {
+                                    // Cost data is looked up for the next level, since the slot holds
+                                    // the upgrade from the current level; a missing module skips this.
+                                    ModuleData moduleData = Game.instance.data.FindModule(module.Data.family, module.Level + 1);
 
-                                // Module data time is in seconds; for example 90 becomes 90000 ms.
-                                // This total drives the module progress bar in Update instead of
-                                // Begin and End.
-                                long milisecondsTimeToCraft = Convert.ToInt64(moduleData.time * 1000);
-                                _timeToCraft = TimeSpan.FromMilliseconds(milisecondsTimeToCraft);
+                                    // Module data time is in seconds; for example 90 becomes 90000 ms.
+                                    // This total drives the module progress bar in Update instead of
+                                    // Begin and End.
+                                    long milisecondsTimeToCraft = Convert.ToInt64(moduleData.time * 1000);
+                                    _timeToCraft = TimeSpan.FromMilliseconds(milisecondsTimeToCraft);
+                                }
 
                                 LayoutWorkshop layoutWorkshop = Game.instance.views.GetLayout<LayoutWorkshop>();
                                 if (module != null && layoutWorkshop != null)
@@ -481,10 +483,11 @@ namespace Bellanor
                 else if ((string)slot.Type == "module")
                 {
                     //Module Crafted: upgradeModule
-                    ViewShop viewShop = Game.instance.views.GetLayout<LayoutWorkshop>().ViewShop;
+                    LayoutWorkshop layoutWorkshop = Game.instance.views.GetLayout<LayoutWorkshop>();
+                    ViewShop viewShop = layoutWorkshop != null ? layoutWorkshop.ViewShop : null;
 
                     string moduleId = slot.Uid;
-                    GameModule gameModule = viewShop.FindGameModule(moduleId);
+                    GameModule gameModule = viewShop != null ? viewShop.FindGameModule(moduleId) : null;
                     if (gameModule != null)
                     {
                         //can only instantcraft A NEW module if there is space to build
@@ -582,8 +585,9 @@ namespace Bellanor
                                 Game.instance.ServerSend(new object[] { "command", "CancelSlotCraft", "slot", "module" });
 
                                 Module module = Game.instance.user.FindModuleById(slot.Uid.value);
-                                ViewShop viewShop = Game.instance.views.GetLayout<LayoutWorkshop>().ViewShop;
-                                GameModule gameModule = viewShop != null ? viewShop.FindGameModule(module.Id) : null;
+                                LayoutWorkshop layoutWorkshop = Game.instance.views.GetLayout<LayoutWorkshop>();
+                                ViewShop viewShop = layoutWorkshop != null ? layoutWorkshop.ViewShop : null;
+                                GameModule gameModule = viewShop != null && module != null ? viewShop.FindGameModule(module.Id) : null;
                                 if (gameModule != null)
                                 {
                                     Game.instance.fxManager.ModuleStopUpgrade(gameModule, true);
