@@ -81,6 +81,7 @@ namespace Bellanor
         {
             base.OnDestroy();
             _currentUser.Slots.onChildChange -= OnSlotsUpdate;
+            Game.instance.user.Tutorials.Flag1.onChange -= OnTutorialChange;
         }
 
         void OnSlotsUpdate(object sender, CallbackArg e)
