@@ -40,8 +40,9 @@ namespace Bellanor
 				if (poly2d == null)
 					return;
 
-				CreateVertices (meshToUpdateTarget, poly2d);
+				Vector3 startPos = CreateVertices (meshToUpdateTarget, poly2d);
 				meshToUpdateTarget.UpdateMesh ();
+				meshToUpdateTarget.transform.localPosition = startPos;
 			}
 		}
 	
