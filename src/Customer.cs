@@ -427,10 +427,9 @@ namespace Bellanor
                 }
 
                 List<QuestData> allQuests = new List<QuestData>();
-                // Unlike maxLevel, this reads the _max_level modifier without a key check and
-                // casts it directly to long. Building stops at the first quest number that has no
-                // data.
-                for (int i = 1; i <= (long)Game.instance.user.Modifier.value[Uid.value + "_max_level"]; i++)
+                // This reads the _max_level modifier through maxLevel. Building stops at the first
+                // quest number that has no data.
+                for (int i = 1; i <= maxLevel; i++)
                 {
                     QuestData data = Game.instance.data.FindQuest(Uid.value + string.Format("{0:00}", i));
                     if (data == null)
@@ -662,9 +661,10 @@ namespace Bellanor
         public WeaponInfo GetWeaponAdequacy(InventoryItem ii)
         {
             string itemType = ii.itemData.type;
-            // The cache is keyed by item type alone and is never cleared in this class, not even
-            // when Level changes.
-            if (!this._weaponAdequacies.ContainsKey(itemType))
+            // The cache is keyed by item type and the absolute level gap, and is never cleared in
+            // this class.
+            string cacheKey = itemType + "_" + Math.Abs(ii.itemData.level - (long)Level);
+            if (!this._weaponAdequacies.ContainsKey(cacheKey))
             {
                 string ip = GetProficiencyForType(itemType);
                 if (!string.IsNullOrEmpty(ip))
@@ -673,8 +673,7 @@ namespace Bellanor
                 }
                 // Adequacy here is the proficiency multiplier raised to the absolute level gap,
                 // e.g. multiplier 0.9 with item level 7 and hero level 5 gives 0.9^2 = 0.81. The
-                // result is cached per item type, so the first item seen of a type fixes the value
-                // for every later item of that type regardless of its level.
+                // result is cached per item type and level gap.
                 double value = Mathf.Pow((float)GetWeaponProficiency(itemType).value, Mathf.Abs((float)(ii.itemData.level - (long)Level)));
                 Color color = Color.white;
                 // An empty or unrecognised rank keeps white here, but the value computed above
@@ -697,9 +696,9 @@ namespace Bellanor
                 {
                     color = Customer.CUSTOMER_PROFICIENCY_D_COLOR;
                 }
-                this._weaponAdequacies.Add(itemType, new Customer.WeaponInfo(ip, value, color));
+                this._weaponAdequacies.Add(cacheKey, new Customer.WeaponInfo(ip, value, color));
             }
-            return this._weaponAdequacies[itemType];
+            return this._weaponAdequacies[cacheKey];
         }
 
         public float GetItemBreakChance(float adequacy, int quality)
