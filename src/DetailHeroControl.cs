@@ -566,6 +566,7 @@ namespace Bellanor
 			if (data != heroToShow)
 			{
 				Utils.DestroyChildren(hdRoot);
+				UnloadBody();
 				data = heroToShow;
 			}
 		}
@@ -582,6 +583,7 @@ namespace Bellanor
 			if (data != heroToShow)
 			{
 				Utils.DestroyChildren(hdRoot);
+				UnloadBody();
 				data = heroToShow;
 			}
 		}
