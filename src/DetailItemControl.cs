@@ -100,6 +100,7 @@ namespace Bellanor
         bool _hasTrashedOnce;
 
         ItemData    _iData;
+        TradeItemData _iDataSource;
         /// <summary>
         /// -1 means no position in Game.instance.detailsArray, which hides the browse arrows;
         /// ItemData entries are always treated as -1.
@@ -127,7 +128,7 @@ namespace Bellanor
 
         /// <summary>
         /// Resolves the static item data from any supported data type. A TradeItemData lookup is
-        /// cached in _iData, so the cache is tied to the first trade item this control shows.
+        /// cached in _iData and redone whenever a different trade entry is shown.
         /// </summary>
         ItemData iData
         {
@@ -142,8 +143,11 @@ namespace Bellanor
                 TradeItemData tid = data as TradeItemData;
                 if (tid != null)
                 {
-                    if (_iData == null)
+                    if (_iData == null || _iDataSource != tid)
+                    {
                         _iData = Game.instance.data.FindItem(tid.ItemUid);
+                        _iDataSource = tid;
+                    }
                     
                     return _iData;
                 }
