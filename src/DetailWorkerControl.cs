@@ -173,8 +173,8 @@ namespace Bellanor
 
       int index = workers.IndexOf(worker);
       // Wraps from the first to the last; a worker missing from the list also gives -1 here and so
-      // throws out of ElementAt.
-      Worker newWorker = index == 0 ? workers.Last() : workers.ElementAt(index - 1);
+      // the last worker is picked.
+      Worker newWorker = index <= 0 ? workers.Last() : workers.ElementAt(index - 1);
       if (data != newWorker)
       {
         Utils.DestroyChildren(hdRoot, true);
