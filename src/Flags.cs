@@ -55,7 +55,7 @@ namespace Bellanor
 
 			// Only the low 32 bits of each word are used; index 37 gives 37 % 32 = 5, so bit 5 of
 			// Flag2.
-			int bitMask = (1 << index % 32);
+			long bitMask = (1L << index % 32);
 			long flag = GetField (index).value;
 
 			// True only when the bit is set; other bits in the word do not matter.
@@ -66,7 +66,7 @@ namespace Bellanor
 			Debug.Assert (index >= 0);
 			Debug.Assert (index < 255);
 
-			int bitMask = (1 << index % 32);
+			long bitMask = (1L << index % 32);
 
 			// Reads and writes only the word that holds the index, leaving the other bits in it
 			// unchanged.

@@ -5,7 +5,7 @@ namespace GameServer
 {
 	/// <summary>
 	/// Eight words flag1..flag8 of 32 bits each; bit index i lives in word i / 32 at bit i % 32,
-	/// set with the same int mask the client uses (Flags.SetFlag).
+	/// set with the same mask the client uses (Flags.SetFlag).
 	/// </summary>
 	public class FlagWords
 	{
@@ -14,14 +14,14 @@ namespace GameServer
 		public bool Has(long index)
 		{
 			if (index < 0 || index >= 8 * 32) return false;
-			long mask = 1 << (int)(index % 32);
+			long mask = 1L << (int)(index % 32);
 			return (Words[index / 32] & mask) == mask;
 		}
 
 		public void Set(long index, bool value)
 		{
 			if (index < 0 || index >= 8 * 32) return;
-			long mask = 1 << (int)(index % 32);
+			long mask = 1L << (int)(index % 32);
 			if (value) Words[index / 32] |= mask;
 			else Words[index / 32] &= ~mask;
 		}
