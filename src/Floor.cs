@@ -669,7 +669,10 @@ namespace Bellanor
                 fallback.baseAI = ai;
                 return fallback;
             }
-            fallback2.baseAI = ai;
+            if (fallback2 != null)
+            {
+                fallback2.baseAI = ai;
+            }
             return fallback2;
         }
 
