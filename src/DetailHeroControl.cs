@@ -72,7 +72,7 @@ namespace Bellanor
 		/// Seconds the ready hero idles before the extra "idle2" clip plays; re-rolled after each
 		/// play.
 		/// </summary>
-		private float _randomAnimTimerInterval = UnityEngine.Random.Range(5,15);
+		private float _randomAnimTimerInterval;
 		private float _idleTimerAnim = 0f;
 		private ServerCommand _command;
 
@@ -121,6 +121,7 @@ namespace Bellanor
 		protected override void Start ()
 		{
 			base.Start();
+			_randomAnimTimerInterval = UnityEngine.Random.Range(5,15);
 
 			_command = new ServerCommand ();
 

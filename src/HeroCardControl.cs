@@ -62,7 +62,7 @@ namespace Bellanor
         /// Seconds of "ready" idling before the alternate "idle2" animation plays; Random.Range
         /// with ints returns 5 to 14, and it is redrawn after each play.
         /// </summary>
-        private float _randomAnimTimerInterval = UnityEngine.Random.Range(5, 15);
+        private float _randomAnimTimerInterval;
 
         // hero 
         GameObject _heroBody = null;
@@ -206,6 +206,8 @@ namespace Bellanor
         protected override void Awake()
         {
             base.Awake();
+
+            _randomAnimTimerInterval = UnityEngine.Random.Range(5, 15);
 
             normalSS = new SpriteState();
             normalSS.pressedSprite = this.normalCardDown;
