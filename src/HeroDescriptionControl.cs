@@ -42,7 +42,7 @@ namespace Bellanor
 		/// The first special idle comes after 5 to 9 seconds. Later ones come after 8 to 14, since
 		/// the integer Range excludes its upper bound.
 		/// </summary>
-		private float _randomAnimTimerInterval = UnityEngine.Random.Range(5, 10);
+		private float _randomAnimTimerInterval;
 		private float _idleTimerAnim = 0.0f;
 		private bool _closeDescription = false;
 		private bool _chibiIsWalking = true;
@@ -69,6 +69,7 @@ namespace Bellanor
 		protected override void Start()
 		{
 			base.Start();
+			_randomAnimTimerInterval = UnityEngine.Random.Range(5, 10);
 
 			clickCatcher.onClick.AddListener(OnExit);
 			exitButton.onClick.AddListener(OnExit);
@@ -240,6 +241,10 @@ namespace Bellanor
 					body.name = _bodyReference.name;
 				}
 			}
+			else
+			{
+				_chibiIsWalking = false;
+			}
 		}
 
 		void AnimComplete(Spine.AnimationState state, int trackIndex, int loopCount)
@@ -261,8 +266,8 @@ namespace Bellanor
 
 		void OnExit()
 		{
-			// Closing is blocked during the intro and while the figure is still in its walk, which
-			// means a failed figure load keeps the panel open until the exit animation can run.
+			// Closing is blocked during the intro and while the figure is still in its walk. A
+			// failed figure load ends the walk, so the panel can still close.
 			if (!descriptionAnimation.isPlaying && !_chibiIsWalking)
 			{
 				descriptionAnimation.Play(descriptionOut.name);
