@@ -36,6 +36,11 @@ namespace Bellanor
             {
                 _bubble.OnClick -= OnInputMouseUpAsButton;
             }
+
+            if (hero != null)
+            {
+                hero.QuestAt.onChange -= OnQuestAtChangeHero;
+            }
         }
 
         protected override void OnInputMouseUpAsButton()
