@@ -18,46 +18,46 @@ namespace Bellanor
 			// The customer is assumed to exist; a missing uid throws below.
 			Customer upgradedCustomer = Game.instance.user.FindCustomerByUid(uid);
 			
-			// An empty slot dictionary means the item was removed, so the slot is cleared. Only
-			// the first empty slot in this order is cleared per message.
+			// An empty slot dictionary means the item was removed, so the slot is cleared. Every
+			// empty slot in the message is cleared.
 			if (data.ContainsKey("wp") && (data["wp"] as Dictionary<string, object>).Count == 0)
 			{
 				upgradedCustomer.Weapon.uid.value = null;
 				upgradedCustomer.Weapon.quality.value = 0;
 				upgradedCustomer.Weapon.broken.value = false;
 			}
-			else if (data.ContainsKey("bd") && (data["bd"] as Dictionary<string, object>).Count == 0)
+			if (data.ContainsKey("bd") && (data["bd"] as Dictionary<string, object>).Count == 0)
 			{
 				upgradedCustomer.BodyArmor.uid.value = null;
 				upgradedCustomer.BodyArmor.quality.value = 0;
 				upgradedCustomer.BodyArmor.broken.value = false;
 			}
-			else if (data.ContainsKey("ht") && (data["ht"] as Dictionary<string, object>).Count == 0)
+			if (data.ContainsKey("ht") && (data["ht"] as Dictionary<string, object>).Count == 0)
 			{
 				upgradedCustomer.HelmetArmor.uid.value = null;
 				upgradedCustomer.HelmetArmor.quality.value = 0;
 				upgradedCustomer.HelmetArmor.broken.value = false;
 
 			}
-			else if (data.ContainsKey("gv") && (data["gv"] as Dictionary<string, object>).Count == 0)
+			if (data.ContainsKey("gv") && (data["gv"] as Dictionary<string, object>).Count == 0)
 			{
 				upgradedCustomer.GloveArmor.uid.value = null;
 				upgradedCustomer.GloveArmor.quality.value = 0;
 				upgradedCustomer.GloveArmor.broken.value = false;
 			}
-			else if (data.ContainsKey("bt") && (data["bt"] as Dictionary<string, object>).Count == 0)
+			if (data.ContainsKey("bt") && (data["bt"] as Dictionary<string, object>).Count == 0)
 			{
 				upgradedCustomer.BootArmor.uid.value = null;
 				upgradedCustomer.BootArmor.quality.value = 0;
 				upgradedCustomer.BootArmor.broken.value = false;
 			}
-			else if (data.ContainsKey("us") && (data["us"] as Dictionary<string, object>).Count == 0)
+			if (data.ContainsKey("us") && (data["us"] as Dictionary<string, object>).Count == 0)
 			{
 				upgradedCustomer.Usable.uid.value = null;
 				upgradedCustomer.Usable.quality.value = 0;
 				upgradedCustomer.Usable.broken.value = false;
 			}
-			else if (data.ContainsKey("jw") && (data["jw"] as Dictionary<string, object>).Count == 0)
+			if (data.ContainsKey("jw") && (data["jw"] as Dictionary<string, object>).Count == 0)
 			{
 				upgradedCustomer.Jewel.uid.value = null;
 				upgradedCustomer.Jewel.quality.value = 0;
