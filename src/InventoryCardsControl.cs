@@ -312,7 +312,7 @@ namespace Bellanor
 				else if (mode == InventoryControl.Mode.Fusion)
 				{
 					long maxFusionLevel = (long)Game.instance.user.Modifier.value["fusion_max"];
-					temp.AddRange(Game.instance.user.InventoryProxy.Where(x => x.InventoryItem.itemData.level <= maxFusionLevel && x.InventoryItem.itemData.type == filter).Select(x => x));
+					temp.AddRange(Game.instance.user.InventoryProxy.Where(x => x.InventoryItem.itemData.level <= maxFusionLevel && x.Quantity > 0 && x.InventoryItem.itemData.type == filter).Select(x => x));
 					recipes = temp.ToArray();
 					Utils.Quicksort(recipes, SortingUtils.FilterByLevel);
 				}
