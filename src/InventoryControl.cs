@@ -114,7 +114,7 @@ namespace Bellanor
 		bool willRefreshFilters;
 
 		/// <summary>
-		/// While the panel is shown, filter refresh is put off until the next OnEnabled; while
+		/// While the panel is shown, filter refresh is put off until the next OnEnable; while
 		/// hidden it runs at once.
 		/// </summary>
 		void Inventory_onChildChange(object sender, CallbackArg e)
@@ -129,7 +129,7 @@ namespace Bellanor
 			}
 		}
 
-		void OnEnabled()
+		void OnEnable()
 		{
 			if (willRefreshFilters)
 			{
