@@ -520,9 +520,12 @@ namespace Bellanor
 						}
 						// Child quantity is the per-unit count, modifier included, times this
 						// quantity: 2 per unit plus 1 modifier for 3 crafts asks for 9.
-						item.BuildRequirements(
+						if (item.BuildRequirements(
 							(itemData.i1c + modResource) * quantity,
-							autoCraft, requirements);
+							autoCraft, requirements) == null)
+						{
+							return null;
+						}
 					}
 					else
 					{
@@ -551,9 +554,12 @@ namespace Bellanor
 						{
 							modResource += (long)ModifiedResources.value[itemUid];
 						}
-						item.BuildRequirements(
+						if (item.BuildRequirements(
 							(itemData.i2c + modResource) * quantity,
-							autoCraft, requirements);
+							autoCraft, requirements) == null)
+						{
+							return null;
+						}
 					}
 					else
 					{
@@ -917,9 +923,8 @@ namespace Bellanor
 
 		public static long CalculateRepairCost(InventoryItemProxy itemProxy)
 		{
-			// Reads the cached field directly, not the itemData property, so it is null until that
-			// property has been read once.
-			return CalculateRepairCost(itemProxy.InventoryItem._itemData, itemProxy.Quality);
+			// Reads through the itemData property, so the data is looked up if not yet cached.
+			return CalculateRepairCost(itemProxy.InventoryItem.itemData, itemProxy.Quality);
 		}
 
 		public static long CalculateRepairCost(string itemUid, int itemQuality)
