@@ -136,9 +136,9 @@ namespace Bellanor
 
         private void Update()
         {
-            if (SortingOffset > 0)
+            if (_renderer == null)
             {
-                _renderer = null;
+                _renderer = GetComponent<Renderer>();
             }
 
             if (ForceSortingOrder != 0)
