@@ -178,6 +178,9 @@ namespace Bellanor
 					_updateAsync = false;
 				}
 
+				if (_state == HandleState.LoadingBundle)
+					bundle.OnAsyncResult -= OnBundleAsyncLoaded;
+
 				_asset = null;
 				_state = HandleState.Unloaded;
 				bundle.DecrementRefCount(this);
