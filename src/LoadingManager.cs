@@ -393,6 +393,11 @@ public class LoadingManager : MonoBehaviour
 		_bundles.Clear();
 		_levelBundles.Clear();
 		_loadingBundle = null;
+		if (_loadingBundleWWW != null)
+		{
+			_loadingBundleWWW.Dispose();
+			_loadingBundleWWW = null;
+		}
 		_requestedBundles.Clear();
 		_currentLoadLevel = -1;
 		_requestedLoadLevel = -1;
@@ -789,7 +794,7 @@ public class LoadingManager : MonoBehaviour
 	/// </summary>
 	private void UpdateLoadLevel()
 	{
-		if (_requestedLoadLevel != _currentLoadLevel)
+		if (_state == ManagerState.Initialized && _requestedLoadLevel != _currentLoadLevel)
 		{
 			bool levelIncreased = true;
 			foreach(LoadingBundle bundle in _levelBundles)
