@@ -40,7 +40,8 @@ namespace Bellanor
 
 		public static string GetLocalWwwPath(string fullLocalPath)
 		{
-			string path = "file://" + fullLocalPath.Replace('\\', '/').Replace(":", string.Empty);
+			string localPath = fullLocalPath.Replace('\\', '/');
+			string path = (localPath.StartsWith("/") ? "file://" : "file:///") + localPath;
 			return path;
 		}
 
