@@ -66,9 +66,13 @@ namespace Bellanor
         // Notify clients that there is a new log message. This can be overridden by subclasses to perform custom handling
         protected virtual void DoLog(Item item)
         {
-            // This throws if nobody subscribed to OnLog, so subclasses that are not subscribed
-            // must override DoLog.
-            OnLog(this, new EventArgsItem(item));
+            // Nothing is raised if nobody subscribed to OnLog; subclasses may still override DoLog
+            // for custom handling.
+            EventHandler<EventArgsItem> handler = OnLog;
+            if (handler != null)
+            {
+                handler(this, new EventArgsItem(item));
+            }
         }
 
         #endregion
