@@ -31,12 +31,17 @@ namespace Bellanor
 		}
 
 		/// <summary>
-		/// Disabling ends any press, so a long press always gets its end event, though a click
-		/// fires too if none was active.
+		/// Disabling ends any press, so a long press always gets its end event, and no click
+		/// fires.
 		/// </summary>
 		protected override void OnDisable ()
 		{
-			this.OnPointerUp(null);
+			if (_isLongPressing) {
+				this.OnPointerUp(null);
+			} else {
+				_isPressing = false;
+				_deltaTime = 0.0f;
+			}
 		}
 
 		#region IDragHandler implementation
