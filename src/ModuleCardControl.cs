@@ -225,14 +225,14 @@ namespace Bellanor
             // greys out even when the owned count has reached the maximum.
             if (module == null || (module != null && !module.inLimbo))
             {
-                // Sold out needs an exact match: with a maximum of 3 and 3 owned the card greys
-                // out, but a count above the maximum leaves it selectable.
-                if (usedModules == mData.maximum)
+                // Sold out once the owned count reaches the maximum: with a maximum of 3 and 3 or
+                // more owned the card greys out.
+                if (usedModules >= mData.maximum)
                 {
                     soldOut = true;
                     selectionButton.interactable = false;
                     moduleStatus.text = Game.instance.text.GetText("module_card_sold_out", true);
-                    moduleStatus.enabled = false;
+                    moduleStatus.enabled = true;
                     goldImage.gameObject.SetActive(false);
                     goldText.gameObject.SetActive(false);
                     moduleSpecImage.material = desaturate;
@@ -489,7 +489,7 @@ namespace Bellanor
                 
                 if (module == null || (module != null && !module.inLimbo))
                 {
-                    if (usedModules == mData.maximum)
+                    if (usedModules >= mData.maximum)
                     {
                         wallImage.material = desaturate;
                         decoImage.SetMaterial(desaturate);
