@@ -81,7 +81,7 @@ namespace Bellanor
                     {
                         _resource.callbackContext.onChanges += OnResourceChange;
                     }
-                    _bin = _resource.Bins.SingleOrDefault(x => x.Id == (value as GameModule).module.Id);
+                    _bin = (_resource != null) ? _resource.Bins.SingleOrDefault(x => x.Id == (value as GameModule).module.Id) : null;
                     if (_bin != null)
                     {
                         _bin.callbackContext.onChanges += OnResourceChange;
@@ -201,6 +201,11 @@ namespace Bellanor
                             {
                                 this.separationTxt.text = "/";
                                 this.capacityTxt.text = max_amount.ToString();
+                            }
+                            else
+                            {
+                                this.separationTxt.gameObject.SetActive(false);
+                                this.capacityTxt.gameObject.SetActive(false);
                             }
 
                             if (this.gameModule.module.IsBoosted)
