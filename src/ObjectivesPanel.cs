@@ -51,6 +51,7 @@ namespace Bellanor
                 _currentTuto = value;
                 if (_currentTuto == null)
                 {
+                    _currentSpecificObjective = null;
                     ShutDownCurrentObjective();
                 }
             }
@@ -261,6 +262,10 @@ namespace Bellanor
                 // which would call Finish twice on one click.
                 if (ib != null && _targetGameObject != ib)
                 {
+                    if (_targetGameObject != null)
+                    {
+                        _targetGameObject.OnMouseUp -= OnObjectClick;
+                    }
                     ib.OnMouseUp += OnObjectClick;
                     _targetGameObject = ib;
                 }
@@ -298,10 +303,12 @@ namespace Bellanor
             if (_targetUiButton != null)
             {
                 _targetUiButton.onClick.RemoveListener(OnButtonClick);
+                _targetUiButton = null;
             }
             if (_targetGameObject != null)
             {
                 _targetGameObject.OnMouseUp -= OnObjectClick;
+                _targetGameObject = null;
             }
 
             // clear objectives
@@ -328,6 +335,10 @@ namespace Bellanor
         /// </summary>
         public void SetTutorial(Tutorial tuto)
         {
+            if (currentTuto != null && tuto != null)
+            {
+                currentTuto = null;
+            }
             currentTuto = tuto;
             _currentSpecificObjective = null;
             if (tuto == null || tuto.IgnoreObjective)
