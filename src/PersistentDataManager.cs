@@ -35,7 +35,7 @@ namespace Bellanor
         public void Init()
         {
             // track changes to tavern
-            _tavernLvl = Game.instance.user.City.GetImprovementData("tavern").level;
+            _tavernLvl = GetPrefabLevel(Game.instance.user.City.GetImprovementData("tavern"));
 
             Game.instance.user.Modifier.onChange += OnModifierChange;
         }
@@ -55,6 +55,7 @@ namespace Bellanor
             // if tavern has been upgraded we need to reload objects, clear all saved data
             if (_tavernLvl != GetPrefabLevel(tavern))
             {
+                _tavernLvl = GetPrefabLevel(tavern);
                 if (_heroes != null)
                 {
                     _heroes.Clear();
