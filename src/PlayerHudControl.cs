@@ -269,6 +269,7 @@ namespace Bellanor
 		private void UpdateSpecialOffer(object sender, CallbackArgs e)
 		{
 			_hasLimitedOffers = false;
+			_limitedOffer = null;
 
 			limitedSpecialOffers.gameObject.SetActive(false);
 
@@ -276,8 +277,8 @@ namespace Bellanor
 			{
 				if(package.expiresType == StarterPackageData.ExpiresType.TimeLimited && package.isValid)
 				{
-					// _limitedOffer is not cleared at the start of this method. A later pass
-					// therefore compares new packages against the previous pick.
+					// _limitedOffer is cleared at the start of this method, so each pass
+					// picks only among the current packages.
 					if(_limitedOffer == null || package.timeLeft > _limitedOffer.timeLeft)
 					{
 						_limitedOffer = package;
