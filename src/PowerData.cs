@@ -26,7 +26,7 @@ namespace Bellanor
 		{
 			Match match = _regex.Match(modifies);
 			modifierField = match.Groups[1].Value;
-			modifierValue = Convert.ToDouble(match.Groups[2].Value);
+			modifierValue = Convert.ToDouble(match.Groups[2].Value, System.Globalization.CultureInfo.InvariantCulture);
 		}
 
 
