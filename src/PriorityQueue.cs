@@ -165,14 +165,27 @@ namespace Bellanor
       {
           int count = InnerList.Count;
 
-          while (item.Index - 1 >= 0 && OnCompare(item.Index - 1, item.Index) > 0)
+          while (item.Index > 0 && OnCompare((item.Index - 1) / 2, item.Index) > 0)
           {
-              SwitchElements(item.Index - 1, item.Index);
+              SwitchElements((item.Index - 1) / 2, item.Index);
           }
 
-          while (item.Index + 1 < count && OnCompare(item.Index + 1, item.Index) < 0)
+          while (true)
           {
-              SwitchElements(item.Index + 1, item.Index);
+              int p = item.Index, c = p;
+              if (2 * p + 1 < count && OnCompare(c, 2 * p + 1) > 0)
+              {
+                  c = 2 * p + 1;
+              }
+              if (2 * p + 2 < count && OnCompare(c, 2 * p + 2) > 0)
+              {
+                  c = 2 * p + 2;
+              }
+              if (c == p)
+              {
+                  break;
+              }
+              SwitchElements(c, p);
           }
       }
 
