@@ -272,7 +272,7 @@ namespace Bellanor
             questXpText.text = Game.instance.text.GetText("quest_xp_gained");
             questTimeText.text = Game.instance.text.GetText("quest_time");
             
-            adventureBossToggle.text = Game.instance.text.GetText("quest_preparation_fight");
+            adventureBossToggle.text = adventureBossToggle.interactable ? Game.instance.text.GetText("quest_preparation_fight") : Game.instance.text.GetText("quest_preparation_fight_locked");
         }
     }
 
