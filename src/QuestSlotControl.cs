@@ -55,7 +55,7 @@ namespace Bellanor
 
                 base.data = value;
 
-                if (quest != null)
+                if (quest != null && isActiveAndEnabled)
                 {
                     quest.callbackContext.onChanges += OnQuestChange;
                 }
@@ -139,6 +139,7 @@ namespace Bellanor
 
                 if (quest.Locked == false)
                 {
+                    button.interactable = true;
                     lockImage.gameObject.SetActive(false);
                     bgLockImage.gameObject.SetActive(false);
 

@@ -57,7 +57,7 @@ namespace Bellanor {
 					trade.callbackContext.onChanges -= OnTradeChanges;
 				}
 				base.data = value;
-				if(trade != null) {
+				if(trade != null && isActiveAndEnabled) {
 					trade.callbackContext.onChanges += OnTradeChanges;
 				}
 			}
