@@ -268,9 +268,9 @@ public class QuesterControl : ObjectControl
         UpdateCommon();
 
         // While a forced hero selection is pending, the pick button stays enabled only on the slot
-        // whose adventure reward matches the forced reward. This assumes adventureData and its
-        // reward data are present.
-        if(Game.instance.user.ForceSelectHero != null)
+        // whose adventure reward matches the forced reward. This applies only to adventure slots
+        // and assumes their reward data is present.
+        if(Game.instance.user.ForceSelectHero != null && adventureData != null)
         {
             
             var adventureReward = Game.instance.user.FindAdventureRewardData(adventureData.uid);
