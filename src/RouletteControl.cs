@@ -139,16 +139,16 @@ namespace Bellanor
 
 			rollButtonGems.text = Utils.FormatNumber(roulette.LevelData.priceSpin, ',');
 
-			// Fills the five streak slots starting at roulette.streaksAt. Slot 2 is the one that
-			// shows the arrow.
+			// Fills the five streak slots around roulette.streaksAt, the next step to reach, which
+			// slot 2 shows with the arrow.
 			int cpt = 0;
-			int min = roulette.streaksAt;
+			int min = roulette.streaksAt - 2;
 			streakItems[2].useArrow = true;
 			for (int i = min; i < min + 5; i++)
 			{
-				if (i < Game.instance.data.rouletteStreaks.Count && i - 5 > 3)
+				if (i < Game.instance.data.rouletteStreaks.Count && i >= 0)
 				{
-					streakItems[cpt].streak = Game.instance.data.rouletteStreaks[i - 3];
+					streakItems[cpt].streak = Game.instance.data.rouletteStreaks[i];
 				}
 				else
 				{

@@ -111,7 +111,9 @@ namespace Tests
 		{
 			using var client = LevelFivePlayer(_server, "roulette-spin");
 			client.Do("click baseShopKeeper");   // the free spin's bubble
-			client.WaitFor("freeSpinsText \"x1\"");
+			var screen = client.WaitFor("freeSpinsText \"x1\"");
+			// The five streak slots: the next step to reach in slot 2 (under the arrow), the steps reached before it.
+			Assert.Equal(new[] { "", "", "3", "5", "7" }, Regex.Matches(screen, "streakRequirement \"(\\d*)\"").Select(m => m.Groups[1].Value));
 			while (!Spin(client).Contains("freeSpinsText \"x0\"")) { }   // spins won spin again
 			client.WaitFor("nextSpinText \"23h 5");
 
@@ -122,7 +124,7 @@ namespace Tests
 			client.WaitFor("rouletteButton");
 			client.Do("click rouletteButton");
 			var before = long.Parse(Regex.Match(client.WaitFor("rollButtonGems"), "textGems \"(\\d+)\"").Groups[1].Value);
-			var screen = Spin(client);
+			screen = Spin(client);
 			var prize = Regex.Matches(_server.Log, @"roulette slot \d+: (\w+) \w* x(\d+)").Last();
 			long price = JsonDocument.Parse(File.ReadAllText(Path.Combine(Repo.Data, "src", "staticdata", "rouletteLevels.json"))).RootElement[4].GetProperty("priceSpin").GetInt64();
 			client.WaitFor("textGems \"" + (before - price + (prize.Groups[1].Value == "gems" ? long.Parse(prize.Groups[2].Value) : 0)) + "\"");
