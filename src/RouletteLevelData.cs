@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using Bellanor;
 using Bellanor.Net;
@@ -112,9 +113,9 @@ namespace Bellanor
 			{
 				var parts = str.Split('*');
 				key = parts[0];
-				// Convert uses the current culture, so a decimal mult depends on the decimal
-				// separator of that culture.
-				rouletteItem.mult = Convert.ToSingle(parts[1]);
+				// Convert uses the invariant culture, so a decimal mult always uses '.' as the
+				// decimal separator.
+				rouletteItem.mult = Convert.ToSingle(parts[1], CultureInfo.InvariantCulture);
 			}
 			else if (str.IndexOf('-') >= 0)
 			{
