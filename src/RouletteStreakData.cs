@@ -53,7 +53,7 @@ namespace Bellanor
 					break;
 				case "gold_mult": 
 					streakType = RouletteStreakData.StreakType.GoldMultiplier;
-					mult = Convert.ToSingle(effect);
+					mult = Convert.ToSingle(effect, System.Globalization.CultureInfo.InvariantCulture);
 					break;
 				case "item_quantity": 
 					streakType = RouletteStreakData.StreakType.ItemQuantity;
