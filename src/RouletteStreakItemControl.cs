@@ -64,9 +64,9 @@ namespace Bellanor
                 // Gems, gold multiplier and free spins show a number beside the icon; the other
                 // reward types use the centered icon and no text.
                 streakReward.gameObject.SetActive(streak.streakType == RouletteStreakData.StreakType.GemsAdd || streak.streakType == RouletteStreakData.StreakType.GoldMultiplier || streak.streakType == RouletteStreakData.StreakType.SpinQuantity);
-                // activeInHierarchy is also false when a parent is inactive, so on a hidden item
-                // both icons can end up active.
-                streakCenteredReward.gameObject.SetActive(!streakReward.gameObject.activeInHierarchy);
+                // activeSelf ignores the parents' state, so exactly one icon is active even on a
+                // hidden item.
+                streakCenteredReward.gameObject.SetActive(!streakReward.gameObject.activeSelf);
                 streakRequirement.text = Utils.FormatNumber(streak.streak, ',');
 
                 // The item marked with the arrow is always drawn at full color, even below its
