@@ -480,7 +480,7 @@ public class ScrollRectLayout : UIBehaviour, ILayoutController, ILayoutGroup
     /// </summary>
     public void FocusOnItem (int index, FocusPosition pos)
     {
-        if (index > children.Count || index < 0)
+        if (index > children.Count || index < 0 || (index == children.Count && pos != FocusPosition.Begin))
         {
             return;
         }
@@ -515,19 +515,19 @@ public class ScrollRectLayout : UIBehaviour, ILayoutController, ILayoutGroup
             }
             if (pos == FocusPosition.End && childPosition < limit && childPosition > graph.rect.height)
             {
-                scrollRect.content.position = new Vector3 (scrollRect.content.position.x, childPosition);
+                SetContentAxis (graph, 1, childPosition);
             }
             else if ((pos == FocusPosition.Begin || pos == FocusPosition.Middle) && (childPosition > graph.rect.height && childPosition <= limit))
             {
-                scrollRect.content.position = new Vector3 (scrollRect.content.position.x, childPosition);
+                SetContentAxis (graph, 1, childPosition);
             }
             else if (childPosition <= graph.rect.height)
             {
-                scrollRect.content.position = new Vector2 (scrollRect.content.position.x, graph.rect.height);
+                SetContentAxis (graph, 1, graph.rect.height);
             }
             else
             {
-                scrollRect.content.position = new Vector3 (scrollRect.content.position.x, limit);
+                SetContentAxis (graph, 1, limit);
             }
         }
         else
@@ -558,21 +558,32 @@ public class ScrollRectLayout : UIBehaviour, ILayoutController, ILayoutGroup
             }
             if (pos == FocusPosition.End && childPosition < limit)
             {
-                scrollRect.content.position = new Vector3 (childPosition, scrollRect.content.position.y);
+                SetContentAxis (graph, 0, childPosition);
             }
             else if ((pos == FocusPosition.Middle || pos == FocusPosition.Begin) && (childPosition < 0 && childPosition > limit))
             {
-                scrollRect.content.position = new Vector3 (childPosition, scrollRect.content.position.y);
+                SetContentAxis (graph, 0, childPosition);
             }
             else if (childPosition >= 0)
             {
-                scrollRect.content.position = new Vector2 (0, scrollRect.content.position.y);
+                SetContentAxis (graph, 0, 0);
             }
             else
             {
-                scrollRect.content.position = new Vector3 (limit, scrollRect.content.position.y);
+                SetContentAxis (graph, 0, limit);
             }
         }
+    }
+
+    /// <summary>
+    /// Places the content's pivot on one axis at value, measured from the bottom-left corner of
+    /// graph in its local space; the other axis is kept.
+    /// </summary>
+    private void SetContentAxis (RectTransform graph, int axis, float value)
+    {
+        Vector3 local = graph.InverseTransformPoint (scrollRect.content.position);
+        local [axis] = (axis == 0 ? graph.rect.xMin : graph.rect.yMin) + value;
+        scrollRect.content.position = graph.TransformPoint (local);
     }
 
     /// <summary>
