@@ -41,9 +41,10 @@ namespace Bellanor
 			if(!_isInCall){
 				_isInCall = true;
 				_ackId = Game.instance.ServerSend(data);
-				// When ServerSend returns -1 no handler is attached, so isInCall stays true and
-				// later Sends keep returning -1.
+				// When ServerSend returns -1 no handler is attached and isInCall is cleared so
+				// a later Send can try again.
 				if(_ackId != -1)Game.instance.onWebSocketAcknowledged += OnServerResponse;
+				else _isInCall = false;
 				return _ackId;
 			} else {
 				return -1;
