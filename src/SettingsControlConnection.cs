@@ -23,14 +23,14 @@ namespace Bellanor
 
 		public void UpdateToggledConnection ()
 		{
-			// Only the SettingsControlAuth components of connectionContainer's children are
-			// destroyed, not their objects, while new rows go under authContainer.
-			for (int i = 0; i < connectionContainer.childCount; ++i)
+			// The objects of the existing rows under authContainer are destroyed before
+			// the new rows are added there.
+			for (int i = 0; i < authContainer.childCount; ++i)
 			{
-				SettingsControlAuth authControl = connectionContainer.GetChild(i).gameObject.GetComponent<SettingsControlAuth>();
+				SettingsControlAuth authControl = authContainer.GetChild(i).gameObject.GetComponent<SettingsControlAuth>();
 				if ( authControl != null)
 				{
-					Destroy(authControl);
+					Destroy(authControl.gameObject);
 				}
 			}
 

@@ -99,6 +99,10 @@ namespace Tests
 			using var client = new Client(_server, "sign-out");
 			client.SignIn();
 			OpenAccountTab(client);
+			// Opening the tab again rebuilds its rows rather than adding them again.
+			client.Do("click setupTabButton");
+			client.Do("click connectionOptionsTabButton");
+			Assert.Single(Regex.Matches(client.WaitFor("authText \"Device\""), "authText \"Device\""));
 			client.Do("click device/authToggleButton");
 			client.WaitFor("body \"Sign out of Device?\"");
 			client.Do("click negativeButton");
