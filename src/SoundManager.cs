@@ -280,15 +280,15 @@ namespace Bellanor
 			{
 				return;
 			}
-			// Music that is playing is cut only by an equal or higher priority. Otherwise the new
-			// track still plays and the old handle is dropped without being stopped.
+			// Music that is playing is cut only by an equal or higher priority. A lower priority
+			// request is ignored while higher priority music is still playing.
 			if(currentMusic != null && currentMusic.ActingVariation.IsPlaying && currentPriority <= priority)
 			{
 				currentMusic.ActingVariation.Stop(false);
 				currentMusic = MasterAudio.PlaySound(_ambianceMusicBanks[id]);
 				currentPriority = priority;
 			}
-			else
+			else if(currentMusic == null || !currentMusic.ActingVariation.IsPlaying)
 			{
 				currentMusic = MasterAudio.PlaySound(_ambianceMusicBanks[id]);
 				currentPriority = priority;
