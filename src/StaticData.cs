@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -131,6 +132,11 @@ namespace Bellanor
 				foreach( String workerUid in workerUidList)
 				{
 					_WorkerUnlocks[workerUid] = _WorkerUnlocks[workerUid].OrderBy(x => x.maxLevel).ToList();
+				}
+				List<String> heroUidList = _HeroUnlocks.Keys.ToList();
+				foreach (String heroUid in heroUidList)
+				{
+					_HeroUnlocks[heroUid] = _HeroUnlocks[heroUid].OrderBy(x => x.maxLevel).ToList();
 				}
 
 				// This step and city.Initialize need their source data already built, so they stay
@@ -785,19 +791,19 @@ namespace Bellanor
 				if (!string.IsNullOrEmpty(unlock) && regex.IsMatch(unlock))
 				{
 					Match match1 = regex.Match(unlock);
-					if (match1.Groups[0].Value == Achievement.UNLOCK_WORKER)
+					if (match1.Groups[1].Value == Achievement.UNLOCK_WORKER)
 					{
-						string workerUID = match1.Groups[1].Value;
-						string workerMaxLevel = match1.Groups[2].Value.Replace(",", string.Empty);
+						string workerUID = match1.Groups[2].Value;
+						string workerMaxLevel = match1.Groups[3].Value.Replace(",", string.Empty);
 
 						WorkerUnlockData workerUnlock = new WorkerUnlockData(WorkerUnlockData.Type.Achievement, Convert.ToInt64(workerMaxLevel), achievement);
 						Utils.AddValueToList(_WorkerUnlocks, workerUID, workerUnlock);
 					}
 					// id, hero unlock
-					else if (match1.Groups[0].Value == Achievement.UNLOCK_HERO)
+					else if (match1.Groups[1].Value == Achievement.UNLOCK_HERO)
 					{
-						string heroUID = match1.Groups[1].Value;
-						string heroMaxLevel = match1.Groups[2].Value.Replace(",", string.Empty);
+						string heroUID = match1.Groups[2].Value;
+						string heroMaxLevel = match1.Groups[3].Value.Replace(",", string.Empty);
 
 						HeroUnlockData heroUnlock = new HeroUnlockData(HeroUnlockData.Type.Achievement, Convert.ToInt64(heroMaxLevel), achievement);
 						Utils.AddValueToList(_HeroUnlocks, heroUID, heroUnlock);
@@ -941,7 +947,7 @@ namespace Bellanor
 								itemUnlockData.type = ItemUnlockData.Type.Price;
 								// The multiplier becomes a percentage. For example, "price*1.25"
 								// gives round(0.25 * 100) = 25.
-								itemUnlockData.bonus = Mathf.Round((Convert.ToSingle(bonusUnlockMatchGroups3Value) - 1) * 100).ToString();
+								itemUnlockData.bonus = Mathf.Round((Convert.ToSingle(bonusUnlockMatchGroups3Value, CultureInfo.InvariantCulture) - 1) * 100).ToString();
 							}
 							else if (bonusUnlockMatchGroups1Value == "time")
 							{
@@ -951,11 +957,11 @@ namespace Bellanor
 									// A time multiplier below 1 becomes a positive reduction
 									// percentage. For example, "time*0.8" gives round(-0.2 * -100)
 									// = 20.
-									itemUnlockData.bonus = Mathf.Round((Convert.ToSingle(bonusUnlockMatchGroups3Value) - 1) * -100).ToString();
+									itemUnlockData.bonus = Mathf.Round((Convert.ToSingle(bonusUnlockMatchGroups3Value, CultureInfo.InvariantCulture) - 1) * -100).ToString();
 								}
 								else
 								{
-									itemUnlockData.bonus = Mathf.Round(Convert.ToSingle(bonusUnlockMatchGroups3Value) * 100).ToString();
+									itemUnlockData.bonus = Mathf.Round(Convert.ToSingle(bonusUnlockMatchGroups3Value, CultureInfo.InvariantCulture) * 100).ToString();
 								}
 							}
 							else if (bonusUnlockMatchGroups1Value == "power")
@@ -1093,7 +1099,7 @@ namespace Bellanor
 				string uid = typeAndUid[1];
 
 				long quantity = 1;
-				if (split.Length == 2)
+				if (split.Length >= 2)
 				{
 					quantity = Convert.ToInt64(split[1]);
 				}
