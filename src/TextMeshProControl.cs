@@ -26,7 +26,12 @@ namespace Bellanor
     {
       get
       {
-        // Not lazily initialised, so reading before any setter or Init throws.
+        // Lazily initialised, like the setter.
+        if (!_hasBeenInit)
+        {
+          Init();
+        }
+
         return _textMeshPro.text;
       }
       set
