@@ -165,6 +165,21 @@ namespace Tests
 			again.WaitFor("Another trade slot");
 			again.Do("click BuyWithGemsButton");
 			Assert.Contains("textGems \"30\"", again.WaitFor("Not enough gems"));
+			again.Do("click AlertPopupPrefab(Clone)/exitButton");
+			again.Do("click AlertPopupPrefab(Clone)/exitButton");   // and the slot's offer under it
+
+			// With gems, both locked slots unlock while the trade house stays open: three slots, no fault.
+			again.Cheat("give(gems,110)");
+			foreach (var (slot, gems) in new[] { (2, "100"), (3, "0") })
+			{
+				again.Do("click tradingSlotPrefab(Clone)/button " + slot);
+				again.WaitFor("Another trade slot");
+				again.Do("click BuyWithGemsButton");
+				again.Do("click gemsConfirm/confirmButton");
+				again.WaitFor("textGems \"" + gems + "\"");
+			}
+			Assert.Equal(3, again.Screen().Split("tradingSlotPrefab(Clone)").Length - 1);
+			Assert.DoesNotContain("Exception", again.Log);
 			Assert.True(again.Quit());
 		}
 
