@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using UnityEngine;
 
 namespace Bellanor
@@ -101,7 +102,7 @@ namespace Bellanor
                 {
                     // On a failed parse TryParse writes 0 or false, not the earlier value, so a
                     // bad "a" gives zero alpha.
-                    float.TryParse(pair[1], out _alpha);
+                    float.TryParse(pair[1], NumberStyles.Float, CultureInfo.InvariantCulture, out _alpha);
                 }
                 else if (pair[0] == "anim")
                 {
