@@ -84,10 +84,12 @@ namespace Bellanor
 			protected override void TransitionOut(State next) {
 				base.TransitionOut(next);
 
-				// Snaps to the exact end value whatever the frame timing. onComplete runs while
-				// IsTweening is still true.
-				_ti.target.Current = _ti.toVal;
-				Utils.Fire(_ti.onComplete);
+				// Snaps to the exact end value whatever the frame timing, unless a new tween takes
+				// over. onComplete runs while IsTweening is still true.
+				if (!(next is Tween) && !(next is Wait)) {
+					_ti.target.Current = _ti.toVal;
+					Utils.Fire(_ti.onComplete);
+				}
 				_ti.target.IsTweening = false;
 			}
 

@@ -20,7 +20,8 @@ namespace Tests
 		{
 			using var client = NewPlayer("crafting-craft");
 			Craft(client, "CraftingSlotControl0", "knife");
-			Assert.Contains("resourceQuantity \"37\"", client.WaitFor("craftingTimer \"5"));
+			client.WaitFor("craftingTimer \"5");
+			client.WaitFor("resourceQuantity \"37\"");
 			Craft(client, "CraftingSlotControl1", "ironcap");
 			client.WaitFor("resourceQuantity \"32\"");
 
