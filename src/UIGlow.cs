@@ -30,6 +30,8 @@ namespace Bellanor {
 
         SamplingType _oldSamplingType;
 
+        Material _createdMaterial;
+
         public bool overlay = false;
 
         public bool cached = false;
@@ -94,7 +96,8 @@ namespace Bellanor {
                     if(value == null) {
                         // A sprite renderer with no material gets a fresh default sprite material
                         // instead of null.
-                        _spriteRenderer.material = new Material(shaders["Sprites/Default"]);
+                        _createdMaterial = new Material(shaders["Sprites/Default"]);
+                        _spriteRenderer.material = _createdMaterial;
                     } else {
                         _spriteRenderer.material = value;
                     }
@@ -125,7 +128,19 @@ namespace Bellanor {
             _image = GetComponent<Image>();
             _spriteRenderer = GetComponent<SpriteRenderer>();
             _sprite = null;
+            ReleaseMaterial();
             material = null;
+        }
+
+        void ReleaseMaterial() {
+            if(_createdMaterial != null) {
+                if(Application.isPlaying) {
+                    Destroy(_createdMaterial);
+                } else {
+                    DestroyImmediate(_createdMaterial);
+                }
+                _createdMaterial = null;
+            }
         }
 
         string shaderName {
@@ -158,7 +173,9 @@ namespace Bellanor {
 
             // Each rebuild creates a new material instance, so instances never share shader
             // parameters.
-            material = new Material(shaders[shaderName]);
+            ReleaseMaterial();
+            _createdMaterial = new Material(shaders[shaderName]);
+            material = _createdMaterial;
         }
 
         public void UpdateShaderParams() {
