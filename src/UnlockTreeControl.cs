@@ -187,9 +187,9 @@ namespace Bellanor
 
 			foreach(var child in rootNode.childs)
 			{
-				// width++ passes the current column and then adds one. The value each child
-				// returns is ignored, so every direct child takes one column.
-				CreateUIFromNodes(child.node, depth+1, width++);
+				// Each child starts at the current column, and the next free column it returns
+				// is where the following sibling starts.
+				width = CreateUIFromNodes(child.node, depth+1, width);
 			}
 
 			// add arrow to next building
@@ -206,7 +206,7 @@ namespace Bellanor
 			}
 
 
-			return width;
+			return rootNode.childs.Count > 0 ? width : width + 1;
 
 		}
 
