@@ -27,8 +27,9 @@ namespace Bellanor
       if( coord == null || coord == System.String.Empty )
         return;
         
-      x = int.Parse(coord[1].ToString());
-      y = int.Parse(coord[3].ToString());
+      string[] parts = coord.Substring(1, coord.Length - 2).Split(',');
+      x = int.Parse(parts[0].Trim());
+      y = int.Parse(parts[1].Trim());
     }
 
     public int SquareLenght()
