@@ -20,6 +20,7 @@ public class VertexHandler : MonoBehaviour
 
         // The extra vertex is for the centre point
         verts = new Vector3[vc + 1];
+        handles = new GameObject[vc + 1];
         Vector3 origin;
         origin = new Vector3();
         
@@ -30,6 +31,7 @@ public class VertexHandler : MonoBehaviour
             handleObj.transform.parent = this.transform;
             handleObj.transform.localPosition = t;
             handleObj.tag = "handle";
+            handles[temp] = handleObj;
 
             verts[temp++] = new Vector3(t.x, t.y);
             origin += verts[temp - 1];
@@ -45,6 +47,7 @@ public class VertexHandler : MonoBehaviour
         orignObj.transform.parent = this.transform;
         orignObj.transform.localPosition = origin;
         orignObj.tag = "handle";
+        handles[index] = orignObj;
 
         // Create a new list of ints to contain the triangle data
         List<int> tris = new List<int>();
@@ -142,7 +145,7 @@ public class VertexHandler : MonoBehaviour
 
     void OnDisable()
     {
-        GameObject[] remove = GameObject.FindGameObjectsWithTag("handle");
+        GameObject[] remove = handles;
         foreach (GameObject i in remove)
         {
             DestroyImmediate(i);
@@ -151,9 +154,7 @@ public class VertexHandler : MonoBehaviour
 
     void Update()
     {
-        // Handles are matched to vertices by the order in which the tag search returns them. That
-        // search covers the whole scene.
-        handles = GameObject.FindGameObjectsWithTag("handle");
+        // Handles are matched to vertices by the order in which they were created in OnEnable.
         for (int i = 0; i < verts.Length; i++)
         {
             verts[i] = handles[i].transform.localPosition;
