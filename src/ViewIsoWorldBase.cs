@@ -167,18 +167,18 @@ namespace Bellanor
 						{
 							// mirror by x axis the prefab
 							grassBorderGO.transform.localScale = new Vector3(-1f, 1f, 1f);
-							// In the flipped case, tiles at i-1 and i+1 are read, so i must not
-							// lie on the first or last row of the floor array.
-							FloorTile aboveTile = floor[i - 1, j + 1];
-							if (aboveTile.floorType.floorId < eFloorId.eGrass)
+							// In the flipped case, tiles at i-1 and i+1 are checked only when i
+							// does not lie on the first or last row of the floor array.
+							FloorTile aboveTile = floor[Math.Max(i - 1, 0), j + 1];
+							if (i > 0 && aboveTile.floorType.floorId < eFloorId.eGrass)
 							{	// add upper grass border corner
 								GameObject grassUpCornerGO = UnityEngine.Object.Instantiate(_grassUpCornerResource) as GameObject;
 								grassUpCornerGO.transform.parent = _envRoot.transform;
 								grassUpCornerGO.transform.localPosition = Floor.xGraphicUnitVector * (i - 1) + Floor.yGraphicUnitVector * j;
 								grassUpCornerGO.transform.localScale = Vector3.one;
 							}
-							FloorTile rightTile = floor[i + 1, j + 1];
-							if (rightTile.floorType.floorId < eFloorId.eGrass)
+							FloorTile rightTile = floor[Math.Min(i + 1, floor.GetLength(0) - 1), j + 1];
+							if (i < floor.GetLength(0) - 1 && rightTile.floorType.floorId < eFloorId.eGrass)
 							{	// add right grass border corner, flipped around x
 								GameObject grassLeftCornerGO = UnityEngine.Object.Instantiate(_grassLeftCornerResource) as GameObject;
 								grassLeftCornerGO.transform.parent = _envRoot.transform;
@@ -188,8 +188,8 @@ namespace Bellanor
 						}
 						else
 						{
-							FloorTile rightTile = floor[i + 1, j + 1];
-							if (rightTile.floorType.floorId < eFloorId.eGrass)
+							FloorTile rightTile = floor[i + 1, Math.Min(j + 1, floor.GetLength(1) - 1)];
+							if (j < floor.GetLength(1) - 1 && rightTile.floorType.floorId < eFloorId.eGrass)
 							{	// add right grass border corner
 								GameObject grassLeftCornerGO = UnityEngine.Object.Instantiate(_grassLeftCornerResource) as GameObject;
 								grassLeftCornerGO.transform.parent = _envRoot.transform;
@@ -204,12 +204,13 @@ namespace Bellanor
 
         protected void CreateWalls(FloorTile[,] floor)
 		{
-			// Starts as grass so that an indoor tile at the start of the scan counts as following
+			// Each line starts as grass so that an indoor tile at its start counts as following
 			// grass and gets a wall.
 			eFloorId lastTileType = eFloorId.eGrass;
 			Vector2i wallCornerPos = new Vector2i();
 			for (int i = 0; i < floor.GetLength(0); i++)
 			{
+				lastTileType = eFloorId.eGrass;
 				for (int j = 0; j < floor.GetLength(1); j++)
 				{
 					FloorTile floorTile = floor[i, j];
@@ -230,6 +231,7 @@ namespace Bellanor
 			// direction.
 			for (int j = 0; j < floor.GetLength(1); j++)
 			{
+				lastTileType = eFloorId.eGrass;
 				for (int i = 0; i < floor.GetLength(0); i++)
 				{
 					FloorTile floorTile = floor[i, j];
