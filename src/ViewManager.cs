@@ -198,6 +198,7 @@ namespace Bellanor
             // The "as" cast means a layout deriving from T also counts as already being in T.
             if (layout != null)
             {
+                _requestedLayout = null;
                 return;
             }
 
@@ -575,9 +576,10 @@ namespace Bellanor
                         WindowManager.instance.stacksManager.disableClick = false;
                         _changeLayoutState = ViewManager.ChangeLayoutState.Idle;
                     }
-                    // This runs on every Update spent in this state, so onViewLoaded fires once
-                    // per frame until the transition reports idle, not once per change.
-                    Utils.Fire(onViewLoaded);
+                    // onViewLoaded fires once per change, on the Update where the state returns to
+                    // Idle.
+                    if (_changeLayoutState == ViewManager.ChangeLayoutState.Idle)
+                        Utils.Fire(onViewLoaded);
                     if (Game.instance.trySoftReconnect)
                     {
                         WindowManager.instance.stacksManager.systemStack.RemoveAllWindow();
