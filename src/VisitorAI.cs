@@ -231,7 +231,10 @@ namespace Bellanor
                     VisitorGoOutAndDestroy();
                     // Runs after VisitorGoOutAndDestroy, which nulls _visitor but leaves the
                     // reaction bubble.
-                    _visitorReactionBubbleControl.FadeIn(false);
+                    if(_visitorReactionBubbleControl != null)
+                    {
+                        _visitorReactionBubbleControl.FadeIn(false);
+                    }
                 }
             }
             else
