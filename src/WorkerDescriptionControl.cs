@@ -104,8 +104,9 @@ namespace Bellanor
 
         void UpdateWorkerDisciplines()
         {
-            // Only disciplines with a level above zero get an entry; a clone is added per call and
-            // existing entries are not cleared here.
+            // Only disciplines with a level above zero get an entry; existing entries are cleared
+            // before the clones for this worker are added.
+            Utils.DestroyChildren (disciplinesContent);
             foreach (var d in worker.Disciplines) 
             {
                 if (d.Value > 0)
@@ -124,6 +125,7 @@ namespace Bellanor
             // The preview asset is looked up by the worker Uid with a DetailCard suffix, for
             // example a Uid of w1 loads w1DetailCard.
             var workerSkeleton = worker.Uid + "DetailCard";
+            UnloadBody ();
             _bodyReference = new LoadingReference ();
             // OnLoadBody reads _bodyReference, so the handler must be attached to the same
             // reference that is stored in the field.
