@@ -416,6 +416,9 @@ namespace Bellanor
                 _currentUser.Employees.onChildChange -= OnEmployeeChange;
                 _currentUser.Modules.onChildChange -= OnModulesChange;
             }
+
+            if (Game.instance != null && Game.instance.serverEventDispatcher != null)
+                Game.instance.serverEventDispatcher.RemoveListener<InstallModuleEvent>(OnModuleInstalled);
         }
     }
 }
