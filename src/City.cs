@@ -376,16 +376,16 @@ namespace Bellanor
                     var member = members
                         .GroupBy((CityMember x) => { return x.vote; })
                         .Where((IGrouping<string, CityMember> x) => { return !string.IsNullOrEmpty(x.Key); })
-                        .Select((IGrouping<string, CityMember> y) => { return new cp<string, int>(y.Key, y.Count()); })
-                        .OrderByDescending((cp<string, int> z) => { return z.count; });
+                        .Select((IGrouping<string, CityMember> y) => { return new MayorVoteCount<string, int>(y.Key, y.Count()); })
+                        .OrderByDescending((MayorVoteCount<string, int> z) => { return z.count; });
 
                     // The query is lazy, so Count and each ElementAt run the grouping again over
                     // members.
                     int membersCount = member.Count();
                     if (membersCount > 1)
                     {
-                        cp<string, int> first = member.ElementAt(0);
-                        cp<string, int> second = member.ElementAt(1);
+                        MayorVoteCount<string, int> first = member.ElementAt(0);
+                        MayorVoteCount<string, int> second = member.ElementAt(1);
 
                         _mayorId = first.count > second.count ? first.mayorId : string.Empty;
                     }
@@ -553,32 +553,32 @@ namespace Bellanor
                     var not = new CityNotification();
                     list.Add(not);
 
-                    Dictionary<string, object> data2;
+                    Dictionary<string, object> memberInvestments;
 
                     if (type == "city_kick")
                     {
-                        data2 = notification["data"] as Dictionary<string, object>;
+                        memberInvestments = notification["data"] as Dictionary<string, object>;
                         // A kick without an "invst" entry changes no family totals.
-                        if (data2.ContainsKey("invst"))
+                        if (memberInvestments.ContainsKey("invst"))
                         {
-                            data2 = data2["invst"] as Dictionary<string, object>;
+                            memberInvestments = memberInvestments["invst"] as Dictionary<string, object>;
                         }
                         else
                         {
-                            data2 = new Dictionary<string, object>();
+                            memberInvestments = new Dictionary<string, object>();
                         }
                         not.data = notification["data"] as Dictionary<string, object>;
                     }
                     else
                     {
-                        data2 = notification["data"] as Dictionary<string, object>;
-                        not.playerInvestments.investments = data2;
+                        memberInvestments = notification["data"] as Dictionary<string, object>;
+                        not.playerInvestments.investments = memberInvestments;
                     }
                     not.type = type;
                     not.name = user;
                     not.score = notificationTime;
 
-                    foreach(KeyValuePair<string, object> pair in data2)
+                    foreach(KeyValuePair<string, object> pair in memberInvestments)
                     {
                         var family = pair.Key;
                         if (!investments.ContainsKey(family))
@@ -655,8 +655,8 @@ namespace Bellanor
                             // A family that started from zero gets a new-building notice, unless
                             // its first level is free and has no parent, since such a building
                             // needs no investment.
-                            var data2 = Game.instance.data.ImprovementFamilies[family.Key][0];
-                            if (data2.amount == 0 && string.IsNullOrEmpty(data2.parent))
+                            var firstLevel = Game.instance.data.ImprovementFamilies[family.Key][0];
+                            if (firstLevel.amount == 0 && string.IsNullOrEmpty(firstLevel.parent))
                             {
                                 continue;
                             }
@@ -671,10 +671,10 @@ namespace Bellanor
                         else
                         {
                             // 如果只是level up
-                            var data2 = Game.instance.user.City.GetImprovementData(family.Key);
+                            var currentLevel = Game.instance.user.City.GetImprovementData(family.Key);
                             // Notifies a level-up only when the earlier total was below the amount
                             // of the current highest level, so it lay under that level.
-                            if (investments[family.Key].value < data2.amount)
+                            if (investments[family.Key].value < currentLevel.amount)
                             {
                                 var not = new CityNotification();
                                 not.name = Game.instance.text.GetText("city", true);

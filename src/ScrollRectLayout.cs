@@ -286,7 +286,7 @@ public class ScrollRectLayout : UIBehaviour, ILayoutController, ILayoutGroup
                             break;
                     }
 
-                    var ttt = new Vector2 (curPosition, -padding.top);
+                    var childPosition = new Vector2 (curPosition, -padding.top);
                     // The arc raises y (positive offset) or lowers it (negative offset) by
                     // horizontalArcOffset × step. The step rises toward the middle and falls after
                     // it: 5 children get 0,1,2,1,0 and 4 get 0,1,1,0. Both sign branches add
@@ -303,33 +303,33 @@ public class ScrollRectLayout : UIBehaviour, ILayoutController, ILayoutGroup
                                 //Set the y position directly
                                 if (horizontalArcOffset > 0.0f)
                                 {
-                                    ttt.y += horizontalArcOffset * middleIndex;
+                                    childPosition.y += horizontalArcOffset * middleIndex;
                                 } 
                                 else 
                                 {
-                                    ttt.y -= -horizontalArcOffset * middleIndex;
+                                    childPosition.y -= -horizontalArcOffset * middleIndex;
                                 }
                             }
                             else if(i < middleIndex)
                             {
                                 if (horizontalArcOffset > 0.0f)
                                 {
-                                    ttt.y += horizontalArcOffset * i;
+                                    childPosition.y += horizontalArcOffset * i;
                                 } 
                                 else 
                                 {
-                                    ttt.y -= -horizontalArcOffset * i;
+                                    childPosition.y -= -horizontalArcOffset * i;
                                 }
                             }
                             else
                             {
                                 if (horizontalArcOffset > 0.0f)
                                 {
-                                    ttt.y += horizontalArcOffset * (((children.Count / 2) - (i + 1)) + (children.Count / 2));
+                                    childPosition.y += horizontalArcOffset * (((children.Count / 2) - (i + 1)) + (children.Count / 2));
                                 } 
                                 else 
                                 {
-                                    ttt.y -= -horizontalArcOffset * (((children.Count / 2) - (i + 1)) + (children.Count / 2));
+                                    childPosition.y -= -horizontalArcOffset * (((children.Count / 2) - (i + 1)) + (children.Count / 2));
                                 }
                             }
                              
@@ -341,22 +341,22 @@ public class ScrollRectLayout : UIBehaviour, ILayoutController, ILayoutGroup
                             { 
                                 if (horizontalArcOffset > 0.0f)
                                 {
-                                    ttt.y += horizontalArcOffset * i;
+                                    childPosition.y += horizontalArcOffset * i;
                                 } 
                                 else 
                                 {
-                                    ttt.y -= -horizontalArcOffset * i;
+                                    childPosition.y -= -horizontalArcOffset * i;
                                 }
                             }
                             else
                             {
                                 if (horizontalArcOffset > 0.0f)
                                 {
-                                    ttt.y += horizontalArcOffset * ((children.Count/2) - i + (children.Count/2));
+                                    childPosition.y += horizontalArcOffset * ((children.Count/2) - i + (children.Count/2));
                                 } 
                                 else 
                                 {
-                                    ttt.y -= -horizontalArcOffset * ((children.Count/2) - i + (children.Count/2));
+                                    childPosition.y -= -horizontalArcOffset * ((children.Count/2) - i + (children.Count/2));
                                 }
                             }
                         }
@@ -366,7 +366,7 @@ public class ScrollRectLayout : UIBehaviour, ILayoutController, ILayoutGroup
                     child.anchorMin = new Vector2 (0, 1);
                     child.anchorMax = new Vector2 (0, 1);
                     child.pivot = new Vector2 (0, 1);
-                    child.anchoredPosition = ttt;
+                    child.anchoredPosition = childPosition;
                     child.sizeDelta = size;
                     child.localScale = Vector3.one;
                 }

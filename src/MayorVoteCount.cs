@@ -3,12 +3,12 @@ namespace Bellanor
 	/// <summary>
 	/// A (mayor id, vote count) pair, used by City to count votes.
 	/// </summary>
-	public class cp<T0, T1>
+	public class MayorVoteCount<T0, T1>
 	{
 		public T0 mayorId;
 		public T1 count;
 
-		public cp(T0 mayorId, T1 count)
+		public MayorVoteCount(T0 mayorId, T1 count)
 		{
 			this.mayorId = mayorId;
 			this.count = count;
