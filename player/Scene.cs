@@ -129,9 +129,9 @@ namespace Player
 			foreach (var f in c.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public))
 			{
 				if (f.FieldType == typeof(Material[]) && f.Name.IndexOf("qualit", StringComparison.OrdinalIgnoreCase) >= 0 && ((Material[])f.GetValue(c)).Length == 0)
-					f.SetValue(c, Enumerable.Range(0, 6).Select(q => new Material { name = "quality" + q }).ToArray());
+					f.SetValue(c, Enumerable.Range(0, InventoryItem.QUALITYCOUNT).Select(q => new Material { name = "quality" + q }).ToArray());
 				else if (f.FieldType == typeof(Color[]) && f.Name == "shieldGlowColors" && ((Color[])f.GetValue(c)).Length == 0)
-					f.SetValue(c, new Color[6]);
+					f.SetValue(c, new Color[InventoryItem.QUALITYCOUNT]);
 			}
 			if (c is ViewShop shop) // the four arrows around a selected module (the shop is a view too: see below)
 				for (int i = 0; i < 4; i++) Child<IsoSorting>(shop.moveArrowsRoot, "moveArrow");

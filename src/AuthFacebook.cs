@@ -225,7 +225,7 @@ namespace Bellanor
 
 			if (WindowManager.instance != null)
 			{
-				WindowManager.instance.systemInputBlocker.BlockAll(0.8f);
+				WindowManager.instance.systemInputBlocker.BlockAll(InputBlocker.INPUT_BLOCKER_DEFAULT_ALPHA);
 			}
 
 			FB.Login ("public_profile,email,user_friends", CallFacebookLoginCallback);
@@ -248,7 +248,7 @@ namespace Bellanor
 
 		public override void InviteFriend ()
 		{
-			WindowManager.instance.systemInputBlocker.BlockAll (0.8f);
+			WindowManager.instance.systemInputBlocker.BlockAll (InputBlocker.INPUT_BLOCKER_DEFAULT_ALPHA);
 
 			List<object> filters = new List<object> ();
 			filters.Add ("app_users");

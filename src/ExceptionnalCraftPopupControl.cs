@@ -75,7 +75,7 @@ namespace Bellanor
             _callback = callback;
             // An upgrade is offered only above the item's minimum quality and below 5; quality + 1
             // then also needs a material in qualities.
-            if (quality > ii.MinQuality && quality < 5)
+            if (quality > ii.MinQuality && quality < InventoryItem.QUALITY5)
             {
                 upgradeButton.gameObject.SetActive(true);
                 // Cost is worked out for the current quality and sent as gemsPrediction.

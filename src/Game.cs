@@ -934,7 +934,7 @@ namespace Bellanor
 		public int ServerSend(params object[] data)
 		{
 			if(_serverState != ServerSocketState.Connected)
-				return -1;
+				return webSocketInvalidId;
 				
 			_webSocketSendId ++;
 			Debug.Assert(data.Length > 0);

@@ -27,7 +27,7 @@ namespace Bellanor {
         public GameObject[] qualitiesFxSmall = new GameObject[5];
         public GameObject[] qualitiesFxRegular = new GameObject[5];
 		public GameObject[] qualitiesFxBig = new GameObject[5];
-		public Color[] qualitiesColor = new Color[6];
+		public Color[] qualitiesColor = new Color[InventoryItem.QUALITYCOUNT];
 
 		Mode _mode = Mode.Regular;
 		Size _size = Size.Regular;

@@ -26,7 +26,7 @@ namespace Bellanor
 		}
 
 		private bool _isInCall = false;
-		protected int _ackId = -1;
+		protected int _ackId = Game.webSocketInvalidId;
 
 		public ServerCommand()
 		{
@@ -43,11 +43,11 @@ namespace Bellanor
 				_ackId = Game.instance.ServerSend(data);
 				// When ServerSend returns -1 no handler is attached and isInCall is cleared so
 				// a later Send can try again.
-				if(_ackId != -1)Game.instance.onWebSocketAcknowledged += OnServerResponse;
+				if(_ackId != Game.webSocketInvalidId)Game.instance.onWebSocketAcknowledged += OnServerResponse;
 				else _isInCall = false;
 				return _ackId;
 			} else {
-				return -1;
+				return Game.webSocketInvalidId;
 			}
 		}
 

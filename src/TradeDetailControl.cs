@@ -16,7 +16,7 @@ namespace Bellanor
     public class TradeDetailControl : Control
     {
         /// <summary>
-        /// The literal 25 in the quantity setter is used for the same limit; change both together.
+        /// The largest quantity a request may ask for (the quantity setter caps it).
         /// </summary>
         private const int MAX_REQUEST = 25;
 
@@ -314,8 +314,8 @@ namespace Bellanor
                     }
                     else if (mode == Mode.Request)
                     {
-                        _quantity = Math.Max(1L, Math.Min(25L, _quantity));
-                        quantityPlus.gameObject.SetActive(_quantity < 25L);
+                        _quantity = Math.Max(1L, Math.Min(MAX_REQUEST, _quantity));
+                        quantityPlus.gameObject.SetActive(_quantity < MAX_REQUEST);
                         quantityMinus.gameObject.SetActive(_quantity > 1L);
                     }
                     // Reassigning the price reruns its clamps, because in Request mode the top

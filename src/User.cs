@@ -383,7 +383,7 @@ namespace Bellanor
         /// </summary>
         public InventoryItemProxy FindInventoryItemProxy(string itemUid, long minQuality, long minQuantity = 1)
         {
-            for (var q = minQuality; q <= 5; q++)
+            for (var q = minQuality; q <= InventoryItem.QUALITY5; q++)
             {
                 var key = new KeyValuePair<string, long>(itemUid, q);
                 if (InventoryProxyIndex.ContainsKey(key) && InventoryProxyIndex[key].Quantity >= minQuantity)

@@ -274,7 +274,7 @@ namespace Bellanor
         /// </summary>
         private void PredictCraftItemRequirement(string reqUid, long reqQuantity, long reqQuality)
         {
-            while (reqQuantity > 0 && reqQuality <= 5)
+            while (reqQuantity > 0 && reqQuality <= InventoryItem.QUALITY5)
             {
                 //short-circuit the fusion
                 InventoryItemProxy reqItemProxy = Game.instance.user.FindInventoryItemProxyByUid(reqUid, reqQuality);

@@ -145,7 +145,7 @@ namespace GameServer
 				return;
 			}
 
-			long period = Math.Max(1, Data.ConstLong("rouletteDailyReset")) * 24L * 3600 * 1000;
+			long period = Math.Max(1, Data.ConstLong("rouletteDailyReset")) * DayMs;
 			if (useGems) p.Gems -= level.L("priceSpin");
 			else if (r.Spins > 0)
 			{
