@@ -32,8 +32,7 @@ namespace Bellanor
 			this.family = reader.ReadString();
 			// Level is stored as one unsigned byte, so it is always in the range 0 to 255 after
 			// widening to int.
-			var byte_level = reader.ReadByte();
-			this.level = (int)byte_level;
+			this.level = reader.ReadByte();
 			// Any nonzero byte counts as true, not just 1.
 			var byte_hidden = reader.ReadByte();
 			this.hidden = byte_hidden == 0 ? false : true;

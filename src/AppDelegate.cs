@@ -380,9 +380,9 @@ public class Field<T> : Field {
 			// caught here and reach the caller.
 			if (value == null) {
 				if (typeof(T) == typeof(Int64)) {
-					value = (Int64)0;
+					value = 0L;
 				} else if (typeof(T) == typeof(double)) {
-					value = (Double)0;
+					value = 0.0;
 				}
 			}
 

@@ -407,7 +407,7 @@ namespace Bellanor
                         // The discipline stat is read by reflection, using specialityUid as a
                         // field name on ModuleData. The field must exist and hold an int, or
                         // GetField returns null or the unbox cast throws.
-                        contextText.text = ((long)((int)fi.GetValue(moduleData))).ToString();
+                        contextText.text = ((int)fi.GetValue(moduleData)).ToString();
                         sizeTitleText.text = Game.instance.text.GetText("module_card_size");
                         break;
 

@@ -156,7 +156,7 @@ namespace Bellanor
             // Existing rows that stay in the selection are kept rather than recreated.
             foreach (ImprovementData item in listView.Items)
             {
-                if (!newSlots.Contains(item as ImprovementData))
+                if (!newSlots.Contains(item))
                 {
                     toRemove.Add(item);
                 }

@@ -144,7 +144,7 @@ namespace Bellanor
 			
 			//Prepare hero list for cycling heroes
 			_heroesSortedList = (from cust in Game.instance.user.Customers where cust.isLocked == false select cust).ToArray();
-			Utils.Quicksort((object[])_heroesSortedList, SortingUtils.SortCustomerByLocked);
+			Utils.Quicksort(_heroesSortedList, SortingUtils.SortCustomerByLocked);
 			// -1 if the shown hero is locked or absent; NextHero then moves to index 0.
 			_currentHeroIndex = Array.IndexOf(_heroesSortedList, hero);
 

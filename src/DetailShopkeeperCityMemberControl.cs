@@ -183,7 +183,7 @@ namespace Bellanor
                     view.ViewClose();
                 }
 
-                ViewNeighbours view2 = (ViewNeighbours)Game.instance.views.GetView<ViewNeighbours>();
+                ViewNeighbours view2 = Game.instance.views.GetView<ViewNeighbours>();
                 if (view2 != null)
                 {
                     view2.ViewClose();

@@ -385,7 +385,7 @@ namespace Bellanor
                 var items = visitor.GetSuggestableItems();
                 // The first suggestable item is the default. A long press to pick another is
                 // offered only when there are two or more.
-                _suggestItem = items.Count > 0 ? items[0] as InventoryItemProxy : null;
+                _suggestItem = items.Count > 0 ? items[0] : null;
                 suggestLongPress.enabled = items.Count > 1;
                 suggestHoldToChange.text = suggestLongPress.enabled ? Game.instance.text.GetText("hold_to_change", true) : string.Empty;
             }

@@ -312,7 +312,7 @@ namespace Bellanor
                 _skeletonAnim = _heroBody.GetComponentInChildren<SkeletonAnimation>();
                 if (_skeletonAnim != null)
                 {
-                    if (hero.QuestAt < (long)0)
+                    if (hero.QuestAt < 0)
                     {
                         _skeletonAnim.AnimationName = "walking";
                     }

@@ -62,7 +62,7 @@ namespace Bellanor
 		{
 			// Returns the shared list itself, so changes made by a caller alter ITEM_TYPES for
 			// every later use.
-			return (List<string>)ITEM_TYPES[type];
+			return ITEM_TYPES[type];
 		}
 
 		[NetworkObjectAttributeAlias("uid")]

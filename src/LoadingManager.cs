@@ -341,7 +341,7 @@ public class LoadingManager : MonoBehaviour
 	/// </summary>
 	private void InitializeStaticAssets()
 	{
-		_loadingStaticAssets = ((GameObject)GameObject.Instantiate(loadingStaticAssetsPrefabs.gameObject)).GetComponent<LoadingStaticAssets>();
+		_loadingStaticAssets = GameObject.Instantiate(loadingStaticAssetsPrefabs.gameObject).GetComponent<LoadingStaticAssets>();
 		_loadingStaticAssets.gameObject.transform.SetParent(this.gameObject.transform);
 		_staticHandles = new List<LoadingHandle>();
 		_staticBundle = new LoadingBundle("static", 0, 0, LoadingBundle.BundleType.Static, LoadingBundle.BundleLocation.Invalid, 0);

@@ -161,7 +161,7 @@ namespace Bellanor
 					}
 					// With no adventure rewarding the item, the quest button stays visible but
 					// cannot be pressed.
-					questButton.interactable = maxItemQuantity > (long)0;
+					questButton.interactable = maxItemQuantity > 0;
 				}
 			}
 			else

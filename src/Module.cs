@@ -159,7 +159,7 @@ namespace Bellanor {
                 // use the default
                 source = Resources.Load<Material>("Materials/ModuleCardDefault");
             }
-            Material result = (Material)GameObject.Instantiate(source);
+            Material result = GameObject.Instantiate(source);
             _materials[moduleData.GetHashCode()] = result;
 
             return result;

@@ -41,40 +41,31 @@ namespace Bellanor
         public void DeSerialize(BinaryReader reader)
 		{
 			this.uid = reader.ReadString();
-			var byte_index = reader.ReadByte();
-			this.index = (int)byte_index;
-			var ushort_difficulty = reader.ReadUInt16();
-			this.difficulty = (int)ushort_difficulty;
-			var ushort_level = reader.ReadUInt16();
-			this.level = (int)ushort_level;
+			this.index = reader.ReadByte();
+			this.difficulty = reader.ReadUInt16();
+			this.level = reader.ReadUInt16();
 			this.duration = reader.ReadInt64();
 			// There are six groups, numbered 0 to 5. Group 0 is hero, equipment0 and q0. Groups 1
 			// to 5 use companionN in place of hero. Every group is read as string, string, byte,
 			// and the order within each group is fixed.
 			this.hero = reader.ReadString();
 			this.equipment0 = reader.ReadString();
-			var byte_q0 = reader.ReadByte();
-			this.q0 = (int)byte_q0;
+			this.q0 = reader.ReadByte();
 			this.companion1 = reader.ReadString();
 			this.equipment1 = reader.ReadString();
-			var byte_q1 = reader.ReadByte();
-			this.q1 = (int)byte_q1;
+			this.q1 = reader.ReadByte();
 			this.companion2 = reader.ReadString();
 			this.equipment2 = reader.ReadString();
-			var byte_q2 = reader.ReadByte();
-			this.q2 = (int)byte_q2;
+			this.q2 = reader.ReadByte();
 			this.companion3 = reader.ReadString();
 			this.equipment3 = reader.ReadString();
-			var byte_q3 = reader.ReadByte();
-			this.q3 = (int)byte_q3;
+			this.q3 = reader.ReadByte();
 			this.companion4 = reader.ReadString();
 			this.equipment4 = reader.ReadString();
-			var byte_q4 = reader.ReadByte();
-			this.q4 = (int)byte_q4;
+			this.q4 = reader.ReadByte();
 			this.companion5 = reader.ReadString();
 			this.equipment5 = reader.ReadString();
-			var byte_q5 = reader.ReadByte();
-			this.q5 = (int)byte_q5;
+			this.q5 = reader.ReadByte();
 			// Reward is the final string of the record.
 			this.reward = reader.ReadString();
 		}

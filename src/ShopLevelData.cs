@@ -22,10 +22,8 @@ namespace Bellanor
 		{
 			this.cost = reader.ReadInt64();
 			this.gems = reader.ReadInt32();
-			var byte_maximumVisitors = reader.ReadByte();
-			this.maximumVisitors = (int)byte_maximumVisitors;
-			var byte_maximumFurniture = reader.ReadByte();
-			this.maximumFurniture = (int)byte_maximumFurniture;
+			this.maximumVisitors = reader.ReadByte();
+			this.maximumFurniture = reader.ReadByte();
 		}
     }
 }

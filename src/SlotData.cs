@@ -19,8 +19,7 @@ namespace Bellanor
         public void DeSerialize(BinaryReader reader)
 		{
 			this.gold = reader.ReadInt32();
-			var byte_level = reader.ReadByte();
-			this.level = (int)byte_level;
+			this.level = reader.ReadByte();
 			this.gems = reader.ReadInt32();
 		}
     }

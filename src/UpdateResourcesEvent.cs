@@ -23,7 +23,7 @@ namespace Bellanor
 					if (r != null)
 					{
 						// SingleOrDefault throws if two bins share the same id.
-						var bin = r.Bins.SingleOrDefault(x => (x.Id == kvp.Key)) as Bin;
+						var bin = r.Bins.SingleOrDefault(x => (x.Id == kvp.Key));
 						if (bin != null)
 						{
 							bin.UpdateFrom(kvp.Value as Dictionary<string, object>);

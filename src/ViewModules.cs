@@ -87,12 +87,12 @@ namespace Bellanor
                     // price exists. With neither, nothing happens.
                     if (costGold > 0 && Game.instance.user.Gold >= costGold)
                     {
-                        ViewModules mv = Game.instance.views.GetView<ViewModules>() as ViewModules;
+                        ViewModules mv = Game.instance.views.GetView<ViewModules>();
                         if (mv != null) mv.ViewClose();
                         Game.instance.views.GetLayout<LayoutWorkshop>().ViewShop.PlaceNewModule(md, false);
                     }
                     else if (cost > 0) {
-                        ViewModules mv = Game.instance.views.GetView<ViewModules>() as ViewModules;
+                        ViewModules mv = Game.instance.views.GetView<ViewModules>();
                         if (mv != null) mv.ViewClose();
                         Game.instance.views.GetLayout<LayoutWorkshop>().ViewShop.PlaceNewModule(md, true);
                     }

@@ -163,7 +163,7 @@ namespace Bellanor
             foreach (var it in evt.callbackArgs)
             {
                 FieldArg args = it as FieldArg;
-                Employee employee = (it as CallbackArg).obj as Employee;
+                Employee employee = it.obj as Employee;
                 if(employee != null && args != null)
                 {
                     // Only changes to the Uid field matter; a null new value means the employee
@@ -209,7 +209,7 @@ namespace Bellanor
             foreach (var it in evt.callbackArgs)
             {
                 FieldArg args = it as FieldArg;
-                Slot s = (it as CallbackArg).obj as Slot;
+                Slot s = it.obj as Slot;
                 if (s != null && args != null)
                 {
                     // Only Uid and Done changes affect discipline demand.
