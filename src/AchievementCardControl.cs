@@ -81,16 +81,12 @@ namespace Bellanor
 
 		private string GetName(AchievementData achData)
 		{
-			string name = Game.instance.text.GetAchievementsText(achData);
-
-			return name;
+			return Game.instance.text.GetAchievementsText(achData);
 		}
 
 		private string GetDescription(AchievementData achData)
 		{
-			string description = Game.instance.text.GetAchievementsDescription(achData);
-
-			return description;
+			return Game.instance.text.GetAchievementsDescription(achData);
 		}
 
 		/// <summary>

@@ -173,7 +173,7 @@ namespace Bellanor
 
 			if (this.textPassword.text != ControlDevOptions.defaultPasswordString)
 			{
-				Game.instance.gameCookie.SetString ("loginTypeDevPassword", Md5.Hash(this.textPassword.text).ToString());
+				Game.instance.gameCookie.SetString ("loginTypeDevPassword", Md5.Hash(this.textPassword.text));
 			}
 
 			Game.instance.gameCookie.Flush();

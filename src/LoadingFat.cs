@@ -29,8 +29,7 @@ namespace Bellanor
 
 		public static LoadingFat Load(string json)
 		{
-			LoadingFat fat = JsonSerializer.Deserialize<LoadingFat>(json);
-			return fat;
+			return JsonSerializer.Deserialize<LoadingFat>(json);
 		}
 
 		public static string Save(LoadingFat fat)

@@ -744,8 +744,7 @@ public class LoadingManager : MonoBehaviour
 		}
 		else
 		{
-			string embeddedBundlePath = string.Format("{0}{1}", _embeddedBundlesPath, bundle.name);
-			return embeddedBundlePath;
+			return string.Format("{0}{1}", _embeddedBundlesPath, bundle.name);
 		}
 	}
 

@@ -41,8 +41,7 @@ namespace Bellanor
 		public static string GetLocalWwwPath(string fullLocalPath)
 		{
 			string localPath = fullLocalPath.Replace('\\', '/');
-			string path = (localPath.StartsWith("/") ? "file://" : "file:///") + localPath;
-			return path;
+			return (localPath.StartsWith("/") ? "file://" : "file:///") + localPath;
 		}
 
 		/// <summary>
@@ -51,14 +50,12 @@ namespace Bellanor
 		/// </summary>
 		public static string GetBundlePath(string basePath, LoadingTarget target, LoadingQuality quality, string bundleName)
 		{
-			string path = string.Format("{0}{1}/{2}/{3}", basePath, target.ToString(), quality.ToString(), bundleName);
-			return path;
+			return string.Format("{0}{1}/{2}/{3}", basePath, target.ToString(), quality.ToString(), bundleName);
 		}
 
 		public static string GetBundlePath(string basePath, LoadingTarget target, LoadingQuality quality)
 		{
-			string path = string.Format("{0}{1}/{2}", basePath, target.ToString(), quality);
-			return path;
+			return string.Format("{0}{1}/{2}", basePath, target.ToString(), quality);
 		}
 
 		/// <summary>

@@ -223,8 +223,7 @@ namespace Bellanor
 		public T GetState<T>()
 			where T : State
 		{
-			T state = _state as T;
-			return state;
+			return _state as T;
 		}
 		
 		private string _name;

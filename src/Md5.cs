@@ -12,9 +12,7 @@ namespace Bellanor {
             // Create a new instance of the MD5CryptoServiceProvider object.
             using(MD5 md5Hash = MD5.Create()) {
                 // Convert the input string to a byte array and compute the hash.
-                string hash = Hash(md5Hash, input );
-
-                return hash;
+                return Hash(md5Hash, input );
             }
         }
 
@@ -33,9 +31,7 @@ namespace Bellanor {
             }
 
             // Return the hexadecimal string.
-            string hash = sBuilder.ToString();
-
-            return hash;
+            return sBuilder.ToString();
         }
     }
 }

@@ -124,8 +124,7 @@ namespace Bellanor {
         /// </summary>
         public static long GetAssetLevel(long level)
         {
-            long assetLevel = ((level - 1) / ASSET_CHANGE_STEP) + 1;
-            return assetLevel;
+            return ((level - 1) / ASSET_CHANGE_STEP) + 1;
         }
 
         public static string GetAssetName(string family, long level)

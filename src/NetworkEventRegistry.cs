@@ -104,8 +104,7 @@ namespace Bellanor
                 return null;
             }
 
-            INetworkEvent e = Activator.CreateInstance(registry.type) as INetworkEvent;
-            return e;
+            return Activator.CreateInstance(registry.type) as INetworkEvent;
         }
     }
 }

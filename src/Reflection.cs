@@ -13,15 +13,13 @@ namespace Bellanor {
         /// </summary>
         public static T GetClassAttribute<T>(Type type) where T : System.Attribute {
             T[] attributes = type.GetCustomAttributes(typeof(T), true) as T[];
-            T t = attributes.Length == 1 ? attributes[0] : null;
-            return t;
+            return attributes.Length == 1 ? attributes[0] : null;
         }
 
         public static T GetMemberAttribute<T>(MemberInfo memberInfo) where T : System.Attribute {
             // Unlike the class lookup, this ignores inherited attributes.
             T[] attributes = memberInfo.GetCustomAttributes(typeof(T), false) as T[];
-            T t = attributes.Length == 1 ? attributes[0] : null;
-            return t;
+            return attributes.Length == 1 ? attributes[0] : null;
         }
 
         public static bool IsGenericEnumerable(Type type) {

@@ -56,7 +56,7 @@ namespace Bellanor {
 			// Only adds slots; it reaches for one more than the unlocked count so a new locked
 			// slot appears after an unlock.
 			if(unlockedCount >= content.childCount) { // new one!
-				for(int i = content.childCount; i < unlockedCount + 1 && i < Game.instance.user.Trades.Count(); i++) {
+				for(int i = content.childCount; i < unlockedCount + 1 && i < Game.instance.user.Trades.Count; i++) {
 					var slot = Game.instance.user.Trades[i];
 	                var uiSlot = Clone<TradingSlotControl>(tradingSlotPrefab, false);
 	                uiSlot.data = slot;

@@ -211,8 +211,7 @@ namespace Bellanor
 
         protected override bool AlreadyCompleted()
         {
-            bool shortsword = Game.instance.user.FindInventoryItemByUid("shortsword") != null;
-            return shortsword;
+            return Game.instance.user.FindInventoryItemByUid("shortsword") != null;
         }
     }
 

@@ -145,8 +145,7 @@ public class VertexHandler : MonoBehaviour
 
     void OnDisable()
     {
-        GameObject[] remove = handles;
-        foreach (GameObject i in remove)
+        foreach (GameObject i in handles)
         {
             DestroyImmediate(i);
         }
