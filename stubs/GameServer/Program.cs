@@ -10,7 +10,7 @@
 //                   seed.json (next to this file) is such a state to start from: other shopkeepers (some with
 //                   offers and requests on the market) and their cities (Rivermoor, Greenhollow, Stonegate) to find, join and vote in; copy it to FILE
 //
-// Protocol (shared/notes/protocol.md): the client sends one JSON command per text frame,
+// Protocol: the client sends one JSON command per text frame,
 // {"command":Name,...}, and waits for exactly one reply frame {"events":[{"event":Name,"data":{...}}]}
 // holding every event the command caused; frames the server sends unasked carry "isLoop":true.
 // Every answer is computed from the player's state, the command's values and the static data.
