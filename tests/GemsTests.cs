@@ -114,7 +114,7 @@ namespace Tests
 				Assert.Contains("title \"Community\"", news);
 				Assert.DoesNotContain("Winter sale", news);   // past its end
 				client.Do("click PromotionTemplateForum(Clone)/action");
-				Assert.Contains("Application.OpenURL https://promotions-data.example/forum", client.Log);
+				client.WaitForLog("Application.OpenURL https://promotions-data.example/forum");
 				client.Do("click PromotionTemplateGems(Clone)/action");
 				client.WaitFor("Gem store");
 				Assert.True(client.Quit());
