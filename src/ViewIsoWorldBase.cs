@@ -169,16 +169,14 @@ namespace Bellanor
 							grassBorderGO.transform.localScale = new Vector3(-1f, 1f, 1f);
 							// In the flipped case, tiles at i-1 and i+1 are checked only when i
 							// does not lie on the first or last row of the floor array.
-							FloorTile aboveTile = floor[Math.Max(i - 1, 0), j + 1];
-							if (i > 0 && aboveTile.floorType.floorId < eFloorId.eGrass)
+							if (i > 0 && floor[i - 1, j + 1].floorType.floorId < eFloorId.eGrass)
 							{	// add upper grass border corner
 								GameObject grassUpCornerGO = UnityEngine.Object.Instantiate(_grassUpCornerResource) as GameObject;
 								grassUpCornerGO.transform.parent = _envRoot.transform;
 								grassUpCornerGO.transform.localPosition = Floor.xGraphicUnitVector * (i - 1) + Floor.yGraphicUnitVector * j;
 								grassUpCornerGO.transform.localScale = Vector3.one;
 							}
-							FloorTile rightTile = floor[Math.Min(i + 1, floor.GetLength(0) - 1), j + 1];
-							if (i < floor.GetLength(0) - 1 && rightTile.floorType.floorId < eFloorId.eGrass)
+							if (i < floor.GetLength(0) - 1 && floor[i + 1, j + 1].floorType.floorId < eFloorId.eGrass)
 							{	// add right grass border corner, flipped around x
 								GameObject grassLeftCornerGO = UnityEngine.Object.Instantiate(_grassLeftCornerResource) as GameObject;
 								grassLeftCornerGO.transform.parent = _envRoot.transform;
@@ -188,8 +186,7 @@ namespace Bellanor
 						}
 						else
 						{
-							FloorTile rightTile = floor[i + 1, Math.Min(j + 1, floor.GetLength(1) - 1)];
-							if (j < floor.GetLength(1) - 1 && rightTile.floorType.floorId < eFloorId.eGrass)
+							if (j < floor.GetLength(1) - 1 && floor[i + 1, j + 1].floorType.floorId < eFloorId.eGrass)
 							{	// add right grass border corner
 								GameObject grassLeftCornerGO = UnityEngine.Object.Instantiate(_grassLeftCornerResource) as GameObject;
 								grassLeftCornerGO.transform.parent = _envRoot.transform;

@@ -417,7 +417,7 @@ namespace Bellanor
                 _currentUser.Modules.onChildChange -= OnModulesChange;
             }
 
-            if (Game.instance != null && Game.instance.serverEventDispatcher != null)
+            if (Game.instance != null)
                 Game.instance.serverEventDispatcher.RemoveListener<InstallModuleEvent>(OnModuleInstalled);
         }
     }
