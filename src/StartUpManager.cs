@@ -143,7 +143,7 @@ namespace Bellanor
 				// Without a stored time the default minimum date lets promotions show at once.
 				if (Game.instance.gameCookie.HasKey("GameNews:" + Game.instance.user.Id))
 				{
-					gameNewsLastShow = Convert.ToDateTime(Game.instance.gameCookie.GetString("GameNews:" + Game.instance.user.Id, string.Empty)).ToLocalTime();
+					gameNewsLastShow = Convert.ToDateTime(Game.instance.gameCookie.GetString("GameNews:" + Game.instance.user.Id, string.Empty));
 				}
 
 				if (Game.instance.user.CanSeeNews)

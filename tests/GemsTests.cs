@@ -122,6 +122,37 @@ namespace Tests
 		}
 
 		[Fact]
+		public void OnAReleaseBuildTheNewsWaitAnHourAfterShowingInAnyTimeZone()
+		{
+			const string device = "gems-news-zone";
+			using var server = Server.WithPlayer("web_" + device, player =>
+			{
+				player["Level"] = 5;
+				player["Tutorials"]["Words"] = new System.Text.Json.Nodes.JsonArray(-2, 63, 0, 0, 0, 0, 0, 0);
+			});
+			var data = Repo.CopyData();
+			File.WriteAllText(Path.Combine(data, "web", "high", "settings.json"), "{\"server\": \"" + server.Address + "\", \"staticDataCrc\": 0}");
+			string prefs = Path.Combine(Directory.CreateTempSubdirectory("prefs").FullName, "PlayerPrefs.json");
+			// Five hours behind UTC, where the next showing (kept in UTC) read as local time would be past.
+			using (var client = new Client(server, device, build: 7, data: data, prefs: prefs, timeZone: "Etc/GMT+5"))
+			{
+				client.WaitFor("buttonStart");
+				client.Do("click buttonStart");
+				client.WaitFor("promotionsPrefab(Clone)");
+				Assert.True(client.Quit());
+			}
+			using (var raw = Raw.Device(server, "web_" + device)) raw.Cheat("give(offer0,1)");
+			using (var client = new Client(server, device, build: 7, data: data, prefs: prefs, timeZone: "Etc/GMT+5"))
+			{
+				client.WaitFor("buttonStart");
+				client.Do("click buttonStart");
+				// The daily gems come after the news, once no window is open.
+				Assert.DoesNotContain("promotionsPrefab", client.WaitFor("DailyGemsPopupControl(Clone)"));
+				Assert.True(client.Quit());
+			}
+		}
+
+		[Fact]
 		public void AStorePurchaseGoesToTheServerWhichRefusesTheReceiptAndTheClientShowsWhy()
 		{
 			// Only this test's own call makes the billing stand-in complete a purchase: player/ runs in

@@ -23,12 +23,13 @@ namespace Tests
 		public static string Data { get { return Path.Combine(Root, "data"); } }
 		public static string Bin { get { return AppContext.BaseDirectory; } }
 
-		/// <summary>A copy of what the data address hands out (web and lang) in a folder of its own, to edit.</summary>
+		/// <summary>A copy of what the data address hands out (web, lang and promotions) in a folder of its own, to edit.</summary>
 		public static string CopyData()
 		{
 			var data = Path.Combine(Directory.CreateTempSubdirectory("data").FullName, "data");
 			Copy(Path.Combine(Data, "web"), Path.Combine(data, "web"));
 			Copy(Path.Combine(Data, "lang"), Path.Combine(data, "lang"));
+			Copy(Path.Combine(Data, "promotions"), Path.Combine(data, "promotions"));
 			return data;
 		}
 
@@ -55,9 +56,11 @@ namespace Tests
 		readonly StringBuilder _log = new StringBuilder();
 		readonly StringBuilder _output = new StringBuilder();
 
-		public Program(string dll, string workingDir, params string[] args)
+		/// <summary>timeZone (a zoneinfo name) is the program's local time zone; null keeps this machine's.</summary>
+		public Program(string dll, string workingDir, string[] args, string timeZone = null)
 		{
 			var info = new ProcessStartInfo("dotnet") { WorkingDirectory = workingDir, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
+			if (timeZone != null) info.Environment["TZ"] = timeZone;
 			info.ArgumentList.Add(Path.Combine(Repo.Bin, dll));
 			foreach (var a in args) info.ArgumentList.Add(a);
 			_process = Process.Start(info);
@@ -295,11 +298,13 @@ namespace Tests
 		readonly Program _program;
 		public readonly string Folder = Directory.CreateTempSubdirectory("player").FullName;
 
-		public Client(Server server, string deviceId = null, int build = 0, string data = null)
+		/// <summary>prefs: the PlayerPrefs file (else one in Folder); timeZone: the device's (else this machine's).</summary>
+		public Client(Server server, string deviceId = null, int build = 0, string data = null, string prefs = null, string timeZone = null)
 		{
 			var args = new List<string> { "--server", server.Address, "--chat", server.Address + "/chat", "--data", data ?? Repo.Data, "--build", build.ToString() };
 			if (deviceId != null) { args.Add("--device-id"); args.Add(deviceId); }
-			_program = new Program("Player.dll", Folder, args.ToArray());
+			if (prefs != null) { args.Add("--prefs"); args.Add(prefs); }
+			_program = new Program("Player.dll", Folder, args.ToArray(), timeZone);
 		}
 
 		public override string Do(string command, double seconds = 60)
