@@ -55,18 +55,21 @@ namespace Bellanor
                     }
 
                     // A value that is neither null nor a dictionary replaces the field outright. A
-                    // null value reaches UpdateFrom as null.
+                    // null value leaves the nested object as it is.
                     if (kvp.Value != null && !(kvp.Value is Dictionary<string, object>))
                     { // probably value wasn't sent from a server or was sent to null
                         // assign value from a local options.json
                         fieldInfo.SetValue(this, kvp.Value);
                     }
-                    else (obj as NetworkObject).UpdateFrom(kvp.Value as Dictionary<string, object>);
-                    
-                    // A newly created child is attached only after it has been filled.
-                    if (objIsNull)
+                    else
                     {
-                        fieldInfo.SetValue(this, obj);
+                        if (kvp.Value != null) (obj as NetworkObject).UpdateFrom(kvp.Value as Dictionary<string, object>);
+
+                        // A newly created child is attached only after it has been filled.
+                        if (objIsNull)
+                        {
+                            fieldInfo.SetValue(this, obj);
+                        }
                     }
                 }
                 else if (typeof(IFieldList).IsAssignableFrom(fieldInfo.FieldType))
