@@ -147,6 +147,7 @@ namespace Bellanor
 				if ( first.levelRequirement == level)
 				{
 					this.modules.AddNotSeen(first);
+					changed = true;
 				}
 			}
 
