@@ -708,7 +708,7 @@ namespace Bellanor
 				_ModulesList[family] = new List<ModuleData>();
 				_ModulesList[family].AddRange(_FamilyModuleMap[family]);
 
-				_ModulesList[family].OrderBy(x => x.cost);
+				_ModulesList[family] = _ModulesList[family].OrderBy(x => x.cost).ToList();
 
 				_ModuleSpecialities[family] = new List<ModuleSpecialityData>(4);
 			}
