@@ -291,8 +291,8 @@ namespace Bellanor
                         // Subtract before emptying the proxy, because its Quantity drops to zero
                         // afterwards.
                         reqQuantity -= reqItemProxy.Quantity;
-                        reqItemProxy.InventoryItem.AddQuantityForQuality(-reqItemProxy.Quantity, reqQuality);
                         Game.instance.user.InventoryCount.Set(Game.instance.user.InventoryCount - reqItemProxy.Quantity);
+                        reqItemProxy.InventoryItem.AddQuantityForQuality(-reqItemProxy.Quantity, reqQuality);
                     }
 
                     if (reqItemProxy.InventoryItem.itemData.type.Equals( "si"))
@@ -369,7 +369,7 @@ namespace Bellanor
                 // old one.
                 iip.ToggleQuality();
                 _command.onServerResponseEvent += OnDisableItem;
-                _command.Send("command", "DisableItem", "itemUid", iip.Uid, "disable", !iip.IsQualityDisabled, "quality", iip.Quality);
+                _command.Send("command", "DisableItem", "itemUid", iip.Uid, "disable", iip.IsQualityDisabled, "quality", iip.Quality);
             }
         }
 
