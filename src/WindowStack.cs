@@ -17,6 +17,10 @@ namespace Bellanor
         public System.Action onPop;
 
         public Control current { get { return _stack.Count > 0 ? _stack.Peek() : null; } }
+        /// <summary>
+        /// The windows from the top down.
+        /// </summary>
+        public IEnumerable<Control> windows { get { return _stack; } }
 
         public void Push(Control control)
         {

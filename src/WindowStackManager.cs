@@ -1,6 +1,7 @@
 using UnityEngine;
 using System.Collections.Generic;
 using System.Collections;
+using System.Linq;
 using UnityEngine.UI;
 
 
@@ -171,22 +172,25 @@ namespace Bellanor
 
         public void RemoveWindow()
         {
-            Control control = stack.current;
+            // While a close animation is pending, this close is for the window below those
+            // already counted in _popCount.
+            Control control = stack.windows.ElementAtOrDefault(_popCount);
 
             if (control != null)
             {
                 // Restored before Pop so that OnStackPop knows whether this window had skipped the
-                // blur.
+                // blur. With a close already pending, the blur comes back if either window had it.
+                bool blurPending = _popCount > 0 && !_ignoreBlur;
                 _ignoreBlur = false;
                 if (_ignoreBlurControls.Count > 0 && _ignoreBlurControls.Peek() == control)
                 {
                     _ignoreBlurControls.Pop();
-                    _ignoreBlur = true;
+                    _ignoreBlur = !blurPending;
                 }
 
                 WindowTransition transition = control.GetComponent<WindowTransition>();
 
-                if (playAnim && transition != null && transition.transitionOut != null)
+                if (_popCount > 0 || (playAnim && transition != null && transition.transitionOut != null))
                 {
                     _popCount++;
 
