@@ -148,6 +148,8 @@ namespace Bellanor
 			} else {
 				toState = new Tween(ti);
 			}
+			// An idle tweener leaves the scheduler (see UpdateFsm), so each tween registers again.
+			Game.instance.gameScheduler.RegisterUpdate(UpdateFsm, Scheduler.Priority.Fsm);
 			_machine.TransitionTo(toState);
 		}
 
@@ -158,6 +160,9 @@ namespace Bellanor
 		private void UpdateFsm() {
 			if (_machine.started) {
 				_machine.Update();
+			} else {
+				// Unregistered while idle, so that the scheduler doesn't keep a discarded tweener.
+				Game.instance.gameScheduler.UnregisterUpdate(UpdateFsm);
 			}
 		}
 
