@@ -775,8 +775,7 @@ namespace Bellanor
         /// <param name="onComplete">Called when the animation is completed.</param>
         public void LevelUpHero(Action onComplete)
         {
-            // The effect is spawned even with no skeleton. In that case onComplete is never stored
-            // or fired, so the level-up state waits.
+            // The effect is spawned even with no skeleton. In that case onComplete fires at once.
             ParticleSystem go = Instantiate(levelUpFx) as ParticleSystem;
             go.transform.SetParent(levelUpFxLocation, false);
             if (skeletonAnim != null)
@@ -788,6 +787,10 @@ namespace Bellanor
                 skeletonAnim.AnimationName = "levelup";
                 skeletonAnim.Reset();
                 skeletonAnim.state.Complete += OnSkeletonAnimComplete;
+            }
+            else
+            {
+                Utils.Fire(onComplete);
             }
         }
         /// <summary>
