@@ -148,8 +148,11 @@ namespace Bellanor
 			} else {
 				toState = new Tween(ti);
 			}
-			// An idle tweener leaves the scheduler (see UpdateFsm), so each tween registers again.
-			Game.instance.gameScheduler.RegisterUpdate(UpdateFsm, Scheduler.Priority.Fsm);
+			// An idle tweener leaves the scheduler (see UpdateFsm), so a tween from idle registers
+			// again; a running one is registered already.
+			if (!_machine.started) {
+				Game.instance.gameScheduler.RegisterUpdate(UpdateFsm, Scheduler.Priority.Fsm);
+			}
 			_machine.TransitionTo(toState);
 		}
 
