@@ -130,8 +130,7 @@ namespace Tests
 				player["Level"] = 5;
 				player["Tutorials"]["Words"] = new System.Text.Json.Nodes.JsonArray(-2, 63, 0, 0, 0, 0, 0, 0);
 			});
-			var data = Repo.CopyData();
-			File.WriteAllText(Path.Combine(data, "web", "high", "settings.json"), "{\"server\": \"" + server.Address + "\", \"staticDataCrc\": 0}");
+			var data = Repo.ReleaseData(server);
 			string prefs = Path.Combine(Directory.CreateTempSubdirectory("prefs").FullName, "PlayerPrefs.json");
 			// Five hours behind UTC, where the next showing (kept in UTC) read as local time would be past.
 			using (var client = new Client(server, device, build: 7, data: data, prefs: prefs, timeZone: "Etc/GMT+5"))

@@ -33,6 +33,14 @@ namespace Tests
 			return data;
 		}
 
+		/// <summary>A copy of the data for a release build, whose settings.json names that game server.</summary>
+		public static string ReleaseData(Server server)
+		{
+			var data = CopyData();
+			File.WriteAllText(Path.Combine(data, "web", "high", "settings.json"), "{\"server\": \"" + server.Address + "\", \"staticDataCrc\": 0}");
+			return data;
+		}
+
 		static void Copy(string from, string to)
 		{
 			Directory.CreateDirectory(to);

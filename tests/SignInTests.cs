@@ -33,8 +33,7 @@ namespace Tests
 		{
 			var gold = StartingGold();
 			// A release build takes the game server that settings.json names: this test's.
-			var data = Repo.CopyData();
-			File.WriteAllText(Path.Combine(data, "web", "high", "settings.json"), "{\"server\": \"" + _server.Address + "\", \"staticDataCrc\": 0}");
+			var data = Repo.ReleaseData(_server);
 			string first = null;
 			for (int start = 0; start < 2; start++)
 			{
